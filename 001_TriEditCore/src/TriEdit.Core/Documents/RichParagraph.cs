@@ -1,0 +1,25 @@
+namespace TriEdit.Core.Documents;
+
+public sealed class RichParagraph
+{
+    public ParagraphFormat Format { get; set; } = ParagraphFormat.Default;
+    public List<RichInline> Inlines { get; } = [];
+    public bool IsPageBreak { get; set; }
+    public string PlainText => string.Concat(Inlines.Select(inline => inline.PlainText));
+
+    /// <summary>
+    /// A hard page break occupying its own paragraph.
+    /// </summary>
+    public static RichParagraph PageBreak() => new() { IsPageBreak = true };
+
+    public static RichParagraph FromText(string text, CharacterFormat? format = null, ParagraphFormat? paragraphFormat = null)
+    {
+        RichParagraph paragraph = new() { Format = paragraphFormat ?? ParagraphFormat.Default };
+        if (text.Length > 0)
+        {
+            paragraph.Inlines.Add(new TextRun(text, format ?? CharacterFormat.Empty));
+        }
+
+        return paragraph;
+    }
+}

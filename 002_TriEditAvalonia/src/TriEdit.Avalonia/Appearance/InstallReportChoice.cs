@@ -1,0 +1,8 @@
+namespace TriEdit.Avalonia.Appearance;
+
+internal enum InstallReportChoice
+{
+	NotAsked,
+	Allowed,
+	Declined,
+}

@@ -1,0 +1,877 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media.Imaging;
+using Avalonia.Skia;
+using Avalonia.Threading;
+using Avalonia.Media;
+using TriEdit.Avalonia.Designer;
+using TriEdit.Avalonia.ViewModels;
+using TriEdit.Core.Documents;
+using TriEdit.Core.Io;
+using TriEdit.Core.Presentations;
+using TriEdit.Core.Tables;
+using TriEdit.Avalonia.Documents;
+using TriEdit.Avalonia.Presentations;
+using AvaloniaEdit;
+using TriEdit.Avalonia.Appearance;
+using Avalonia.Platform.Storage;
+
+namespace TriEdit.Avalonia.Views;
+
+public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEditorBridge, IWorkbookEditorBridge
+{
+    private sealed class SymbolMenuScope
+    {
+        public StackPanel panel;
+
+        public MainWindow owner;
+
+        public object editor;
+
+        public MainWindowViewModel viewModel;
+
+        internal void AddSymbolGroup(string title, string characters, double fontSize)
+        {
+            panel.Children.Add(owner.CreateMenuTitle(title));
+            WrapPanel group = new WrapPanel();
+            string[] strArray = characters.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            for (int index = 0; index < strArray.Length; ++index)
+            {
+                string character = strArray[index];
+                Button item = new Button()
+                {
+                    Width = 36.0,
+                    Height = 36.0,
+                    Margin = new Thickness(0.0, 0.0, 4.0, 4.0),
+                    Padding = new Thickness(0.0),
+                    FontSize = fontSize,
+                    Background = (IBrush) Brushes.Transparent,
+                    HorizontalContentAlignment = HorizontalAlignment.Center,
+                    VerticalContentAlignment = VerticalAlignment.Center,
+                    Content = (object) character
+                };
+                MainWindow.Themed<Button>(item, TemplatedControl.ForegroundProperty, "TriEditMenuText");
+                MainWindow.Themed<Button>(item, TemplatedControl.BorderBrushProperty, "TriEditMenuOptionBorder");
+                ToolTip.SetTip((Control) item, (object) $"U+{(int) char.ConvertToUtf32(character, 0):X4}");
+                item.Click += (EventHandler<RoutedEventArgs>) ((param0, param1) => this.owner.InsertToolText(character, this.editor, this.viewModel, "Inserted " + character));
+                group.Children.Add((Control) item);
+            }
+            panel.Children.Add((Control) group);
+        }
+    }
+
+    private sealed class SymbolButtonScope
+    {
+        public string character;
+
+        public SymbolMenuScope menu;
+
+        internal void OnSymbolClick(object a, RoutedEventArgs b)
+        {
+            menu.owner.InsertToolText(this.character, menu.editor, menu.viewModel, "Inserted " + this.character);
+        }
+    }
+
+    private sealed class PageNumberMenuScope
+    {
+        public StackPanel panel;
+
+        public MainWindow owner;
+
+        public Flyout flyout;
+
+        public MainWindowViewModel viewModel;
+
+        internal void AddPageNumberOption(string label, Action action)
+        {
+            panel.Children.Add(owner.CreateMenuButton("#", label, (Action) (() =>
+            {
+                action();
+                flyout.Hide();
+                viewModel.SetRibbonStatus("Page numbers updated.", true);
+            })));
+        }
+
+        internal void SetFooterPageNumber()
+        {
+            viewModel.DocumentFooter = "{PAGE}";
+        }
+
+        internal void SetFooterPageOfPages()
+        {
+            viewModel.DocumentFooter = "Page {PAGE} of {NUMPAGES}";
+        }
+
+        internal void AppendHeaderPageNumber()
+        {
+            viewModel.DocumentHeader = MainWindow.AppendField(viewModel.DocumentHeader, "{PAGE}");
+        }
+
+        internal void RemovePageNumbers()
+        {
+            viewModel.DocumentHeader = MainWindow.RemoveFields(viewModel.DocumentHeader);
+            viewModel.DocumentFooter = MainWindow.RemoveFields(viewModel.DocumentFooter);
+            flyout.Hide();
+            viewModel.SetRibbonStatus("Page numbers removed.", true);
+        }
+    }
+
+    private sealed class PageNumberOptionScope
+    {
+        public Action action;
+
+        public PageNumberMenuScope menu;
+
+        internal void Run()
+        {
+            this.action();
+            this.menu.flyout.Hide();
+            menu.viewModel.SetRibbonStatus("Page numbers updated.", true);
+        }
+    }
+
+    private sealed class AppearanceMenuScope
+    {
+        public List<Action<bool>> refreshers;
+
+        public MainWindowViewModel viewModel;
+
+        public TextBlock colorTitle;
+
+        public DispatcherTimer hueTimer;
+
+        public double? pendingHue;
+
+        public bool settingSlider;
+
+        public Slider hue;
+
+        public Flyout flyout;
+
+        public MainWindow owner;
+
+        public TextBlock patternTitle;
+
+        internal void Refresh(bool fromSlider = false)
+        {
+            foreach (Action<bool> refresher in this.refreshers)
+                refresher(fromSlider);
+        }
+
+        internal void RefreshColorTitle(bool a)
+        {
+            this.colorTitle.Text = this.viewModel.InterfaceColorName == "Custom" ? $"Colour: custom ({InterfaceColors.ToHex(this.viewModel.InterfaceAccent)})" : $"Colour: {this.viewModel.InterfaceColorName}";
+        }
+
+        internal void OnHueTimerTick(object a, EventArgs b)
+        {
+            this.hueTimer.Stop();
+            double? nullable = this.pendingHue;
+            if (!nullable.HasValue)
+                return;
+            this.pendingHue = new double?();
+            this.viewModel.SetInterfaceColor(InterfaceColors.FromHue(nullable.Value));
+            this.Refresh(true);
+        }
+
+        internal void OnHueChanged(object a, RangeBaseValueChangedEventArgs e)
+        {
+            if (this.settingSlider)
+                return;
+            this.pendingHue = new double?(e.NewValue);
+            if (this.hueTimer.IsEnabled)
+                return;
+            this.hueTimer.Start();
+        }
+
+        internal void StopHueTimer(object a, EventArgs b)
+        {
+            hueTimer.Stop();
+        }
+
+        internal void RefreshHueSlider(bool fromSlider)
+        {
+            if (fromSlider)
+                return;
+            this.settingSlider = true;
+            this.hue.Value = InterfaceColors.HueOf(this.viewModel.InterfaceAccent);
+            this.settingSlider = false;
+        }
+
+        internal async void PromptCustomColor()
+        {
+            this.flyout.Hide();
+            string str = await PromptWindow.AskAsync(this.owner, "Interface Colour", "Colour as #RRGGBB", InterfaceColors.ToHex(this.viewModel.InterfaceAccent), false);
+            if (str == null)
+                return;
+            Color result;
+            if (Color.TryParse(str.Trim(), out result) && str.Trim().StartsWith('#'))
+                this.viewModel.SetInterfaceColor(result);
+            else
+                this.viewModel.SetRibbonStatus("That is not a colour like #2F5496.", false);
+        }
+
+        internal void RefreshPatternTitle(bool a)
+        {
+            patternTitle.Text = "Pattern: " + InterfacePatterns.NameOf(viewModel.InterfacePattern);
+        }
+
+        internal void ResetAppearance()
+        {
+            this.viewModel.SetAppearanceMode(AppearanceMode.Dark);
+            this.viewModel.SetInterfaceColor(InterfaceColors.Teal.Accent);
+            this.viewModel.SetInterfacePattern(InterfacePattern.None);
+            this.Refresh();
+        }
+    }
+
+    private sealed class AppearanceModeScope
+    {
+        public AppearanceMode mode;
+
+        public string label;
+
+        public AppearanceMenuScope menu;
+
+        internal void Apply()
+        {
+            this.menu.viewModel.SetAppearanceMode(this.mode);
+            this.menu.Refresh();
+        }
+    }
+
+    private sealed class AppearanceModeChipScope
+    {
+        public Button chip;
+
+        public AppearanceModeScope modeChoice;
+
+        internal void RefreshChip(bool a)
+        {
+            this.chip.Content = this.modeChoice.menu.viewModel.AppearanceMode == this.modeChoice.mode ? "✓ " + this.modeChoice.label : (object)this.modeChoice.label;
+        }
+    }
+
+    private sealed class ColorPresetScope
+    {
+        public InterfaceColor preset;
+
+        public AppearanceMenuScope menu;
+
+        internal void Apply()
+        {
+            this.menu.viewModel.SetInterfaceColor(this.preset.Accent);
+            this.menu.Refresh();
+        }
+    }
+
+    private sealed class ColorPresetCheckScope
+    {
+        public TextBlock check;
+
+        public ColorPresetScope presetChoice;
+
+        internal void RefreshCheck(bool a)
+        {
+            this.check.IsVisible = this.presetChoice.menu.viewModel.InterfaceColorName == this.presetChoice.preset.Name;
+        }
+    }
+
+    private sealed class PatternScope
+    {
+        public InterfacePattern pattern;
+
+        public AppearanceMenuScope menu;
+
+        internal void Apply()
+        {
+            this.menu.viewModel.SetInterfacePattern(this.pattern);
+            this.menu.Refresh();
+        }
+    }
+
+    private sealed class ClickActionScope
+    {
+        public Action action;
+
+        internal void OnClick(object a, RoutedEventArgs b)
+        {
+            this.action();
+        }
+    }
+
+    private sealed class FootnoteRangeScope
+    {
+        public int start;
+
+        public int end;
+
+        internal bool IsInRange((int, FootnoteObject) item)
+        {
+            return item.Item1 >= this.start && item.Item1 < this.end;
+        }
+    }
+
+    private sealed class CaretRetryScope
+    {
+        public MainWindow owner;
+
+        public int attempt;
+
+        internal void Retry()
+        {
+            owner.EnsureDocumentCaretVisible(this.attempt + 1);
+        }
+    }
+
+    private sealed class PageSetupScope
+    {
+        public bool centimetres;
+
+        public Action action;
+
+        internal string FormatMargin(double points)
+        {
+            return PageSetupWindow.FormatMargin(points, this.centimetres);
+        }
+
+        internal void OnClick(object a, RoutedEventArgs b)
+        {
+            this.action();
+        }
+    }
+
+    private sealed class SlideThumbnailScope
+    {
+        public StackPanel row;
+
+        public int slideIndex;
+
+        public MainWindow owner;
+
+        internal void OnPointerPressed(object a, PointerPressedEventArgs e)
+        {
+            PointerPointProperties properties = ((PointerEventArgs) e).GetCurrentPoint((Visual) this.row).Properties;
+            if (!properties.IsLeftButtonPressed && !properties.IsRightButtonPressed)
+                return;
+            owner.GoToSlide(this.slideIndex);
+            owner.SlideThumbnailsScroller.Focus(NavigationMethod.Unspecified);
+        }
+    }
+
+    private sealed class AddElementScope
+    {
+        public Slide slide;
+
+        public SlideElement element;
+
+        internal void Add()
+        {
+            this.slide.Elements.Add(this.element);
+        }
+    }
+
+    private sealed class SlideEditorScope
+    {
+        public TextEditor editor;
+
+        public MainWindow owner;
+
+        internal void OnRichTextChanged(object a, RichTextChangedEventArgs b)
+        {
+            editor.TextArea.TextView.Redraw();
+            Dispatcher.UIThread.Post(owner.PositionSlideEditor, DispatcherPriority.Background);
+        }
+
+        internal void QueueReposition(object a, EventArgs b)
+        {
+            Dispatcher.UIThread.Post(owner.PositionSlideEditor, DispatcherPriority.Background);
+        }
+
+        internal void Reposition(object a, EventArgs b)
+        {
+            owner.PositionSlideEditor();
+        }
+    }
+
+    private sealed class SlideSelectionScope
+    {
+        public SlideTableElement table;
+
+        public SlideChartElement chart;
+
+        public SlideShapeElement shape;
+
+        public SlidePictureElement picture;
+    }
+
+    private sealed class TableEditScope
+    {
+        public TableModel model;
+
+        public SlideSelectionScope selection;
+
+        internal void Apply()
+        {
+            this.selection.table.Table = this.model;
+        }
+    }
+
+    private sealed class ChartEditScope
+    {
+        public ChartModel model;
+
+        public SlideSelectionScope selection;
+
+        internal void Apply()
+        {
+            this.selection.chart.Chart = this.model;
+        }
+    }
+
+    private sealed class ShapeEditScope
+    {
+        public ShapeModel edited;
+
+        public MainWindow.SlideSelectionScope selection;
+
+        internal void Apply()
+        {
+            selection.shape.Shape = this.edited;
+        }
+    }
+
+    private sealed class PictureDescriptionScope
+    {
+        public string value;
+
+        public MainWindow.SlideSelectionScope selection;
+
+        internal void Apply()
+        {
+            this.selection.picture.Description = this.value;
+        }
+    }
+
+    private sealed class SlideEditStartScope
+    {
+        public MainWindow owner;
+
+        public SlideTextElement element;
+
+        public TextEditor editor;
+
+        public SlideEditRequest request;
+
+        internal void Begin()
+        {
+            if (owner._slideEditing != element)
+                return;
+            owner.PositionSlideEditor();
+            int documentLength = this.editor.Document.TextLength;
+            if (request.Point != null)
+            {
+                Point point = request.Point.Value;
+                Point pointer = new Point(point.X - Canvas.GetLeft((AvaloniaObject) this.editor), point.Y - Canvas.GetTop((AvaloniaObject) this.editor));
+                TextViewPosition? positionFromPoint = this.editor.GetPositionFromPoint(pointer);
+                this.editor.CaretOffset = positionFromPoint.HasValue ? this.editor.Document.GetOffset(positionFromPoint.GetValueOrDefault().Location) : documentLength;
+            }
+            else
+                this.editor.CaretOffset = documentLength;
+            if (request.Text != null)
+                this.editor.Document.Insert(this.editor.CaretOffset, this.request.Text);
+            this.editor.TextArea.Focus();
+        }
+    }
+
+    private sealed class ListIndentScope
+    {
+        public bool shift;
+
+        internal ParagraphFormat Indent(ParagraphFormat format)
+        {
+            return format with {
+                ListLevel = Math.Clamp(format.ListLevel + (this.shift ? -1 : 1), 0, 8),
+                List = format.List == TriEdit.Core.Documents.ListKind.None ? TriEdit.Core.Documents.ListKind.Bulleted : format.List
+            };
+        }
+    }
+
+    private sealed class SlideTextFormatScope
+    {
+        public Func<CharacterFormat, CharacterFormat> change;
+
+        public Func<ShapeModel, ShapeModel> shapeChange;
+
+        public SlideTextElement text;
+
+        public SlideShapeElement shape;
+
+        internal void ApplyToText()
+        {
+            foreach (RichParagraph paragraph in this.text.Paragraphs)
+            {
+                for (int index = 0; index < paragraph.Inlines.Count; ++index)
+                {
+                    if (paragraph.Inlines[index] is TextRun textRun)
+                        paragraph.Inlines[index] = (RichInline) (textRun with {
+                            Format = this.change(textRun.Format)
+                        });
+                }
+            }
+        }
+
+        internal void ApplyToShape()
+        {
+            shape.Shape = this.shapeChange(this.shape.Shape);
+        }
+    }
+
+    private sealed class SlideParagraphFormatScope
+    {
+        public SlideTextElement text;
+
+        public Func<ParagraphFormat, ParagraphFormat> change;
+
+        internal void Apply()
+        {
+            foreach (RichParagraph paragraph in this.text.Paragraphs)
+                paragraph.Format = this.change(paragraph.Format);
+        }
+    }
+
+    private sealed class FontSizeStepScope
+    {
+        public CharacterFormat defaults;
+
+        public double factor;
+
+        internal CharacterFormat Step(CharacterFormat format)
+        {
+            double fontSize = format.FontSize ?? defaults.FontSize ?? 18.0;
+            double num = this.factor > 1.0 ? MainWindow.NextSize(fontSize, true) : MainWindow.NextSize(fontSize, false);
+            return format with {
+                FontSize = new double?(num)
+            };
+        }
+    }
+
+    private sealed class SlideRibbonScope
+    {
+        public Slide slide;
+
+        public MainWindow owner;
+
+        public PresentationDocument deck;
+
+        public Action<Slide> copyBackground;
+
+        public Action<Slide> copyTransition;
+
+        internal (string, string, Action) LayoutItem(string layout)
+        {
+            LayoutChoiceScope closure = new LayoutChoiceScope();
+            closure.ribbon = this;
+            closure.layout = layout;
+            Action action = closure.Apply;
+            return (this.slide?.Layout == closure.layout ? "✓" : MainWindow.LayoutIcon(layout), layout, action);
+        }
+
+        internal void ApplyFontColor(string color)
+        {
+            this.owner.FormatSlideText("Font Color", (Func<CharacterFormat, CharacterFormat>) (format => format with {
+                Color = color
+            }), (Func<ShapeModel, ShapeModel>) (shape => shape with {
+                TextColor = color ?? "#FFFFFF"
+            }));
+        }
+
+        internal void ApplyHighlight(string color)
+        {
+            owner.FormatSlideText("Highlight", format => format with {
+                Highlight = color
+            }, null);
+        }
+
+        internal (string, string, Action) LineSpacingItem(double value)
+        {
+            LineSpacingScope closure = new LineSpacingScope();
+            closure.ribbon = this;
+            closure.value = value;
+            Action action = closure.Apply;
+            return ("↕", closure.value.ToString("0.0#", (IFormatProvider) CultureInfo.CurrentCulture), action);
+        }
+
+        internal (string, string, Action) ShapeItem((string, string, ShapeKind) item)
+        {
+            ShapeChoiceScope closure = new ShapeChoiceScope();
+            closure.ribbon = this;
+            closure.item = item;
+            Action action = closure.Insert;
+            return (closure.item.Item1, closure.item.Item2, action);
+        }
+
+        internal (string, string, Action) ThemeItem(PresentationTheme theme)
+        {
+            ThemeChoiceScope closure = new ThemeChoiceScope();
+            closure.ribbon = this;
+            closure.theme = theme;
+            Action action = closure.Apply;
+            return (this.deck.ThemeName == closure.theme.Name ? "✓" : "◐", closure.theme.Name + "  (" + closure.theme.HeadingFont + ")", action);
+        }
+
+        internal void UseWideSlides()
+        {
+            this.owner.ResizeSlides(960.0, 540.0);
+        }
+
+        internal void UseStandardSlides()
+        {
+            this.owner.ResizeSlides(720.0, 540.0);
+        }
+
+        internal void ApplyBackground(string color)
+        {
+            if (this.slide != null)
+                owner.ChangeDeck("Background", (Action) (() => this.slide.Background = color), color == null ? "Theme background restored." : "Background colour applied.", false);
+        }
+
+        internal void ApplyBackgroundToAll()
+        {
+            this.deck.Slides.ForEach(this.copyBackground ?? (copyBackground = CopyBackground));
+        }
+
+        internal void CopyBackground(Slide item)
+        {
+            item.Background = this.slide.Background;
+        }
+
+        internal (string, string, Action) DurationItem((string, double) item)
+        {
+            gq closure = new gq();
+            closure.brr = this;
+            closure.item = item;
+            Action action = closure.brt;
+            return ("◷", closure.item.Item1, action);
+        }
+
+        internal void ApplyTransitionToAll()
+        {
+            this.deck.Slides.ForEach(this.copyTransition ?? (copyTransition = CopyTransition));
+        }
+
+        internal void CopyTransition(Slide item)
+        {
+            item.Transition = this.slide.Transition;
+        }
+    }
+
+    private sealed class LayoutChoiceScope
+    {
+        public string layout;
+
+        public SlideRibbonScope ribbon;
+
+        internal void Apply()
+        {
+            this.ribbon.owner.ChangeLayout(this.layout);
+        }
+    }
+
+    private sealed class AnimationChoiceScope
+    {
+        public AnimationEffect effect;
+
+        public SlideElement element;
+
+        public SlideRibbonScope ribbon;
+
+        internal void Apply()
+        {
+            if (this.effect == AnimationEffect.None)
+            {
+                this.element.Animation = (SlideAnimation) null;
+                MainWindow.RenumberAnimations(this.ribbon.slide);
+            }
+            else
+            {
+                SlideAnimation animation1 = this.element.Animation;
+                int num;
+                if (animation1 != null)
+                {
+                    num = animation1.Order;
+                }
+                else
+                {
+                    IEnumerable<SlideElement> elements = ((IEnumerable<SlideElement>) this.ribbon.slide.Elements).Where((Func<SlideElement, bool>) (item => item.Animation != null));
+                    Func<SlideElement, int> selector = (Func<SlideElement, int>) (item => item.Animation.Order);
+                    num = elements.Select<SlideElement, int>(selector).DefaultIfEmpty<int>().Max() + 1;
+                }
+                int order = num;
+                this.element.Animation = new SlideAnimation(this.effect, order, 0.5);
+            }
+        }
+    }
+
+    private sealed class AnimationSwapScope
+    {
+        public List<SlideElement> ordered;
+
+        public int swap;
+
+        public SlideAnimation animation;
+
+        public SlideElement element;
+
+        internal void Swap()
+        {
+            SlideElement slideElement = this.ordered[this.swap];
+            int order = slideElement.Animation.Order;
+            slideElement.Animation = slideElement.Animation with {
+                Order = this.animation.Order
+            };
+            this.element.Animation = this.animation with {
+                Order = order
+            };
+        }
+    }
+
+    private sealed class FontColorScope
+    {
+        public string color;
+
+        internal CharacterFormat ApplyToFormat(CharacterFormat format)
+        {
+            return format with {
+                Color = color
+            };
+        }
+
+        internal ShapeModel ApplyToShape(ShapeModel shape)
+        {
+            return shape with {
+                TextColor = color ?? "#FFFFFF"
+            };
+        }
+    }
+
+    private sealed class HighlightScope
+    {
+        public string color;
+
+        internal CharacterFormat Apply(CharacterFormat format)
+        {
+            return format with {
+                Highlight = color
+            };
+        }
+    }
+
+    private sealed class LineSpacingScope
+    {
+        public double value;
+
+        public SlideRibbonScope ribbon;
+
+        public Func<ParagraphFormat, ParagraphFormat> spacingChange;
+
+        internal void Apply()
+        {
+            ribbon.owner.FormatSlideParagraphs("Line Spacing", spacingChange ?? (spacingChange = WithSpacing));
+        }
+
+        internal ParagraphFormat WithSpacing(ParagraphFormat format)
+        {
+            return format with {
+                LineSpacing = new double?(this.value)
+            };
+        }
+    }
+
+    private sealed class ShapeChoiceScope
+    {
+        public (string, string, ShapeKind) item;
+
+        public SlideRibbonScope ribbon;
+
+        internal void Insert()
+        {
+            double width = this.item.Item3 == ShapeKind.Line ? 240.0 : 200.0;
+            double height = this.item.Item3 == ShapeKind.Line ? 2.0 : (this.item.Item3 == ShapeKind.Ellipse || this.item.Item3 == ShapeKind.Triangle ? 160.0 : 120.0);
+            SlideShapeElement slideShapeElement = new SlideShapeElement() {
+                Shape = new ShapeModel(this.item.Item3, width, height) {
+                    Fill = this.ribbon.deck.Theme.Accent,
+                    Stroke = this.ribbon.deck.Theme.Accent
+                }
+            };
+            ((SlideElement) slideShapeElement).Width = width;
+            ((SlideElement) slideShapeElement).Height = height;
+            ((SlideElement) slideShapeElement).Name = this.item.Item2;
+            SlideShapeElement slideShapeElement1 = slideShapeElement;
+            SlideShapeElement slideShapeElement2 = slideShapeElement1;
+            SlideShapeElement slideShapeElement3 = slideShapeElement1;
+            (double num1, double num2) = this.ribbon.owner.CenteredPosition(width, height);
+            ((SlideElement) slideShapeElement2).X = num1;
+            ((SlideElement) slideShapeElement3).Y = num2;
+            this.ribbon.owner.InsertSlideElement((SlideElement) slideShapeElement1, this.item.Item2 + " added. Double-click it to add text.", false);
+        }
+    }
+
+    private sealed class ThemeChoiceScope
+    {
+        public PresentationTheme theme;
+
+        public SlideRibbonScope ribbon;
+
+        public Action themeChange;
+
+        internal void Apply()
+        {
+            this.ribbon.owner.ChangeDeck("Theme", this.themeChange ?? (themeChange = SetTheme), this.theme.Name + " theme applied.", true);
+        }
+
+        internal void SetTheme()
+        {
+            this.ribbon.deck.ThemeName = this.theme.Name;
+        }
+    }
+
+    private sealed class BackgroundChoiceScope
+    {
+        public string color;
+
+        public SlideRibbonScope ribbon;
+
+        internal void Apply()
+        {
+            this.ribbon.slide.Background = this.color;
+        }
+    }
+
+    private sealed class TransitionChoiceScope
+    {
+        public TransitionEffect effect;
+
+        public SlideRibbonScope ribbon;
+
+        internal void Apply()
+        {
+            Slide slide = this.ribbon.slide;
+            TransitionEffect effect = this.effect;
+            double num = this.ribbon.slide.Transition.DurationSeconds;
+            double durationSeconds = num > 0.0 ? num : 0.7;
+            SlideTransition slideTransition = new SlideTransition(effect, durationSeconds);
+            slide.Transition = slideTransition;
+        }
+    }
+}
