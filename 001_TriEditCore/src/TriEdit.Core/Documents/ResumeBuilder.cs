@@ -277,7 +277,7 @@ public static class ResumeBuilder
             {
                 document.Paragraphs.Add(RichParagraph.FromText(
                     bullet.TrimStart('-', '•', '*', ' ').Trim(),
-                    format: new ParagraphFormat { List = ListKind.Bullet, SpaceAfter = look.BulletAfter }));
+                    format: new ParagraphFormat { List = ListKind.Bulleted, SpaceAfter = look.BulletAfter }));
             }
         }
     }

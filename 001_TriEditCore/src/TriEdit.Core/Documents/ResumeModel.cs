@@ -2,6 +2,9 @@ using System.Collections.Immutable;
 
 namespace TriEdit.Core.Documents;
 
+/// <summary>The arrangement a resume is set out in.</summary>
+public enum ResumeDesign { Classic, Modern, Banner, Minimal, Compact }
+
 /// <summary>
 /// The information a resume is built from.
 /// </summary>

@@ -12,12 +12,12 @@ public sealed class RichParagraph
     /// </summary>
     public static RichParagraph PageBreak() => new() { IsPageBreak = true };
 
-    public static RichParagraph FromText(string text, CharacterFormat? format = null, ParagraphFormat? paragraphFormat = null)
+    public static RichParagraph FromText(string text, CharacterFormat? run = null, ParagraphFormat? format = null)
     {
-        RichParagraph paragraph = new() { Format = paragraphFormat ?? ParagraphFormat.Default };
+        RichParagraph paragraph = new() { Format = format ?? ParagraphFormat.Default };
         if (text.Length > 0)
         {
-            paragraph.Inlines.Add(new TextRun(text, format ?? CharacterFormat.Empty));
+            paragraph.Inlines.Add(new TextRun(text, run ?? CharacterFormat.Empty));
         }
 
         return paragraph;

@@ -310,7 +310,7 @@ internal sealed class DocxReadContext
         }
     }
 
-    private bool IsSuppressing => _fields.Any(field => field.Suppress || !field.Separated);
+    private bool IsSuppressing => _fields.Any(f => f.Suppress || !f.Separated);
 
     private void AppendText(string text, CharacterFormat format)
     {
@@ -654,9 +654,9 @@ internal sealed class DocxReadContext
                 : "decimal";
             list = numberFormat switch
             {
-                "bullet" => ListKind.Bullet,
+                "bullet" => ListKind.Bulleted,
                 "none" => ListKind.None,
-                _ => ListKind.Number
+                _ => ListKind.Numbered
             };
         }
 

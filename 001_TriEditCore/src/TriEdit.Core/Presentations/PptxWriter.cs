@@ -301,10 +301,10 @@ public static class PptxWriter
         if (format.SpaceAfter is { } after) paragraphProperties.Add(new XElement(OpenXmlNames.A + "spcAft", new XElement(OpenXmlNames.A + "spcPts", new XAttribute("val", (int)Math.Round(after * 100)))));
         switch (format.List)
         {
-            case ListKind.Bullet:
+            case ListKind.Bulleted:
                 paragraphProperties.Add(new XElement(OpenXmlNames.A + "buFont", new XAttribute("typeface", "Arial")), new XElement(OpenXmlNames.A + "buChar", new XAttribute("char", level % 2 == 0 ? "•" : "–")));
                 break;
-            case ListKind.Number:
+            case ListKind.Numbered:
                 paragraphProperties.Add(new XElement(OpenXmlNames.A + "buFont", new XAttribute("typeface", "+mj-lt")), new XElement(OpenXmlNames.A + "buAutoNum", new XAttribute("type", "arabicPeriod")));
                 break;
             default:

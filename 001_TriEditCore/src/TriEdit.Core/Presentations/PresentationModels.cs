@@ -92,6 +92,9 @@ public sealed class Slide
     /// <summary>Gets or sets a value indicating whether the slide is hidden during a slideshow.</summary>
     public bool Hidden { get; set; }
 
+    /// <summary>Gets or sets a value indicating whether the layout's example placeholder text is hidden.</summary>
+    public bool HideExample { get; set; }
+
     /// <summary>The trimmed text of the first title or centered-title element, or an empty string.</summary>
     public string Title =>
         Elements.OfType<SlideTextElement>().FirstOrDefault(element =>
@@ -125,6 +128,7 @@ public sealed class Slide
             Transition = Transition,
             Notes = Notes,
             Hidden = Hidden,
+            HideExample = HideExample,
         };
         copy.Elements.AddRange(Elements.Select(element => element.Clone()));
         return copy;

@@ -57,8 +57,8 @@ public static class SlideLayouts
             ],
             TwoContent => [
                 Placeholder(PlaceholderKind.Title, margin, height * 0.0532, contentWidth, height * 0.2016, SlideTextAnchor.Middle, ParagraphAlignment.Left),
-                Placeholder(PlaceholderKind.Body, margin, height * 0.2662, (contentWidth / 2) - 8, height * 0.6343, SlideTextAnchor.Top, ParagraphAlignment.Left, ListKind.Bullet),
-                Placeholder(PlaceholderKind.Body, margin + (contentWidth / 2) + 8, height * 0.2662, (contentWidth / 2) - 8, height * 0.6343, SlideTextAnchor.Top, ParagraphAlignment.Left, ListKind.Bullet),
+                Placeholder(PlaceholderKind.Body, margin, height * 0.2662, (contentWidth / 2) - 8, height * 0.6343, SlideTextAnchor.Top, ParagraphAlignment.Left, ListKind.Bulleted),
+                Placeholder(PlaceholderKind.Body, margin + (contentWidth / 2) + 8, height * 0.2662, (contentWidth / 2) - 8, height * 0.6343, SlideTextAnchor.Top, ParagraphAlignment.Left, ListKind.Bulleted),
             ],
             TitleOnly => [
                 Placeholder(PlaceholderKind.Title, margin, height * 0.0532, contentWidth, height * 0.2016, SlideTextAnchor.Middle, ParagraphAlignment.Left),
@@ -66,7 +66,7 @@ public static class SlideLayouts
             Blank => [],
             _ => [
                 Placeholder(PlaceholderKind.Title, margin, height * 0.0532, contentWidth, height * 0.2016, SlideTextAnchor.Middle, ParagraphAlignment.Left),
-                Placeholder(PlaceholderKind.Body, margin, height * 0.2662, contentWidth, height * 0.6343, SlideTextAnchor.Top, ParagraphAlignment.Left, ListKind.Bullet),
+                Placeholder(PlaceholderKind.Body, margin, height * 0.2662, contentWidth, height * 0.6343, SlideTextAnchor.Top, ParagraphAlignment.Left, ListKind.Bulleted),
             ],
         };
     }

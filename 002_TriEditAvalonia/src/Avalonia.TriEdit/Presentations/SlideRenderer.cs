@@ -260,7 +260,7 @@ namespace TriEdit.Avalonia.Presentations
                     textStyleOverrides: spans.Count == 0 ? null : spans);
                 var marker = format.List switch
                 {
-                    ListKind.Bullet => format.ListLevel % 2 == 0 ? "•" : "–",
+                    ListKind.Bulleted => format.ListLevel % 2 == 0 ? "•" : "–",
                     ListKind.Numbered => $"{number}.",
                     _ => null
                 };

@@ -881,7 +881,7 @@ internal sealed class RichTextState : ILineTracker
             var level = Math.Clamp(format.ListLevel, 0, 8);
             for (int deeper = level + 1; deeper < counters.Length; deeper++)
                 counters[deeper] = 0;
-            if (format.List == ListKind.Ordered)
+            if (format.List == ListKind.Numbered)
                 _listNumbers[line] = ++counters[level];
         }
     }

@@ -381,8 +381,8 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         viewModel.SetRibbonChecked("Strikethrough", SelectionHas(format => format.Strikethrough == true));
         viewModel.SetRibbonChecked("Subscript", SelectionHas(format => format.Baseline == BaselinePosition.Subscript));
         viewModel.SetRibbonChecked("Superscript", SelectionHas(format => format.Baseline == BaselinePosition.Superscript));
-        viewModel.SetRibbonChecked("Bullets", paragraph.List == ListKind.Bullet);
-        viewModel.SetRibbonChecked("Numbering", paragraph.List == ListKind.Decimal);
+        viewModel.SetRibbonChecked("Bullets", paragraph.List == ListKind.Bulleted);
+        viewModel.SetRibbonChecked("Numbering", paragraph.List == ListKind.Numbered);
         viewModel.SetRibbonChecked("Align Left", paragraph.Alignment == ParagraphAlignment.Left);
         viewModel.SetRibbonChecked("Center", paragraph.Alignment == ParagraphAlignment.Center);
         viewModel.SetRibbonChecked("Align Right", paragraph.Alignment == ParagraphAlignment.Right);

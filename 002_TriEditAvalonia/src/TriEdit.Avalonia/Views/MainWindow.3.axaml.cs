@@ -78,7 +78,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                     e.Handled = true;
                     break;
                 case Key.L when shift:
-                    ToggleList(editor, ListKind.Bullet, viewModel);
+                    ToggleList(editor, ListKind.Bulleted, viewModel);
                     e.Handled = true;
                     break;
                 case Key.L:

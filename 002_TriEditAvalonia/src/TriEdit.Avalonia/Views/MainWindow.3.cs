@@ -476,7 +476,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         {
             var lines = (textBox.Text ?? string.Empty).Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
             textBox.Text = string.Join('\n', lines.Select((line, index) =>
-                line.Length == 0 ? line : (kind == ListKind.Bullet ? "• " : $"{index + 1}. ") + line));
+                line.Length == 0 ? line : (kind == ListKind.Bulleted ? "• " : $"{index + 1}. ") + line));
             viewModel.SetRibbonStatus("List applied.");
             return;
         }
@@ -487,7 +487,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             .All(number => _richText.GetParagraphFormat(document.GetLineByNumber(number)).List == kind);
         var target = allMatch ? ListKind.None : kind;
         ChangeParagraphs(f => f with { List = target },
-            target == ListKind.None ? "List removed." : kind == ListKind.Bullet ? "Bullets applied." : "Numbering applied.", viewModel);
+            target == ListKind.None ? "List removed." : kind == ListKind.Bulleted ? "Bullets applied." : "Numbering applied.", viewModel);
     }
 
     private void ChangeIndent(object editor, int direction, MainWindowViewModel viewModel)

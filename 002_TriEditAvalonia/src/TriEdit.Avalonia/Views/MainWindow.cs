@@ -535,15 +535,15 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         // other formats keep the simple one-click list toggle.
         if (!viewModel.IsDocumentVisible)
         {
-            RunRibbonCommandAsync(kind == DocumentListKind.Bullet ? "Bullets" : "Numbering", anchor, editor, viewModel);
+            RunRibbonCommandAsync(kind == DocumentListKind.Bulleted ? "Bullets" : "Numbering", anchor, editor, viewModel);
             return;
         }
 
         var flyout = new Flyout();
         var panel = CreateMenuPanel(250);
-        panel.Children.Add(CreateMenuTitle(kind == DocumentListKind.Bullet ? "Bullet Library" : "Numbering Library"));
-        var loremName = kind == DocumentListKind.Bullet ? "•   ◦   ▪   (by level)" : "1.   a.   i.   (by level)";
-        panel.Children.Add(CreateMenuButton(kind == DocumentListKind.Bullet ? "Bullets" : "Numbering", loremName, () =>
+        panel.Children.Add(CreateMenuTitle(kind == DocumentListKind.Bulleted ? "Bullet Library" : "Numbering Library"));
+        var loremName = kind == DocumentListKind.Bulleted ? "•   ◦   ▪   (by level)" : "1.   a.   i.   (by level)";
+        panel.Children.Add(CreateMenuButton(kind == DocumentListKind.Bulleted ? "Bullets" : "Numbering", loremName, () =>
         {
             flyout.Hide();
             ApplyList(editor, kind, viewModel);

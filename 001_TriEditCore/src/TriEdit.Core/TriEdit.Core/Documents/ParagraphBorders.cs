@@ -17,6 +17,9 @@ namespace TriEdit.Core.Documents;
 public sealed record ParagraphBorders(bool Top, bool Bottom, bool Left, bool Right,
     string Color = "#000000", double Width = 0.75)
 {
+    /// <summary>Convenience value: no borders.</summary>
+    public static ParagraphBorders None { get; } = new(false, false, false, false);
+
     /// <summary>Convenience value: bottom border only (a horizontal-line separator).</summary>
     public static ParagraphBorders BottomOnly { get; } = new(
         Top: false, Bottom: true, Left: false, Right: false);

@@ -173,7 +173,7 @@ internal sealed class RtfReader
             _listText.Clear();
             if (marker.Length > 0)
             {
-                _list = char.IsDigit(marker[0]) || char.IsLetter(marker[0]) ? ListKind.Number : ListKind.Bullet;
+                _list = char.IsDigit(marker[0]) || char.IsLetter(marker[0]) ? ListKind.Numbered : ListKind.Bulleted;
             }
         }
         if (_stack.Count < _fieldDepth)
@@ -339,10 +339,10 @@ internal sealed class RtfReader
             case "sl":
                 _lineSpacing = parameter is > 0 ? Math.Round(parameter.Value / 240.0, 2) : null;
                 break;
-            case "pnlvlblt": _list = ListKind.Bullet; break;
+            case "pnlvlblt": _list = ListKind.Bulleted; break;
             case "pnlvlbody":
-            case "pndec": _list = ListKind.Number; break;
-            case "ls": if (_list == ListKind.None) _list = ListKind.Bullet; break;
+            case "pndec": _list = ListKind.Numbered; break;
+            case "ls": if (_list == ListKind.None) _list = ListKind.Bulleted; break;
             case "intbl": _inTable = true; break;
             case "cell": EndCell(); break;
             case "row": EndRow(); break;
