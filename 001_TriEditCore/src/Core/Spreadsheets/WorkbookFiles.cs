@@ -609,6 +609,6 @@ public static partial class WorkbookFiles
     {
         zip.GetEntry(name)?.Delete();
         using var stream = zip.CreateEntry(name, CompressionLevel.Optimal).Open();
-        xml.Save(stream, SaveOptions.DisableFormatting);
+        xml.Save(stream, System.Xml.Linq.SaveOptions.DisableFormatting);
     }
 }
