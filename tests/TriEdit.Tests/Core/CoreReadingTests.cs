@@ -5,6 +5,7 @@ using TriEdit.Core.Documents;
 using TriEdit.Core.FileFormats;
 using TriEdit.Core.Models;
 using TriEdit.Core.Services;
+using TriEdit.Core.Spreadsheets;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 
@@ -102,5 +103,14 @@ public class CoreReadingTests
         Assert.Equal(new DocumentPage(0, 20), layout.Pages[0]);
         Assert.Equal(1, layout.PageIndexAt(25));
         Assert.Equal(4, layout.PageIndexAt(99));
+    }
+
+    [Fact]
+    public void FunctionSearch_MatchesNameOrDescription()
+    {
+        Assert.Contains(SpreadsheetFunctions.Search("vlook"), function => function.Name == "VLOOKUP");
+        Assert.All(SpreadsheetFunctions.Search("average"), function => Assert.True(
+            function.Name.Contains("AVERAGE") || function.Description.Contains("average", StringComparison.OrdinalIgnoreCase)));
+        Assert.Equal(SpreadsheetFunctions.All.Count, SpreadsheetFunctions.Search("").Count());
     }
 }

@@ -25,6 +25,11 @@ public static class SpreadsheetFunctions
             ? All.Where(function => MostUsed.Contains(function.Name))
             : All.Where(function => function.Category == category);
 
+    /// <summary>The functions whose name or description holds the text (any case); every function for no text.</summary>
+    public static IEnumerable<SpreadsheetFunction> Search(string text)
+        => All.Where(function => function.Name.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase)
+            || function.Description.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase));
+
     /// <summary>The categories, with the "Most Used" quick-access set first.</summary>
     public static IReadOnlyList<string> Categories { get; } =
     [
