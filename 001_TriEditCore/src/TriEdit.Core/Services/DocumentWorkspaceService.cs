@@ -82,7 +82,7 @@ public sealed class DocumentWorkspaceService
         {
             ".pdf" => DocumentKind.Pdf,
             ".xls" or ".xlt" or ".csv" or ".tsv" or ".xlsx" or ".xlsm" or ".xltx" or ".xltm" => DocumentKind.Spreadsheet,
-            ".ppt" or ".pps" or ".pptx" or ".pptm" or ".ppsx" or ".potx" => DocumentKind.Presentation,
+            ".ppt" or ".pps" or ".pot" or ".pptx" or ".pptm" or ".ppsx" or ".potx" => DocumentKind.Presentation,
             _ => DocumentKind.Document
         };
     }
@@ -95,7 +95,7 @@ public sealed class DocumentWorkspaceService
         {
             ".doc" or ".dot" => ".docx",
             ".xls" => ".xlsx",
-            ".ppt" or ".pps" => ".pptx",
+            ".ppt" or ".pps" or ".pot" => ".pptx",
             ".triedit" => ".docx",
             _ => null
         };
