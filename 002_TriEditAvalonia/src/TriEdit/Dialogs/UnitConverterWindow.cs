@@ -1,9 +1,6 @@
 using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using TriEdit.Avalonia.Dialogs;
-using TriEdit.Avalonia.Services;
-using TriEdit.Trc;
 using static TriEdit.Core.Services.UnitConverter;
 
 namespace TriEdit.Avalonia.Views;

@@ -1,8 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using TriEdit.Avalonia.Dialogs;
-using TriEdit.Avalonia.Services;
-using TriEdit.Trc;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -28,7 +25,7 @@ internal sealed class WordCloudWindow : AddInWindow
 
         _palette = new ComboBox
         {
-            ItemsSource = WordCloudPictures.Palettes.Select(palette => palette.name).ToList(),
+            ItemsSource = WordCloudPictures.Palettes.Select(palette => palette.Name).ToList(),
             SelectedIndex = 0,
             MinWidth = 120,
         };
@@ -82,7 +79,7 @@ internal sealed class WordCloudWindow : AddInWindow
             return;
         }
 
-        var palette = WordCloudPictures.Palettes[Math.Max(0, _palette.SelectedIndex)].palette;
+        var palette = WordCloudPictures.Palettes[Math.Max(0, _palette.SelectedIndex)].Colors;
         string font = _font.SelectedItem as string ?? WordCloudPictures.Fonts[0];
         int count = _count.SelectedItem is int n ? n : 60;
 

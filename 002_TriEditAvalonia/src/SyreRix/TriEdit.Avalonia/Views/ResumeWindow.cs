@@ -78,7 +78,7 @@ internal sealed class ResumeWindow : Window
 
         _font = new ComboBox
         {
-            ItemsSource = ResumeFonts.Instance.Families,
+            ItemsSource = ResumeDesigns.Fonts,
             MaxDropDownHeight = 300,
             SelectedItem = defaultFont,
         };
@@ -93,7 +93,7 @@ internal sealed class ResumeWindow : Window
         };
 
         _designs = new WrapPanel { Orientation = Orientation.Horizontal };
-        foreach ((ResumeDesign design, string name, string summary, string _, string font) in ResumeDesigns.Choices)
+        foreach ((ResumeDesign design, string name, string summary, string _, string font) in ResumeDesigns.All)
         {
             Button card = new()
             {
@@ -108,7 +108,7 @@ internal sealed class ResumeWindow : Window
                     Width = 108,
                     Children =
                     {
-                        new TextBlock { Text = name, FontFamily = ResumeFonts.Instance.Resolve(font), FontSize = 13, FontWeight = FontWeight.SemiBold },
+                        new TextBlock { Text = name, FontFamily = new FontFamily(font), FontSize = 13, FontWeight = FontWeight.SemiBold },
                         new TextBlock { Text = summary, FontSize = 11, Opacity = 0.7, TextWrapping = TextWrapping.Wrap },
                     },
                 },
@@ -118,7 +118,7 @@ internal sealed class ResumeWindow : Window
         }
 
         _accents = new WrapPanel { Orientation = Orientation.Horizontal };
-        foreach (string color in ContractDocuments.ResumeAccents)
+        foreach ((_, string color) in ResumeDesigns.Accents)
         {
             Button swatch = new()
             {
@@ -137,7 +137,7 @@ internal sealed class ResumeWindow : Window
 
         _preview = new ContentControl
         {
-            Content = DocumentPreview.Build(new ResumeDocument()),
+            Content = DocumentPreview.Build(new RichDocument()),
             HorizontalAlignment = HorizontalAlignment.Center,
         };
         Border page = new()
@@ -409,8 +409,8 @@ internal sealed class ResumeWindow : Window
         return design switch
         {
             ResumeDesign.Classic => "Serif, centred",
-            ResumeDesign.Creative => "Colour, tags",
-            ResumeDesign.Bold => "Coloured band",
+            ResumeDesign.Modern => "Colour, tags",
+            ResumeDesign.Banner => "Coloured band",
             ResumeDesign.Minimal => "Quiet, airy",
             _ => "Fits one page",
         };

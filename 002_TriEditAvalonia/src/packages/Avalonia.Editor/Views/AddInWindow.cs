@@ -17,6 +17,19 @@ internal abstract class AddInWindow : Window
     protected readonly Button InsertButton;
     protected abstract void Accept();
 
+    protected AddInWindow(string title, double width, double height)
+    {
+        Title = title;
+        Width = width;
+        Height = height;
+        CanResize = false;
+        ShowInTaskbar = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Error = new TextBlock { Foreground = Brushes.IndianRed, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+        InsertButton = new Button { IsDefault = true, MinWidth = 84, HorizontalContentAlignment = HorizontalAlignment.Center };
+        KeyDown += CloseOnEscape;
+    }
+
     protected void SetBody(Control body, string insertLabel = "Insert")
     {
         InsertButton.Content = insertLabel;

@@ -49,7 +49,7 @@ internal static class WordCloudPictures
                     if (x < 6 || y < 6 || x + w > Width - 6 || y + h > Height - 6)
                         continue;
                     // A little air between words, or the cloud reads as noise.
-                    var placement = new Rect(x, y, w, h), padded = placement.Inflate(2);
+                    Rect placement = new(x, y, w, h), padded = placement.Inflate(2);
                     if (placed.Any(other => other.Intersects(padded)))
                         continue;
 
