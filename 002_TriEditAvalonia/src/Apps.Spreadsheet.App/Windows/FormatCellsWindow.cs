@@ -121,8 +121,8 @@ internal sealed partial class FormatCellsWindow : Window
     // from it are written, so opening and cancelling the dialog is free.
     private readonly (string, double, bool, bool, XLFontUnderlineValues, bool,
         XLFontVerticalTextAlignmentValues,
-        (string, string, XLAlignmentHorizontalValues, XLAlignmentVerticalValues,
-            int, bool, bool, (int, bool, bool)) Rest) _initial;
+        string?, string?, XLAlignmentHorizontalValues, XLAlignmentVerticalValues,
+            int, bool, bool, int, bool, bool) _initial;
 
     internal ListBox CategoryList { get; }
     internal NumericUpDown DecimalsBox { get; }

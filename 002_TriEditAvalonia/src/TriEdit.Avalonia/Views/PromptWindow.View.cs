@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -47,6 +48,7 @@ internal sealed partial class PromptWindow
         });
         Content = form;
         KeyDown += On_Key_Down;
-        Opened += On_Opened;
+        // After the window's own activation, which would clear the first box's selection.
+        Opened += (sender, e) => Dispatcher.UIThread.Post(() => On_Opened(sender, e), DispatcherPriority.Background);
     }
 }
