@@ -10,7 +10,6 @@ using Avalonia.Threading;
 using Avalonia.Utilities;
 using TriEdit.Avalonia.Controls;
 using TriEdit.Avalonia.Documents;
-using TriEdit.Core.Chart;
 using TriEdit.Core.Documents;
 using TriEdit.Core.Presentations;
 using TextRun = TriEdit.Core.Documents.TextRun;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using TriEdit.Core.Documents;
+using TextRun = Avalonia.Media.TextFormatting.TextRun;
 
 namespace TriEdit.Avalonia.Documents;
 

@@ -4,6 +4,7 @@ using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using AvaloniaEdit.Rendering;
 using TriEdit.Core.Documents;
+using TextRun = Avalonia.Media.TextFormatting.TextRun;
 using DocumentLine = AvaloniaEdit.Document.DocumentLine;
 
 namespace TriEdit.Avalonia.Documents;

@@ -12,12 +12,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using TriEdit.Avalonia.Controls;
-using TriEdit.Avalonia.FileHandler;
 using TriEdit.Core;
 using TriEdit.Core.Documents;
 using Brushes = Avalonia.Media.Brushes;
 using Point = Avalonia.Point;
 using Pen = Avalonia.Media.Pen;
+using ITextSource = Avalonia.Media.TextFormatting.ITextSource;
 namespace TriEdit.Avalonia.Documents;
 
 /// <summary>The shading and border box drawn behind one formatted line.</summary>

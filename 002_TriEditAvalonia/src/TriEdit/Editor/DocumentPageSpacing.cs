@@ -6,6 +6,7 @@ using AvaloniaEdit.Rendering;
 using global::Avalonia;
 using global::Avalonia.Media;
 using global::Avalonia.Media.TextFormatting;
+using LogicalDirection = AvaloniaEdit.Document.LogicalDirection;
 
 namespace TriEdit.Avalonia.Controls;
 

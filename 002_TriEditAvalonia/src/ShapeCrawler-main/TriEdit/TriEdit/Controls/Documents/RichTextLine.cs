@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using TriEdit.Core.Documents;
+using TextRun = Avalonia.Media.TextFormatting.TextRun;
 
 namespace TriEdit.Avalonia.Documents;
 
