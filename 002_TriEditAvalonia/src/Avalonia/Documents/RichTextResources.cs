@@ -50,7 +50,7 @@ internal static class RichTextResources
     /// <summary>
     /// Returns a shared typeface for a font family and weight.
     /// </summary>
-    public static Typeface Typeface(string? family, bool bold, bool italic)
+    public static Typeface Typeface(string? family, bool bold = false, bool italic = false)
     {
         family = string.IsNullOrWhiteSpace(family) ? "Calibri" : family;
         var key = (family, bold, italic);
@@ -117,11 +117,10 @@ internal static class RichTextResources
                     decorations.Add(new TextDecoration { Location = TextDecorationLocation.Underline });
                     decorations.Add(new TextDecoration { Location = TextDecorationLocation.Underline, StrokeOffset = 2.5, StrokeOffsetUnit = TextDecorationUnit.Pixel });
                     break;
-                case UnderlineStyle.Bold:
+                case UnderlineStyle.Thick:
                     decorations.Add(new TextDecoration { Location = TextDecorationLocation.Underline, StrokeThickness = 2.2, StrokeThicknessUnit = TextDecorationUnit.FontRecommended });
                     break;
                 case UnderlineStyle.Dotted:
-                case UnderlineStyle.DottedHeavy:
                     decorations.Add(new TextDecoration { Location = TextDecorationLocation.Underline, StrokeDashArray = new global::Avalonia.Collections.AvaloniaList<double> { 1, 1.5 } });
                     break;
                 case UnderlineStyle.Dashed:

@@ -93,7 +93,7 @@ internal sealed class RichTextSource : ITextSource
     /// </summary>
     private TextRun Recolor(TextCharacters characters, CharacterFormat format)
     {
-        if (_pass == RichTextPass.Normal || characters.Properties is null)
+        if (_pass == RichTextPass.Text || characters.Properties is null)
         {
             return characters;
         }

@@ -285,7 +285,7 @@ public sealed class SlidePlayer : Control
                 DrawFrom();
                 using (context.PushClip(new Rect(0, 0, size.Width * t, size.Height))) DrawTo();
                 break;
-            case TransitionEffect.Dissolve:
+            case TransitionEffect.Split:
                 DrawFrom();
                 using (context.PushClip(new Rect(size.Width * (1 - t) / 2, 0, size.Width * t, size.Height))) DrawTo();
                 break;

@@ -89,6 +89,10 @@ internal sealed class DocumentPageSpacingGenerator : VisualLineElementGenerator
 
 internal sealed class DocumentPageSpaceElement : VisualLineElement
 {
+    /// <summary>A line end, the space, and a line end unless the line ends there anyway.</summary>
+    public DocumentPageSpaceElement(double requestedHeight, int documentLength, bool atLineEnd)
+        : base(atLineEnd ? 2 : 3, documentLength) => RequestedHeight = requestedHeight;
+
     public double RequestedHeight { get; }
 
     public int SpaceColumn => VisualColumn + 1;

@@ -33,7 +33,7 @@ internal sealed class HueBar : global::Avalonia.Controls.Control
             EndPoint = new RelativePoint(1, 0, RelativeUnit.Relative),
         };
         for (int i = 0; i <= 6; i++)
-            gradient.GradientStops.Add(new GradientStop(ColorSpace.FromHsv(i * 60, 1, 1), i / 6d));
+            gradient.GradientStops.Add(new GradientStop(HsvColor.ToRgb(i * 60, 1, 1), i / 6d));
         context.DrawRectangle(gradient, null, bounds, 3, 3);
 
         // The slider WHERE YOU HAVE GRABBED it: a black-ringed, white-cored tick on

@@ -68,7 +68,7 @@ public sealed class PatternBackdrop : Control
         // Asking where the window's origin sits on us and offsetting by that pins it to
         // one place on the desktop: resize or scroll and nothing slides.
         Point origin = FollowsWindow && TopLevel.GetTopLevel(this) is { } top
-            ? TranslatePoint(new Point(0, 0), top) ?? default
+            ? this.TranslatePoint(new Point(0, 0), top) ?? default
             : default;
         double offX = -Wrap(origin.X, tileW);
         double offY = -Wrap(origin.Y, tileH);

@@ -32,7 +32,7 @@ public sealed partial class RibbonButtonViewModel : ObservableObject
     /// <summary>
     /// Row-size-3 buttons show their caption beside the icon whenever the command has a label.
     /// </summary>
-    public bool ShowRowLabel => Command.Size == RibbonItemSize.Row3 && !IsValueBox
+    public bool ShowRowLabel => Command.Size == RibbonItemSize.Small && !IsValueBox
                                 && !string.IsNullOrEmpty(Command.Label);
 
     /// <summary>

@@ -23,7 +23,7 @@ public static class RibbonLayout
             var buttonCount = groupCommands.Count(command => command.Control == RibbonControlKind.Button);
             var defaultSize = buttonCount <= 3
                 ? RibbonItemSize.Large
-                : buttonCount <= 6 ? RibbonItemSize.Row2 : RibbonItemSize.Row3;
+                : buttonCount <= 6 ? RibbonItemSize.Medium : RibbonItemSize.Small;
 
             var items = new List<RibbonItemViewModel>();
             var stack = new List<RibbonButtonViewModel>();
@@ -66,7 +66,7 @@ public static class RibbonLayout
 
             foreach (var command in groupCommands)
             {
-                if (command.Control == RibbonControlKind.Gallery)
+                if (command.Control == RibbonControlKind.StyleGallery)
                 {
                     FlushStack();
                     FlushRows();
@@ -96,7 +96,7 @@ public static class RibbonLayout
                         FlushRows();
                         items.Add(new RibbonLargeItemViewModel(Track(command)));
                         break;
-                    case RibbonItemSize.Row2:
+                    case RibbonItemSize.Medium:
                         FlushRows();
                         stack.Add(Track(command));
                         if (stack.Count == 3)
