@@ -4,6 +4,7 @@ using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using AvaloniaEdit.Rendering;
 using TriEdit.Core.Documents;
+using TextRun = Avalonia.Media.TextFormatting.TextRun;
 using DocumentLine = AvaloniaEdit.Document.DocumentLine;
 
 namespace TriEdit.Avalonia.Documents;
@@ -92,7 +93,7 @@ internal sealed class RichTextSource : ITextSource
     /// </summary>
     private TextRun Recolor(TextCharacters characters, CharacterFormat format)
     {
-        if (_pass == RichTextPass.Normal || characters.Properties is null)
+        if (_pass == RichTextPass.Text || characters.Properties is null)
         {
             return characters;
         }

@@ -6,6 +6,7 @@ using AvaloniaEdit.Rendering;
 using global::Avalonia;
 using global::Avalonia.Media;
 using global::Avalonia.Media.TextFormatting;
+using LogicalDirection = AvaloniaEdit.Document.LogicalDirection;
 
 namespace TriEdit.Avalonia.Controls;
 
@@ -88,6 +89,10 @@ internal sealed class DocumentPageSpacingGenerator : VisualLineElementGenerator
 
 internal sealed class DocumentPageSpaceElement : VisualLineElement
 {
+    /// <summary>A line end, the space, and a line end unless the line ends there anyway.</summary>
+    public DocumentPageSpaceElement(double requestedHeight, int documentLength, bool atLineEnd)
+        : base(atLineEnd ? 2 : 3, documentLength) => RequestedHeight = requestedHeight;
+
     public double RequestedHeight { get; }
 
     public int SpaceColumn => VisualColumn + 1;
