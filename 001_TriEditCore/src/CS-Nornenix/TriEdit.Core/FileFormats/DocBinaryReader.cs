@@ -4,6 +4,21 @@ using TriEdit.Core.Documents;
 
 namespace TriEdit.Core.FileFormats;
 
+/// <summary>Reads a Word 97–2003 binary document (.doc, .dot) from its compound file.</summary>
+public static class DocBinaryReader
+{
+    public static RichDocument Read(byte[] bytes)
+    {
+        var word = CompoundFile.ReadStream(bytes, "WordDocument");
+        // FIB flag fWhichTblStm (bit 9 of the word at 0x0A) names the table stream.
+        var table = word is { Length: > 0x0B }
+            ? CompoundFile.ReadStream(bytes, (BinaryPrimitives.ReadUInt16LittleEndian(word.AsSpan(0x0A)) & 0x0200) != 0 ? "1Table" : "0Table")
+            : null;
+        if (word is null || table is null) throw new InvalidDataException("This file is not a Word document.");
+        return new DocBinaryContext(word, table, CompoundFile.ReadStream(bytes, "Data") ?? []).Read();
+    }
+}
+
 /// <summary>
 /// Converts the text and the direct formatting of a Word binary document into the
 /// editor's document model. This is conversion rather than emulation of the whole
