@@ -743,7 +743,7 @@ internal sealed class DocxReadContext
             FirstLineIndent = firstLine,
             RightToLeft = rightToLeft,
             Shading = shading,
-            Borders = borders,
+            Borders = borders ?? ParagraphBorders.None,
             SpaceBefore = keptBefore,
             SpaceAfter = keptAfter,
             LineSpacing = keptLineSpacing

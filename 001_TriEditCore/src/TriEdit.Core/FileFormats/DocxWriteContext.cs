@@ -18,6 +18,7 @@ internal sealed class DocxWriteContext(WordprocessingDocument package, RichDocum
     private string? _headerId;
     private string? _footerId;
     private int _drawingId;
+    private int _sections;
 
     public void Write()
     {
@@ -25,7 +26,8 @@ internal sealed class DocxWriteContext(WordprocessingDocument package, RichDocum
         _headerId = HeaderFooter(document.Header, isHeader: true);
         _footerId = HeaderFooter(document.Footer, isHeader: false);
         var background = Hex(document.Page.PageColor) is { } color ? E("background", At("color", color)) : null;
-        Save(_main, Root("document", background, E("body", document.Paragraphs.SelectMany(Blocks), Section(1))));
+        var blocks = document.Paragraphs.SelectMany(Blocks).ToList();
+        Save(_main, Root("document", background, E("body", blocks, Section(1))));
         Save(_main.AddNewPart<StyleDefinitionsPart>(), Styles());
         Save(_main.AddNewPart<NumberingDefinitionsPart>(), Numbering());
         Save(_main.AddNewPart<DocumentSettingsPart>(), Root("settings",
@@ -353,7 +355,10 @@ internal sealed class DocxWriteContext(WordprocessingDocument package, RichDocum
         };
         var lead = new List<XElement>();
         if (watermark is not null)
-            lead.Add(E("r", E("pict", new XElement(V + "shape", new XAttribute("id", "TriEditWatermark"), new XAttribute("type", "#_x0000_t136"),
+            lead.Add(E("r", E("pict",
+                new XElement(V + "shapetype", new XAttribute("id", "_x0000_t136"), new XAttribute("coordsize", "21600,21600"), new XAttribute(O + "spt", 136),
+                    new XAttribute("path", "m0,0l21600,0m0,21600l21600,21600e"), new XElement(V + "path", new XAttribute("textpathok", "t")), new XElement(V + "textpath", new XAttribute("on", "t"), new XAttribute("fitshape", "t"))),
+                new XElement(V + "shape", new XAttribute("id", "PowerPlusWaterMarkObject"), new XAttribute("type", "#_x0000_t136"),
                 new XAttribute("style", "position:absolute;margin-left:0;margin-top:0;width:415pt;height:104pt;z-index:-251657216;mso-position-horizontal:center;mso-position-horizontal-relative:margin;mso-position-vertical:center;mso-position-vertical-relative:margin"
                     + (watermark.Diagonal ? ";rotation:315" : string.Empty)),
                 new XAttribute("fillcolor", DocumentUnits.NormalizeColor(watermark.Color) ?? "silver"), new XAttribute("stroked", "f"),
@@ -384,7 +389,8 @@ internal sealed class DocxWriteContext(WordprocessingDocument package, RichDocum
         return E("sectPr",
             _headerId is null ? null : E("headerReference", At("type", "default"), new XAttribute(R + "id", _headerId)),
             _footerId is null ? null : E("footerReference", At("type", "default"), new XAttribute(R + "id", _footerId)),
-            Prop("type", "continuous"),
+            // Sections after the first go on the same page: they only change the columns.
+            _sections++ == 0 ? null : Prop("type", "continuous"),
             E("pgSz", At("w", width), At("h", height), page.Landscape ? At("orient", "landscape") : null),
             E("pgMar", At("top", Twips(page.Margins.Top)), At("right", Twips(page.Margins.Right)), At("bottom", Twips(page.Margins.Bottom)),
                 At("left", Twips(page.Margins.Left)), At("header", 708), At("footer", 708), At("gutter", 0)),

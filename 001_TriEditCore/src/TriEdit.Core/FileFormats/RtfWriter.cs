@@ -19,13 +19,15 @@ internal sealed class RtfWriter(RichDocument document)
         foreach (var paragraph in document.Paragraphs)
             body.Append(Paragraph(paragraph)).Append("\r\n");
         var header = HeaderFooter("header", document.Header) + HeaderFooter("footer", document.Footer);
+        var styles = string.Concat(ParagraphStyles.All.Select((style, index) =>
+            $@"{{\s{index}{Controls(ParagraphStyles.BaseFormat(style, DocumentThemes.Find(document.ThemeName), document.StyleOverrides))} {ParagraphStyles.DisplayName(style)};}}"));
         var page = document.Page;
         var (width, height) = DocxWriteContext.PaperTwips(page);
         var rtf = new StringBuilder(@"{\rtf1\ansi\ansicpg1252\deff0\uc1");
         rtf.Append(@"{\fonttbl").AppendJoin(string.Empty, _fonts.Select((font, index) => $@"{{\f{index} {Escape(font)};}}")).Append('}');
         rtf.Append(@"{\colortbl;").AppendJoin(string.Empty, _colors.Select(color =>
             $@"\red{Convert.ToInt32(color[1..3], 16)}\green{Convert.ToInt32(color[3..5], 16)}\blue{Convert.ToInt32(color[5..7], 16)};")).Append('}');
-        rtf.Append(@"{\stylesheet").AppendJoin(string.Empty, ParagraphStyles.All.Select((style, index) => $@"{{\s{index} {ParagraphStyles.DisplayName(style)};}}")).Append('}');
+        rtf.Append(@"{\stylesheet").Append(styles).Append('}');
         rtf.Append($@"\paperw{width}\paperh{height}\margl{Twips(page.Margins.Left)}\margr{Twips(page.Margins.Right)}")
             .Append($@"\margt{Twips(page.Margins.Top)}\margb{Twips(page.Margins.Bottom)}").Append(page.Landscape ? @"\landscape" : string.Empty);
         return rtf.Append(header).Append("\r\n").Append(body).Append('}').ToString();
@@ -77,6 +79,12 @@ internal sealed class RtfWriter(RichDocument document)
 
     private string Run(string text, CharacterFormat format)
     {
+        var controls = Controls(format);
+        return controls.Length == 0 ? Escape(text) : $"{{{controls} {Escape(text)}}}";
+    }
+
+    private string Controls(CharacterFormat format)
+    {
         var controls = new StringBuilder();
         if (format.FontFamily is { } font) controls.Append(@"\f").Append(Index(_fonts, font));
         if (format.FontSize is { } size) controls.Append(@"\fs").Append((int)Math.Round(size * 2));
@@ -106,7 +114,7 @@ internal sealed class RtfWriter(RichDocument document)
         });
         if (DocumentUnits.NormalizeColor(format.Color) is { } color) controls.Append(@"\cf").Append(Index(_colors, color) + 1);
         if (DocumentUnits.NormalizeColor(format.Highlight) is { } highlight) controls.Append(@"\highlight").Append(Index(_colors, highlight) + 1);
-        return controls.Length == 0 ? Escape(text) : $"{{{controls} {Escape(text)}}}";
+        return controls.ToString();
     }
 
     private static int Index(List<string> table, string value)
