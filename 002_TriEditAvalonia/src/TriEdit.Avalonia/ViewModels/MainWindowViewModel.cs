@@ -126,6 +126,8 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private int _currentPageWordCount;
     [ObservableProperty] private int _documentPageCount = 1;
     [ObservableProperty] private int _currentPageNumber = 1;
+    /// <summary>The presentation editor's view: "Normal", or "Present" during a slide show.</summary>
+    [ObservableProperty] private string _presentationView = "Normal";
     [ObservableProperty] private DocumentPaperSize _paperSize;
     [ObservableProperty] private bool _isLandscape;
     private ResourceDictionary? _appliedResources;
@@ -397,6 +399,33 @@ public partial class MainWindowViewModel : ViewModelBase
         if (markDirty) MarkDirty(status);
         else StatusText = status;
     }
+
+    /// <summary>Report a failed action in the status bar.</summary>
+    public void SetRibbonError(string message) => StatusText = message;
+
+    /// <summary>Puts a page number in the header ("top") or the footer, taking any other page number out.</summary>
+    public void SetPageNumberPlacement(string placement, string format)
+    {
+        var header = WithoutPageNumber(DocumentHeader);
+        var footer = WithoutPageNumber(DocumentFooter);
+        if (placement == "top") header = string.IsNullOrWhiteSpace(header) ? format : header + "  " + format;
+        else footer = string.IsNullOrWhiteSpace(footer) ? format : footer + "  " + format;
+        DocumentHeader = header;
+        DocumentFooter = footer;
+        MarkDirty("Page numbers updated.");
+    }
+
+    public void RemovePageNumber()
+    {
+        DocumentHeader = WithoutPageNumber(DocumentHeader);
+        DocumentFooter = WithoutPageNumber(DocumentFooter);
+        MarkDirty("Page numbers removed.");
+    }
+
+    private static string WithoutPageNumber(string? text) =>
+        new[] { PageNumberFormats.PageOfTotal, "Page {PAGE}", PageNumberFormats.Simple, "{NUMPAGES}" }
+            .Aggregate(text ?? string.Empty, (rest, field) => rest.Replace(field, string.Empty, StringComparison.OrdinalIgnoreCase))
+            .Trim();
 
     public void UpdateCurrentPageWordCount(string text, int caretIndex)
         => CurrentPageWordCount = CountWords(GetCurrentPageText(text ?? string.Empty, caretIndex));
