@@ -1,0 +1,158 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using ClosedXML.Excel;
+using TriEdit.Avalonia.Spreadsheets;
+
+namespace TriEdit.Tests.App;
+
+public class SheetViewTests
+{
+    [AvaloniaFact]
+    public void Draws_values_fills_and_merged_blocks_where_the_headings_put_them()
+    {
+        var (window, view, _) = Show(sheet =>
+        {
+            sheet.Column(1).Width = 20;
+            sheet.Cell("A1").Value = "Total";
+            sheet.Cell("B2").Value = 42;
+            sheet.Cell("B2").Style.Font.Bold = true;
+            sheet.Cell("B2").Style.Fill.BackgroundColor = XLColor.FromHtml("#FF0000");
+            sheet.Range("C3:D4").Merge().Value = "Merged";
+        });
+        var frame = window.CaptureRenderedFrame()!;
+
+        // Column A is 20 characters (145 px) wide, the others 8.43 (64 px); rows are 15 pt (20 px).
+        var b2 = view.CellRect(2, 2);
+        Assert.Equal(new Rect(46 + 145, 20 + 20, 64, 20), b2);
+        Assert.Equal((SheetHeaderHit.ColumnHeader, 0, 2), view.HitTest(new Point(b2.Center.X, 10)));
+        Assert.Equal((SheetHeaderHit.RowHeader, 2, 0), view.HitTest(new Point(10, b2.Center.Y)));
+        Assert.Equal(new CellBlock(3, 3, 4, 4), view.MergedBlockAt(4, 4));
+        var merged = view.BlockRect(view.MergedBlockAt(3, 3));
+        Assert.Equal(new Rect(b2.Right, b2.Bottom, 128, 40), merged);
+
+        Assert.Equal(Colors.Red, Pixel(frame, b2.X + 3, b2.Y + 3));
+        Assert.Equal(Colors.White, Pixel(frame, merged.X + 63, merged.Y + 5)); // no gridline inside the block
+        Assert.NotEqual(Colors.White, Pixel(frame, merged.Right + 63, merged.Y + 5));
+        var a1 = view.CellRect(1, 1);
+        Assert.Contains(Enumerable.Range(0, (int)a1.Width).SelectMany(x => Enumerable.Range(0, (int)a1.Height - 1)
+            .Select(y => Pixel(frame, a1.X + x, a1.Y + y))), colour => colour.R < 128 && colour.G < 128);
+    }
+
+    [AvaloniaFact]
+    public void Click_selects_shift_arrows_extend_and_typing_asks_for_an_edit()
+    {
+        var (window, view, _) = Show(_ => { });
+        string? typed = null;
+        view.EditRequested += (_, request) => typed = request.Text;
+
+        var c3 = view.CellRect(3, 3).Center;
+        window.MouseDown(c3, MouseButton.Left);
+        window.MouseUp(c3, MouseButton.Left);
+        Assert.Equal(new CellRef(3, 3), view.Active);
+
+        window.KeyPress(Key.Down, RawInputModifiers.Shift, PhysicalKey.ArrowDown, null);
+        window.KeyPress(Key.Right, RawInputModifiers.Shift, PhysicalKey.ArrowRight, null);
+        Assert.Equal(new CellBlock(3, 3, 4, 4), view.Selection);
+        Assert.Equal(new CellRef(3, 3), view.Active);
+
+        window.KeyTextInput("7");
+        Assert.Equal("7", typed);
+    }
+
+    [AvaloniaFact]
+    public void Enter_steps_through_the_selection_and_wraps_to_the_next_column()
+    {
+        var (_, view, _) = Show(_ => { });
+        view.SelectBlock(new CellBlock(2, 2, 3, 3));
+
+        view.AdvanceWithinSelection(1, 0);
+        Assert.Equal(new CellRef(3, 2), view.Active);
+        view.AdvanceWithinSelection(1, 0);
+        Assert.Equal(new CellRef(2, 3), view.Active);
+        Assert.Equal(new CellBlock(2, 2, 3, 3), view.Selection);
+    }
+
+    [AvaloniaFact]
+    public void Filter_buttons_of_an_autofilter_and_a_table_ask_for_the_filter_menu()
+    {
+        var (window, view, _) = Show(sheet =>
+        {
+            sheet.Cell("A1").InsertData(new[] { ("Name", "Qty"), ("Pens", "4") });
+            sheet.Range("A1:B2").SetAutoFilter();
+            sheet.Cell("D3").InsertData(new[] { ("Item", "Cost"), ("Ink", "2") });
+            sheet.Range("D3:E4").CreateTable();
+        });
+        var requests = new List<SheetFilterRequest>();
+        view.FilterRequested += (_, request) => requests.Add(request);
+
+        foreach (var (row, column) in new[] { (1, 2), (3, 4) })
+        {
+            var cell = view.CellRect(row, column);
+            var button = new Point(cell.Right - 6, cell.Bottom - 6);
+            window.MouseDown(button, MouseButton.Left);
+            window.MouseUp(button, MouseButton.Left);
+            Assert.True(requests[^1].ButtonRect.Contains(button));
+            Assert.Equal((row, column), (requests[^1].Row, requests[^1].Column));
+        }
+
+        var plain = view.CellRect(2, 2);
+        window.MouseDown(new Point(plain.Right - 6, plain.Bottom - 6), MouseButton.Left);
+        Assert.Equal(2, requests.Count);
+    }
+
+    [AvaloniaFact]
+    public void Dragging_a_column_border_sets_the_column_width()
+    {
+        var (window, view, sheet) = Show(_ => { });
+        var events = new List<string>();
+        view.StructureEditing += (_, _) => events.Add("editing");
+        view.StructureEdited += (_, _) => events.Add("edited");
+
+        var a = view.CellRect(1, 1);
+        var border = new Point(a.Right, 10);
+        Assert.Equal((SheetHeaderHit.ColumnBorder, 0, 1), view.HitTest(border));
+        window.MouseDown(border, MouseButton.Left);
+        window.MouseMove(new Point(a.Right + 70, 10), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(new Point(a.Right + 70, 10), MouseButton.Left);
+
+        Assert.Equal((64 + 70 - 5) / 7.0, sheet.Column(1).Width, 2);
+        Assert.Equal(a.Width + 70, view.CellRect(1, 1).Width);
+        Assert.Equal(["editing", "edited"], events);
+    }
+
+    [Fact]
+    public void Colour_hex_resolves_theme_tints_and_indexed_colours()
+    {
+        using var book = new XLWorkbook();
+        Assert.Equal("#4F81BD", SheetView.ColorHex(XLColor.FromTheme(XLThemeColor.Accent1), book));
+        Assert.Equal("#FFFFFF", SheetView.ColorHex(XLColor.FromTheme(XLThemeColor.Text1, 1), book));
+        Assert.Equal("#808080", SheetView.ColorHex(XLColor.FromTheme(XLThemeColor.Background1, -0.5), book));
+        Assert.Equal("#FF0000", SheetView.ColorHex(XLColor.FromIndex(10), book));
+        Assert.Null(SheetView.ColorHex(XLColor.NoColor, book));
+    }
+
+    private static (Window Window, SheetView View, IXLWorksheet Sheet) Show(Action<IXLWorksheet> fill)
+    {
+        var sheet = new XLWorkbook().AddWorksheet("Data");
+        fill(sheet);
+        var view = new SheetView { Sheet = sheet };
+        var window = new Window { Width = 640, Height = 400, Content = view };
+        window.Show();
+        return (window, view, sheet);
+    }
+
+    private static Color Pixel(WriteableBitmap frame, double x, double y)
+    {
+        using var buffer = frame.Lock();
+        var bytes = new byte[4];
+        System.Runtime.InteropServices.Marshal.Copy(buffer.Address + (int)y * buffer.RowBytes + (int)x * 4, bytes, 0, 4);
+        return buffer.Format == PixelFormat.Bgra8888
+            ? Color.FromRgb(bytes[2], bytes[1], bytes[0]) : Color.FromRgb(bytes[0], bytes[1], bytes[2]);
+    }
+}
