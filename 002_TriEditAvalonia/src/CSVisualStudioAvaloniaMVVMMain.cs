@@ -55,7 +55,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         ("$ English (United States)", "$"), ("£ English (United Kingdom)", "£"), ("€ Euro (€ 123)", "€"),
         ("¥ Chinese (PRC)", "¥"), ("₹ English (India)", "₹"), ("CHF French (Switzerland)", "CHF")
     };
-    internal static readonly (string Look, string Background, string Foreground, bool Bold)[] HighlightLooks =
+    internal static readonly (string Name, string? Background, string? Foreground, bool Bold)[] HighlightLooks =
     {
         ("Light Red Fill with Dark Red Text", "#FFC7CE", "#9C0006", false),
         ("Yellow Fill with Dark Yellow Text", "#FFEB9C", "#9C5700", false),
@@ -64,12 +64,12 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         ("Red Text", null, "#9C0006", false),
         ("Bold Text", null, null, true)
     };
-    private static readonly (string Name, string Color)[] DataBarColors =
+    private static readonly (string Name, string Colour)[] DataBarColors =
     {
         ("Blue Data Bar", "#638EC6"), ("Green Data Bar", "#63C384"), ("Red Data Bar", "#FF555A"),
         ("Orange Data Bar", "#FFB628"), ("Light Blue Data Bar", "#008AEF"), ("Purple Data Bar", "#D6007B")
     };
-    private static readonly (string Name, string[] Colors)[] ColorScales =
+    private static readonly (string Name, string[] Colours)[] ColorScales =
     {
         ("Green - Yellow - Red Color Scale", new[] { "#63BE7B", "#FFEB84", "#F8696B" }),
         ("Red - Yellow - Green Color Scale", new[] { "#F8696B", "#FFEB84", "#63BE7B" }),
@@ -122,13 +122,13 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     }
 
     private void FindTextChanged(object? sender, TextChangedEventArgs args)
-    { RefreshFindResults(selectMatch: true); }
+    { RefreshFindResults(selectFirst: true); }
 
     private void FindOptionChanged(object? sender, RoutedEventArgs args)
-    { RefreshFindResults(selectMatch: true); }
+    { RefreshFindResults(selectFirst: true); }
 
     private void FindNavigationChanged(object? sender, RoutedEventArgs args)
-    { RefreshFindResults(selectMatch: true); }
+    { RefreshFindResults(selectFirst: true); }
 
     private void FindKeyDown(object? sender, KeyEventArgs e)
     {
@@ -181,7 +181,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private void InkCaptureLost(object? sender, PointerCaptureLostEventArgs e)
     { FinishStroke(); }
 
-    private static void RenderHeaderFooterZone(TextBox box, TextBlock overlay, string? text, ref EditorPageChrome chrome)
+    private static void RenderHeaderFooterZone(TextBox box, TextBlock overlay, string? text, int pageCount)
     {
         // A placeholder shows only for a real field spelt in braces; the rest of the
         // zone stays editable text.
@@ -191,7 +191,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 || text.Contains("{NUMPAGES}", StringComparison.OrdinalIgnoreCase))
             && !box.IsKeyboardFocusWithin;
 
-        overlay.Text = shows ? Core.Documents.HeaderFooterContent.ResolveFields(text!, 1, chrome.pageCount) : string.Empty;
+        overlay.Text = shows ? Core.Documents.HeaderFooterContent.ResolveFields(text!, 1, pageCount) : string.Empty;
         overlay.IsVisible = shows;
         // The editable text sits where the placeholder is; hide it so the placeholder
         // reads. Editing restores it because KeyboardFocusWithin clears `shows`.

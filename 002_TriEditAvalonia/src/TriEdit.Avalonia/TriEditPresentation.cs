@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.TextFormatting;
 using Avalonia.Threading;
-using TriEdit.Avalonia.Chats;
 using TriEdit.Avalonia.Controls;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;

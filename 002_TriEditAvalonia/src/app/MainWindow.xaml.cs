@@ -4,15 +4,9 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using TriEdit.Avalonia.Dialogs;
-using TriEdit.Avalonia.Services;
 using TriEdit.Avalonia.ViewModels;
-using TriEdit.Avalonia.Presentation;
 using TriEdit.Avalonia.Spreadsheets;
-using TriEdit.Core.Text;
-using TriEdit.Core.Presentation;
 using TriEdit.Core.Spreadsheets;
-using TriEdit.Core.Animations;
 using TriEdit.Core.Models;
 
 namespace TriEdit.Avalonia.Views;
@@ -407,7 +401,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         return $"_({quoted}* #,##0.00_);_({quoted}* (#,##0.00);_({quoted}* \"-\"??_);_(@_)";
     }
 
-    private void ApplyAccounting(string? symbol)
+    private void ApplyAccounting(string? symbol = null)
     {
         symbol ??= System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol;
         if (string.IsNullOrWhiteSpace(symbol) || symbol == "¤")
@@ -420,7 +414,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
     private void ShowAccountingMenu(Control anchor)
     {
-        var items = AccountingCurrencies.Select(currency => (string.Empty, currency.Name, (Action)(() => ApplyAccounting(currency.Symbol)))).ToList();
+        var items = AccountingCurrencies.Select(currency => (string.Empty, currency.Display, (Action)(() => ApplyAccounting(currency.Symbol)))).ToList();
         items.Add((string.Empty, "-", () => { }));
         items.Add(("Number Format", "More Accounting Formats…", () => ShowFormatCellsAsync(FormatCellsWindow.Page.Number)));
         ShowSheetMenu(anchor, "Accounting Number Format", items.ToArray());
@@ -495,13 +489,13 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                         destination.Value = value;
                         break;
                     case SheetPasteMode.Formulas:
-                        WriteForSpreadsheet(destination, value, formula);
+                        SetCellContent(destination, value, formula);
                         break;
                     case SheetPasteMode.Formatting:
                         destination.Style = formats.Cell(row + 1, column + 1).Style;
                         break;
                     default:
-                        WriteForSpreadsheet(destination, value, formula);
+                        SetCellContent(destination, value, formula);
                         destination.Style = formats.Cell(row + 1, column + 1).Style;
                         break;
                 }
@@ -524,7 +518,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             ("↑", "Max", () => AutoSum("MAX")),
             ("↓", "Min", () => AutoSum("MIN")),
             ("", "-", () => { }),
-            ("Insert Function", "More Functions…", () => ShowInsertFunctionAsync()));
+            ("Insert Function", "More Functions…", () => _ = InsertFunctionAsync()));
 
     private void ShowFillMenu(Control anchor) =>
         ShowSheetMenu(anchor, "Fill",

@@ -4,7 +4,7 @@ public partial class MainWindow
 {
     // ===== Workbook / sheets =====
 
-    private void ShowWorkbook(bool resetUndo)
+    private void ShowWorkbook(bool resetUndo = true)
     {
         if (Book is not { } book)
             return;
@@ -420,7 +420,7 @@ public partial class MainWindow
         return (SheetCellEditor.Text ?? string.Empty).StartsWith('=');
     }
 
-    private void CommitCellEdit(int rows, int columns)
+    private void CommitCellEdit(int rows = 0, int columns = 0)
     {
         if (!_sheetEditing || _activeSheet is null)
             return;

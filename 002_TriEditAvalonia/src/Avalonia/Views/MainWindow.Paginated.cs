@@ -74,8 +74,8 @@ public partial class MainWindow {
     private void UpdateHeaderFooterFieldDisplay() {
         if (DataContext is not MainWindowViewModel viewModel) return;
         int pageCount = Math.Max(1, _documentPageLayout.Pages.Count);
-        SetHeaderFooterDisplayText(DocumentHeaderTextBox, DocumentHeaderFieldText, viewModel.DocumentHeader, pageCount);
-        SetHeaderFooterDisplayText(DocumentFooterTextBox, DocumentFooterFieldText, viewModel.DocumentFooter, pageCount);
+        RenderHeaderFooterZone(DocumentHeaderTextBox, DocumentHeaderFieldText, viewModel.DocumentHeader, pageCount);
+        RenderHeaderFooterZone(DocumentFooterTextBox, DocumentFooterFieldText, viewModel.DocumentFooter, pageCount);
     }
 
     private Control CreateHeaderFooterCopy(DocumentPageGeometry geometry, MainWindowViewModel viewModel,

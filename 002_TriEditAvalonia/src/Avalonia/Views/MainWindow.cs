@@ -233,7 +233,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         var before = Book.Charts.ToList();
         Book.Charts.Add(chart2);
         var after = Book.Charts.ToList();
-        PushSheetUndo(new SheetUndoStep("Insert Chart", () => Book.ReplaceCharts(before), () => Book.ReplaceCharts(after)));
+        PushSheetUndo(new SheetUndoStep("Insert Chart", () => ReplaceCharts(before), () => ReplaceCharts(after)));
         RebuildSheetObjects();
         SheetGrid.ScrollIntoView(new CellRef(chart2.FromRow, chart2.ToColumn));
         Status("Chart inserted. Drag it to move it; right-click for options. It updates when the data changes.", true);
@@ -342,7 +342,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 ReapplyFilter();
                 return true;
             case "Custom Sort":
-                await CustomSortAsync();
+                await SortRegionAsync();
                 return true;
             case "Paste Values":
                 PasteSpecial(SheetPasteMode.Values);

@@ -189,7 +189,7 @@ namespace TriEdit.Avalonia.Views
 
             return viewModel.ActiveDocumentKind switch
             {
-                DocumentKind.Workbook => FormulaTextBox,
+                DocumentKind.Spreadsheet => FormulaTextBox,
                 DocumentKind.Presentation => SlideNotesTextBox,
                 _ => DocumentBodyEditor
             };
@@ -240,6 +240,7 @@ namespace TriEdit.Avalonia.Views
 
         private void DocumentBodyEditor_TextChanged(object? sender, EventArgs e)
         {
+            ScheduleProofing();
             if (_syncingDocumentEditor || DataContext is not MainWindowViewModel viewModel)
             {
                 return;

@@ -11,13 +11,10 @@ using Avalonia.Threading;
 using AvaloniaEdit;
 using System.ComponentModel;
 using System.Linq;
-using TriEdit.Avalonia.Media;
-using TriEdit.Avalonia.Services;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
 using TriEdit.Core.FileFormats;
 using TriEdit.Core.Spreadsheets;
-using TriEdit.Core.StyleEditor;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -187,11 +184,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         TryOpenHeaderFooterDesignerFromPage(e);
     }
 
-    private void DocumentBodyEditor_PointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        TryOpenHeaderFooterDesignerFromPage(e);
-    }
-
     private void DocumentPage_DoubleTapped(object? sender, TappedEventArgs e)
     {
         TryOpenHeaderFooterDesignerFromPage(e);
@@ -337,7 +329,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 viewModel.SetRibbonStatus("Cut.");
                 break;
             case TextEditor textEditor when ReferenceEquals(textEditor, DocumentBodyEditor):
-                _ = CopyDocumentSelectionAsync(deleteSelection: true);
+                _ = CopyDocumentSelectionAsync(cut: true);
                 viewModel.SetRibbonStatus("Cut.");
                 break;
             default:
@@ -356,7 +348,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 viewModel.SetRibbonStatus("Copied.", false);
                 break;
             case TextEditor textEditor when ReferenceEquals(textEditor, DocumentBodyEditor):
-                _ = CopyDocumentSelectionAsync(deleteSelection: false);
+                _ = CopyDocumentSelectionAsync(cut: false);
                 viewModel.SetRibbonStatus("Copied.", false);
                 break;
             default:

@@ -19,15 +19,10 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using TriEdit.Avalonia.Accessibility;
 using TriEdit.Avalonia.Dictation;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Documents;
 using TriEdit.Core.Documents;
-using TriEdit.Core.Editing;
-using TriEdit.Core.Proofing;
-using TriEdit.Core.Workbook;
-using TriEdit.Avalonia.Assistant;
 using AvaloniaTextAlignment = Avalonia.Media.TextAlignment;
 
 namespace TriEdit.Avalonia.Views;
@@ -341,7 +336,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         if (!RequireDocumentEditor(editor, viewModel)) return;
         bool on = !SelectionHas(f => f.Baseline == position);
         string name = position == BaselinePosition.Superscript ? "Superscript" : "Subscript";
-        ChangeCharacters(f => f with { Baseline = on ? position : BaselinePosition.None },
+        ChangeCharacters(f => f with { Baseline = on ? position : BaselinePosition.Normal },
             wholeWord: true, on ? $"{name} applied." : $"{name} removed.", viewModel);
     }
 

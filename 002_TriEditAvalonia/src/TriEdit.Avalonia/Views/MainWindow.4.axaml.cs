@@ -51,7 +51,7 @@ public partial class MainWindow
         [
             new("Columns", "3"),
             new("Rows", "3"),
-            new("Header row", "Yes", choices: ["Yes", "No"])
+            new("Header row", "Yes", Options: ["Yes", "No"])
         ], "Insert");
         if (values is null)
         {
@@ -75,9 +75,9 @@ public partial class MainWindow
         const string Sample = "Category, Series 1, Series 2\nQ1, 4.3, 2.4\nQ2, 2.5, 4.4\nQ3, 3.5, 1.8\nQ4, 4.5, 2.8";
         var values = await PromptWindow.ShowAsync(this, "Insert Chart", "Type the data with one category per line: name, then a value for each series.",
         [
-            new("Chart type", "Column", choices: ["Column", "Bar", "Line", "Pie"]),
+            new("Chart type", "Column", Options: ["Column", "Bar", "Line", "Pie"]),
             new("Title", "Chart Title"),
-            new("Data", Sample, multiline: true)
+            new("Data", Sample, Multiline: true)
         ], "Insert");
         if (values is null)
         {
@@ -181,8 +181,8 @@ public partial class MainWindow
         var existing = length > 0 ? DocumentBodyEditor.Document.GetText(start, length) : string.Empty;
         var values = await PromptWindow.ShowAsync(this, "Columns", length > 0 ? "The selected text will be set in columns." : "Type the text to set in columns. It flows from one column into the next.",
         [
-            new("Number of columns", "2", choices: ["2", "3", "4"]),
-            new("Text", existing.Replace('\uFFFC'.ToString(), string.Empty, StringComparison.Ordinal), multiline: true)
+            new("Number of columns", "2", Options: ["2", "3", "4"]),
+            new("Text", existing.Replace('\uFFFC'.ToString(), string.Empty, StringComparison.Ordinal), Multiline: true)
         ], "Apply");
         if (values is null)
         {
@@ -281,8 +281,8 @@ public partial class MainWindow
             var values = await PromptWindow.ShowAsync(this, "Custom Watermark", null,
             [
                 new("Text", viewModel.Watermark?.Text ?? "CONFIDENTIAL"),
-                new("Layout", viewModel.Watermark?.Diagonal == false ? "Horizontal" : "Diagonal", choices: ["Diagonal", "Horizontal"]),
-                new("Colour", viewModel.Watermark?.Color ?? "#C8C8C8", hint: "#RRGGBB")
+                new("Layout", viewModel.Watermark?.Diagonal == false ? "Horizontal" : "Diagonal", Options: ["Diagonal", "Horizontal"]),
+                new("Colour", viewModel.Watermark?.Color ?? "#C8C8C8", Hint: "#RRGGBB")
             ], "OK");
             if (values is not null && !string.IsNullOrWhiteSpace(values[0]))
             {
@@ -342,7 +342,7 @@ public partial class MainWindow
         string? tag = null;
         if (viewModel.Sources.Count > 0)
         {
-            var values = await PromptWindow.ShowAsync(this, "Insert Citation", null, [new("Source", names[1], choices: names)], "Insert");
+            var values = await PromptWindow.ShowAsync(this, "Insert Citation", null, [new("Source", names[1], Options: names)], "Insert");
             if (values is null)
             {
                 return;
@@ -423,8 +423,8 @@ public partial class MainWindow
             names.AddRange(viewModel.Sources.Select(source => $"{source.Tag}: {source.Author} — {source.Title}"));
             var values = await PromptWindow.ShowAsync(this, "Manage Sources", $"{viewModel.Sources.Count} source(s) in this document.",
             [
-                new("Source", names[Math.Min(1, names.Count - 1)], choices: names),
-                new("Action", "Edit", choices: ["Edit", "Delete"])
+                new("Source", names[Math.Min(1, names.Count - 1)], Options: names),
+                new("Action", "Edit", Options: ["Edit", "Delete"])
             ], "Go");
             if (values is null)
             {
@@ -481,5 +481,5 @@ public partial class MainWindow
     /// back to reporting that the command is unavailable.
     /// </summary>
     private Task<bool> TryRunWorkbookCommandAsync(string name, Control anchor, MainWindowViewModel viewModel) =>
-        viewModel.ActiveDocumentKind != DocumentKind.Workbook ? Task.FromResult(false) : RunWorkbookCommandAsync(name, anchor, viewModel);
+        viewModel.ActiveDocumentKind != DocumentKind.Spreadsheet ? Task.FromResult(false) : RunWorkbookCommandAsync(name, anchor, viewModel);
 }

@@ -26,17 +26,10 @@ using CommunityToolkit.Mvvm.Input;
 using TriEdit.Avalonia.Controls;
 using TriEdit.Avalonia.Presentations;
 using TriEdit.Avalonia.Spreadsheets;
-using IRasterSpreadsheetEditor = TriEdit.Avalonia.Spreadsheets.IRasterSpreadsheetEditor;
-using MultiSheetGrid = TriEdit.Avalonia.Spreadsheets.MultiSheetGrid;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core;
-using TriEdit.Core.ActiveDocuments;
-using TriEdit.Core.Ide;
-using TriEdit.Core.Interactive;
 using TriEdit.Core.Presentations;
-using TriEdit.Core.Preview;
 using TriEdit.Core.Spreadsheets;
-using TriEdit.Core.Synthesis;
 using ClosedXML.Excel;
 using AvaloniaBrush = Avalonia.Media.IBrush;
 using AvaloniaColor = Avalonia.Media.Color;
@@ -49,14 +42,6 @@ namespace TriEdit.Avalonia.Views;
 
 public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEditorBridge, IWorkbookEditorBridge
 {
-    private sealed partial record CellState(int Row, int Column, string Formula, XLCellValue Value, StyleState Style);
-    private sealed record StyleState(
-        string FontName, double FontSize, bool Bold, bool Italic, XLFontUnderlineValues Underline, bool Strikethrough, XLColor FontColor,
-        XLFillPatternValues Pattern, XLColor FillColor, XLColor PatternColor,
-        XLAlignmentHorizontalValues Horizontal, XLAlignmentVerticalValues Vertical, bool Wrap, int Indent, string NumberFormat, int NumberFormatId,
-        XLBorderStyleValues Left, XLColor LeftColor, XLBorderStyleValues Right, XLColor RightColor,
-        XLBorderStyleValues Top, XLColor TopColor, XLBorderStyleValues Bottom, XLColor BottomColor,
-        bool Locked);
 
     /// <summary>A spreadsheet find scope over cells in reading order. An item is
     /// a cell; without a used range the scope holds the first cell only.</summary>
@@ -88,7 +73,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         /// <summary>The active cell, probed from the end of the last match when
         /// that match lies in it; elsewhere from the start of the cell.</summary>
-        public override (int Item, int EditorOffset, int ProbeEnd) CurrentPosition
+        public override (int Item, int Start, int Length) CurrentPosition
         {
             get
             {

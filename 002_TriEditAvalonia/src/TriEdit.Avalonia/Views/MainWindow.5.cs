@@ -14,12 +14,9 @@ using Avalonia.Media.Imaging;
 using Avalonia.Skia;
 using Avalonia.Threading;
 using Avalonia.Media;
-using TriEdit.Avalonia.Designer;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
-using TriEdit.Core.Io;
 using TriEdit.Core.Presentations;
-using TriEdit.Core.Tables;
 using TriEdit.Avalonia.Documents;
 using TriEdit.Avalonia.Presentations;
 using AvaloniaEdit;
@@ -658,11 +655,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         internal (string, string, Action) DurationItem((string, double) item)
         {
-            gq closure = new gq();
-            closure.brr = this;
-            closure.item = item;
-            Action action = closure.brt;
-            return ("◷", closure.item.Item1, action);
+            return ("◷", item.Item1, () => owner.ChangeDeck("Transition", () => { if (slide != null) slide.Transition = slide.Transition with { DurationSeconds = item.Item2 }; }, "Transition duration set."));
         }
 
         internal void ApplyTransitionToAll()

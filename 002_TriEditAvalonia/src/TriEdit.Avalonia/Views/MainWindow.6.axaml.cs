@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using TriEdit.Avalonia.ViewModels;
-using TriEdit.Avalonia.LlmAssistants;
 using TriEdit.Core.Documents;
 using TriEdit.Core.Models;
 
@@ -64,7 +63,7 @@ public partial class MainWindow
         _currentStrokePage = page;
         var highlighter = _inkMode == InkMode.Highlighter;
         _currentStrokeLine = CreateStrokeLine(highlighter ? _highlighterColor : _penColor, highlighter ? 12 : _penThickness, highlighter);
-        _currentStrokeLine.Points = new Avalonia.Collections.AvaloniaList<Point> { position };
+        _currentStrokeLine.Points = new global::Avalonia.Collections.AvaloniaList<Point> { position };
         DocumentInkCanvas.Children.Add(_currentStrokeLine);
     }
 
@@ -83,10 +82,10 @@ public partial class MainWindow
         var previous = _currentStroke[^1];
         if (Math.Abs(previous.X - inkPoint.X) + Math.Abs(previous.Y - inkPoint.Y) < 0.6) return;
         _currentStroke.Add(inkPoint);
-        if (_currentStrokeLine.Points is Avalonia.Collections.AvaloniaList<Point> points)
+        if (_currentStrokeLine.Points is global::Avalonia.Collections.AvaloniaList<Point> points)
             points.Add(position);
         else
-            _currentStrokeLine.Points = new Avalonia.Collections.AvaloniaList<Point>(_currentStrokeLine.Points) { position };
+            _currentStrokeLine.Points = new global::Avalonia.Collections.AvaloniaList<Point>(_currentStrokeLine.Points) { position };
     }
 
     private void InkCanvas_PointerReleased(object? sender, PointerReleasedEventArgs e)
@@ -151,10 +150,10 @@ public partial class MainWindow
         return Math.Sqrt(x * x + y * y);
     }
 
-    private static Avalonia.Controls.Shapes.Polyline CreateStrokeLine(string color, double thicknessPoints, bool highlighter)
+    private static global::Avalonia.Controls.Shapes.Polyline CreateStrokeLine(string color, double thicknessPoints, bool highlighter)
     {
         var brush = new SolidColorBrush(Color.TryParse(color, out var parsed) ? parsed : Colors.Black, highlighter ? 0.45 : 1);
-        return new Avalonia.Controls.Shapes.Polyline
+        return new global::Avalonia.Controls.Shapes.Polyline
         {
             Stroke = brush,
             StrokeThickness = DocumentUnits.PointsToPixels(thicknessPoints),
@@ -173,7 +172,7 @@ public partial class MainWindow
             if (stroke.PageIndex >= pageCount || stroke.Points.Count == 0) continue;
             var pageOffset = stroke.PageIndex * geometry.Stride;
             var line = CreateStrokeLine(stroke.Color, stroke.Thickness, stroke.IsHighlighter);
-            line.Points = new Avalonia.Collections.AvaloniaList<Point>(stroke.Points.Select(point =>
+            line.Points = new global::Avalonia.Collections.AvaloniaList<Point>(stroke.Points.Select(point =>
                 new Point(DocumentUnits.PointsToPixels(point.X), pageOffset + DocumentUnits.PointsToPixels(point.Y))));
             DocumentInkCanvas.Children.Add(line);
         }
@@ -233,7 +232,7 @@ public partial class MainWindow
         var panel = CreateMenuPanel(214);
         panel.Children.Add(CreateMenuTitle("Alignment"));
         var options = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(0, 4, 0, 2) };
-        foreach (var alignment in new[] { ParagraphAlignment.Left, ParagraphAlignment.Center, ParagraphAlignment.Right, ParagraphAlignment.Justified })
+        foreach (var alignment in new[] { ParagraphAlignment.Left, ParagraphAlignment.Center, ParagraphAlignment.Right, ParagraphAlignment.Justify })
         {
             options.Children.Add(CreateAlignmentOptionButton(alignment, () =>
             {

@@ -291,43 +291,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         flyout.ShowAt(anchor);
     }
 
-    private void AttachDocumentRenderer()
-    {
-        TextView textView = DocumentBodyEditor.TextArea.TextView;
-        _richText.Attach(DocumentBodyEditor.Document!);
-        RichParagraphFormatter.Install(textView, _richText);
-        _objectViews = new DocumentObjectPresenter { Editor = DocumentBodyEditor, OnChanged = MarkModified, CreateObject = (documentObject, offset) => _objectViews.Create(documentObject, offset) };
-        DocumentBodyEditor.DocumentChanged += (_, _) =>
-        {
-            _richText.Attach(DocumentBodyEditor.Document);
-            RichParagraphFormatter.Install(textView, _richText);
-        };
-        _richText.Changed += (_, e) =>
-        {
-            if (e.Start < 0)
-            {
-                textView.Redraw();
-            }
-            else
-            {
-                int textLength = DocumentBodyEditor.Document.TextLength;
-                int start = Math.Clamp(e.Start, 0, textLength);
-                textView.Redraw(start, Math.Clamp(e.End, start, textLength) - start);
-            }
-
-            UpdateDocumentPagination();
-            UpdateFormattingIndicators();
-        };
-        _richText.ObjectsChanged += (_, _) => RefreshDynamicObjects();
-        DocumentBodyEditor.TextArea.Caret.PositionChanged += (_, _) =>
-        {
-            if (_richText.PendingFormat is not null && DocumentBodyEditor.CaretOffset != _richText.PendingOffset)
-            {
-                _richText.ClearPendingFormat();
-            }
-        };
-    }
-
     private void ToggleUnderline(MainWindowViewModel viewModel)
     {
         bool on = !SelectionHas(format => format.Underline == true);

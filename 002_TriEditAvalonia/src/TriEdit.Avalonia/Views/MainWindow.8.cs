@@ -172,7 +172,7 @@ public partial class MainWindow : ControlWindow, IPresentationEditorBridge, IDoc
 
         if (range is null)
         {
-            Status($"“{reference}” is not a cell, range or name in this workbook.", isError: false);
+            Status($"“{reference}” is not a cell, range or name in this workbook.");
             return;
         }
 
@@ -196,8 +196,7 @@ public partial class MainWindow : ControlWindow, IPresentationEditorBridge, IDoc
         SheetGrid.ScrollIntoView(new CellRef(block.FirstRow, block.FirstColumn));
         SheetGrid.Focus();
         Status(
-            $"Went to {(ReferenceEquals(range.Worksheet, _activeSheet) ? string.Empty : range.Worksheet.Name + "!")}{block.Address}.",
-            isError: false);
+            $"Went to {(ReferenceEquals(range.Worksheet, _activeSheet) ? string.Empty : range.Worksheet.Name + "!")}{block.Address}.");
     }
 
     // ----- inserting clipboard contents / plain text paste -----

@@ -11,9 +11,7 @@ using System;
 using System.Collections.Generic;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
-using TriEdit.Core.Formats;
 using TriEdit.Core.Models;
-using TextDecorations = TriEdit.Core.Models.TextDecorations;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -26,14 +24,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         Upper,
         Title,
         Toggle
-    }
-
-    private enum InkMode
-    {
-        None,
-        Pen,
-        Highlighter,
-        Eraser
     }
 
     private enum SheetPasteMode

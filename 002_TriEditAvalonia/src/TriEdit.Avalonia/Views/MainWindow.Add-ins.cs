@@ -44,13 +44,13 @@ public partial class MainWindow
         if (viewModel.IsDocumentVisible)
         {
             AddToolTile("Text Cleanup", "Clean Up Text", "Fix spaces, empty paragraphs, broken lines and quotes", () => { ShowTextCleanupMenu(anchor, editor, viewModel); return Task.CompletedTask; });
-            AddToolTile("Table of Contents", "Contents", "A table of contents from the headings", () => InsertTableOfContentsAsync(viewModel));
+            AddToolTile("Table of Contents", "Contents", "A table of contents from the headings", () => { InsertTableOfContents(viewModel); return Task.CompletedTask; });
             AddToolTile("Dictionary", "Dictionary", "Look up the word at the cursor", () => { LookUpWordAsync(); return Task.CompletedTask; });
-            AddToolTile("Word Count", "Word Count", "Words, characters and paragraphs", () => WordCountAsync(viewModel));
-            AddToolTile("Dictate", "Dictate", "Type with your voice", () => { ToggleDictation(); return Task.CompletedTask; });
+            AddToolTile("Word Count", "Word Count", "Words, characters and paragraphs", () => { ShowWordCount(viewModel); return Task.CompletedTask; });
+            AddToolTile("Dictate", "Dictate", "Type with your voice", () => ToggleDictationAsync(viewModel));
         }
-        AddToolTile("Editor", "Spelling", "Spelling and grammar", () => { IdeAssistLiteApp.RunEditor(); return Task.CompletedTask; });
-        AddToolTile("Create Resume", "Resume", "Make a resume or CV in one of five designs", () => { CreateResumeAsync(); return Task.CompletedTask; });
+        AddToolTile("Editor", "Spelling", "Spelling and grammar", () => OpenProofingAsync(editor, viewModel));
+        AddToolTile("Create Resume", "Resume", "Make a resume or CV in one of five designs", () => CreateResumeAsync(viewModel));
         panel.Children.Add(tools);
         panel.Children.Add(CreateMenuSeparator());
 
@@ -69,7 +69,7 @@ public partial class MainWindow
                 () => RunAddIn(path, editor, viewModel)));
         }
         panel.Children.Add(CreateMenuSeparator());
-        panel.Children.Add(CreateMenuButton("Folder", "Open Add-ins Folder", OpenAddInsFolder));
+        panel.Children.Add(CreateMenuButton("Folder", "Open Add-ins Folder", () => OpenAddInsFolder(viewModel)));
 
         ShowMenuFlyout(anchor, panel, flyout);
     }

@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
+using TriEdit.Core.FileFormats;
 using TriEdit.Core.Presentations;
 using TriEdit.Core.Spreadsheets;
 using PageBreaks = TriEdit.Core.Models.DocumentPageBreaks;
@@ -349,9 +350,7 @@ namespace TriEdit.Avalonia.Views
             {
                 try
                 {
-                    var fragment = TriEdit.Avalonia.Documents.RichClipboardCodec.ReadRichText(
-                        rtf,
-                        _richText.Theme);
+                    var fragment = RichTextState.FragmentFrom(RtfFormat.Read(System.Text.Encoding.Latin1.GetBytes(rtf)));
 
                     if (fragment.Text.Length > 0)
                     {
@@ -725,7 +724,7 @@ namespace TriEdit.Avalonia.Views
                 e.Handled = true;
             };
             SheetAddButton.Click += (_, _) => AddSheet();
-            SheetInsertFunctionButton.Click += async (_, _) => await ShowInsertFunctionAsync();
+            SheetInsertFunctionButton.Click += async (_, _) => await InsertFunctionAsync();
         }
         private ClosedXML.Excel.IXLWorksheet? ActiveSheet => _activeSheet;
     }

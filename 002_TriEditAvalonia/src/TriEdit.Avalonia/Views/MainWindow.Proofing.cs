@@ -17,18 +17,13 @@ namespace TriEdit.Avalonia.Views;
 /// </summary>
 public partial class MainWindow
 {
-    /// <summary>A document body edit was made; re-check the spelling.</summary>
-    private void DocumentBodyEditor_TextChanged(object? sender, System.EventArgs e)
-    {
-        ScheduleProofing();
-    }
-
     /// <summary>
     /// Remembers where a right click landed in the document, so the proofing
     /// context menu knows which word it is about.
     /// </summary>
     private void DocumentBodyEditor_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
+        TryOpenHeaderFooterDesignerFromPage(e);
         if (!e.GetCurrentPoint(DocumentBodyEditor).Properties.IsRightButtonPressed)
         {
             return;
@@ -179,42 +174,6 @@ public partial class MainWindow
         _syncingSheetText = false;
     }
 
-    /// <summary>
-    /// Enter commits and moves down (Shift: up), Tab commits and moves right
-    /// (Shift: left), Escape cancels the edit.
-    /// </summary>
-    private void SheetCellEditor_KeyDown(object? sender, KeyEventArgs e)
-    {
-        if (!_sheetEditing)
-        {
-            return;
-        }
-        switch (e.Key)
-        {
-            case Key.Enter:
-                CommitCellEdit(e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : 1, 0);
-                if (!_sheetEditing)
-                {
-                    SheetGrid.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
-                }
-                e.Handled = true;
-                return;
-            case Key.Tab:
-                CommitCellEdit(0, e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : 1);
-                if (!_sheetEditing)
-                {
-                    SheetGrid.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
-                }
-                e.Handled = true;
-                return;
-            case Key.Escape:
-                CancelCellEdit();
-                SheetGrid.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
-                e.Handled = true;
-                return;
-        }
-    }
-
     private void SheetNameBox_KeyDown(object? sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter)
@@ -232,7 +191,7 @@ public partial class MainWindow
 
     private async void InsertFunctionButton_Click(object? sender, RoutedEventArgs e)
     {
-        await ShowInsertFunctionAsync();
+        await InsertFunctionAsync();
     }
 
     private void FocusSheetGrid()

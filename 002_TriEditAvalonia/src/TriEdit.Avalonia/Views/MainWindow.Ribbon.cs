@@ -14,7 +14,7 @@ namespace TriEdit.Avalonia.Views;
 
 public partial class MainWindow
 {
-    private Border BuildRibbonGroup(RibbonGroupDefinition group)
+    private Border BuildRibbonGroup(RibbonGroupViewModel group)
     {
         Grid content = new() { RowDefinitions = [new RowDefinition(1, GridUnitType.Star), new RowDefinition(0, GridUnitType.Auto)] };
         content.Children.Add(new ItemsControl

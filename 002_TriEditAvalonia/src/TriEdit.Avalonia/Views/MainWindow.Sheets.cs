@@ -199,7 +199,7 @@ public partial class MainWindow
         IXLCell cell = sheet.Cell(state.Row, state.Column);
         if (state.Style is null)
         {
-            cell.Clear(XLClearOptions.All & ~XLClearOptions.DataType);
+            cell.Clear(XLClearOptions.All);
             return;
         }
         if (state.Formula is not null)
@@ -252,7 +252,7 @@ public partial class MainWindow
     /// Runs a change to the selected cells and records how to undo it. The snapshot is taken
     /// after the change too, for the Redo half.
     /// </summary>
-    private void ChangeCells(string label, CellBlock block, Action<IXLWorksheet> change, string? status, bool structural = false)
+    private void ChangeCells(string label, CellBlock block, Action<IXLWorksheet> change, string? status = null, bool structural = false)
     {
         if (_activeSheet is null || Book is null)
         {
@@ -340,7 +340,7 @@ public partial class MainWindow
     }
 
     /// <summary>Runs a structural change and snapshots the whole workbook around it.</summary>
-    private void RunStructureChange(string label, Action change, string? status)
+    private void RunStructureChange(string label, Action change, string? status = null)
     {
         if (Book is null)
         {
@@ -547,7 +547,7 @@ public partial class MainWindow
                             {
                                 if (sourceSheet != sheet || !destination.Contains(cell.Address.RowNumber, cell.Address.ColumnNumber))
                                 {
-                                    cell.Clear(XLClearOptions.All & ~XLClearOptions.DataType);
+                                    cell.Clear(XLClearOptions.All);
                                 }
                             }
                         }

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using TriEdit.Avalonia.Presentations;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
@@ -271,7 +272,7 @@ public partial class MainWindow
         menu.Items.Add(CreateContextMenuItem("Send Backward", string.Empty, () => ArrangeElement(-1)));
         menu.Items.Add(CreateContextMenuItem("Send to Back", string.Empty, () => ArrangeElement(int.MinValue)));
         menu.Items.Add(new Separator());
-        menu.Items.Add(CreateContextMenuItem("Edit…", "F2", () => { if (SlideEditorSurface.Selected is { } element) _ = BeginSlideEditAsync(new(element)); }));
+        menu.Items.Add(CreateContextMenuItem("Edit…", "F2", () => { if (SlideEditorSurface.Selected is { } element) _ = BeginSlideEditAsync(new(element, null, null)); }));
         return menu;
     }
 
@@ -306,7 +307,7 @@ public partial class MainWindow
         if (CurrentSlide is not { } slide) return;
         ChangeDeck("Insert", () => slide.Elements.Add(element), status);
         SlideEditorSurface.Select(element); SlideEditorSurface.Focus();
-        if (edit) _ = BeginSlideEditAsync(new(element));
+        if (edit) _ = BeginSlideEditAsync(new(element, null, null));
     }
 
     (double X, double Y) CenteredPosition(double width, double height) => ((Deck!.SlideWidth - width) / 2, (Deck.SlideHeight - height) / 2);

@@ -9,7 +9,6 @@ using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
 using TriEdit.Core.FileFormats;
 using TriEdit.Core.Presentations;
-using OxmlColor = TriEdit.Core.Documents.Color;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -121,10 +120,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge
                 ToggleSlideFormat("Superscript", format => format.Baseline == BaselinePosition.Superscript, (format, on) => format with { Baseline = on ? BaselinePosition.Superscript : BaselinePosition.Normal });
                 return true;
             case "Font Color":
-                ShowSheetPalette(anchor, "Automatic", hex => FormatSlideText("Font Color", format => format with { Color = hex == null ? null : OxmlColor.FromHex(hex) }, hex == null ? "Font colour reset." : null));
+                ShowSheetPalette(anchor, "Automatic", hex => FormatSlideText("Font Color", format => format with { Color = hex == null ? null : DocumentUnits.NormalizeColor(hex) }));
                 return true;
             case "Text Highlight":
-                ShowSheetPalette(anchor, "No Highlight", hex => FormatSlideText("Text Highlight", format => format with { Highlight = hex == null ? null : OxmlColor.FromHex(hex) }, hex == null ? "Highlight removed." : null));
+                ShowSheetPalette(anchor, "No Highlight", hex => FormatSlideText("Text Highlight", format => format with { Highlight = hex == null ? null : DocumentUnits.NormalizeColor(hex) }));
                 return true;
             case "Increase Font Size":
                 ResizeSlideText(1.1);
@@ -153,7 +152,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge
                 FormatSlideParagraphs("Align Right", format => format with { Alignment = ParagraphAlignment.Right });
                 return true;
             case "Justify":
-                FormatSlideParagraphs("Justify", format => format with { Alignment = ParagraphAlignment.Both });
+                FormatSlideParagraphs("Justify", format => format with { Alignment = ParagraphAlignment.Justify });
                 return true;
             case "Line Spacing":
                 ShowSheetMenu(anchor, "Line Spacing", new[] { 0.9, 1, 1.2, 1.5, 2d }.Select(spacing =>
@@ -199,14 +198,14 @@ public partial class MainWindow : Window, IPresentationEditorBridge
                     var kind = pair.Item3;
                     var width = kind == ShapeKind.Line ? 260d : 170;
                     var height = kind == ShapeKind.Line ? 0d : 130;
-                    var shape = new SlideShapeElement { Shape = kind, Width = width, Height = height, Name = pair.Item2 };
+                    var shape = new SlideShapeElement { Shape = new ShapeModel(kind, width, height), Width = width, Height = height, Name = pair.Item2 };
                     (shape.X, shape.Y) = CenteredPosition(width, height);
                     InsertSlideElement(shape, pair.Item2 + " added.");
                 })))!);
                 return true;
             case "Table":
             {
-                var answer = await PromptWindow.ShowAsync(this, "Insert Table", fields: new[] { new PromptField("Columns", "3"), new PromptField("Rows", "3") }, confirmText: "Insert");
+                var answer = await PromptWindow.ShowAsync(this, "Insert Table", null, new[] { new PromptField("Columns", "3"), new PromptField("Rows", "3") }, okText: "Insert");
                 if (answer == null)
                 {
                     return true;
@@ -231,10 +230,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge
                 var answer = await PromptWindow.ShowAsync(this, "Insert Chart", "One category per line: name, then a value for each series.",
                     new[]
                     {
-                        new PromptField("Chart type", "Column", Choices: new[] { nameof(ChartKind.Column), nameof(ChartKind.Bar), nameof(ChartKind.Line), nameof(ChartKind.Pie) }),
+                        new PromptField("Chart type", "Column", Options: new[] { nameof(ChartKind.Column), nameof(ChartKind.Bar), nameof(ChartKind.Line), nameof(ChartKind.Pie) }),
                         new PromptField("Title", "Chart Title"),
                         new PromptField("Data", "Category, Series 1, Series 2\nQ1, 4.3, 2.4\nQ2, 2.5, 4.4\nQ3, 3.5, 1.8\nQ4, 4.5, 2.8", Multiline: true)
-                    }, confirmText: "Insert");
+                    }, okText: "Insert");
                 if (answer == null)
                 {
                     return true;
@@ -270,13 +269,13 @@ public partial class MainWindow : Window, IPresentationEditorBridge
                 ShowSheetMenu(anchor, "Themes", PresentationThemes.All.Select(theme => (theme.Name, theme.Name, (Action)(() =>
                     ChangeDeck("Theme", () =>
                     {
-                        if (slide != null) slide.Background = theme.Background.Hex;
-                    }, theme.Name + " theme applied.", everySlide: true)))));
+                        if (slide != null) slide.Background = theme.Background;
+                    }, theme.Name + " theme applied.", rebuildList: true)))));
                 return true;
             case "Slide Size":
                 ShowSheetMenu(anchor, "Slide Size", new[]
                 {
-                    (deck.SlideWidth > deck.SlideHeight * 1.5 ? "✓" : "▭", "Widescreen (16:9)", (Action)(() => ResizeSlides(PresentationDocument.DefaultSlideWidth, PresentationDocument.DefaultSlideHeight))),
+                    (deck.SlideWidth > deck.SlideHeight * 1.5 ? "✓" : "▭", "Widescreen (16:9)", (Action)(() => ResizeSlides(PresentationDocument.WideWidth, PresentationDocument.WideHeight))),
                     (deck.SlideWidth <= deck.SlideHeight * 1.5 ? "✓" : "▢", "Standard (4:3)", (Action)(() => ResizeSlides(7.5 * 96, 5.625 * 96)))
                 });
                 return true;
@@ -289,7 +288,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge
             case "Apply Background To All":
                 if (slide != null)
                 {
-                    ChangeDeck("Background", () => { foreach (var each in deck.Slides) each.Background = slide.Background; }, "Background applied to all slides.", everySlide: true);
+                    ChangeDeck("Background", () => { foreach (var each in deck.Slides) each.Background = slide.Background; }, "Background applied to all slides.", rebuildList: true);
                 }
                 return true;
 
@@ -319,7 +318,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge
                 {
                     ("Fast (0.5 s)", 0.5), ("Medium (0.75 s)", 0.75), ("Slow (1 s)", 1.0), ("Very slow (2 s)", 2.0)
                 }.Select(pair => (pair.Item1, pair.Item1, (Action)(() =>
-                    ChangeDeck("Transition", () => { if (slide != null) slide.Transition = slide.Transition with { Duration = pair.Item2 }; }, "Transition duration set."))))!);
+                    ChangeDeck("Transition", () => { if (slide != null) slide.Transition = slide.Transition with { DurationSeconds = pair.Item2 }; }, "Transition duration set."))))!);
                 return true;
             case "Apply To All":
                 if (slide != null)
@@ -344,10 +343,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge
                     Status("Select something on the slide to animate.", false);
                     return true;
                 }
-                var effect = name switch { "Appear" => AnimationEffect.Appear, "Fade In" => AnimationEffect.FadeIn, "Fly In" => AnimationEffect.FlyIn, "Grow In" => AnimationEffect.GrowIn, "Wipe In" => AnimationEffect.WipeIn, _ => AnimationEffect.None };
+                var effect = name switch { "Appear" => AnimationEffect.Appear, "Fade In" => AnimationEffect.Fade, "Fly In" => AnimationEffect.FlyIn, "Grow In" => AnimationEffect.Zoom, "Wipe In" => AnimationEffect.Wipe, _ => AnimationEffect.None };
                 ChangeDeck("Animation", () =>
                 {
-                    element.Animation = effect == AnimationEffect.None ? null : new SlideAnimation { Effect = effect, Order = NextAnimationOrder(slide) };
+                    element.Animation = effect == AnimationEffect.None ? null : new SlideAnimation(effect, NextAnimationOrder(slide));
                     RenumberAnimations(slide);
                 }, effect == AnimationEffect.None ? "Animation removed." : name + " animation added. It plays on a click in the slide show.");
                 SlideEditorSurface.Select(element);
@@ -482,6 +481,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge
             }
             deck.SlideWidth = width;
             deck.SlideHeight = height;
-        }, width > height * 1.5 ? "Slides are now widescreen (16:9)." : "Slides are now standard (4:3).", everySlide: true);
+        }, width > height * 1.5 ? "Slides are now widescreen (16:9)." : "Slides are now standard (4:3).", rebuildList: true);
     }
 }

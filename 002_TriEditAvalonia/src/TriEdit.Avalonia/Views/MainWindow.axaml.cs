@@ -75,7 +75,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private const double FootnoteFontSize = 9d;
     private const double FootnoteSeparatorHeight = 12d;
     private const double FootnoteSpacing = 2d;
-    private readonly Dictionary<FootnoteObject, (double, double)> _footnoteHeights;
+    private readonly Dictionary<FootnoteObject, (double Width, double Height)> _footnoteHeights;
 
     private string? _chromeKey;
 
@@ -141,7 +141,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private RichObjectElementGenerator? _objectGenerator;
     private RichFragment? _clipboardFragment;
     private string? _clipboardFragmentText;
-    private (Slide, double, double)? _slideListClipboard;
+    private (Slide Slide, double Width, double Height)? _slideListClipboard;
 
     private const int UndoLimit = 100;
     private const long CellSnapshotLimit = 20000L;

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Collections;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -17,20 +18,10 @@ using AvaloniaButton = Avalonia.Controls.Button;
 using AvaloniaCursorType = Avalonia.Input.StandardCursorType;
 using AvaloniaFileType = Avalonia.Platform.Storage.FilePickerFileType;
 using AvaloniaFlowDirection = Avalonia.Media.FlowDirection;
-using CoreSpreadsheetAlignment = TriEdit.Core.Spreadsheet.SpreadsheetCellAlignment;
-using CoreSpreadsheetFormatPreset = TriEdit.Core.Spreadsheet.SpreadsheetFormatPreset;
 using ZXing;
-using ZXing.Avalonia;
 using ZXing.Common;
 using ZXing.QrCode;
-using DocumentModel = TriEdit.Core.Documents.DocumentModel;
-using DocumentRun = TriEdit.Core.Documents.DocumentRun;
-using DocumentParagraph = TriEdit.Core.Documents.DocumentParagraph;
-using DocumentFile = TriEdit.Core.Documents.DocumentFile;
 using DocumentListKind = TriEdit.Core.Documents.ListKind;
-using DocumentListAlignment = TriEdit.Core.Documents.ListAlignment;
-using TriEdit.Core.Spreadsheet;
-using TriEdit.Core.Workbook;
 
 namespace TriEdit.Avalonia.Views;
 

@@ -24,9 +24,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Text.Json;
 using TriEdit.Avalonia.Controls;
-using TriEdit.Avalonia.Dialogs;
 using TriEdit.Avalonia.ViewModels;
-using TriEdit.Core.Formats;
 using TriEdit.Core.Models;
 using SkiaSharp;
 
@@ -124,13 +122,13 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             DocumentPageSpacer spacer;
 
             if (offset <= line.Offset && line.PreviousLine is { } previous)
-                spacer = new DocumentPageSpacer(previous.EndOffset);
+                spacer = new DocumentPageSpacer(previous.EndOffset, 0, 0);
             else if (offset >= line.EndOffset)
-                spacer = new DocumentPageSpacer(line.EndOffset);
+                spacer = new DocumentPageSpacer(line.EndOffset, 0, 0);
             else if (offset - 1 > line.Offset && document.GetCharAt(offset - 1) is '\t' or ' ')
-                spacer = new DocumentPageSpacer(offset - 1, 1);
+                spacer = new DocumentPageSpacer(offset - 1, 1, 0);
             else if (offset > line.Offset)
-                spacer = new DocumentPageSpacer(offset);
+                spacer = new DocumentPageSpacer(offset, 0, 0);
             else
                 continue;
 

@@ -73,7 +73,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         menu.Items.Add(CreateContextMenuItem("Sort Z to A", string.Empty, () => SortCurrentRegion(XLSortOrder.Descending)));
         menu.Items.Add(CreateContextMenuItem("Filter", "Ctrl+Shift+L", ToggleFilter));
         menu.Items.Add(new Separator());
-        menu.Items.Add(CreateContextMenuItem("Insert Function…", "Shift+F3", () => ShowInsertFunctionAsync()));
+        menu.Items.Add(CreateContextMenuItem("Insert Function…", "Shift+F3", () => InsertFunctionAsync()));
         menu.Items.Add(CreateContextMenuItem("Insert Chart", string.Empty, () => InsertSheetChartAsync()));
         return menu;
     }
@@ -223,7 +223,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             while (HasNumbers(cell.Row, columns - 1)) columns--;
             range = $"{WorkbookDocument.ColumnName(columns)}{cell.Row}:{WorkbookDocument.ColumnName(cell.Column - 1)}{cell.Row}";
         }
-        BeginCellEdit(range is null ? $"={function}()" : $"={function}({range})", overwrite: false);
+        BeginCellEdit(range is null ? $"={function}()" : $"={function}({range})");
         if (range is null) { SheetCellEditor.CaretIndex = function.Length + 2; Status("Type the cells to add up, e.g. A1:A10, then press Enter."); }
     }
 

@@ -63,7 +63,7 @@ public partial class MainWindow
         void Visit()
         {
             IEnumerable<SpreadsheetFunction> pool = category.SelectedItem is string kind && kind != "All"
-                ? SpreadsheetFunctions.FunctionsOf(kind)
+                ? SpreadsheetFunctions.InCategory(kind)
                 : SpreadsheetFunctions.All;
             var filtered = SpreadsheetFunctions.Search(search.Text ?? string.Empty)
                 .Where(pool.Contains)

@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using System.Text.RegularExpressions;
-using TriEdit.Avalonia.Services;
 using TriEdit.Avalonia.Controls;
 using TriEdit.Avalonia.Spreadsheets;
 using TriEdit.Avalonia.ViewModels;
@@ -23,9 +22,7 @@ using ClosedXML.Excel;
 using Avalonia.Media.Imaging;
 using Color = Avalonia.Media.Color;
 using Pen = Avalonia.Media.Pen;
-using TriEdit.Avalonia.MathLayout;
 using ZXing;
-using TriEdit.Core.MathTypesetting;
 
 namespace TriEdit.Avalonia.Views;
 

@@ -17,7 +17,7 @@ public partial class MainWindow
 {
     private void ShowTextColorPicker(global::Avalonia.Controls.Control anchor, object? editor, MainWindowViewModel viewModel)
     {
-        if (editor is null) { viewModel.SetRibbonStatus("Click inside an editable area first.", error: false); return; }
+        if (editor is null) { viewModel.SetRibbonStatus("Click inside an editable area first."); return; }
         var flyout = new Flyout();
         var panel = new StackPanel { Width = 222, Spacing = 7, Margin = new Thickness(8) };
         panel.Children.Add(CreateColorMenuRow("Automatic", Color.Parse("#111111"), () => { ApplyTextColor(editor, null, viewModel); flyout.Hide(); }));
@@ -50,14 +50,14 @@ public partial class MainWindow
             flyout.Hide(); var html = await PromptWindow.AskAsync(this, "More Colors", "Colour as #RRGGBB", "#2F5496");
             var normalized = TriEdit.Core.Documents.DocumentUnits.NormalizeColor(html);
             if (normalized is not null) ApplyTextColor(editor, normalized, viewModel);
-            else if (html is not null) viewModel.SetRibbonStatus("That is not a colour like #2F5496.", error: false);
+            else if (html is not null) viewModel.SetRibbonStatus("That is not a colour like #2F5496.");
         }));
         flyout.Content = new global::Avalonia.Controls.Border { Background = new SolidColorBrush(Color.Parse("#F4F4F4")), BorderBrush = new SolidColorBrush(Color.Parse("#C8C8C8"), 1), BorderThickness = new Thickness(1), Child = panel };
         if (anchor is not null) flyout.ShowAt(anchor);
     }
     private void ShowTextHighlightPicker(global::Avalonia.Controls.Control anchor, object? editor, MainWindowViewModel viewModel)
     {
-        if (editor is null) { viewModel.SetRibbonStatus("Click inside an editable area first.", error: false); return; }
+        if (editor is null) { viewModel.SetRibbonStatus("Click inside an editable area first."); return; }
         var flyout = new Flyout();
         var panel = new StackPanel { Width = 208, Spacing = 8, Margin = new Thickness(8) };
         panel.Children.Add(CreateColorMenuRow("No Highlight", Colors.White, () => { ApplyHighlight(editor, null, viewModel); flyout.Hide(); }));
@@ -211,5 +211,5 @@ public partial class MainWindow
     }
 
     internal Flyout? LastMenuFlyout { get; private set; }
-    private List<(int Index, FootnoteObject Footnote)> CurrentFootnotes() => _richText.Objects().Where(item => item.Object is FootnoteObject).Select(item => (item.Index, (FootnoteObject)item.Object)).ToList();
+    private List<(int Offset, FootnoteObject Footnote)> CurrentFootnotes() => _richText.Objects().Where(item => item.Object is FootnoteObject).Select(item => (item.Offset, (FootnoteObject)item.Object)).ToList();
 }

@@ -13,33 +13,12 @@ using Avalonia.Threading;
 using ClosedXML.Excel;
 using System.Collections.ObjectModel;
 using System.Text.Json;
-using TriEdit.Avalonia.Calendars;
-using TriEdit.Avalonia.Charting;
-using TriEdit.Avalonia.Diagrams;
 using TriEdit.Avalonia.Documents;
-using TriEdit.Avalonia.Labs;
-using TriEdit.Avalonia.Maps;
-using TriEdit.Avalonia.Mathematics;
-using TriEdit.Avalonia.Messaging;
-using TriEdit.Avalonia.Modeling;
-using TriEdit.Avalonia.Payments;
 using TriEdit.Avalonia.Presentations;
-using TriEdit.Avalonia.Publishing;
-using TriEdit.Avalonia.Security;
 using TriEdit.Avalonia.Spreadsheets;
 using TriEdit.Avalonia.ViewModels;
-using TriEdit.Core.Calendars;
-using TriEdit.Core.Charting;
-using TriEdit.Core.Diagrams;
 using TriEdit.Core.Documents;
-using TriEdit.Core.Imaging;
-using TriEdit.Core.Mathematics;
-using TriEdit.Core.Messaging;
-using TriEdit.Core.Modeling;
-using TriEdit.Core.Payments;
 using TriEdit.Core.Presentations;
-using TriEdit.Core.Publishing;
-using TriEdit.Core.Security;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -47,7 +26,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 {
     private sealed record SheetUndoStep(string Label, Action Undo, Action Redo);
     private sealed record SheetClipboard(string SheetName, CellBlock Block, string? Text, bool Cut);
-    private sealed partial record CellState(int Row, int Column, string Formula, XLCellValue Value, StyleState Style);
     private sealed class ObjectHost : IDocumentObjectHost
     {
         private readonly MainWindow _window;

@@ -104,7 +104,7 @@ public partial class MainWindow
                 ShowClearMenu(anchor);
                 return true;
             case "AutoSum": AutoSum("SUM"); return true;
-            case "Insert Function": await ShowInsertFunctionAsync(); return true;
+            case "Insert Function": await InsertFunctionAsync(); return true;
             case "Calculate Now": RunStructureChange("Calculate", () => Book.Workbook.RecalculateAllFormulas(), "Formulas recalculated."); return true;
             case "Find": ShowFindReplace(false); return true;
             case "Replace": ShowFindReplace(true); return true;
@@ -234,7 +234,7 @@ public partial class MainWindow
         }, filled > 1 ? "Cells merged. Only the upper-left value is kept." : "Cells merged and centred.");
     }
     /// <summary>Shows a titled flyout menu of sheet commands, 250 pixels wide.</summary>
-    private void ShowSheetMenu(Control anchor, string title, IEnumerable<(string Icon, string Label, Action Run)> items)
+    private void ShowSheetMenu(Control anchor, string title, params IEnumerable<(string Icon, string Label, Action Run)> items)
     {
         var flyout = new Flyout();
         var content = CreateMenuPanel(250);

@@ -97,7 +97,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             return;
         }
         if (!RequireDocumentEditor(editor, viewModel)) return;
-        ChangeParagraphs(format => format with { Direction = rightToLeft ? Direction.RightToLeft : Direction.LeftToRight },
+        ChangeParagraphs(format => format with { RightToLeft = rightToLeft },
             rightToLeft ? "Right-to-left text direction." : "Left-to-right text direction.", viewModel);
     }
     private void ToggleFormattingMarks(MainWindowViewModel viewModel)

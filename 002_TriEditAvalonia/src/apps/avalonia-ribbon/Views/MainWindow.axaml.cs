@@ -129,24 +129,4 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
     #endregion
 
-    #region Private Event Handlers
-
-    private void RibbonButton_Click(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button { Tag: RibbonButton button } || !button.IsEnabled)
-            return;
-
-        button.Command?.Execute(null);
-    }
-
-    private void RibbonMenuButton_Click(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button { Tag: RibbonButton button } || !button.IsEnabled)
-            return;
-
-        e.Handled = true;
-        OpenChildMenu(button);
-    }
-
-    #endregion
 }

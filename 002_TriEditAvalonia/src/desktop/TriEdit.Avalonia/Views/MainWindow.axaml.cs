@@ -84,10 +84,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         // Whether any of the format's ranges overlaps the selected block - used to narrow the count and the removal.
         bool IsInBlock(ClosedXML.Excel.IXLConditionalFormat format) =>
-            format.Ranges.Any(range => ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.FirstAddress.RowNumber <= block.Row + block.Height - 1
-                                        && ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.LastAddress.RowNumber >= block.Row
-                                        && ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.FirstAddress.ColumnNumber <= block.Column + block.Width - 1
-                                        && ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.LastAddress.ColumnNumber >= block.Column);
+            format.Ranges.Any(range => ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.FirstAddress.RowNumber <= block.LastRow
+                                        && ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.LastAddress.RowNumber >= block.FirstRow
+                                        && ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.FirstAddress.ColumnNumber <= block.LastColumn
+                                        && ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.LastAddress.ColumnNumber >= block.FirstColumn);
 
         var count = captured.ConditionalFormats.Count(format => !selectionOnly || IsInBlock(format));
         if (count == 0)

@@ -94,7 +94,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         list.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Buttons"));
         list.Margin = new Thickness(1, 0, 1, 0);
         list.VerticalAlignment = VerticalAlignment.Top;
-        list.ItemTemplate = new FuncDataTemplate<RibbonButtonViewModel>((item, scope) => BuildRibbonMenuButton());
+        list.ItemTemplate = new FuncDataTemplate<RibbonButtonViewModel>((item, scope) => BuildRibbonSmallButtonTemplate());
         return list;
     }
 }

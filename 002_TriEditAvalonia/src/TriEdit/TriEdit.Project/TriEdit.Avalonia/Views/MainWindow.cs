@@ -253,7 +253,7 @@ public partial class MainWindow
         double textHeight = Math.Max(_slideEditor.TextArea.TextView.DocumentHeight, _slideEditor.FontSize * 1.2);
         double top = element.Anchor switch
         {
-            SlideTextAnchor.Center => bounds.Y + inset / 2 + Math.Max(0, (maxHeight - textHeight) / 2),
+            SlideTextAnchor.Middle => bounds.Y + inset / 2 + Math.Max(0, (maxHeight - textHeight) / 2),
             SlideTextAnchor.Bottom => bounds.Y + inset / 2 + Math.Max(0, maxHeight - textHeight),
             _ => bounds.Y + inset / 2
         };
@@ -404,9 +404,9 @@ public partial class MainWindow
                 {
                     foreach (RichParagraph paragraph in text.Paragraphs)
                     {
-                        foreach (TextRun run in paragraph.Inlines.OfType<TextRun>())
+                        for (int i = 0; i < paragraph.Inlines.Count; i++)
                         {
-                            run.Format = change(run.Format);
+                            if (paragraph.Inlines[i] is TextRun run) paragraph.Inlines[i] = run with { Format = change(run.Format) };
                         }
                     }
                 }, $"{label} applied.");
