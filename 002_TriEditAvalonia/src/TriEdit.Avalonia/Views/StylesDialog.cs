@@ -70,7 +70,7 @@ internal sealed class StylesDialog : FormatDialog
         _description = new TextBlock { Opacity = 0.75, FontSize = 12 };
         _forNewDocuments = new CheckBox { Content = "Use these styles for new documents" };
 
-        var reset = new Button { Content = "Reset Style", Margin = new Avalonia.Thickness(0, 4, 0, 0) };
+        var reset = new Button { Content = "Reset Style", Margin = new global::Avalonia.Thickness(0, 4, 0, 0) };
         reset.Click += (_, _) =>
         {
             _overrides.Remove(_current);
@@ -101,9 +101,9 @@ internal sealed class StylesDialog : FormatDialog
                 {
                     Background = Brushes.White,
                     BorderBrush = new SolidColorBrush(Color.Parse("#B9C3C7")),
-                    BorderThickness = new Avalonia.Thickness(1),
-                    CornerRadius = new Avalonia.CornerRadius(6),
-                    Padding = new Avalonia.Thickness(12, 8),
+                    BorderThickness = new global::Avalonia.Thickness(1),
+                    CornerRadius = new global::Avalonia.CornerRadius(6),
+                    Padding = new global::Avalonia.Thickness(12, 8),
                     Height = 76,
                     ClipToBounds = true,
                     Child = _preview,
@@ -121,7 +121,7 @@ internal sealed class StylesDialog : FormatDialog
 
         var body = new StackPanel
         {
-            Margin = new Avalonia.Thickness(18),
+            Margin = new global::Avalonia.Thickness(18),
             Spacing = 8,
             Children =
             {

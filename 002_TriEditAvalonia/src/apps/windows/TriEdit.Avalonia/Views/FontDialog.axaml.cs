@@ -22,7 +22,7 @@ internal sealed class FontDialog : FormatDialog
         ("Double", UnderlineStyle.Double),
         ("Thick", UnderlineStyle.Thick),
         ("Dotted", UnderlineStyle.Dotted),
-        ("Dashed", UnderlineStyle.Dash),
+        ("Dashed", UnderlineStyle.Dashed),
     };
 
     private static readonly (string Label, string? Hex)[] Colors =
