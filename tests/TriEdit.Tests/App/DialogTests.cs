@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using ClosedXML.Excel;
 using TriEdit.Avalonia.Views;
 using TriEdit.Core.Documents;
 using TriEdit.Core.Services;
@@ -107,10 +108,20 @@ public partial class DialogTests
         }
     }
 
-    [Fact]
-    public void Temperatures_convert_through_their_offsets()
+    [AvaloniaFact]
+    public async Task Custom_sort_returns_the_chosen_levels()
     {
-        Assert.Equal(212, UnitConverter.Convert("Temperature", "°C", "°F", 100), 9);
-        Assert.Equal(233.15, UnitConverter.Convert("Temperature", "°F", "K", -40), 9);
+        var owner = Owner();
+        var dialog = new CustomSortDialog(new SortHeaders(1, "A1:C1", [("A", "Name"), ("B", "Price"), ("C", "Stock")]));
+        var shown = dialog.ShowDialog<bool?>(owner);
+        var levels = dialog.GetLogicalDescendants().OfType<ComboBox>().ToList();
+        levels[0].SelectedIndex = 1;
+        levels[1].SelectedIndex = 1;
+        Click(dialog, "Add Level");
+        dialog.GetLogicalDescendants().OfType<ComboBox>().ElementAt(2).SelectedIndex = 0;
+        Click(dialog, "OK");
+
+        Assert.True(await shown);
+        Assert.Equal([("B", XLSortOrder.Descending), ("A", XLSortOrder.Ascending)], dialog.Keys);
     }
 }
