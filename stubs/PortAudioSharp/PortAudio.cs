@@ -117,12 +117,14 @@ public sealed class Stream : IDisposable
     volatile bool _running;
 }
 
-/// <summary>The samples of the WAV file named by TRIEDIT_MICROPHONE_WAV, mixed to mono.</summary>
+/// <summary>The samples of the WAV file named by TRIEDIT_MICROPHONE_WAV, mixed to mono, read once.</summary>
 static class Wave
 {
     public static string? Path => Environment.GetEnvironmentVariable ("TRIEDIT_MICROPHONE_WAV") is { Length: > 0 } path ? path : null;
 
-    public static (float[] Samples, int Rate) Samples => Path is { } path ? Read (path) : ([], 16000);
+    public static (float[] Samples, int Rate) Samples => _samples ??= Path is { } path ? Read (path) : ([], 16000);
+
+    static (float[], int)? _samples;
 
     static (float[], int) Read (string path)
     {
