@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Models;
 
@@ -5,7 +6,7 @@ namespace TriEdit.Tests.App;
 
 public class MainWindowViewModelTests
 {
-    [Fact]
+    [AvaloniaFact]
     public async Task New_commands_switch_the_active_kind()
     {
         var viewModel = new MainWindowViewModel();
@@ -24,7 +25,7 @@ public class MainWindowViewModelTests
         Assert.False(viewModel.IsDashboardVisible);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task New_keeps_a_changed_document_when_discarding_is_refused()
     {
         var viewModel = new MainWindowViewModel { ConfirmDiscardChanges = () => Task.FromResult(false) };
@@ -37,7 +38,7 @@ public class MainWindowViewModelTests
         Assert.True(viewModel.IsDirty);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Page_number_moves_between_footer_and_header_and_comes_out()
     {
         var viewModel = new MainWindowViewModel();
