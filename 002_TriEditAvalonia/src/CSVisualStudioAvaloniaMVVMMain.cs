@@ -307,6 +307,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     {
         FitSlide();
         await Dispatcher.UIThread.InvokeAsync(FitSlide, DispatcherPriority.Loaded);
-        _slideEditorController.FocusSurface();
+        SlideEditorSurface.Focus();
     }
 }

@@ -59,7 +59,7 @@ public partial class MainWindow
 
     private Button CreateMarginsRow(string label, PageMargins margins, Size page, bool centimetres, bool isChecked, Action action)
     {
-        string Format(double value) => PageSetupWindow.FormatLength(value, centimetres);
+        string Format(double value) => PageSetupWindow.FormatMargin(value, centimetres);
 
         var landscape = page.Width > page.Height;
         var preview = new MarginPreview

@@ -137,13 +137,13 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     {
         ShowSheetMenu(anchor, "Highlight Cells Rules", new[]
         {
-            (">", "Greater Than…", (Action)(() => _ = AskHighlightRuleAsync("Greater Than"))),
-            ("<", "Less Than…", (Action)(() => _ = AskHighlightRuleAsync("Less Than"))),
-            ("↔", "Between…", (Action)(() => _ = AskHighlightRuleAsync("Between"))),
-            ("=", "Equal To…", (Action)(() => _ = AskHighlightRuleAsync("Equal To"))),
-            ("ab", "Text that Contains…", (Action)(() => _ = AskHighlightRuleAsync("Text that Contains"))),
-            ("▦", "A Date Occurring…", (Action)(() => _ = AskHighlightRuleAsync("A Date Occurring"))),
-            ("Copy", "Duplicate Values…", (Action)(() => _ = AskHighlightRuleAsync("Duplicate Values"))),
+            (">", "Greater Than…", (Action)(() => _ = PromptHighlightRuleAsync("Greater Than"))),
+            ("<", "Less Than…", (Action)(() => _ = PromptHighlightRuleAsync("Less Than"))),
+            ("↔", "Between…", (Action)(() => _ = PromptHighlightRuleAsync("Between"))),
+            ("=", "Equal To…", (Action)(() => _ = PromptHighlightRuleAsync("Equal To"))),
+            ("ab", "Text that Contains…", (Action)(() => _ = PromptHighlightRuleAsync("Text that Contains"))),
+            ("▦", "A Date Occurring…", (Action)(() => _ = PromptHighlightRuleAsync("A Date Occurring"))),
+            ("Copy", "Duplicate Values…", (Action)(() => _ = PromptHighlightRuleAsync("Duplicate Values"))),
         });
     }
 
@@ -152,12 +152,12 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     {
         ShowSheetMenu(anchor, "Top/Bottom Rules", new[]
         {
-            ("↑", "Top 10 Items…", (Action)(() => _ = AskHighlightRuleAsync("Top Items"))),
-            ("%", "Top 10%…", (Action)(() => _ = AskHighlightRuleAsync("Top Percent"))),
-            ("↓", "Bottom 10 Items…", (Action)(() => _ = AskHighlightRuleAsync("Bottom Items"))),
-            ("%", "Bottom 10%…", (Action)(() => _ = AskHighlightRuleAsync("Bottom Percent"))),
-            ("x̄", "Above Average…", (Action)(() => _ = AskHighlightRuleAsync("Above Average"))),
-            ("x̄", "Below Average…", (Action)(() => _ = AskHighlightRuleAsync("Below Average"))),
+            ("↑", "Top 10 Items…", (Action)(() => _ = PromptHighlightRuleAsync("Top Items"))),
+            ("%", "Top 10%…", (Action)(() => _ = PromptHighlightRuleAsync("Top Percent"))),
+            ("↓", "Bottom 10 Items…", (Action)(() => _ = PromptHighlightRuleAsync("Bottom Items"))),
+            ("%", "Bottom 10%…", (Action)(() => _ = PromptHighlightRuleAsync("Bottom Percent"))),
+            ("x̄", "Above Average…", (Action)(() => _ = PromptHighlightRuleAsync("Above Average"))),
+            ("x̄", "Below Average…", (Action)(() => _ = PromptHighlightRuleAsync("Below Average"))),
         });
     }
 
@@ -217,48 +217,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         ShowMenuFlyout(anchor, panel, flyout);
     }
 
-    /// <summary>Asks for a value, a range and a format for one of the Highlight Cells Rules, then adds it.</summary>
-    private async Task AskHighlightRuleAsync(string kind)
-    {
-        if (_activeSheet is null) return;
-        var block = ClampToUsedOrSelf(SheetGrid.Selection);
-        var sheet = _activeSheet;
-        const string Some = "        ";
-        var values = new[] { Some, Some };
-        var look = HighlightLooks.FirstOrDefault(l => l.Name == (sheet.ConditionalFormats
-            .Select(format => format.Ranges.Count > 8 ? "" : Fill(sheet.Cell(format.Ranges.First().RangeAddress.FirstAddress.RowNumber, format.Ranges.First().RangeAddress.FirstAddress.ColumnNumber)))
-            .FirstOrDefault(name => name.Length > 0) ?? ""));
-        if (look.Name == null) look = HighlightLooks[0];
-        if (new[] { "Greater Than", "Less Than", "Between", "Equal To", "Text that Contains" }.Contains(kind) && Entered() is not { Length: > 0 })
-        {
-            Status("Type a value for the rule.", false);
-            return;
-        }
-        RunStructureChange("Conditional Formatting", () =>
-        {
-            AddRule(conditional =>
-            {
-                switch (kind)
-                {
-                    case "Greater Than": conditional.AddGreaterThan().Value = double.Parse(Entered(), CultureInfo.InvariantCulture); break;
-                    case "Less Than": conditional.AddLessThan().Value = double.Parse(Entered(), CultureInfo.InvariantCulture); break;
-                    case "Between": { var rule = conditional.AddBetween(); rule.MinValue = double.Parse(Entered(), CultureInfo.InvariantCulture); rule.MaxValue = double.Parse(EnteredSecond(), CultureInfo.InvariantCulture); } break;
-                    case "Equal To": conditional.AddEqualTo().Value = double.Parse(Entered(), CultureInfo.InvariantCulture); break;
-                    case "Text that Contains": conditional.AddContains().Value = Entered(); break;
-                    case "A Date Occurring": { var rule = conditional.AddDateOccurred(); rule.DateOccurred = XLTimePeriod.Today; } break;
-                    case "Duplicate Values": conditional.AddDuplicateValues(); break;
-                }
-                var style = conditional.Style;
-                style.Fill.PatternType = look.Solid ? XLFillPatternValues.Solid : XLFillPatternValues.None;
-                if (look.Solid) style.Fill.BackgroundColor = XLColor.FromHtml(look.Fill);
-                style.Font.FontColor = XLColor.FromHtml(look.Text);
-            });
-        }, "Conditional formatting added to " + block.Address + ".");
-        string? String(int part) => values[part] == Some ? null : values[part];
-        string? Entered() => String(0);
-        string? EnteredSecond() => String(1);
-    }
-
     internal void AddHighlightRule(string kind, string[] values, string lookName)
     {
         if (_activeSheet is null) return;
@@ -267,51 +225,12 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         var look = HighlightLooks.FirstOrDefault(look => look.Name == lookName);
         if (look.Name == null) look = HighlightLooks[0];
         string? Entered() => values.ElementAtOrDefault(0) is { Length: > 0 } text ? text : null;
-        string? EnteredSecond() => values.ElementAtOrDefault(1) is { Length: > 0 } text ? text : null;
         if (new[] { "Greater Than", "Less Than", "Between", "Equal To", "Text that Contains" }.Contains(kind) && Entered() is not { Length: > 0 })
         {
             Status("Type a value for the rule.", false);
             return;
         }
-        RunStructureChange("Conditional Formatting", () =>
-        {
-            AddRule(conditional =>
-            {
-                switch (kind)
-                {
-                    case "Greater Than":
-                        conditional.AddGreaterThan().Value = double.Parse(Entered()!, NumberStyles.Float, CultureInfo.CurrentCulture);
-                        break;
-                    case "Less Than":
-                        conditional.AddLessThan().Value = double.Parse(Entered()!, NumberStyles.Float, CultureInfo.CurrentCulture);
-                        break;
-                    case "Between":
-                    {
-                        var rule = conditional.AddBetween();
-                        rule.MinValue = double.Parse(Entered()!, NumberStyles.Float, CultureInfo.CurrentCulture);
-                        rule.MaxValue = double.Parse(EnteredSecond()!, NumberStyles.Float, CultureInfo.CurrentCulture);
-                        break;
-                    }
-                    case "Equal To":
-                        conditional.AddEqualTo().Value = double.Parse(Entered()!, NumberStyles.Float, CultureInfo.CurrentCulture);
-                        break;
-                    case "Text that Contains":
-                        conditional.AddContains().Value = Entered()!;
-                        break;
-                    case "A Date Occurring":
-                        conditional.AddDateOccurred().DateOccurred = XLTimePeriod.Today;
-                        break;
-                    case "Duplicate Values":
-                        conditional.AddDuplicateValues();
-                        break;
-                }
-                var style = conditional.Style;
-                style.Fill.PatternType = look.Solid ? XLFillPatternValues.Solid : XLFillPatternValues.None;
-                if (look.Solid)
-                    style.Fill.BackgroundColor = XLColor.FromHtml(look.Fill);
-                style.Font.FontColor = XLColor.FromHtml(look.Text);
-            });
-        }, "Conditional formatting added to " + block.Address + ".");
+        RunStructureChange("Conditional Formatting", () => AddConditionalFormat(sheet, block, kind, values, look), "Conditional formatting added to " + block.Address + ".");
     }
 
     private static double? Number(string text)

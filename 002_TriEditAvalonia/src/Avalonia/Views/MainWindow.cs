@@ -94,12 +94,12 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         var ok = new Button { Content = "OK", MinWidth = 80, IsDefault = true };
         var cancel = new Button { Content = "Cancel", MinWidth = 80 };
         panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 6, Children = { ok, cancel } });
-        sortUp.Click += (_, _) => { SortSheet(filter, columnIndex, XLSortOrder.Ascending); flyout.Hide(); };
-        sortDown.Click += (_, _) => { SortSheet(filter, columnIndex, XLSortOrder.Descending); flyout.Hide(); };
+        sortUp.Click += (_, _) => SortFilterColumn(flyout, filter, columnIndex, XLSortOrder.Ascending);
+        sortDown.Click += (_, _) => SortFilterColumn(flyout, filter, columnIndex, XLSortOrder.Descending);
         cancel.Click += (_, _) => flyout.Hide();
         ok.Click += (_, _) =>
         {
-            SaveSheetUndoBaseline();
+            BeginStructureChange("Filter");
             var shown = boxes.Where(item => item.Box.IsChecked == true).Select(item => item.Value).ToArray();
             var showBlanks = blanks?.IsChecked == true;
             filter.Clear();
@@ -116,7 +116,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 filter.Range!.AsRange().SetAutoFilter(true);
             }
 
-            FinishSheetChange("Filter", "Filtered.");
+            EndStructureChange("Filtered.");
             flyout.Hide();
         };
         flyout.Content = new Border
@@ -192,7 +192,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             return;
         }
 
-        if (_activeSheet.Tables.Any(table => RangesOverlap(ClosedXmlBridge.Assign(table.AsRange()), region)))
+        if (_activeSheet.Tables.Any(table => RangesOverlap(table.RangeAddress, region)))
         {
             Status("These cells are already a table.");
             return;
@@ -200,7 +200,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         RunStructureChange("Insert Table", () =>
         {
-            _activeSheet.Range(region.Address).CreateTable().Theme = ClosedXmlBridge.TableTheme(theme);
+            _activeSheet.Range(region.Address).CreateTable().Theme = XLTableTheme.FromName(theme);
         }, "Table created. Use the header arrows to sort and filter.");
     }
 
@@ -333,10 +333,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 ShowSortFilterMenu(anchor);
                 return true;
             case "Find & Select":
-                ShowFindSelectMenu(anchor);
+                ShowFindMenu(anchor, null, viewModel);
                 return true;
             case "Go To":
-                await GoToCellAsync();
+                await GoToReferenceAsync();
                 return true;
             case "Reapply":
                 ReapplyFilter();

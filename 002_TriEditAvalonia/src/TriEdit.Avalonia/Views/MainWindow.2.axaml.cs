@@ -397,9 +397,11 @@ namespace TriEdit.Avalonia.Views
             foreach (var textBox in new[] { DocumentHeaderTextBox, DocumentFooterTextBox, FormulaTextBox, SlideNotesTextBox })
             {
                 textBox.ContextMenu = CreateEditorContextMenu(textBox);
+                AttachProofingMenu(textBox);
             }
 
             DocumentBodyEditor.ContextMenu = CreateEditorContextMenu(DocumentBodyEditor);
+            AttachProofingMenu(DocumentBodyEditor);
         }
 
         private ContextMenu CreateEditorContextMenu(object editor)
@@ -421,7 +423,6 @@ namespace TriEdit.Avalonia.Views
                 menu.Items.Add(CreateContextMenuItem("Find…", "Ctrl+F", () => ShowFindReplace(false)));
             }
             menu.Items.Add(CreateContextMenuItem("Proofing", string.Empty, () => WithViewModel(viewModel => _ = OpenProofingAsync(editor, viewModel))));
-            AttachProofingContextMenu(menu, editor);
             return menu;
         }
 

@@ -56,7 +56,7 @@ public partial class MainWindow : Window,
 
         try
         {
-            await ExportVisiblePagesToPdfAsync(path).ConfigureAwait(true);
+            await ConfigureAndRenderDocumentPagesAsync(path).ConfigureAwait(true);
         }
         finally
         {

@@ -21,7 +21,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 {
     private void SetTransitionDuration(double seconds)
     {
-        if (slide is not null)
+        if (CurrentSlide is { } slide)
         {
             ChangeDeck("Transition", () => slide.Transition = slide.Transition with { DurationSeconds = seconds }, "Transition duration set.", false);
         }
@@ -115,14 +115,14 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private void ApplyFontSizeStep(int direction)
     {
         double current = EffectiveFontSize();
-        ChangeCharacters(format => format with { FontSize = NextFontSize(current, direction) }, true, "Font size updated.", viewModel);
+        ChangeCharacters(format => format with { FontSize = NextFontSize(current, direction) }, true, "Font size updated.", (MainWindowViewModel)DataContext!);
     }
 
     private void SetFontSize(double size)
     {
-        if (slide is null)
+        if (CurrentSlide is null)
         {
-            ChangeCharacters(format => format with { FontSize = size }, true, "Font size set.", viewModel);
+            ChangeCharacters(format => format with { FontSize = size }, true, "Font size set.", (MainWindowViewModel)DataContext!);
         }
     }
 
@@ -178,7 +178,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 ParagraphAlignment.Right when !rightToLeft && format.RightToLeft => ParagraphAlignment.Left,
                 _ => format.Alignment,
             },
-        }, rightToLeft ? "Right-to-left direction." : "Left-to-right direction.", viewModel);
+        }, rightToLeft ? "Right-to-left direction." : "Left-to-right direction.", (MainWindowViewModel)DataContext!);
     }
 
     private void ShowBordersMenu(Control anchor, object editor, MainWindowViewModel viewModel)

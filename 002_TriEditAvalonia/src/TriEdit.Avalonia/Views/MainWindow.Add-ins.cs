@@ -212,9 +212,9 @@ public partial class MainWindow
         {
             panel.Children.Add(CreateMenuTitle(title));
             var grid = new WrapPanel();
-            foreach (var unit in SplitSymbols(characters))
+            foreach (var unit in characters.Split(' ', StringSplitOptions.RemoveEmptyEntries))
             {
-                var glyph = GlyphCharacter(unit);
+                var glyph = unit;
                 var button = new Button
                 {
                     Width = 33,
@@ -227,7 +227,7 @@ public partial class MainWindow
                     VerticalContentAlignment = VerticalAlignment.Center,
                     Content = new TextBlock { Text = glyph, FontSize = size }
                 };
-                ToolTip.SetTip(button, SymbolTip(glyph));
+                ToolTip.SetTip(button, $"U+{char.ConvertToUtf32(glyph, 0):X4}");
                 button.Click += (_, _) => InsertToolText(glyph, editor, viewModel, "Inserted."); // stays open
                 grid.Children.Add(button);
             }

@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
+using TriEdit.Avalonia.Documents;
 using TriEdit.Core.FileFormats;
 using TriEdit.Core.Presentations;
 using TriEdit.Core.Spreadsheets;
@@ -360,7 +361,7 @@ namespace TriEdit.Avalonia.Views
                         pastedRich = true;
                     }
                 }
-                catch (Exception ex) when (!IsFatal(ex))
+                catch (Exception ex) when (ex is not OutOfMemoryException)
                 {
                 }
             }
@@ -536,14 +537,14 @@ namespace TriEdit.Avalonia.Views
                 menu.Items.Add(Item("Duplicate", async (_, _) => DuplicateSlide(index ?? _slideIndex), index != null));
                 menu.Items.Add(CreateLayoutMenu("Change Layout", slide?.Layout ?? "", async layout => ChangeSlideLayout(layout, index ?? _slideIndex)));
                 menu.Items.Add(DangerItem("Reset Slide", async (_, _) => ResetSlide(index ?? _slideIndex), slide != null));
-                menu.Items.Add(Item("Hide Slide", async (_, _) => ToggleSlideHidden(index ?? _slideIndex), slide != null));
+                menu.Items.Add(Item("Hide Slide", async (_, _) => ToggleHidden(index ?? _slideIndex), slide != null));
                 menu.Items.Add(DangerItem("Delete Slide", async (_, _) => DeleteSlide(index ?? _slideIndex), index != null));
                 menu.Items.Add(new Separator());
                 menu.Items.Add(Item("Section", async (_, _) =>
                 {
                     var sectionIndex = index ?? _slideIndex;
                     if (Deck == null || sectionIndex < 0 || sectionIndex >= Deck.Slides.Count) return;
-                    var title = await PromptAsync("Section title", "", Deck.Slides[sectionIndex].Section);
+                    var title = await PromptWindow.AskAsync(this, "Section title", "", Deck.Slides[sectionIndex].Section);
                     if (title == null) return;
                     ChangeDeck("Section", () => Deck.Slides[sectionIndex].Section = title,
                         string.IsNullOrWhiteSpace(title) ? "Section removed." : "Section added.");
@@ -560,7 +561,7 @@ namespace TriEdit.Avalonia.Views
                     }, hideExample ? "Layout examples shown." : "Layout examples hidden.");
                 }, slide != null, !presentView && slide?.HideExample == true));
                 menu.Items.Add(new Separator());
-                menu.Items.Add(Item("Duplicate Selected Objects", async (_, _) => DuplicateSelectedElements(), _selectedElementIndex is {} _i && deck != null && _i >= 0 && _i < deck!.Slides.Count && _selectedIndex >= 0 && _selectedIndex < deck.Slides[_i].Elements.Count));
+                menu.Items.Add(Item("Duplicate Selected Objects", async (_, _) => DuplicateSlideElement(), SlideEditorSurface.Selected != null));
             }
             Build();
             menu.Opening += (_, e) => Build();

@@ -428,7 +428,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             Dispatcher.UIThread.Post(() =>
             {
                 SheetScroll.Focus();
-                UpdateSheetFormulaBar();
+                SheetSelectionChanged();
             }, DispatcherPriority.Background);
         }
     }

@@ -190,7 +190,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         panel.Children.Add(CreateMenuTitle("Borders"));
         void AddSide(string title, string description, string side, bool active)
         {
-            panel.Children.Add(CreateCheckableMenuButton(title, description, active,
+            panel.Children.Add(CreateCheckMenuButton(title, description, active,
                 () => { flyout.Hide(); ToggleBorderSide(editor, side, viewModel); }));
         }
         void AddBorder(string title, string description, ParagraphBorders? borders)
@@ -217,7 +217,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             widths.Children.Add(CreateChipButton($"{width:0.##} pt", () => ChangeBorderLook(editor, null, width, viewModel)));
         panel.Children.Add(widths);
         panel.Children.Add(CreateMenuSeparator());
-        panel.Children.Add(CreateMenuButton("Page Borders", "Page Borders…", () => { flyout.Hide(); ShowPageBordersDialogAsync(editor, viewModel); }));
+        panel.Children.Add(CreateMenuButton("Page Borders", "Page Borders…", () => { flyout.Hide(); ShowBorderOptionsMenu(anchor, viewModel); }));
         ShowMenuFlyout(anchor, panel, flyout);
     }
     private void ChangeBorderLook(object editor, string? color, double? width, MainWindowViewModel viewModel)
