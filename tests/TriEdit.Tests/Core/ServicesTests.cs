@@ -16,4 +16,14 @@ public class ServicesTests
     {
         Assert.Equal([("cat", 3), ("hat", 1), ("sat", 1)], WordFrequency.Top("The cat sat on the hat. Cat! And a CAT", 5));
     }
+
+    [Fact]
+    public void BundledDictionary_KnowsTheWordListAndLooksUpMeanings()
+    {
+        var service = EnglishProofingService.LoadBundled();
+
+        Assert.True(service.IsKnownWord("zucchini"));
+        Assert.Single(service.Check("a zucchinii", TriEdit.Core.Models.ProofingKind.Spelling));
+        Assert.StartsWith("n. a piece of ground", service.Lookup("gardens")?.Definition);
+    }
 }
