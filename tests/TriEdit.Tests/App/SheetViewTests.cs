@@ -66,6 +66,19 @@ public class SheetViewTests
     }
 
     [AvaloniaFact]
+    public void A_click_inside_a_merged_block_selects_the_block_from_its_top_left_cell()
+    {
+        var (window, view, _) = Show(sheet => sheet.Range("B2:C3").Merge());
+
+        var c3 = view.CellRect(3, 3).Center;
+        window.MouseDown(c3, MouseButton.Left);
+        window.MouseUp(c3, MouseButton.Left);
+
+        Assert.Equal(new CellRef(2, 2), view.Active);
+        Assert.Equal(new CellBlock(2, 2, 3, 3), view.Selection);
+    }
+
+    [AvaloniaFact]
     public void Enter_steps_through_the_selection_and_wraps_to_the_next_column()
     {
         var (_, view, _) = Show(_ => { });
