@@ -66,6 +66,30 @@ public class SheetViewTests
     }
 
     [AvaloniaFact]
+    public void Dragging_over_cells_and_pressing_headings_select_blocks_columns_and_rows()
+    {
+        var (window, view, _) = Show(_ => { });
+
+        window.MouseDown(view.CellRect(1, 1).Center, MouseButton.Left);
+        window.MouseMove(view.CellRect(2, 3).Center, RawInputModifiers.LeftMouseButton);
+        window.MouseUp(view.CellRect(2, 3).Center, MouseButton.Left);
+        Assert.Equal(new CellBlock(1, 1, 2, 3), view.Selection);
+
+        var column = new Point(view.CellRect(1, 2).Center.X, 10);
+        window.MouseDown(column, MouseButton.Left);
+        window.MouseUp(column, MouseButton.Left);
+        Assert.Equal(new CellBlock(1, 2, XLHelper.MaxRowNumber, 2), view.Selection);
+
+        var (row2, row4) = (new Point(10, view.CellRect(2, 1).Center.Y), new Point(10, view.CellRect(4, 1).Center.Y));
+        window.MouseDown(row2, MouseButton.Left);
+        window.MouseUp(row2, MouseButton.Left);
+        window.MouseDown(row4, MouseButton.Left, RawInputModifiers.Shift);
+        window.MouseUp(row4, MouseButton.Left, RawInputModifiers.Shift);
+        Assert.Equal(new CellBlock(2, 1, 4, XLHelper.MaxColumnNumber), view.Selection);
+        Assert.Equal(new CellRef(2, 1), view.Active);
+    }
+
+    [AvaloniaFact]
     public void A_click_inside_a_merged_block_selects_the_block_from_its_top_left_cell()
     {
         var (window, view, _) = Show(sheet => sheet.Range("B2:C3").Merge());
