@@ -45,6 +45,20 @@ public class SheetViewTests
     }
 
     [AvaloniaFact]
+    public void Conditional_formats_colour_the_cells_whose_rule_holds()
+    {
+        var (window, view, _) = Show(sheet =>
+        {
+            sheet.Cell("A1").InsertData(new[] { 1, 5 });
+            sheet.Range("A1:A2").AddConditionalFormat().WhenGreaterThan(2).Fill.SetBackgroundColor(XLColor.Yellow);
+        });
+        var frame = window.CaptureRenderedFrame()!;
+
+        Assert.Equal(Colors.White, Pixel(frame, view.CellRect(1, 1).X + 3, view.CellRect(1, 1).Y + 3));
+        Assert.Equal(Colors.Yellow, Pixel(frame, view.CellRect(2, 1).X + 3, view.CellRect(2, 1).Y + 3));
+    }
+
+    [AvaloniaFact]
     public void Click_selects_shift_arrows_extend_and_typing_asks_for_an_edit()
     {
         var (window, view, _) = Show(_ => { });
