@@ -45,6 +45,20 @@ public class SheetViewTests
     }
 
     [AvaloniaFact]
+    public void Conditional_formats_colour_the_cells_whose_rule_holds()
+    {
+        var (window, view, _) = Show(sheet =>
+        {
+            sheet.Cell("A1").InsertData(new[] { 1, 5 });
+            sheet.Range("A1:A2").AddConditionalFormat().WhenGreaterThan(2).Fill.SetBackgroundColor(XLColor.Yellow);
+        });
+        var frame = window.CaptureRenderedFrame()!;
+
+        Assert.Equal(Colors.White, Pixel(frame, view.CellRect(1, 1).X + 3, view.CellRect(1, 1).Y + 3));
+        Assert.Equal(Colors.Yellow, Pixel(frame, view.CellRect(2, 1).X + 3, view.CellRect(2, 1).Y + 3));
+    }
+
+    [AvaloniaFact]
     public void Click_selects_shift_arrows_extend_and_typing_asks_for_an_edit()
     {
         var (window, view, _) = Show(_ => { });
@@ -63,6 +77,43 @@ public class SheetViewTests
 
         window.KeyTextInput("7");
         Assert.Equal("7", typed);
+    }
+
+    [AvaloniaFact]
+    public void Dragging_over_cells_and_pressing_headings_select_blocks_columns_and_rows()
+    {
+        var (window, view, _) = Show(_ => { });
+
+        window.MouseDown(view.CellRect(1, 1).Center, MouseButton.Left);
+        window.MouseMove(view.CellRect(2, 3).Center, RawInputModifiers.LeftMouseButton);
+        window.MouseUp(view.CellRect(2, 3).Center, MouseButton.Left);
+        Assert.Equal(new CellBlock(1, 1, 2, 3), view.Selection);
+
+        var column = new Point(view.CellRect(1, 2).Center.X, 10);
+        window.MouseDown(column, MouseButton.Left);
+        window.MouseUp(column, MouseButton.Left);
+        Assert.Equal(new CellBlock(1, 2, XLHelper.MaxRowNumber, 2), view.Selection);
+
+        var (row2, row4) = (new Point(10, view.CellRect(2, 1).Center.Y), new Point(10, view.CellRect(4, 1).Center.Y));
+        window.MouseDown(row2, MouseButton.Left);
+        window.MouseUp(row2, MouseButton.Left);
+        window.MouseDown(row4, MouseButton.Left, RawInputModifiers.Shift);
+        window.MouseUp(row4, MouseButton.Left, RawInputModifiers.Shift);
+        Assert.Equal(new CellBlock(2, 1, 4, XLHelper.MaxColumnNumber), view.Selection);
+        Assert.Equal(new CellRef(2, 1), view.Active);
+    }
+
+    [AvaloniaFact]
+    public void A_click_inside_a_merged_block_selects_the_block_from_its_top_left_cell()
+    {
+        var (window, view, _) = Show(sheet => sheet.Range("B2:C3").Merge());
+
+        var c3 = view.CellRect(3, 3).Center;
+        window.MouseDown(c3, MouseButton.Left);
+        window.MouseUp(c3, MouseButton.Left);
+
+        Assert.Equal(new CellRef(2, 2), view.Active);
+        Assert.Equal(new CellBlock(2, 2, 3, 3), view.Selection);
     }
 
     [AvaloniaFact]
