@@ -95,6 +95,9 @@ public sealed class Slide
     /// <summary>Gets or sets a value indicating whether the layout's example placeholder text is hidden.</summary>
     public bool HideExample { get; set; }
 
+    /// <summary>Gets or sets the title of the section this slide starts, or an empty string.</summary>
+    public string Section { get; set; } = string.Empty;
+
     /// <summary>The trimmed text of the first title or centered-title element, or an empty string.</summary>
     public string Title =>
         Elements.OfType<SlideTextElement>().FirstOrDefault(element =>
@@ -129,6 +132,7 @@ public sealed class Slide
             Notes = Notes,
             Hidden = Hidden,
             HideExample = HideExample,
+            Section = Section,
         };
         copy.Elements.AddRange(Elements.Select(element => element.Clone()));
         return copy;
