@@ -326,16 +326,7 @@ internal sealed class DocxWriteContext(WordprocessingDocument package, RichDocum
 
     private XElement Shape(ShapeModel shape) => Drawing(shape.Width, shape.Height, shape.Text, Wps.NamespaceName, new XElement(Wps + "wsp",
         new XElement(Wps + "cNvSpPr", shape.Kind == ShapeKind.Text ? new XAttribute("txBox", 1) : null),
-        new XElement(Wps + "spPr", Frame(shape.Width, shape.Height, shape.Kind switch
-            {
-                ShapeKind.RoundedRectangle => "roundRect",
-                ShapeKind.Ellipse => "ellipse",
-                ShapeKind.Triangle => "triangle",
-                ShapeKind.Arrow => "rightArrow",
-                ShapeKind.Line => "line",
-                ShapeKind.Star => "star5",
-                _ => "rect"
-            }),
+        new XElement(Wps + "spPr", Frame(shape.Width, shape.Height, Presentations.PptxWriter.ShapePreset(shape.Kind)),
             Fill(shape.Fill), new XElement(A + "ln", new XAttribute("w", Emu(shape.StrokeThickness)), Fill(shape.Stroke))),
         shape.Text.Length == 0 ? null : new XElement(Wps + "txbx", E("txbxContent",
             shape.Text.Split('\n').Select(line => E("p", E("pPr", Prop("jc", "center")), TextRun(line, shape.TextFormat))))),
