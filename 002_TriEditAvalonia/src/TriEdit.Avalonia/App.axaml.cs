@@ -1,5 +1,8 @@
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using TriEdit.Avalonia.ViewModels;
+using TriEdit.Avalonia.Views;
 
 namespace TriEdit.Avalonia;
 
@@ -8,5 +11,10 @@ public partial class App : Application
 {
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
-    public override void OnFrameworkInitializationCompleted() => base.OnFrameworkInitializationCompleted();
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.MainWindow = new MainWindow { DataContext = new MainWindowViewModel() };
+        base.OnFrameworkInitializationCompleted();
+    }
 }

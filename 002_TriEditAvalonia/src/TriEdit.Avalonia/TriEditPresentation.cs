@@ -217,7 +217,7 @@ public partial class MainWindow
         SlideNotesTextBox.GotFocus += (_, _) => { CommitSlideEdit(); _notesUndoRecorded = false; };
         SlideNotesTextBox.TextChanged += (_, _) =>
         {
-            if (_syncingNotes || CurrentSlide is not { } slide) return;
+            if (_syncingNotes || CurrentSlide is not { } slide || slide.Notes == (SlideNotesTextBox.Text ?? string.Empty)) return;
             if (!_notesUndoRecorded) { PushSlideUndo("Notes"); _notesUndoRecorded = true; }
             slide.Notes = SlideNotesTextBox.Text ?? string.Empty;
             if (DataContext is MainWindowViewModel vm) vm.MarkPresentationChanged("Notes changed.");

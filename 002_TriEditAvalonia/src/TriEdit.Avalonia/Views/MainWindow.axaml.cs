@@ -89,7 +89,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private readonly DocumentPageSpacingGenerator _pageSpacingGenerator;
     private readonly DocumentPageBreakMarkerGenerator _pageBreakMarkerGenerator;
     private readonly DocumentPageSpaceMaskRenderer _pageSpaceMask;
-    private DocumentPageLayout? _documentPageLayout;
+    private DocumentPageLayout _documentPageLayout = DocumentPageLayout.SinglePage(0);
     private DocumentPageGeometry _appliedPageGeometry;
     private int _renderedPageCount;
     private bool _pageChromeDirty;

@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Microsoft.Win32;
 using TriEdit.Avalonia.Controls;
+using TriEdit.Avalonia.Documents;
 using TriEdit.Avalonia.ViewModels;
 
 namespace TriEdit.Avalonia.Views;
@@ -19,7 +20,40 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
     public MainWindow()
     {
+        _scaleTimers = [];
+        _entranceTimers = [];
+        _findHighlightRenderer = new FindHighlightRenderer();
+        _footnoteHeights = [];
+        _pageSpacingGenerator = new DocumentPageSpacingGenerator();
+        _pageBreakMarkerGenerator = new DocumentPageBreakMarkerGenerator();
+        _pageSpaceMask = new DocumentPageSpaceMaskRenderer();
+        _slideUndo = [];
+        _slideRedo = [];
+        _slideRich = new RichTextState();
+        _ignoredProofingWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        _proofingRenderer = new ProofingRenderer();
+        _richText = new RichTextState();
+        _sheetUndo = [];
+        _sheetRedo = [];
+        _sheetObjectViews = [];
+        _slideZoom = 1;
         InitializeComponent();
+        ConfigureRibbon();
+        ConfigureDocumentEditor();
+        ConfigureRichText();
+        ConfigureDocumentPagination();
+        ConfigureFindReplace();
+        ConfigureTextContextMenus();
+        ConfigureWorkbook();
+        ConfigurePresentation();
+        AttachDashboardTileAnimations();
+        AddHandler(KeyDownEvent, MainWindow_PreviewKeyDown, RoutingStrategies.Tunnel);
+        // The editor's text area handles presses itself, so these listen to handled events too.
+        DocumentBodyEditor.AddHandler(PointerPressedEvent, DocumentBodyEditor_PointerPressed, RoutingStrategies.Bubble, true);
+        DocumentBodyEditor.AddHandler(PointerReleasedEvent, DocumentBodyEditor_PointerReleased, RoutingStrategies.Bubble, true);
+        DocumentBodyEditor.Unloaded += DocumentBodyEditor_Unloaded;
+        DataContextChanged += (_, _) => AttachViewModelNotifications();
+        DetachedFromVisualTree += (_, _) => DetachViewModelNotifications();
     }
 
     #endregion

@@ -1,0 +1,44 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using TriEdit.Avalonia.ViewModels;
+using TriEdit.Avalonia.Views;
+using TriEdit.Core.Services;
+
+namespace TriEdit.Tests.App;
+
+public class MainWindowTests
+{
+    [AvaloniaFact]
+    public async Task Starts_on_the_dashboard_and_each_new_command_shows_its_editor_under_its_ribbon()
+    {
+        var viewModel = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Assert.True(window.DashboardTileGrid.IsEffectivelyVisible);
+
+        await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(window.SheetGrid.IsEffectivelyVisible);
+        Assert.Equal(CommandCatalogs.SpreadsheetTabs, viewModel.RibbonTabs);
+
+        await viewModel.NewPresentationCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(window.SlideEditorSurface.IsEffectivelyVisible);
+        Assert.Equal(CommandCatalogs.PresentationTabs, viewModel.RibbonTabs);
+
+        await viewModel.NewDocumentCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(window.DocumentBodyEditor.IsEffectivelyVisible);
+        Assert.Equal(CommandCatalogs.WordTabs, viewModel.RibbonTabs);
+        Assert.Contains(window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>(), button => button.Tag is RibbonButtonViewModel { Name: "Bold" });
+
+        window.DocumentBodyEditor.TextArea.Focus();
+        window.KeyTextInput("three little words");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(3, viewModel.CurrentPageWordCount);
+        window.Close();
+    }
+}
