@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Views;
@@ -39,6 +40,27 @@ public class MainWindowTests
         window.KeyTextInput("three little words");
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(3, viewModel.CurrentPageWordCount);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_ribbon_button_runs_its_command_on_the_selection()
+    {
+        var viewModel = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        await viewModel.NewDocumentCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        window.DocumentBodyEditor.TextArea.Focus();
+        window.KeyTextInput("bold words");
+        window.DocumentBodyEditor.SelectAll();
+
+        var bold = window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>()
+            .First(button => button.Tag is RibbonButtonViewModel { Name: "Bold" });
+        bold.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(viewModel.RibbonButtons("Bold")[0].IsChecked);
         window.Close();
     }
 }

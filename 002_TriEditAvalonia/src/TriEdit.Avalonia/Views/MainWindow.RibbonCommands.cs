@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using TriEdit.Avalonia.Appearance;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
 
@@ -87,6 +88,7 @@ public partial class MainWindow
             case "Size": ShowPaperSizeMenu(anchor, viewModel); break;
             case "Print Layout": viewModel.SetRibbonChecked("Print Layout", true); break;
             case "Ruler": viewModel.IsRulerVisible = !viewModel.IsRulerVisible; break;
+            case "Font Dialog": await ShowFontDialogAsync(editor, viewModel); break;
             case "Paragraph Dialog": await ShowParagraphDialogAsync(editor, viewModel); break;
             case "Manage Default Styles": await ManageDefaultStylesAsync(viewModel); break;
             case "Page Setup": await ShowPageSetupWindowAsync(viewModel); break;
@@ -135,6 +137,23 @@ public partial class MainWindow
         }
 
         viewModel.SetRibbonStatus("Undone.", true);
+    }
+
+    /// <summary>The Font dialog over the selection; "Set As Default" also makes it the Normal style's font.</summary>
+    private async Task ShowFontDialogAsync(object editor, MainWindowViewModel viewModel)
+    {
+        if (!RequireDocumentEditor(editor, viewModel)) return;
+        var initial = _richText.FormatAt(DocumentSelection().Start);
+        if (await FontDialog.ShowAsync(this, initial, viewModel.DocumentFontFamilies) is not { } result) return;
+        RestoreTrackedSelection(DocumentBodyEditor);
+        ChangeCharacters(result.Change, true, "Font applied.", viewModel);
+        if (!result.SetAsDefault) return;
+        var overrides = new Dictionary<string, StyleDefinition>(_richText.StyleOverrides);
+        overrides.TryGetValue("Normal", out var existing);
+        overrides["Normal"] = new StyleDefinition(result.Font, existing?.SpaceBefore, existing?.SpaceAfter);
+        _richText.SetStyleOverrides(overrides);
+        DefaultStyles.Save(overrides);
+        viewModel.MarkStylesChanged();
     }
 
     private void OnRibbonRebuilt(object? sender, EventArgs e) => UpdateRibbonState();
