@@ -1,0 +1,170 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TriEdit.Avalonia.Appearance;
+using TriEdit.Avalonia.ViewModels;
+using TriEdit.Avalonia.Views;
+using TriEdit.Core.Models;
+using UglyToad.PdfPig;
+
+namespace TriEdit.Tests.App;
+
+/// <summary>The File tab's jobs and the app-wide ones, run in the real window. The pickers can't be driven
+/// headless, so paths go to the methods the pickers hand them to.</summary>
+public class FilesTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("triedit-files").FullName;
+
+    public FilesTests() => AppearanceSettings.Folder = _folder;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private static (MainWindow Window, MainWindowViewModel ViewModel) Start()
+    {
+        var viewModel = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        return (window, viewModel);
+    }
+
+    private static void Click(MainWindow window, MainWindowViewModel viewModel, string tab, string name)
+    {
+        viewModel.ActiveRibbonTab = tab;
+        Dispatcher.UIThread.RunJobs();
+        window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>()
+            .First(button => button.Tag is RibbonButtonViewModel command && command.Name == name)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Lets a save the window started without awaiting (a shortcut, a prompt) finish.</summary>
+    private static async Task WaitUntil(Func<bool> done)
+    {
+        for (var tries = 0; tries < 200 && !done(); tries++) await Task.Delay(25);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void AddSlide(MainWindow window)
+    {
+        window.SlideEditorSurface.Focus();
+        window.KeyPressQwerty(PhysicalKey.M, RawInputModifiers.Control);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static int PdfPages(string path)
+    {
+        using var pdf = PdfDocument.Open(path);
+        return pdf.NumberOfPages;
+    }
+
+    [AvaloniaFact]
+    public async Task A_typed_document_saved_as_docx_reopens_from_the_recent_list_of_a_new_window()
+    {
+        var (window, viewModel) = Start();
+        window.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(viewModel.IsDocumentVisible);
+        window.DocumentBodyEditor.TextArea.Focus();
+        window.KeyTextInput("saved words");
+        var path = Path.Combine(_folder, "letter.docx");
+        await viewModel.SavePathAsync(path);
+        window.KeyTextInput(" and more");
+        window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+        await WaitUntil(() => !viewModel.IsDirty);
+        Assert.False(viewModel.IsDirty);
+        window.Close();
+
+        var (second, reopened) = Start();
+        await reopened.OpenRecentCommand.ExecuteAsync(reopened.RecentDocuments.Single());
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("saved words and more", second.DocumentBodyEditor.Text.TrimEnd());
+        Assert.Equal(path, reopened.CurrentSavePath);
+        second.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_workbook_and_a_deck_saved_and_reopened_keep_their_content()
+    {
+        var (window, viewModel) = Start();
+        await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
+        viewModel.Workbook.Workbook.Worksheets.First().Cell("B2").Value = 42;
+        var book = Path.Combine(_folder, "book.xlsx");
+        await viewModel.SavePathAsync(book);
+
+        await viewModel.NewPresentationCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        AddSlide(window);
+        var deck = Path.Combine(_folder, "deck.pptx");
+        await viewModel.SavePathAsync(deck);
+
+        await viewModel.OpenPathAsync(book);
+        Assert.Equal(42, viewModel.Workbook.Workbook.Worksheets.First().Cell("B2").GetDouble());
+        Assert.True(window.SheetGrid.IsEffectivelyVisible);
+        await viewModel.OpenPathAsync(deck);
+        Assert.Equal(2, viewModel.Presentation.Slides.Count);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Export_pdf_writes_a_page_per_document_page_sheet_area_and_slide()
+    {
+        var (window, viewModel) = Start();
+        await viewModel.NewDocumentCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        window.DocumentBodyEditor.TextArea.Focus();
+        window.KeyTextInput("first page");
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.Control);
+        window.KeyTextInput("second page");
+        Dispatcher.UIThread.RunJobs();
+        var document = Path.Combine(_folder, "document.pdf");
+        await viewModel.ExportPdfAsync(document);
+        Assert.Equal(2, PdfPages(document));
+
+        viewModel.IsDirty = false;
+        await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
+        viewModel.Workbook.Workbook.Worksheets.First().Cell("A1").Value = "first";
+        viewModel.Workbook.Workbook.Worksheets.Add("Second").Cell("A1").Value = "second";
+        var workbook = Path.Combine(_folder, "workbook.pdf");
+        await viewModel.ExportPdfAsync(workbook);
+        Assert.Equal(2, PdfPages(workbook));
+
+        await viewModel.NewPresentationCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        AddSlide(window);
+        AddSlide(window);
+        var slides = Path.Combine(_folder, "slides.pdf");
+        await viewModel.ExportPdfAsync(slides);
+        Assert.Equal(3, PdfPages(slides));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Cancel_in_the_save_changes_prompt_keeps_the_document_open()
+    {
+        var (window, viewModel) = Start();
+        await viewModel.NewDocumentCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        window.DocumentBodyEditor.TextArea.Focus();
+        window.KeyTextInput("unsaved");
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(viewModel.IsDirty);
+
+        var closing = viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        var prompt = Assert.Single(window.OwnedWindows);
+        prompt.GetVisualDescendants().OfType<Button>().Single(button => (string?)button.Content == "Cancel")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        await closing;
+
+        Assert.Equal(DocumentKind.Document, viewModel.ActiveDocumentKind);
+        Assert.True(viewModel.IsDirty);
+        Assert.Contains("unsaved", window.DocumentBodyEditor.Text);
+        viewModel.IsDirty = false;
+        window.Close();
+    }
+}
