@@ -167,4 +167,25 @@ public class FilesTests : IDisposable
         viewModel.IsDirty = false;
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Help_tab_shows_about_and_keeps_the_privacy_answer()
+    {
+        var (window, viewModel) = Start();
+        await viewModel.NewDocumentCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Click(window, viewModel, "Help", "About");
+        var about = Assert.Single(window.OwnedWindows);
+        Assert.Contains(about.GetVisualDescendants().OfType<TextBlock>(), text => text.Text?.StartsWith("TriEdit 1.") == true);
+        about.Close();
+        Dispatcher.UIThread.RunJobs();
+
+        Click(window, viewModel, "Help", "Privacy");
+        Assert.Single(window.OwnedWindows).GetVisualDescendants().OfType<Button>().Single(button => (string?)button.Content == "Decline")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await WaitUntil(() => File.Exists(Path.Combine(_folder, "privacy.txt")));
+        Assert.Equal("Declined", File.ReadAllText(Path.Combine(_folder, "privacy.txt")));
+        window.Close();
+    }
 }

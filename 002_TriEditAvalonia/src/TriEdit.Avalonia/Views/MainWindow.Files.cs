@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Platform.Storage;
 using SkiaSharp;
+using TriEdit.Avalonia.Appearance;
 using TriEdit.Avalonia.ViewModels;
 
 namespace TriEdit.Avalonia.Views;
@@ -10,7 +11,19 @@ public partial class MainWindow
     /// <summary>Asks for a file and opens it in the editor for its kind.</summary>
     private async Task OpenFileAsync()
     {
-        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Open", AllowMultiple = false });
+        static FilePickerFileType Filter(string name, IEnumerable<string> extensions) =>
+            new(name) { Patterns = extensions.Select(extension => "*" + extension).ToList() };
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Open",
+            AllowMultiple = false,
+            FileTypeFilter =
+            [
+                Filter("Documents", TemplateExtensions), Filter("PDF files", [".pdf"]),
+                Filter("Workbooks", Core.Spreadsheets.WorkbookFiles.OpenExtensions),
+                Filter("Presentations", Core.Presentations.PresentationFiles.OpenExtensions), FilePickerFileTypes.All
+            ]
+        });
         if (files.Count > 0 && files[0].TryGetLocalPath() is { } path)
         {
             await OpenPathWithFormattingAsync(path);
@@ -94,5 +107,27 @@ public partial class MainWindow
         }
 
         await File.WriteAllBytesAsync(path, stream.ToArray());
+    }
+
+    private static string Version => typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
+
+    /// <summary>Help and About: what TriEdit is, and its version.</summary>
+    private Task ShowAboutAsync() => PromptWindow.ChooseAsync(this, "About TriEdit",
+        $"TriEdit {Version}\n\nA word processor (documents and PDF import), a spreadsheet and a presentation editor " +
+        "behind one window: start from the dashboard, and find every command on the ribbon's tabs.", "OK");
+
+    private static string? PrivacyFile => string.IsNullOrWhiteSpace(AppearanceSettings.Folder) ? null : Path.Combine(AppearanceSettings.Folder, "privacy.txt");
+
+    /// <summary>The install-report consent, kept in the settings folder; closing the window keeps the earlier answer.</summary>
+    private async Task AskPrivacyAsync()
+    {
+        var file = PrivacyFile;
+        var current = file is not null && File.Exists(file) && Enum.TryParse<InstallReportChoice>(File.ReadAllText(file), out var saved) ? saved : InstallReportChoice.NotAsked;
+        var report = new Core.Services.InstallReport(Version, System.Runtime.InteropServices.RuntimeInformation.OSDescription,
+            System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString(), System.Globalization.CultureInfo.CurrentUICulture.Name);
+        var choice = await PrivacyWindow.AskAsync(this, report, current, sent: false, firstRun: current == InstallReportChoice.NotAsked);
+        if (choice == InstallReportChoice.NotAsked || file is null) return;
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        await File.WriteAllTextAsync(file, choice.ToString());
     }
 }

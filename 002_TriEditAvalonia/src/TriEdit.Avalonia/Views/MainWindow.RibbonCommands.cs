@@ -23,6 +23,8 @@ public partial class MainWindow
             case "Export PDF": await ExportPdfFromRibbonAsync(viewModel); return;
             case "Add-ins": ShowAddInsMenu(anchor, editor, viewModel); return;
             case "Create Resume": await CreateResumeAsync(viewModel); return;
+            case "Help" or "About": await ShowAboutAsync(); return;
+            case "Privacy": await AskPrivacyAsync(); return;
         }
 
         if (await TryRunWorkbookCommandAsync(name, anchor, viewModel)
