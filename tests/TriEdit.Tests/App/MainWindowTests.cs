@@ -35,6 +35,9 @@ public class MainWindowTests
         Assert.True(window.DocumentBodyEditor.IsEffectivelyVisible);
         Assert.Equal(CommandCatalogs.WordTabs, viewModel.RibbonTabs);
         Assert.Contains(window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>(), button => button.Tag is RibbonButtonViewModel { Name: "Bold" });
+        window.GetVisualDescendants().OfType<ListBox>().First(tabs => ReferenceEquals(tabs.ItemsSource, viewModel.RibbonTabs)).SelectedItem = "Insert";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>(), button => button.Tag is RibbonButtonViewModel { Name: "Table" });
 
         window.DocumentBodyEditor.TextArea.Focus();
         window.KeyTextInput("three little words");
