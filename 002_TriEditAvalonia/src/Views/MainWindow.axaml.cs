@@ -103,6 +103,114 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         }, "Filter reapplied.");
     }
 
+    /// <summary>The Find &amp; Select drop-down.</summary>
+    private void ShowFindSelectMenu(Control anchor)
+    {
+        ShowSheetMenu(anchor, "Find & Select", new[]
+        {
+            ("Find", "Find…", (Action)(() => ShowFindReplace(false))),
+            ("Replace", "Replace…", (Action)(() => ShowFindReplace(true))),
+            ("Go To", "Go To…", (Action)(() => _ = GoToCellAsync())),
+            ("", "-", (Action)(() => { })),
+            ("fx", "Formulas", (Action)(() => SelectCellsWhere("formula", cell => cell.HasFormula))),
+            ("✎", "Notes", (Action)(() => SelectCellsWhere("note", cell => cell.HasComment))),
+            ("Conditional Formatting", "Conditional Formatting", (Action)SelectConditionalFormatting),
+            ("1", "Constants", (Action)(() => SelectCellsWhere("constant", cell => !cell.HasFormula && !cell.IsEmpty()))),
+            ("Select All", "Select All", (Action)(() => SheetGrid.SelectBlock(new CellBlock(1, 1, 1048576, 16384)))),
+        });
+    }
+
+    /// <summary>Selects every used cell that matches the rule.</summary>
+    internal void SelectCellsWhere(string what, Func<IXLCell, bool> matches)
+    {
+        if (_activeSheet is null) return;
+        var found = _activeSheet.CellsUsed(XLCellsUsedOptions.All).Where(matches)
+            .Select(cell => new CellRef(cell.Address.RowNumber, cell.Address.ColumnNumber))
+            .OrderBy(cell => cell.Row).ThenBy(cell => cell.Column).Take(100000).ToList();
+        SelectFound(what, found);
+    }
+
+    /// <summary>Selects the cells on the sheet that have conditional formatting.</summary>
+    private void SelectConditionalFormatting()
+    {
+        if (_activeSheet is null) return;
+        var found = new HashSet<CellRef>();
+        foreach (var format in _activeSheet.ConditionalFormats)
+            foreach (var range in format.Ranges)
+            {
+                var address = range.RangeAddress;
+                int lastRow = Math.Min(address.LastAddress.RowNumber, address.FirstAddress.RowNumber + 10000);
+                int lastColumn = Math.Min(address.LastAddress.ColumnNumber, address.FirstAddress.ColumnNumber + 500);
+                for (int row = address.FirstAddress.RowNumber; row <= lastRow; row++)
+                    for (int column = address.FirstAddress.ColumnNumber; column <= lastColumn; column++)
+                        found.Add(new CellRef(row, column));
+            }
+        SelectFound("cell with conditional formatting",
+            found.OrderBy(cell => cell.Row).ThenBy(cell => cell.Column).ToList());
+    }
+
+    /// <summary>Selects what a Go To Special search found, and says how many there were.</summary>
+    private void SelectFound(string what, List<CellRef> found)
+    {
+        if (found.Count == 0)
+        {
+            Status("No " + what + "s were found.", false);
+            return;
+        }
+        var block = new CellBlock(found.Min(cell => cell.Row), found.Min(cell => cell.Column),
+            found.Max(cell => cell.Row), found.Max(cell => cell.Column));
+        if (block.CellCount == found.Count)
+        {
+            SheetGrid.SelectBlock(block);
+            SheetGrid.ScrollIntoView(new CellRef(block.FirstRow, block.FirstColumn));
+            Status(found.Count == 1 ? "1 " + what + " selected." : $"{found.Count} {what}s selected ({block.Address}).", false);
+            return;
+        }
+        // The cells were scattered, so step through them: each next search goes on to the one after the last
+        var active = SheetGrid.Active;
+        int at = found.FindIndex(cell => cell.Row > active.Row || (cell.Row == active.Row && cell.Column > active.Column));
+        if (at < 0) at = 0;
+        var cellRef = found[at];
+        SheetGrid.Select(cellRef);
+        SheetGrid.ScrollIntoView(cellRef);
+        Status($"{char.ToUpperInvariant(what[0])}{what[1..]} {at + 1} of {found.Count} ({cellRef.Address}). Choose it again to go to the next one.", false);
+    }
+
+    /// <summary>The Find &amp; Select &gt; Go To dialog: go to a cell, range or name.</summary>
+    internal async Task GoToCellAsync(string? reference = null)
+    {
+        var sheet = _activeSheet;
+        if (sheet is null) return;
+        reference ??= await PromptWindow.AskAsync(this, "Go To", "Go to cell, range or name (leave blank for a Go To Special search):", "");
+        if (reference is not { Length: > 0 }) return;
+        try
+        {
+            var picked = sheet.Range(reference);
+            SheetGrid.SelectBlock(new CellBlock(picked.RangeAddress.FirstAddress.RowNumber,
+                picked.RangeAddress.FirstAddress.ColumnNumber, picked.RangeAddress.LastAddress.RowNumber,
+                picked.RangeAddress.LastAddress.ColumnNumber));
+            SheetGrid.ScrollIntoView(new CellRef(picked.RangeAddress.FirstAddress.RowNumber, picked.RangeAddress.FirstAddress.ColumnNumber));
+        }
+        catch (Exception ex) when (ex is ArgumentException or FormatException)
+        {
+            Status("Cannot find a cell, range or name called \"" + reference + "\".", false);
+        }
+    }
+
+    /// <summary>Puts several lines of text into one column, a line to a cell, starting at the active cell.</summary>
+    private void PutTextInCells(string text, string status)
+    {
+        if (_activeSheet is null) return;
+        var lines = NormalizeNewLines(text).Split('\n');
+        var start = SheetGrid.Active;
+        var target = new CellBlock(start.Row, start.Column, Math.Min(1048576, start.Row + lines.Length - 1), start.Column);
+        ChangeCells("Insert", target, sheet =>
+        {
+            for (int offset = 0; offset < lines.Length && start.Row + offset <= 1048576; offset++)
+                WorkbookDocument.SetCellInput(sheet.Cell(start.Row + offset, start.Column), lines[offset]);
+        }, status);
+    }
+
     /// <summary>Shows the Format Cells dialog and applies its change to the selection in one undoable step.</summary>
     private async Task ShowFormatCellsAsync(FormatCellsWindow.Page page)
     {

@@ -99,7 +99,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         if ((control && !shift && e.Key == Key.G) || (!control && !shift && e.Key == Key.F5))
         {
-            _ = GoToReferenceAsync();
+            GoToCellAsync();
         }
         else if (control && !shift && e.Key is Key.D1 or Key.NumPad1)
         {

@@ -333,10 +333,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 ShowSortFilterMenu(anchor);
                 return true;
             case "Find & Select":
-                ShowFindMenu(anchor, null, viewModel);
+                ShowFindSelectMenu(anchor);
                 return true;
             case "Go To":
-                await GoToReferenceAsync();
+                await GoToCellAsync();
                 return true;
             case "Reapply":
                 ReapplyFilter();

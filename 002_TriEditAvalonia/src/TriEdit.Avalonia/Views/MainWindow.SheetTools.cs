@@ -43,17 +43,6 @@ public partial class MainWindow
         return sorted[(int)Math.Round((sorted.Count - 1) * fraction)].ToString(CultureInfo.CurrentCulture);
     }
 
-    /// <summary>Fills every selected cell with the text.</summary>
-    private void PutTextInCells(string text, string status)
-    {
-        var block = ClampToUsedOrSelf(SheetGrid.Selection);
-        ChangeCells("Insert", block, sheet =>
-        {
-            foreach (var cell in SheetRange(sheet, block).Cells())
-                WorkbookDocument.SetCellInput(cell, text);
-        }, status);
-    }
-
     /// <summary>A gallery tile showing a cell style's name in its own fill, font and border.</summary>
     private static Button CellStyleTile(SheetCellStyle style, Action action)
     {
