@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 using TriEdit.Avalonia.Appearance;
 using TriEdit.Avalonia.ViewModels;
 
@@ -48,12 +47,5 @@ public partial class MainWindow
         var panel = CreateMenuPanel(240);
         panel.Spacing = spacing;
         return (new Flyout { Content = CreateMenuContainer(panel) }, panel);
-    }
-
-    private partial class XamlClosure_1
-    {
-        /// <summary>What the compiled templates read from their service provider: the window they belong to.</summary>
-        private static (MainWindow RootObject, object? _) CreateContext(IServiceProvider services) =>
-            ((MainWindow)((IRootObjectProvider)services.GetService(typeof(IRootObjectProvider))!).RootObject, null);
     }
 }

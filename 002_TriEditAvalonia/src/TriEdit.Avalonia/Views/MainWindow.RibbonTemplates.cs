@@ -25,8 +25,16 @@ public partial class MainWindow
     /// <summary>Hands the window to the compiled medium-button and row templates.</summary>
     private sealed class RootObjectProvider(MainWindow window) : IServiceProvider, IRootObjectProvider
     {
-        public object RootObject => window;
-        public object IntermediateRootObject => window;
+        public MainWindow RootObject => window;
+        object IRootObjectProvider.RootObject => window;
+        object IRootObjectProvider.IntermediateRootObject => window;
         public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
+    }
+
+    private partial class XamlClosure_1
+    {
+        /// <summary>The context the compiled templates read their window from.</summary>
+        private static RootObjectProvider CreateContext(IServiceProvider services) =>
+            (RootObjectProvider)services.GetService(typeof(IRootObjectProvider))!;
     }
 }
