@@ -210,6 +210,7 @@ namespace TriEdit.Avalonia.Views
             DocumentBodyEditor.KeyDown += DocumentEditor_KeyDown;
             DocumentBodyEditor.TextArea.KeyDown += DocumentEditor_KeyDown;
             DocumentBodyEditor.TextChanged += DocumentBodyEditor_TextChanged;
+            TrackEditingTextEditor(DocumentBodyEditor);
         }
 
         private void DocumentScrollViewer_ScrollChanged(object? sender, ScrollChangedEventArgs e)

@@ -130,6 +130,21 @@ namespace TriEdit.Avalonia.Views
             DocumentBodyEditor.Focus();
         }
 
+        /// <summary>Adds a page at the start holding one Title paragraph, selected so the title can be typed over.</summary>
+        private void InsertTitlePage(MainWindowViewModel viewModel)
+        {
+            if (!viewModel.IsDocumentVisible)
+            {
+                return;
+            }
+
+            InsertBlankPageAt(true, viewModel);
+            DocumentBodyEditor.Document.Insert(0, "Title\n");
+            DocumentBodyEditor.Select(0, "Title".Length);
+            ApplyParagraphStyle(DocumentBodyEditor, ParagraphStyles.Title, viewModel);
+            viewModel.SetRibbonStatus("Title page added. Type the title.", true);
+        }
+
         private void UpdateFormattingIndicators()
         {
             if (DataContext is not MainWindowViewModel viewModel ||

@@ -77,6 +77,7 @@ public partial class MainWindow
             case "Editor" or "Spelling" or "Grammar": await OpenProofingAsync(editor, viewModel); break;
             case "Dictionary": await LookUpWordAsync(); break;
             case "Word Count": ShowWordCount(viewModel); break;
+            case "Title Page": InsertTitlePage(viewModel); break;
             case "Blank Page": InsertBlankPageAt(false, viewModel); break;
             case "Page Break": InsertPageBreakAtCaret(editor, viewModel); break;
             case "Header": viewModel.OpenHeaderDesigner(); break;

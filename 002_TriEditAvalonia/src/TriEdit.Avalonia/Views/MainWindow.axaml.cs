@@ -125,7 +125,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private string? _lastHighlightColor;
     private string? _lastFontColor;
     private string? _lastShadingColor;
-    private ParagraphBorders? _lastBorders;
+    private ParagraphBorders? _lastBorders = ParagraphBorders.BottomOnly;
     private UnderlineStyle _lastUnderline;
     private bool _showFormattingMarks;
     private FormatPainter? _formatPainter;
