@@ -1,8 +1,10 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TriEdit.Avalonia.ViewModels;
@@ -145,6 +147,112 @@ public class WordCommandTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task Cut_paste_undo_and_redo_move_text_through_the_clipboard()
+    {
+        var (window, viewModel) = await NewDocumentAsync("moved words");
+        window.DocumentBodyEditor.SelectAll();
+        Click(window, viewModel, "Home", "Cut");
+        Assert.Equal(string.Empty, window.DocumentBodyEditor.Text);
+        Click(window, viewModel, "Home", "Paste");
+        Assert.Equal("moved words", window.DocumentBodyEditor.Text);
+        Click(window, viewModel, "Home", "Undo");
+        Assert.Equal(string.Empty, window.DocumentBodyEditor.Text);
+        Click(window, viewModel, "Home", "Redo");
+        Assert.Equal("moved words", window.DocumentBodyEditor.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Styles_gallery_and_select_menu_style_the_chosen_paragraph()
+    {
+        var (window, viewModel) = await NewDocumentAsync("heading line\nbody line");
+        window.KeyPress(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
+        window.KeyRelease(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
+        Click(window, viewModel, "Home", "Select");
+        Choose(window, "Select Paragraph");
+        Assert.Equal("heading line", window.DocumentBodyEditor.SelectedText.TrimEnd());
+        Click(window, viewModel, "Home", "Styles");
+        Choose(window, "Heading 1");
+
+        var paragraphs = window.ExportBody().Paragraphs;
+        Assert.Equal(ParagraphStyles.Heading1, paragraphs[0].Format.Style);
+        Assert.Equal(ParagraphStyles.Normal, paragraphs[1].Format.Style);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Table_of_contents_lists_the_headings_and_a_table_of_the_asked_size_is_inserted()
+    {
+        var (window, viewModel) = await NewDocumentAsync("Chapter one");
+        window.DocumentBodyEditor.SelectAll();
+        Click(window, viewModel, "Home", "Styles");
+        Choose(window, "Heading 1");
+        window.KeyPress(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
+        window.KeyRelease(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
+        Click(window, viewModel, "References", "Table of Contents");
+        Click(window, viewModel, "References", "Update Table");
+        Click(window, viewModel, "Insert", "Table");
+        Answer(window, "Insert", "4", "2");
+
+        var objects = window.ExportBody().Paragraphs.SelectMany(p => p.Inlines).ToList();
+        Assert.Single(objects.OfType<TableOfContentsObject>());
+        var table = Assert.Single(objects.OfType<TableObject>()).Table;
+        Assert.Equal((2, 4), (table.Rows.Count, table.ColumnCount));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Layout_design_and_page_number_menus_set_the_page_and_survive_saving()
+    {
+        var (window, viewModel) = await NewDocumentAsync("page text");
+        Click(window, viewModel, "Layout", "Orientation");
+        Choose(window, "Landscape");
+        Click(window, viewModel, "Layout", "Margins");
+        Choose(window, "Narrow");
+        Click(window, viewModel, "Design", "Watermark");
+        Choose(window, "DRAFT");
+        Click(window, viewModel, "Insert", "Page Number");
+        Choose(window, "Bottom of page: 1");
+        Click(window, viewModel, "View", "Ruler");
+        Assert.True(viewModel.IsRulerVisible);
+
+        var path = Path.Combine(Path.GetTempPath(), $"triedit-words-{Guid.NewGuid():N}.docx");
+        try
+        {
+            await viewModel.SavePathAsync(path);
+            var page = WordDocumentFiles.Open(path);
+            Assert.True(page.Page.Landscape);
+            Assert.Equal(PageMargins.Narrow, page.Page.Margins);
+            Assert.Equal("DRAFT", page.Page.Watermark?.Text);
+            Assert.Contains("{PAGE}", page.Footer.Text);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Pen_strokes_land_in_the_document_ink_and_clear_ink_removes_them()
+    {
+        var (window, viewModel) = await NewDocumentAsync("ink here");
+        Click(window, viewModel, "Draw", "Pen");
+        Choose(window, "Start drawing");
+        var start = window.DocumentInkCanvas.TranslatePoint(new Point(200, 300), window)!.Value;
+        window.MouseDown(start, MouseButton.Left);
+        window.MouseMove(start + new Point(40, 20), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(start + new Point(40, 20), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains(viewModel.BuildRichDocument().Ink, stroke => stroke.Points.Count >= 2);
+        Click(window, viewModel, "Draw", "Clear Ink");
+        Assert.Empty(viewModel.Ink);
+        window.Close();
+    }
+
     private static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> NewDocumentAsync(string text)
     {
         var viewModel = new MainWindowViewModel();
@@ -178,6 +286,28 @@ public class WordCommandTests
             _ => false
         });
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Clicks the item with the given label in the menu the last ribbon button opened.</summary>
+    private static void Choose(MainWindow window, string label)
+    {
+        var item = ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>()
+            .First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == label));
+        item.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Fills the open prompt's text boxes in order and presses its accept button.</summary>
+    private static void Answer(MainWindow window, string accept, params string[] values)
+    {
+        var prompt = window.OwnedWindows.Last();
+        foreach (var (box, value) in prompt.GetLogicalDescendants().OfType<TextBox>().Zip(values))
+        {
+            box.Text = value;
+        }
+
+        prompt.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, accept)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
     }
 }

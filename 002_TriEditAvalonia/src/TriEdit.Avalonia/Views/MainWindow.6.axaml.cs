@@ -280,8 +280,7 @@ public partial class MainWindow
         Option("Top of page: 1", () => viewModel.SetPageNumberPlacement("top", PageNumberFormats.Simple));
         panel.Children.Add(CreateMenuSeparator());
         panel.Children.Add(CreateMenuButton("✕", "Remove Page Numbers", () => viewModel.RemovePageNumber()));
-        flyout.Content = CreateMenuContainer(panel);
-        if (anchor is not null) flyout.ShowAt(anchor);
+        ShowMenuFlyout(anchor!, panel, flyout);
 
         void Option(string label, Action action)
         {
