@@ -148,18 +148,37 @@ public class WordCommandTests
     }
 
     [AvaloniaFact]
-    public async Task Cut_paste_undo_and_redo_move_text_through_the_clipboard()
+    public async Task Cut_paste_undo_redo_and_the_format_painter_carry_text_and_its_formatting()
     {
         var (window, viewModel) = await NewDocumentAsync("moved words");
         window.DocumentBodyEditor.SelectAll();
+        Click(window, viewModel, "Home", "Bold");
         Click(window, viewModel, "Home", "Cut");
         Assert.Equal(string.Empty, window.DocumentBodyEditor.Text);
         Click(window, viewModel, "Home", "Paste");
         Assert.Equal("moved words", window.DocumentBodyEditor.Text);
+        Assert.All(Runs(window), run => Assert.Equal(true, run.Format.Bold));
         Click(window, viewModel, "Home", "Undo");
         Assert.Equal(string.Empty, window.DocumentBodyEditor.Text);
         Click(window, viewModel, "Home", "Redo");
         Assert.Equal("moved words", window.DocumentBodyEditor.Text);
+
+        Click(window, viewModel, "Home", "Paste", arrow: true);
+        Choose(window, "Keep Text Only");
+        Assert.Equal("moved wordsmoved words", window.DocumentBodyEditor.Text);
+
+        window.DocumentBodyEditor.Select(6, 5);
+        Click(window, viewModel, "Home", "Clear Formatting");
+        Assert.Contains(Runs(window), run => run.Format.Bold != true);
+        window.DocumentBodyEditor.Select(0, 5);
+        Click(window, viewModel, "Home", "Format Painter");
+        var textView = window.DocumentBodyEditor.TextArea.TextView;
+        var word = textView.GetVisualPosition(new AvaloniaEdit.TextViewPosition(1, 9), AvaloniaEdit.Rendering.VisualYPosition.LineMiddle) - textView.ScrollOffset;
+        var point = textView.TranslatePoint(new Point(word.X, word.Y), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.All(Runs(window), run => Assert.Equal(true, run.Format.Bold));
         window.Close();
     }
 
