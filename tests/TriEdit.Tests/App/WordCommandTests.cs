@@ -102,6 +102,7 @@ public class WordCommandTests
         Assert.Equal("body text", paragraphs[2].PlainText);
         Assert.Equal(2, paragraphs.Count(p => p.IsPageBreak));
         Assert.Contains(paragraphs.SelectMany(p => p.Inlines), inline => inline is ShapeObject { Shape.Kind: ShapeKind.Text });
+        Assert.Equal(3, viewModel.DocumentPageCount);
         window.Close();
     }
 
@@ -201,7 +202,7 @@ public class WordCommandTests
     }
 
     [AvaloniaFact]
-    public async Task Table_of_contents_lists_the_headings_and_a_table_of_the_asked_size_is_inserted()
+    public async Task Table_of_contents_footnote_and_a_table_of_the_asked_size_are_inserted()
     {
         var (window, viewModel) = await NewDocumentAsync("Chapter one");
         window.DocumentBodyEditor.SelectAll();
@@ -211,11 +212,14 @@ public class WordCommandTests
         window.KeyRelease(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
         Click(window, viewModel, "References", "Table of Contents");
         Click(window, viewModel, "References", "Update Table");
+        Click(window, viewModel, "References", "Footnote");
+        Answer(window, "OK", "A note");
         Click(window, viewModel, "Insert", "Table");
         Answer(window, "Insert", "4", "2");
 
         var objects = window.ExportBody().Paragraphs.SelectMany(p => p.Inlines).ToList();
         Assert.Single(objects.OfType<TableOfContentsObject>());
+        Assert.Equal("A note", Assert.Single(objects.OfType<FootnoteObject>()).NoteText);
         var table = Assert.Single(objects.OfType<TableObject>()).Table;
         Assert.Equal((2, 4), (table.Rows.Count, table.ColumnCount));
         window.Close();
