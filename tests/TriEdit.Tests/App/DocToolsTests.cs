@@ -1,0 +1,249 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TriEdit.Avalonia.Appearance;
+using TriEdit.Avalonia.Dictation;
+using TriEdit.Avalonia.ViewModels;
+using TriEdit.Avalonia.Views;
+using TriEdit.Core.Models;
+using TriEdit.Core.Services;
+
+namespace TriEdit.Tests.App;
+
+/// <summary>The word processor's tools driven from the running window: proofing, dictionary, add-ins, résumé, dictation.</summary>
+public class DocToolsTests
+{
+    private static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> NewDocumentAsync(string text)
+    {
+        var viewModel = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        await viewModel.NewDocumentCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        window.DocumentBodyEditor.TextArea.Focus();
+        window.KeyTextInput(text);
+        Dispatcher.UIThread.RunJobs();
+        return (window, viewModel);
+    }
+
+    /// <summary>Clicks a ribbon button the way a user does, on its own tab.</summary>
+    private static void ClickRibbon(MainWindow window, MainWindowViewModel viewModel, string tab, string name, bool arrow = false)
+    {
+        viewModel.ActiveRibbonTab = tab;
+        Dispatcher.UIThread.RunJobs();
+        window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>()
+            .First(button => button.Tag is RibbonButtonViewModel command && command.Name == name
+                && button.Classes.Any(name => name.EndsWith("-arrow")) == arrow)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Clicks the button in the open menu that shows the given label.</summary>
+    private static void ClickInMenu(MainWindow window, string label)
+    {
+        var content = (Control)window.LastMenuFlyout!.Content!;
+        content.GetLogicalDescendants().OfType<Button>()
+            .First(button => button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == label))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static async Task UntilAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 600 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        Assert.True(done());
+    }
+
+    /// <summary>Runs with the settings folder (add-ins, speech models, dictation.json) in a fresh temporary folder.</summary>
+    private static async Task WithSettingsFolderAsync(Func<string, Task> test)
+    {
+        var saved = AppearanceSettings.Folder;
+        var folder = Directory.CreateTempSubdirectory("triedit-").FullName;
+        AppearanceSettings.Folder = folder;
+        try
+        {
+            await test(folder);
+        }
+        finally
+        {
+            AppearanceSettings.Folder = saved;
+            Directory.Delete(folder, true);
+        }
+    }
+
+    private static void ClickIn(Window window, string label) =>
+        window.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, label))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public async Task A_misspelt_word_is_underlined_and_a_suggestion_from_its_menu_replaces_it()
+    {
+        var (window, viewModel) = await NewDocumentAsync("A smal garden.");
+        IReadOnlyList<ProofingIssue> Issues() =>
+            window.DocumentBodyEditor.TextArea.TextView.BackgroundRenderers.Where(r => r.GetType().Name == "ProofingRenderer")
+                .Select(r => (IReadOnlyList<ProofingIssue>)r.GetType().GetProperty("Issues")!.GetValue(r)!).FirstOrDefault() ?? [];
+
+        await UntilAsync(() => Issues().Count > 0);
+        Assert.Equal("smal", Assert.Single(Issues()).Text);
+
+        window.DocumentBodyEditor.CaretOffset = 3;
+        var menu = window.DocumentBodyEditor.ContextMenu!;
+        menu.Open(window.DocumentBodyEditor);
+        await UntilAsync(() => menu.Items.OfType<MenuItem>().Any(item => Equals(item.Header, "small")));
+        Assert.Contains(menu.Items.OfType<MenuItem>(), item => Equals(item.Header, "Add to Dictionary"));
+        menu.Items.OfType<MenuItem>().First(item => Equals(item.Header, "small")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("A small garden.", window.DocumentBodyEditor.Document.Text);
+        await UntilAsync(() => Issues().Count == 0);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Review_dictionary_shows_the_meaning_of_the_word_at_the_caret()
+    {
+        var (window, viewModel) = await NewDocumentAsync("my garden");
+        ClickRibbon(window, viewModel, "Review", "Dictionary");
+        await UntilAsync(() => window.OwnedWindows.Count == 1);
+        var dictionary = window.OwnedWindows[0];
+
+        await UntilAsync(() => dictionary.GetLogicalDescendants().OfType<TextBox>().Any(box => box.Text?.Contains("flowers, fruit or vegetables") == true));
+        dictionary.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Home_editor_lists_the_misspelt_word_and_changes_it()
+    {
+        var (window, viewModel) = await NewDocumentAsync("The gardn is open.");
+        ClickRibbon(window, viewModel, "Home", "Editor");
+        await UntilAsync(() => window.OwnedWindows.Count == 1);
+        var proofing = window.OwnedWindows[0];
+        var change = proofing.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, "Change"));
+        await UntilAsync(() => change.IsEnabled);
+
+        ClickIn(proofing, "Change");
+        await UntilAsync(() => window.DocumentBodyEditor.Document.Text == "The garden is open.");
+        proofing.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Add_in_tiles_insert_lorem_ipsum_the_date_and_a_qr_code_and_clean_up_double_spaces()
+    {
+        var (window, viewModel) = await NewDocumentAsync("one  two");
+        ClickRibbon(window, viewModel, "Home", "Add-ins");
+        ClickInMenu(window, "Clean Up Text");
+        ClickInMenu(window, "All of the above except quotes");
+        Assert.Equal("one two", window.DocumentBodyEditor.Document.Text);
+
+        window.DocumentBodyEditor.CaretOffset = window.DocumentBodyEditor.Document.TextLength;
+        ClickRibbon(window, viewModel, "Home", "Add-ins");
+        ClickInMenu(window, "Lorem Ipsum");
+        ClickInMenu(window, "1 paragraph");
+        Assert.StartsWith("one twoLorem ipsum", window.DocumentBodyEditor.Document.Text);
+
+        ClickRibbon(window, viewModel, "Home", "Add-ins");
+        ClickInMenu(window, "Date & Time");
+        ClickInMenu(window, MainWindow.DateTimeChoices(DateTime.Now)[4]);
+        Assert.EndsWith("laborum." + DateTime.Now.ToString("yyyy-MM-dd"), window.DocumentBodyEditor.Document.Text);
+
+        ClickRibbon(window, viewModel, "Home", "Add-ins");
+        ClickInMenu(window, "QR Code");
+        await UntilAsync(() => window.OwnedWindows.Count == 1);
+        var barcode = window.OwnedWindows[0];
+        barcode.GetLogicalDescendants().OfType<TextBox>().First().Text = "https://example.org";
+        ClickIn(barcode, "Insert");
+        await UntilAsync(() => viewModel.StatusText == "QR code inserted.");
+        Assert.Contains('\uFFFC', window.DocumentBodyEditor.Document.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Create_resume_turns_the_form_into_a_new_document()
+    {
+        var (window, viewModel) = await NewDocumentAsync("");
+        ClickRibbon(window, viewModel, "Home", "Create Resume");
+        await UntilAsync(() => window.OwnedWindows.Count == 1);
+        var form = window.OwnedWindows[0];
+        form.GetLogicalDescendants().OfType<TextBox>().First(box => box.PlaceholderText == "Full name").Text = "Jordan Lee";
+        ClickIn(form, "Create resume");
+
+        await UntilAsync(() => window.DocumentBodyEditor.Document.Text.StartsWith("Jordan Lee"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public Task Dictate_keeps_its_language_and_without_a_speech_model_says_which_model_it_needs() => WithSettingsFolderAsync(async folder =>
+    {
+        var (window, viewModel) = await NewDocumentAsync("");
+        ClickRibbon(window, viewModel, "Home", "Dictate", arrow: true);
+        ClickInMenu(window, "French");
+        Assert.Equal(("fr", "Fast"), DictationSettings.Load());
+        Assert.True(File.Exists(Path.Combine(folder, "dictation.json")));
+
+        ClickRibbon(window, viewModel, "Home", "Dictate");
+        await UntilAsync(() => window.OwnedWindows.Count == 1);
+        var prompt = window.OwnedWindows[0];
+        Assert.Contains(prompt.GetLogicalDescendants().OfType<TextBlock>(), text => text.Text?.Contains("download of the fast speech model") == true);
+
+        ClickIn(prompt, "Cancel");
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain("Listening", viewModel.StatusText);
+        window.Close();
+    });
+
+    [AvaloniaFact]
+    public Task My_add_ins_insert_a_snippet_from_the_add_ins_folder() => WithSettingsFolderAsync(async folder =>
+    {
+        Directory.CreateDirectory(Path.Combine(folder, "Add-ins"));
+        File.WriteAllText(Path.Combine(folder, "Add-ins", "Signature.txt"), "Kind regards, Jo");
+        var (window, viewModel) = await NewDocumentAsync("Thanks. ");
+        ClickRibbon(window, viewModel, "Home", "Add-ins");
+        ClickInMenu(window, "Insert “Signature”");
+
+        await UntilAsync(() => window.DocumentBodyEditor.Document.Text == "Thanks. Kind regards, Jo");
+        window.Close();
+    });
+
+    [AvaloniaFact]
+    public async Task In_the_spreadsheet_an_add_in_fills_the_selected_cell()
+    {
+        var viewModel = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        ClickRibbon(window, viewModel, "Home", "Add-ins");
+        ClickInMenu(window, "Lorem Ipsum");
+        ClickInMenu(window, "1 paragraph");
+
+        Assert.StartsWith("Lorem ipsum", window.SheetGrid.Sheet!.Cell("A1").GetString());
+        window.Close();
+    }
+
+    [Fact]
+    public async Task A_word_added_to_the_personal_dictionary_is_known_after_a_restart()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+        try
+        {
+            var service = EnglishProofingService.LoadBundled(path);
+            Assert.False(service.IsKnownWord("Trieditt"));
+            await service.AddPersonalWordAsync("Trieditt");
+            Assert.True(EnglishProofingService.LoadBundled(path).IsKnownWord("trieditt"));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+}
