@@ -198,6 +198,12 @@ public class DocToolsTests
         ClickIn(prompt, "Cancel");
         Dispatcher.UIThread.RunJobs();
         Assert.DoesNotContain("Listening", viewModel.StatusText);
+
+        File.WriteAllText(Path.Combine(folder, "Speech models"), ""); // the download cannot make its folder
+        ClickRibbon(window, viewModel, "Home", "Dictate");
+        await UntilAsync(() => window.OwnedWindows.Count == 1);
+        ClickIn(window.OwnedWindows[0], "Download");
+        await UntilAsync(() => viewModel.StatusText.StartsWith("The speech model could not be downloaded"));
         window.Close();
     });
 
