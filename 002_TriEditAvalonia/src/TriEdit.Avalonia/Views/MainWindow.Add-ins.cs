@@ -45,7 +45,7 @@ public partial class MainWindow
         {
             AddToolTile("Text Cleanup", "Clean Up Text", "Fix spaces, empty paragraphs, broken lines and quotes", () => { ShowTextCleanupMenu(anchor, editor, viewModel); return Task.CompletedTask; });
             AddToolTile("Table of Contents", "Contents", "A table of contents from the headings", () => { InsertTableOfContents(viewModel); return Task.CompletedTask; });
-            AddToolTile("Dictionary", "Dictionary", "Look up the word at the cursor", () => { LookUpWordAsync(); return Task.CompletedTask; });
+            AddToolTile("Dictionary", "Dictionary", "Look up the word at the cursor", LookUpWordAsync);
             AddToolTile("Word Count", "Word Count", "Words, characters and paragraphs", () => { ShowWordCount(viewModel); return Task.CompletedTask; });
             AddToolTile("Dictate", "Dictate", "Type with your voice", () => ToggleDictationAsync(viewModel));
         }
