@@ -137,7 +137,7 @@ public class DocToolsTests
     }
 
     [AvaloniaFact]
-    public async Task Add_in_tiles_insert_lorem_ipsum_the_date_and_a_qr_code_and_clean_up_double_spaces()
+    public async Task Add_in_tiles_insert_lorem_ipsum_the_date_a_qr_code_a_word_cloud_and_a_symbol_and_clean_up_double_spaces()
     {
         var (window, viewModel) = await NewDocumentAsync("one  two");
         ClickRibbon(window, viewModel, "Home", "Add-ins");
@@ -164,6 +164,17 @@ public class DocToolsTests
         ClickIn(barcode, "Insert");
         await UntilAsync(() => viewModel.StatusText == "QR code inserted.");
         Assert.Contains('\uFFFC', window.DocumentBodyEditor.Document.Text);
+
+        ClickRibbon(window, viewModel, "Home", "Add-ins");
+        ClickInMenu(window, "Word Cloud");
+        await UntilAsync(() => window.OwnedWindows.Count == 1);
+        ClickIn(window.OwnedWindows[0], "Insert");
+        await UntilAsync(() => viewModel.StatusText == "Word cloud inserted.");
+
+        ClickRibbon(window, viewModel, "Home", "Add-ins");
+        ClickInMenu(window, "Symbols");
+        ClickInMenu(window, "©");
+        Assert.EndsWith("©", window.DocumentBodyEditor.Document.Text);
         window.Close();
     }
 
