@@ -121,17 +121,18 @@ public class DocToolsTests
     }
 
     [AvaloniaFact]
-    public async Task Home_editor_lists_the_misspelt_word_and_changes_it()
+    public async Task Review_spelling_lists_only_the_misspelt_word_and_changes_it()
     {
-        var (window, viewModel) = await NewDocumentAsync("The gardn is open.");
-        ClickRibbon(window, viewModel, "Home", "Editor");
+        var (window, viewModel) = await NewDocumentAsync("the gardn is open");
+        ClickRibbon(window, viewModel, "Review", "Spelling");
         await UntilAsync(() => window.OwnedWindows.Count == 1);
         var proofing = window.OwnedWindows[0];
+        Assert.Equal("Spelling", proofing.Title);
         var change = proofing.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, "Change"));
-        await UntilAsync(() => change.IsEnabled);
+        await UntilAsync(() => change.IsEnabled); // the lower-case start is a grammar issue, left out here
 
         ClickIn(proofing, "Change");
-        await UntilAsync(() => window.DocumentBodyEditor.Document.Text == "The garden is open.");
+        await UntilAsync(() => window.DocumentBodyEditor.Document.Text == "the garden is open");
         proofing.Close();
         window.Close();
     }

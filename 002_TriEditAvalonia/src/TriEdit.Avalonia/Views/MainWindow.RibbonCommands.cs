@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using TriEdit.Avalonia.Appearance;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
+using TriEdit.Core.Models;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -74,7 +75,9 @@ public partial class MainWindow
             case "Replace": ShowFindReplace(true); break;
             case "Select": ShowSelectMenu(anchor, editor, viewModel); break;
             case "Dictate": await ToggleDictationAsync(viewModel); break;
-            case "Editor" or "Spelling" or "Grammar": await OpenProofingAsync(editor, viewModel); break;
+            case "Editor": await OpenProofingAsync(editor, viewModel); break;
+            case "Spelling": await OpenProofingAsync(editor, viewModel, ProofingKind.Spelling); break;
+            case "Grammar": await OpenProofingAsync(editor, viewModel, ProofingKind.Grammar); break;
             case "Dictionary": await LookUpWordAsync(); break;
             case "Word Count": ShowWordCount(viewModel); break;
             case "Blank Page": InsertBlankPageAt(false, viewModel); break;

@@ -54,8 +54,8 @@ public partial class MainWindow
 
     private void UndoHistoryChanged(object? sender, PropertyChangedEventArgs e) => WithViewModel(UpdateUndoButtons);
 
-    /// <summary>Opens the spelling and grammar window over the given editor's text.</summary>
-    private async Task OpenProofingAsync(object editor, MainWindowViewModel viewModel)
+    /// <summary>Opens the spelling and grammar window over the given editor's text, on one kind of issue when given.</summary>
+    private async Task OpenProofingAsync(object editor, MainWindowViewModel viewModel, ProofingKind? kind = null)
     {
         if (_proofingDialogOpen || await LoadDictionaryAsync(viewModel) is not { } service) return;
         _proofingDialogOpen = true;
@@ -63,7 +63,7 @@ public partial class MainWindow
         {
             var window = new ProofingWindow(service, () => GetEditorText(editor),
                 (issue, replacement) => { ReplaceProofingIssue(editor, issue, replacement, viewModel); return true; },
-                issue => SelectText(editor, issue.Start, issue.Length), _ignoredProofingWords, null)
+                issue => SelectText(editor, issue.Start, issue.Length), _ignoredProofingWords, kind)
             { RequestedThemeVariant = ActualThemeVariant };
             await window.ShowDialog(this);
         }
