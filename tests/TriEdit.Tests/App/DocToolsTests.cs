@@ -84,15 +84,15 @@ public class DocToolsTests
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
-    public async Task A_misspelt_word_is_underlined_and_a_suggestion_from_its_menu_replaces_it()
+    public async Task Misspelt_words_are_underlined_and_their_menu_replaces_one_and_ignores_another()
     {
-        var (window, viewModel) = await NewDocumentAsync("A smal garden.");
+        var (window, viewModel) = await NewDocumentAsync("A smal garden grws.");
         IReadOnlyList<ProofingIssue> Issues() =>
             window.DocumentBodyEditor.TextArea.TextView.BackgroundRenderers.Where(r => r.GetType().Name == "ProofingRenderer")
                 .Select(r => (IReadOnlyList<ProofingIssue>)r.GetType().GetProperty("Issues")!.GetValue(r)!).FirstOrDefault() ?? [];
 
         await UntilAsync(() => Issues().Count > 0);
-        Assert.Equal("smal", Assert.Single(Issues()).Text);
+        Assert.Equal(["smal", "grws"], Issues().Select(issue => issue.Text));
 
         window.DocumentBodyEditor.CaretOffset = 3;
         var menu = window.DocumentBodyEditor.ContextMenu!;
@@ -100,9 +100,16 @@ public class DocToolsTests
         await UntilAsync(() => menu.Items.OfType<MenuItem>().Any(item => Equals(item.Header, "small")));
         Assert.Contains(menu.Items.OfType<MenuItem>(), item => Equals(item.Header, "Add to Dictionary"));
         menu.Items.OfType<MenuItem>().First(item => Equals(item.Header, "small")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        menu.Close();
         Dispatcher.UIThread.RunJobs();
 
-        Assert.Equal("A small garden.", window.DocumentBodyEditor.Document.Text);
+        Assert.Equal("A small garden grws.", window.DocumentBodyEditor.Document.Text);
+        await UntilAsync(() => Issues().Count == 1);
+
+        window.DocumentBodyEditor.CaretOffset = 17;
+        menu.Open(window.DocumentBodyEditor);
+        await UntilAsync(() => menu.Items.OfType<MenuItem>().Any(item => Equals(item.Header, "Ignore Word")));
+        menu.Items.OfType<MenuItem>().First(item => Equals(item.Header, "Ignore Word")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await UntilAsync(() => Issues().Count == 0);
         window.Close();
     }
