@@ -236,6 +236,7 @@ public class DocToolsTests
         ClickInMenu(window, "Insert “Signature”");
 
         await UntilAsync(() => window.DocumentBodyEditor.Document.Text == "Thanks. Kind regards, Jo");
+        Assert.False(window.LastMenuFlyout!.IsOpen);
         window.Close();
     });
 

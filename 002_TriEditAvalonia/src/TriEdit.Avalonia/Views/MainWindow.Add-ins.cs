@@ -66,10 +66,10 @@ public partial class MainWindow
             panel.Children.Add(CreateMenuButton(
                 isSnippet ? "Snippet" : "Template",
                 isSnippet ? $"Insert “{name}”" : $"New from “{name}”",
-                () => RunAddIn(path, editor, viewModel)));
+                () => { flyout.Hide(); RunAddIn(path, editor, viewModel); }));
         }
         panel.Children.Add(CreateMenuSeparator());
-        panel.Children.Add(CreateMenuButton("Folder", "Open Add-ins Folder", () => OpenAddInsFolder(viewModel)));
+        panel.Children.Add(CreateMenuButton("Folder", "Open Add-ins Folder", () => { flyout.Hide(); OpenAddInsFolder(viewModel); }));
 
         ShowMenuFlyout(anchor, panel, flyout);
     }
