@@ -9,6 +9,8 @@ using TriEdit.Avalonia.Appearance;
 using TriEdit.Avalonia.Dictation;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Views;
+using TriEdit.Core.Documents;
+using TriEdit.Core.FileFormats;
 using TriEdit.Core.Models;
 using TriEdit.Core.Services;
 
@@ -237,6 +239,19 @@ public class DocToolsTests
 
         await UntilAsync(() => window.DocumentBodyEditor.Document.Text == "Thanks. Kind regards, Jo");
         Assert.False(window.LastMenuFlyout!.IsOpen);
+        window.Close();
+    });
+
+    [AvaloniaFact]
+    public Task My_add_ins_start_a_new_document_from_a_template() => WithSettingsFolderAsync(async folder =>
+    {
+        Directory.CreateDirectory(Path.Combine(folder, "Add-ins"));
+        WordDocumentFiles.Save(RichDocument.FromPlainText("Dear customer,"), Path.Combine(folder, "Add-ins", "Letter.docx"));
+        var (window, viewModel) = await NewDocumentAsync("");
+        ClickRibbon(window, viewModel, "Home", "Add-ins");
+        ClickInMenu(window, "New from “Letter”");
+
+        await UntilAsync(() => window.DocumentBodyEditor.Document.Text == "Dear customer,");
         window.Close();
     });
 
