@@ -62,6 +62,12 @@ public class WordCommandTests
 
         Click(window, viewModel, "Home", "Clear Formatting");
         Assert.All(Runs(window), run => Assert.NotEqual(true, run.Format.Bold));
+
+        window.DocumentBodyEditor.Select(window.DocumentBodyEditor.Document.TextLength, 0);
+        Click(window, viewModel, "Home", "Bold");
+        window.KeyTextInput(" typed");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(true, Runs(window).Single(run => run.Text == " typed").Format.Bold);
         window.Close();
     }
 
@@ -297,7 +303,7 @@ public class WordCommandTests
     private static IEnumerable<TextRun> Runs(MainWindow window) =>
         window.ExportBody().Paragraphs.SelectMany(p => p.Inlines).OfType<TextRun>();
 
-    /// <summary>Clicks a ribbon button, launcher or split arrow of the given tab, as the user does.</summary>
+    /// <summary>Clicks a ribbon button, launcher or split arrow of the given tab, as the user does (the press focuses it).</summary>
     private static void Click(MainWindow window, MainWindowViewModel viewModel, string tab, string name, bool arrow = false)
     {
         viewModel.ActiveRibbonTab = tab;
@@ -308,6 +314,7 @@ public class WordCommandTests
             WordCommand launcher => launcher.Name == name && !arrow,
             _ => false
         });
+        button.Focus();
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
     }

@@ -211,6 +211,9 @@ namespace TriEdit.Avalonia.Views
             DocumentBodyEditor.TextArea.KeyDown += DocumentEditor_KeyDown;
             DocumentBodyEditor.TextChanged += DocumentBodyEditor_TextChanged;
             TrackEditingTextEditor(DocumentBodyEditor);
+            // The editor itself is not focusable in AvaloniaEdit 12; its Focus() calls hand focus to the text area.
+            DocumentBodyEditor.Focusable = true;
+            DocumentBodyEditor.GotFocus += (_, e) => { if (e.Source == DocumentBodyEditor) DocumentBodyEditor.TextArea.Focus(); };
         }
 
         private void DocumentScrollViewer_ScrollChanged(object? sender, ScrollChangedEventArgs e)

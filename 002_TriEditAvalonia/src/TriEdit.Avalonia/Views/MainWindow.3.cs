@@ -212,6 +212,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             int caret = DocumentBodyEditor.CaretOffset;
             _richText.SetPendingFormat(caret, change(_richText.TypingFormat(caret)));
             UpdateFormattingIndicators();
+            DocumentBodyEditor.Focus();
             viewModel.SetRibbonStatus(status + " Type to use it.", false);
             return;
         }
