@@ -87,8 +87,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge
                 AddSlide(NextLayout(slide));
                 return true;
             case "Layout":
-                ShowSheetMenu(anchor, "Layout", SlideLayouts.All.Select(name => (name, name, (Action)(() =>
-                    ChangeDeck("Layout", () => { if (slide != null) slide.Layout = name; }, name + " layout applied."))))!);
+                ShowSheetMenu(anchor, "Layout", SlideLayouts.All.Select(name => (name, name, (Action)(() => ChangeLayout(name))))!);
                 return true;
             case "Duplicate Slide":
                 DuplicateSlide(_slideIndex);
@@ -269,7 +268,8 @@ public partial class MainWindow : Window, IPresentationEditorBridge
                 ShowSheetMenu(anchor, "Themes", PresentationThemes.All.Select(theme => (theme.Name, theme.Name, (Action)(() =>
                     ChangeDeck("Theme", () =>
                     {
-                        if (slide != null) slide.Background = theme.Background;
+                        deck.ThemeName = theme.Name;
+                        foreach (var each in deck.Slides) each.Background = theme.Background;
                     }, theme.Name + " theme applied.", rebuildList: true)))));
                 return true;
             case "Slide Size":

@@ -1,0 +1,244 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using TriEdit.Avalonia.Presentations;
+using TriEdit.Avalonia.ViewModels;
+using TriEdit.Avalonia.Views;
+using TriEdit.Core.Models;
+using TriEdit.Core.Presentations;
+using TriEdit.Core.Services;
+
+namespace TriEdit.Tests.App;
+
+/// <summary>The presentation editor's jobs, run on the real window by their ribbon names.</summary>
+public class SlideJobsTests
+{
+    private static readonly MethodInfo Router = typeof(MainWindow).GetMethod("RunRibbonCommandAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+    private static async Task<(MainWindow Window, MainWindowViewModel ViewModel, PresentationDocument Deck)> OpenDeckAsync()
+    {
+        var viewModel = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        await viewModel.NewPresentationCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        return (window, viewModel, viewModel.Presentation!);
+    }
+
+    /// <summary>Runs a command as the ribbon does; returns its task.</summary>
+    private static Task Run(MainWindow window, string name)
+    {
+        var task = (Task)Router.Invoke(window, [name, window.SlideEditorSurface, window.SlideEditorSurface, window.DataContext])!;
+        Dispatcher.UIThread.RunJobs();
+        return task;
+    }
+
+    /// <summary>Clicks the entry of the menu the last command opened.</summary>
+    private static void Choose(MainWindow window, string label)
+    {
+        var button = ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>()
+            .First(item => item.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == label));
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task Every_presentation_command_reaches_its_handler()
+    {
+        var (window, viewModel, _) = await OpenDeckAsync();
+        var names = CommandCatalogs.PresentationCommands.Where(command => command.Control == RibbonControlKind.Button && command.Tab != "File")
+            .Select(command => command.Name).Distinct();
+        foreach (var name in names)
+        {
+            viewModel.StatusText = string.Empty;
+            var task = Run(window, name);
+            foreach (var dialog in window.OwnedWindows.ToList()) dialog.Close();
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(task.IsFaulted, $"{name}: {task.Exception}");
+            Assert.DoesNotContain("is not available here", viewModel.StatusText);
+        }
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Slides_are_added_with_a_layout_changed_hidden_duplicated_moved_and_deleted()
+    {
+        var (window, _, deck) = await OpenDeckAsync();
+        await Run(window, "New Slide");
+        Choose(window, SlideLayouts.TwoContent);
+        Assert.Equal(2, deck.Slides.Count);
+        Assert.Equal(SlideLayouts.TwoContent, deck.Slides[1].Layout);
+        Assert.Equal(3, deck.Slides[1].Elements.OfType<SlideTextElement>().Count());
+
+        await Run(window, "Layout");
+        Choose(window, SlideLayouts.TitleOnly);
+        Assert.Equal(SlideLayouts.TitleOnly, deck.Slides[1].Layout);
+        Assert.Single(deck.Slides[1].Elements);
+
+        await Run(window, "Hide Slide");
+        Assert.True(deck.Slides[1].Hidden);
+        await Run(window, "Duplicate Slide");
+        Assert.Equal(3, deck.Slides.Count);
+        var moved = deck.Slides[2];
+        window.SlideThumbnailsScroller.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Up, KeyModifiers = KeyModifiers.Control });
+        Assert.Same(moved, deck.Slides[1]);
+        await Run(window, "Delete Slide");
+        Assert.Equal(2, deck.Slides.Count);
+        Assert.DoesNotContain(moved, deck.Slides);
+        await Run(window, "Undo");
+        Assert.Equal(3, deck.Slides.Count);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Typing_into_a_placeholder_changes_the_slide_text_and_Bold_formats_it()
+    {
+        var (window, _, deck) = await OpenDeckAsync();
+        var title = deck.Slides[0].Elements.OfType<SlideTextElement>().First(element => element.IsTitle);
+        window.SlideEditorSurface.Select(title);
+        window.SlideEditorSurface.Focus();
+        window.KeyPress(Key.F2, RawInputModifiers.None, PhysicalKey.F2, null);
+        Dispatcher.UIThread.RunJobs();
+        window.KeyTextInput("Quarterly review");
+        Dispatcher.UIThread.RunJobs();
+        window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+        await Run(window, "Bold");
+        await Run(window, "Deselect");
+        await Run(window, "Next Slide");
+
+        Assert.Equal("Quarterly review", deck.Slides[0].Title);
+        Assert.Contains(title.Paragraphs[0].Inlines.OfType<TriEdit.Core.Documents.TextRun>(), run => run.Format.Bold == true);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Objects_are_inserted_arranged_nudged_duplicated_and_deleted()
+    {
+        var (window, _, deck) = await OpenDeckAsync();
+        var slide = deck.Slides[0];
+        var placeholders = slide.Elements.Count;
+        await Run(window, "Shapes");
+        Choose(window, "Rectangle");
+        var shape = Assert.IsType<SlideShapeElement>(slide.Elements[^1]);
+        Assert.Same(shape, window.SlideEditorSurface.Selected);
+
+        await Run(window, "Send to Back");
+        Assert.Same(shape, slide.Elements[0]);
+        await Run(window, "Bring Forward");
+        Assert.Same(shape, slide.Elements[1]);
+        await Run(window, "Bring to Front");
+        Assert.Same(shape, slide.Elements[^1]);
+
+        var x = shape.X;
+        window.SlideEditorSurface.Focus();
+        window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        Assert.Equal(x + 6, shape.X);
+
+        await Run(window, "Duplicate");
+        Assert.Equal(placeholders + 2, slide.Elements.Count);
+        await Run(window, "Delete");
+        Assert.Equal(placeholders + 1, slide.Elements.Count);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_theme_recolours_every_slide()
+    {
+        var (window, _, deck) = await OpenDeckAsync();
+        await Run(window, "New Slide Now");
+        await Run(window, "Themes");
+        Choose(window, "Ion");
+        Assert.All(deck.Slides, slide => Assert.Equal("#1B5E7B", slide.Background));
+        Assert.Equal("Ion", deck.ThemeName);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_transition_and_an_animation_preview_then_save_and_read_back()
+    {
+        var (window, viewModel, deck) = await OpenDeckAsync();
+        await Run(window, "Fade");
+        Assert.True(window.SlidePreviewPlayer.IsVisible);
+        await Run(window, "Transition Speed");
+        Choose(window, "Slow (1 s)");
+        window.SlideEditorSurface.Select(deck.Slides[0].Elements[0]);
+        await Run(window, "Fly In");
+        await Run(window, "Preview Animations");
+        Assert.True(window.SlidePreviewPlayer.IsPreview);
+
+        var path = Path.Combine(Path.GetTempPath(), $"triedit-{Guid.NewGuid():N}.pptx");
+        try
+        {
+            await viewModel.SavePathAsync(path);
+            await viewModel.OpenPathAsync(path);
+            var slide = viewModel.Presentation!.Slides[0];
+            Assert.Equal(new SlideTransition(TransitionEffect.Fade, 1), slide.Transition);
+            Assert.Equal(AnimationEffect.FlyIn, slide.Elements[0].Animation?.Effect);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task The_slide_show_advances_by_keys_skips_a_hidden_slide_and_ends()
+    {
+        var (window, viewModel, deck) = await OpenDeckAsync();
+        await Run(window, "New Slide Now");
+        await Run(window, "Hide Slide");
+        await Run(window, "New Slide Now");
+        var show = Run(window, "From Beginning");
+        var showWindow = Assert.IsType<SlideShowWindow>(Assert.Single(window.OwnedWindows));
+        var player = Assert.IsType<SlidePlayer>(showWindow.Content);
+        Assert.Equal("Present", viewModel.PresentationView);
+        Assert.Equal(2, player.SlideCount);
+
+        showWindow.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        Assert.Equal(1, player.CurrentIndex);
+        showWindow.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Dispatcher.UIThread.RunJobs();
+        await show;
+        Assert.Equal("Normal", viewModel.PresentationView);
+        Assert.Empty(window.OwnedWindows);
+        Assert.Equal(3, deck.Slides.Count);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Notes_are_shown_and_kept_with_the_slide()
+    {
+        var (window, _, deck) = await OpenDeckAsync();
+        var shown = window.SlideNotesPanel.IsVisible;
+        await Run(window, "Notes");
+        Assert.NotEqual(shown, window.SlideNotesPanel.IsVisible);
+        window.SlideNotesTextBox.Text = "Welcome everyone";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Welcome everyone", deck.Slides[0].Notes);
+        await Run(window, "New Slide Now");
+        Assert.Equal("Welcome everyone", deck.Slides[0].Notes);
+        Assert.Equal(string.Empty, window.SlideNotesTextBox.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Replace_all_changes_the_text_on_every_slide()
+    {
+        var (window, _, deck) = await OpenDeckAsync();
+        await Run(window, "New Slide Now");
+        foreach (var slide in deck.Slides) slide.Elements.OfType<SlideTextElement>().First().SetText("Draft plan");
+        await Run(window, "Replace");
+        window.FindTextBox.Text = "Draft";
+        window.ReplaceTextBox.Text = "Final";
+        window.ReplaceAllButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.All(deck.Slides, slide => Assert.Equal("Final plan", slide.Title));
+        window.Close();
+    }
+}
