@@ -309,6 +309,12 @@ public partial class MainWindow
                     SlideThumbnailsScroller.Focus();
                 }
             };
+            // Dropping a thumbnail on another row moves the slide there.
+            row.PointerReleased += (_, e) =>
+            {
+                var y = e.GetPosition(SlideThumbnailsPanel).Y;
+                if (SlideThumbnailsPanel.Children.FirstOrDefault(child => child.Bounds.Top <= y && y < child.Bounds.Bottom)?.Tag is int to && to != n) MoveSlide(n, to - n);
+            };
             row.ContextMenu = CreateSlideListMenu(n, row);
             SlideThumbnailsPanel.Children.Add(row);
         }

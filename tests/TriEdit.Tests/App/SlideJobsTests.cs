@@ -1,4 +1,5 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -47,6 +48,14 @@ public class SlideJobsTests
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>Clicks a button of the dialog the last command opened.</summary>
+    private static void Confirm(MainWindow window, string label)
+    {
+        var dialog = Assert.Single(window.OwnedWindows);
+        dialog.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, label)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
     [AvaloniaFact]
     public async Task Every_presentation_command_reaches_its_handler()
     {
@@ -87,9 +96,16 @@ public class SlideJobsTests
         var moved = deck.Slides[2];
         window.SlideThumbnailsScroller.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Up, KeyModifiers = KeyModifiers.Control });
         Assert.Same(moved, deck.Slides[1]);
+        var rows = window.SlideThumbnailsPanel.Children;
+        var first = deck.Slides[0];
+        window.MouseDown(rows[0].TranslatePoint(new Point(40, 20), window)!.Value, MouseButton.Left);
+        window.MouseMove(rows[2].TranslatePoint(new Point(40, 20), window)!.Value);
+        window.MouseUp(rows[2].TranslatePoint(new Point(40, 20), window)!.Value, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(first, deck.Slides[2]);
         await Run(window, "Delete Slide");
         Assert.Equal(2, deck.Slides.Count);
-        Assert.DoesNotContain(moved, deck.Slides);
+        Assert.DoesNotContain(first, deck.Slides);
         await Run(window, "Undo");
         Assert.Equal(3, deck.Slides.Count);
         window.Close();
@@ -139,10 +155,24 @@ public class SlideJobsTests
         window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
         Assert.Equal(x + 6, shape.X);
 
+        var table = Run(window, "Table");
+        Confirm(window, "Insert");
+        await table;
+        Assert.Equal(3, Assert.IsType<SlideTableElement>(slide.Elements[^1]).Table.Rows.Count);
+        var chart = Run(window, "Chart");
+        Confirm(window, "Insert");
+        await chart;
+        Assert.Equal(4, Assert.IsType<SlideChartElement>(slide.Elements[^1]).Chart.Categories.Count);
+        await Run(window, "Copy");
+        await Run(window, "Paste");
+        Assert.IsType<SlideChartElement>(slide.Elements[^1]);
+        Assert.Equal(placeholders + 4, slide.Elements.Count);
+
+        window.SlideEditorSurface.Select(shape);
         await Run(window, "Duplicate");
-        Assert.Equal(placeholders + 2, slide.Elements.Count);
+        Assert.Equal(placeholders + 5, slide.Elements.Count);
         await Run(window, "Delete");
-        Assert.Equal(placeholders + 1, slide.Elements.Count);
+        Assert.Equal(placeholders + 4, slide.Elements.Count);
         window.Close();
     }
 
