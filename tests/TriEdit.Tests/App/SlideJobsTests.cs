@@ -189,7 +189,7 @@ public class SlideJobsTests
     }
 
     [AvaloniaFact]
-    public async Task A_transition_and_an_animation_preview_then_save_and_read_back()
+    public async Task A_transition_and_an_animation_preview_then_save_read_back_and_export()
     {
         var (window, viewModel, deck) = await OpenDeckAsync();
         await Run(window, "Fade");
@@ -202,6 +202,7 @@ public class SlideJobsTests
         Assert.True(window.SlidePreviewPlayer.IsPreview);
 
         var path = Path.Combine(Path.GetTempPath(), $"triedit-{Guid.NewGuid():N}.pptx");
+        var pdf = Path.ChangeExtension(path, ".pdf");
         try
         {
             await viewModel.SavePathAsync(path);
@@ -209,10 +210,14 @@ public class SlideJobsTests
             var slide = viewModel.Presentation!.Slides[0];
             Assert.Equal(new SlideTransition(TransitionEffect.Fade, 1), slide.Transition);
             Assert.Equal(AnimationEffect.FlyIn, slide.Elements[0].Animation?.Effect);
+            await viewModel.ExportPdfAsync(pdf);
+            using var exported = UglyToad.PdfPig.PdfDocument.Open(pdf);
+            Assert.Equal(viewModel.Presentation.Slides.Count, exported.NumberOfPages);
         }
         finally
         {
             File.Delete(path);
+            File.Delete(pdf);
         }
         window.Close();
     }
