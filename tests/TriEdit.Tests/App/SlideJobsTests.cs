@@ -192,6 +192,9 @@ public class SlideJobsTests
     public async Task A_transition_and_an_animation_preview_then_save_read_back_and_export()
     {
         var (window, viewModel, deck) = await OpenDeckAsync();
+        await Run(window, "New Slide Now");
+        deck.Slides[1].Elements.OfType<SlideTextElement>().First().SetText("Second");
+        await Run(window, "Previous Slide");
         await Run(window, "Fade");
         Assert.True(window.SlidePreviewPlayer.IsVisible);
         await Run(window, "Transition Speed");
@@ -212,7 +215,9 @@ public class SlideJobsTests
             Assert.Equal(AnimationEffect.FlyIn, slide.Elements[0].Animation?.Effect);
             await viewModel.ExportPdfAsync(pdf);
             using var exported = UglyToad.PdfPig.PdfDocument.Open(pdf);
-            Assert.Equal(viewModel.Presentation.Slides.Count, exported.NumberOfPages);
+            var page = exported.GetPage(1);
+            Assert.Equal(2 * page.Width * deck.SlideHeight / deck.SlideWidth, page.Height, tolerance: 1);
+            Assert.Contains("Second", page.Text);
         }
         finally
         {

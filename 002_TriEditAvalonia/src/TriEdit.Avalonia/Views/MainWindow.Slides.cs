@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -6,6 +7,7 @@ using TriEdit.Avalonia.Presentations;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
 using TriEdit.Core.Presentations;
+using SkiaSharp;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -51,6 +53,35 @@ public partial class MainWindow
     /// <summary>The order after the last animation on the slide, so a new one plays last.</summary>
     private static int NextAnimationOrder(Slide slide) =>
         slide.Elements.Select(element => element.Animation?.Order ?? 0).DefaultIfEmpty().Max() + 1;
+
+    Task IPresentationEditorBridge.ExportPdfAsync(string path) => ExportSlidesPdfAsync(path);
+
+    /// <summary>Draws the slides one under another on one continuous PDF page, then writes the file off the UI thread.</summary>
+    private async Task ExportSlidesPdfAsync(string path)
+    {
+        if (Deck is not { } deck) return;
+        CommitSlideEdit();
+        var size = SlideRenderer.SlideSize(deck);
+        using var stream = new MemoryStream();
+        using (var document = SKDocument.CreatePdf(stream, new SKDocumentPdfMetadata { Title = Path.GetFileNameWithoutExtension(path), Creator = "TriEdit", Producer = "TriEdit" }))
+        {
+            // Points per drawing unit, as the workbook export prints.
+            var canvas = document.BeginPage((float)size.Width * 0.75f, (float)size.Height * 0.75f * deck.Slides.Count);
+            canvas.Scale(0.75f);
+            foreach (var slide in deck.Slides)
+            {
+                var page = new SlidePrintPage(deck, slide);
+                page.Measure(size);
+                page.Arrange(new Rect(size));
+                await DrawVisualOnPageAsync(canvas, page, new Rect(size));
+                canvas.Translate(0, (float)size.Height);
+            }
+            document.EndPage();
+            document.Close();
+        }
+        var bytes = stream.ToArray();
+        await Task.Run(() => File.WriteAllBytes(path, bytes));
+    }
 
     private FindScope? CreatePresentationFindScope() => Deck is null ? null : new SlideFindScope(this);
 
