@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Threading;
 using TriEdit.Avalonia.Presentations;
 using TriEdit.Avalonia.ViewModels;
@@ -108,6 +109,11 @@ public class SlideJobsTests
         Assert.DoesNotContain(first, deck.Slides);
         await Run(window, "Undo");
         Assert.Equal(3, deck.Slides.Count);
+
+        var railMenu = window.SlideThumbnailsPanel.Children[0].ContextMenu!;
+        railMenu.Items.OfType<MenuItem>().First(item => Equals(item.Header, "Duplicate")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(4, deck.Slides.Count);
         window.Close();
     }
 
@@ -252,9 +258,14 @@ public class SlideJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Notes_are_shown_and_kept_with_the_slide()
+    public async Task Notes_are_shown_and_kept_with_the_slide_and_the_view_zooms()
     {
         var (window, _, deck) = await OpenDeckAsync();
+        var fitted = ((ScaleTransform)window.SlideZoomHost.LayoutTransform!).ScaleX;
+        await Run(window, "Zoom In");
+        Assert.True(((ScaleTransform)window.SlideZoomHost.LayoutTransform!).ScaleX > fitted);
+        await Run(window, "Fit to Window");
+        Assert.Equal(fitted, ((ScaleTransform)window.SlideZoomHost.LayoutTransform!).ScaleX);
         var shown = window.SlideNotesPanel.IsVisible;
         await Run(window, "Notes");
         Assert.NotEqual(shown, window.SlideNotesPanel.IsVisible);
