@@ -234,23 +234,28 @@ public class SlideJobsTests
     }
 
     [AvaloniaFact]
-    public async Task The_slide_show_advances_by_keys_skips_a_hidden_slide_and_ends()
+    public async Task The_slide_show_starts_by_keys_advances_by_clicks_and_keys_skips_a_hidden_slide_and_ends()
     {
         var (window, viewModel, deck) = await OpenDeckAsync();
         await Run(window, "New Slide Now");
         await Run(window, "Hide Slide");
         await Run(window, "New Slide Now");
-        var show = Run(window, "From Beginning");
+        window.SlideEditorSurface.Focus();
+        window.KeyPress(Key.F5, RawInputModifiers.Shift, PhysicalKey.F5, null);
+        Dispatcher.UIThread.RunJobs();
         var showWindow = Assert.IsType<SlideShowWindow>(Assert.Single(window.OwnedWindows));
         var player = Assert.IsType<SlidePlayer>(showWindow.Content);
         Assert.Equal("Present", viewModel.PresentationView);
         Assert.Equal(2, player.SlideCount);
+        Assert.Equal(1, player.CurrentIndex);
 
-        showWindow.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        showWindow.KeyPress(Key.Home, RawInputModifiers.None, PhysicalKey.Home, null);
+        Assert.Equal(0, player.CurrentIndex);
+        showWindow.MouseDown(new Point(100, 100), MouseButton.Left);
+        showWindow.MouseUp(new Point(100, 100), MouseButton.Left);
         Assert.Equal(1, player.CurrentIndex);
         showWindow.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Dispatcher.UIThread.RunJobs();
-        await show;
         Assert.Equal("Normal", viewModel.PresentationView);
         Assert.Empty(window.OwnedWindows);
         Assert.Equal(3, deck.Slides.Count);
