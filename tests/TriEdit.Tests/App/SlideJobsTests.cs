@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TriEdit.Avalonia.Presentations;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Views;
@@ -130,11 +131,17 @@ public class SlideJobsTests
         Dispatcher.UIThread.RunJobs();
         window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
         await Run(window, "Bold");
+        var sizeBox = window.RibbonGroupsHost.GetVisualDescendants().OfType<ComboBox>().ElementAt(1);
+        sizeBox.Focus();
+        sizeBox.SelectedIndex = sizeBox.ItemCount - 1;
+        Dispatcher.UIThread.RunJobs();
         await Run(window, "Deselect");
         await Run(window, "Next Slide");
 
         Assert.Equal("Quarterly review", deck.Slides[0].Title);
-        Assert.Contains(title.Paragraphs[0].Inlines.OfType<TriEdit.Core.Documents.TextRun>(), run => run.Format.Bold == true);
+        var run = Assert.Single(title.Paragraphs[0].Inlines.OfType<TriEdit.Core.Documents.TextRun>());
+        Assert.True(run.Format.Bold);
+        Assert.Equal(72, run.Format.FontSize);
         window.Close();
     }
 
