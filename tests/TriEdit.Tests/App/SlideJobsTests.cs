@@ -171,7 +171,13 @@ public class SlideJobsTests
         var table = Run(window, "Table");
         Confirm(window, "Insert");
         await table;
-        Assert.Equal(3, Assert.IsType<SlideTableElement>(slide.Elements[^1]).Table.Rows.Count);
+        var tableElement = Assert.IsType<SlideTableElement>(slide.Elements[^1]);
+        Assert.Equal(3, tableElement.Table.Rows.Count);
+        window.SlideEditorSurface.ContextMenu!.Items.OfType<MenuItem>().First(item => Equals(item.Header, "Edit…")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(window.OwnedWindows).GetLogicalDescendants().OfType<TextBox>().First().Text = "Name | Score\nAda | 9";
+        Confirm(window, "OK");
+        Assert.Equal("Ada", tableElement.Table.Rows[1].Cells[0]);
         var chart = Run(window, "Chart");
         Confirm(window, "Insert");
         await chart;
