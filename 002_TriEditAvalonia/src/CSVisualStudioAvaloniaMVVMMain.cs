@@ -278,26 +278,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         _notesUndoRecorded = false;
     }
 
-    private void NotesChanged(object? sender, TextChangedEventArgs args)
-    {
-        if (_syncingNotes || CurrentSlide is not { } slide)
-        {
-            return;
-        }
-
-        if (!_notesUndoRecorded)
-        {
-            PushSlideUndo("Notes");
-            _notesUndoRecorded = true;
-        }
-
-        slide.Notes = SlideNotesTextBox.Text ?? string.Empty;
-        if (DataContext is MainWindowViewModel model)
-        {
-            model.MarkPresentationChanged("Notes changed.");
-        }
-    }
-
     private void SlideThumbnailsPressed(object? sender, PointerPressedEventArgs e)
     {
         SlideThumbnailsScroller.Focus();
