@@ -220,6 +220,12 @@ public class SlideJobsTests
         Choose(window, "Slow (1 s)");
         window.SlideEditorSurface.Select(deck.Slides[0].Elements[0]);
         await Run(window, "Fly In");
+        window.SlideEditorSurface.Select(deck.Slides[0].Elements[1]);
+        await Run(window, "Grow In");
+        Assert.Equal(2, deck.Slides[0].Elements[1].Animation?.Order);
+        await Run(window, "Move Earlier");
+        Assert.Equal(1, deck.Slides[0].Elements[1].Animation?.Order);
+        Assert.Equal(2, deck.Slides[0].Elements[0].Animation?.Order);
         await Run(window, "Preview Animations");
         Assert.True(window.SlidePreviewPlayer.IsPreview);
 
@@ -231,7 +237,8 @@ public class SlideJobsTests
             await viewModel.OpenPathAsync(path);
             var slide = viewModel.Presentation!.Slides[0];
             Assert.Equal(new SlideTransition(TransitionEffect.Fade, 1), slide.Transition);
-            Assert.Equal(AnimationEffect.FlyIn, slide.Elements[0].Animation?.Effect);
+            Assert.Equal(new SlideAnimation(AnimationEffect.FlyIn, 2), slide.Elements[0].Animation);
+            Assert.Equal(new SlideAnimation(AnimationEffect.Zoom, 1), slide.Elements[1].Animation);
             await viewModel.ExportPdfAsync(pdf);
             using var exported = UglyToad.PdfPig.PdfDocument.Open(pdf);
             var page = exported.GetPage(1);
