@@ -115,6 +115,9 @@ public class SlideJobsTests
         railMenu.Items.OfType<MenuItem>().First(item => Equals(item.Header, "Duplicate")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(4, deck.Slides.Count);
+        foreach (var key in new[] { Key.X, Key.V, Key.V })
+            window.SlideThumbnailsScroller.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = KeyModifiers.Control });
+        Assert.Equal(5, deck.Slides.Count);
         window.Close();
     }
 
