@@ -170,6 +170,13 @@ public class SlideJobsTests
         window.SlideEditorSurface.Focus();
         window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
         Assert.Equal(x + 6, shape.X);
+        var corner = SlideRenderer.Bounds(shape).BottomRight;
+        var width = shape.Width;
+        window.MouseDown(window.SlideEditorSurface.TranslatePoint(corner, window)!.Value, MouseButton.Left);
+        window.MouseMove(window.SlideEditorSurface.TranslatePoint(corner + new Vector(40, 40), window)!.Value);
+        window.MouseUp(window.SlideEditorSurface.TranslatePoint(corner + new Vector(40, 40), window)!.Value, MouseButton.Left);
+        Assert.True(shape.Width > width);
+        Assert.Equal(x + 6, shape.X);
 
         var table = Run(window, "Table");
         Confirm(window, "Insert");
