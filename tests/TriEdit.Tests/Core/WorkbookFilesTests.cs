@@ -14,6 +14,19 @@ public sealed class WorkbookFilesTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     [Fact]
+    public void A_workbook_saves_again_after_an_undo_snapshot_and_a_save()
+    {
+        using var document = WorkbookDocument.CreateBlank();
+        document.Workbook.Worksheet("Sheet1").Cell("A1").Value = 1;
+        document.Snapshot();
+        WorkbookFiles.SaveXlsx(document);
+        document.Workbook.Worksheet("Sheet1").Cell("A1").Value = 2;
+
+        using var back = WorkbookDocument.Restore(WorkbookFiles.SaveXlsx(document));
+        Assert.Equal(2, back.Worksheet("Sheet1").Cell("A1").GetDouble());
+    }
+
+    [Fact]
     public void Xlsx_SavedAndOpenedAgain_KeepsValuesFormulaStyleMergeAndChart()
     {
         var document = WorkbookDocument.CreateBlank();

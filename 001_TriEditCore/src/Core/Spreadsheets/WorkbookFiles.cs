@@ -167,7 +167,7 @@ public static partial class WorkbookFiles
     /// <summary>Saves cell settings as .xlsx, restoring graphical charts.</summary>
     public static byte[] SaveXlsx(WorkbookDocument document)
     {
-        using var stream = new MemoryStream();
+        var stream = new MemoryStream();
         WorkbookDocument.PrepareForSaving(document.Workbook);
         document.Workbook.SaveAs(stream);
         var saved = stream.ToArray();

@@ -37,7 +37,7 @@ public sealed class WorkbookDocument : IDisposable
     /// <summary>A copy of the current workbook that can be put back later.</summary>
     public byte[] Snapshot()
     {
-        using var buffer = new MemoryStream();
+        var buffer = new MemoryStream();
         PrepareForSaving(Workbook);
         Workbook.SaveAs(buffer);
         return buffer.ToArray();
