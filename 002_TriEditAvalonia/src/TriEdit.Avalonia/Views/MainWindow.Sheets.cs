@@ -95,6 +95,7 @@ public partial class MainWindow
         }
         bool ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);
         bool shift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
+        if (TrySheetShortcut(e, ctrl, shift)) return;
         string? command = (e.Key, ctrl, shift) switch
         {
             (Key.C, true, _) => "Copy",

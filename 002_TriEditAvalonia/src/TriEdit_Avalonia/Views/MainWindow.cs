@@ -427,7 +427,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
             Dispatcher.UIThread.Post(() =>
             {
-                SheetScroll.Focus();
+                SheetGrid.Focus();
                 SheetSelectionChanged();
             }, DispatcherPriority.Background);
         }
