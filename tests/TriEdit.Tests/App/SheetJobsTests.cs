@@ -1,4 +1,5 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -10,6 +11,7 @@ using ClosedXML.Excel;
 using TriEdit.Avalonia.Spreadsheets;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Views;
+using TriEdit.Core.Documents;
 using TriEdit.Core.Models;
 using TriEdit.Core.Services;
 
@@ -31,12 +33,16 @@ public class SheetJobsTests
         return (window, viewModel);
     }
 
-    /// <summary>Runs a command as the ribbon does, closing any dialog it opens; returns its task.</summary>
-    private static Task Run(MainWindow window, string name, Control? anchor = null)
+    /// <summary>Runs a command as the ribbon does; a dialog it opens is accepted as filled in, or closed.</summary>
+    private static Task Run(MainWindow window, string name, bool accept = false)
     {
-        var task = (Task)Router.Invoke(window, [name, anchor ?? window.SheetGrid, window.SheetGrid, window.DataContext])!;
+        var task = (Task)Router.Invoke(window, [name, window.SheetGrid, window.SheetGrid, window.DataContext])!;
         Dispatcher.UIThread.RunJobs();
-        foreach (var dialog in window.OwnedWindows.ToList()) dialog.Close();
+        foreach (var dialog in window.OwnedWindows.ToList())
+        {
+            if (accept) dialog.GetLogicalDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            else dialog.Close();
+        }
         Dispatcher.UIThread.RunJobs();
         return task;
     }
@@ -124,6 +130,104 @@ public class SheetJobsTests
         Assert.True(style.Font.Bold);
         Assert.Equal(XLColor.FromHtml("#FFC000"), style.Fill.BackgroundColor);
         Assert.Contains("€", Sheet(viewModel).Cell("A1").Style.NumberFormat.Format);
+        window.Close();
+    }
+
+    private static void Fill(MainWindow window, params string[] rows)
+    {
+        for (var row = 0; row < rows.Length; row++)
+        {
+            window.SheetGrid.Select(new CellRef(row + 1, 1));
+            foreach (var value in rows[row].Split(',')) Type(window, value, Key.Tab);
+        }
+        window.SheetGrid.Select(new CellRef(1, 1));
+    }
+
+    [AvaloniaFact]
+    public async Task Sort_orders_the_region_and_a_header_filter_hides_the_rows_it_should()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Fill(window, "Name,Score", "b,2", "c,3", "a,1");
+        await Run(window, "Sort A to Z");
+        Assert.Equal(["a", "b", "c"], Enumerable.Range(2, 3).Select(row => Sheet(viewModel).Cell(row, 1).GetText()));
+
+        await Run(window, "Filter");
+        CheckBox? selectAll = null;
+        using var watch = Control.LoadedEvent.AddClassHandler<CheckBox>((box, _) => selectAll = box.Content as string == "(Select All)" ? box : selectAll);
+        var button = window.SheetGrid.CellRect(1, 1);
+        window.MouseDown(window.SheetGrid.TranslatePoint(new Point(button.Right - 5, button.Bottom - 5), window)!.Value, MouseButton.Left);
+        window.MouseUp(window.SheetGrid.TranslatePoint(new Point(button.Right - 5, button.Bottom - 5), window)!.Value, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        var menu = (Panel)selectAll!.Parent!;
+        var b = menu.GetLogicalDescendants().OfType<CheckBox>().First(box => box.Content as string == "b");
+        b.IsChecked = false;
+        menu.GetLogicalDescendants().OfType<Button>().First(ok => ok.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Sheet(viewModel).Row(3).IsHidden);
+        Assert.False(Sheet(viewModel).Row(2).IsHidden);
+
+        await Run(window, "Undo");
+        Assert.False(Sheet(viewModel).Row(3).IsHidden);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Conditional_formats_tables_and_rows_and_columns_change_the_sheet()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Fill(window, "Name,Score", "a,1", "b,2");
+        window.SheetGrid.SelectBlock(new CellBlock(2, 2, 3, 2));
+        await Run(window, "Conditional Formatting");
+        Pick(window, "Data Bars  ›");
+        Pick(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
+        Assert.Equal(XLConditionalFormatType.DataBar, Sheet(viewModel).ConditionalFormats.Single().ConditionalFormatType);
+
+        window.SheetGrid.Select(new CellRef(2, 1));
+        await Run(window, "Insert Cells");
+        Pick(window, "Insert Sheet Rows");
+        Assert.Equal("a", Sheet(viewModel).Cell("A3").GetText());
+        await Run(window, "Format");
+        Pick(window, "Hide Columns");
+        Assert.True(Sheet(viewModel).Column(1).IsHidden);
+        await Run(window, "Undo");
+        Assert.False(Sheet(viewModel).Column(1).IsHidden);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task An_inserted_chart_is_kept_after_save_and_reopen()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Fill(window, "Month,Sales", "Jan,4", "Feb,6");
+        await Run(window, "Chart", accept: true);
+        Assert.Single(viewModel.Workbook.Charts);
+
+        var path = Path.Combine(Directory.CreateTempSubdirectory("triedit-sheet").FullName, "Sales.xlsx");
+        await viewModel.SavePathAsync(path);
+        await viewModel.OpenPathAsync(path);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(ChartKind.Column, Assert.Single(viewModel.Workbook.Charts).Chart.Kind);
+        Assert.Equal(6, Sheet(viewModel).Cell("B3").GetDouble());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_deleted_sheet_comes_back_with_undo_and_a_protected_cell_refuses_an_edit()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        await Run(window, "New Sheet");
+        Assert.Equal(2, viewModel.Workbook.Workbook.Worksheets.Count);
+        await Run(window, "Delete Cells");
+        Pick(window, "Delete Sheet");
+        Assert.Single(viewModel.Workbook.Workbook.Worksheets);
+        await Run(window, "Undo");
+        Assert.Equal(2, viewModel.Workbook.Workbook.Worksheets.Count);
+
+        await Run(window, "Protect Sheet", accept: true);
+        var sheet = viewModel.Workbook.Workbook.Worksheet(window.ActiveSheetName);
+        Assert.True(sheet.IsProtected);
+        Type(window, "7");
+        Assert.True(sheet.Cell("A1").IsEmpty());
         window.Close();
     }
 }

@@ -36,7 +36,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             filter = afilter;
             range = defined;
         }
-        else if (sheet.Tables.FirstOrDefault(t => t.AutoFilter.IsEnabled && request.Row == t.AutoFilter.Range.RangeAddress.FirstAddress.RowNumber)
+        else if (sheet.Tables.FirstOrDefault(t => t.ShowAutoFilter && request.Row == t.AutoFilter.Range.RangeAddress.FirstAddress.RowNumber)
             is { } table)
         {
             filter = table.AutoFilter;
