@@ -230,4 +230,31 @@ public class SheetJobsTests
         Assert.True(sheet.Cell("A1").IsEmpty());
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Keys_copy_and_paste_undo_and_redo_shortcuts_and_view_options_work_on_the_grid()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Type(window, "x");
+        window.SheetGrid.Select(new CellRef(1, 1));
+        window.KeyPress(Key.C, RawInputModifiers.Control, PhysicalKey.C, "c");
+        window.SheetGrid.Select(new CellRef(1, 2));
+        window.KeyPress(Key.V, RawInputModifiers.Control, PhysicalKey.V, "v");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("x", Sheet(viewModel).Cell("B1").GetText());
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        Assert.True(Sheet(viewModel).Cell("B1").IsEmpty());
+        window.KeyPress(Key.Y, RawInputModifiers.Control, PhysicalKey.Y, "y");
+        Assert.Equal("x", Sheet(viewModel).Cell("B1").GetText());
+
+        var size = Sheet(viewModel).Cell("B1").Style.Font.FontSize;
+        window.KeyPress(Key.OemPeriod, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.Period, ">");
+        Assert.True(Sheet(viewModel).Cell("B1").Style.Font.FontSize > size);
+
+        await Run(window, "Gridlines");
+        await Run(window, "Zoom In");
+        Assert.False(Sheet(viewModel).ShowGridLines);
+        Assert.Equal(1.1, window.SheetGrid.Zoom, 3);
+        window.Close();
+    }
 }
