@@ -110,6 +110,16 @@ public class SheetJobsTests
         window.SheetGrid.SelectBlock(new CellBlock(1, 1, 4, 1));
         await Run(window, "AutoSum");
         Assert.Equal("SUM(A1:A4)", Sheet(viewModel).Cell("A5").FormulaA1);
+
+        window.SheetGrid.Select(new CellRef(1, 3));
+        _ = Router.Invoke(window, ["Insert Function", window.SheetGrid, window.SheetGrid, viewModel]);
+        Dispatcher.UIThread.RunJobs();
+        var picker = window.OwnedWindows.Single();
+        picker.GetLogicalDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Type(window, "2,4)");
+        Assert.Equal("SUM(2,4)", Sheet(viewModel).Cell("C1").FormulaA1);
+        Assert.Equal(6, Sheet(viewModel).Cell("C1").Value.GetNumber());
         window.Close();
     }
 
