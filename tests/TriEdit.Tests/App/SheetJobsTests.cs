@@ -136,6 +136,15 @@ public class SheetJobsTests
         Options.Invoke(window, ["Accounting Number Format", new Button(), window.SheetGrid, viewModel]);
         Pick(window, "€ Euro (€ 123)");
 
+        var launcher = (Task)Router.Invoke(window, ["Format Cells: Alignment", window.SheetGrid, window.SheetGrid, viewModel])!;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Null(launcher.Exception);
+        var dialog = window.OwnedWindows.OfType<FormatCellsWindow>().Single();
+        dialog.WrapBox.IsChecked = true;
+        dialog.GetLogicalDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Sheet(viewModel).Cell("A1").Style.Alignment.WrapText);
+
         var style = Sheet(viewModel).Cell("B2").Style;
         Assert.True(style.Font.Bold);
         Assert.Equal(XLColor.FromHtml("#FFC000"), style.Fill.BackgroundColor);

@@ -243,6 +243,7 @@ internal sealed partial class FormatCellsWindow : Window
         _numberOptions.Children.Clear();
         void Row(string label, Control control)
         {
+            (control.Parent as Panel)?.Children.Remove(control);
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
             row.Children.Add(new TextBlock { Text = label, Width = 110, VerticalAlignment = VerticalAlignment.Center });
             row.Children.Add(control);
