@@ -276,4 +276,18 @@ public class SheetJobsTests
         Assert.Equal(1.1, window.SheetGrid.Zoom, 3);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Replace_all_changes_the_matching_cells()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Fill(window, "red,blue", "red");
+        await Run(window, "Replace");
+        window.FindTextBox.Text = "red";
+        window.ReplaceTextBox.Text = "green";
+        window.ReplaceAllButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["green", "blue", "green"], new[] { "A1", "B1", "A2" }.Select(address => Sheet(viewModel).Cell(address).GetText()));
+        window.Close();
+    }
 }
