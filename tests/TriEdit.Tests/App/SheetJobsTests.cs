@@ -200,6 +200,12 @@ public class SheetJobsTests
         Pick(window, "Data Bars  ›");
         Pick(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
         Assert.Equal(XLConditionalFormatType.DataBar, Sheet(viewModel).ConditionalFormats.Single().ConditionalFormatType);
+        await Run(window, "Cell Styles");
+        Pick(window, "Bad");
+        Assert.Equal(XLColor.FromHtml("#FFC7CE"), Sheet(viewModel).Cell("B3").Style.Fill.BackgroundColor);
+        await Run(window, "Format as Table");
+        Pick(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
+        Assert.Single(Sheet(viewModel).Tables);
 
         window.SheetGrid.Select(new CellRef(2, 1));
         await Run(window, "Insert Cells");
