@@ -152,6 +152,19 @@ public class SheetJobsTests
         window.Close();
     }
 
+    /// <summary>Clicks the filter arrow of A1 and returns the header menu's panel.</summary>
+    private static Panel OpenFilterMenu(MainWindow window)
+    {
+        CheckBox? selectAll = null;
+        using var watch = Control.LoadedEvent.AddClassHandler<CheckBox>((box, _) => selectAll = box.Content as string == "(Select All)" ? box : selectAll);
+        var cell = window.SheetGrid.CellRect(1, 1);
+        var arrow = window.SheetGrid.TranslatePoint(new Point(cell.Right - 5, cell.Bottom - 5), window)!.Value;
+        window.MouseDown(arrow, MouseButton.Left);
+        window.MouseUp(arrow, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        return (Panel)selectAll!.Parent!;
+    }
+
     private static void Fill(MainWindow window, params string[] rows)
     {
         for (var row = 0; row < rows.Length; row++)
@@ -171,13 +184,7 @@ public class SheetJobsTests
         Assert.Equal(["a", "b", "c"], Enumerable.Range(2, 3).Select(row => Sheet(viewModel).Cell(row, 1).GetText()));
 
         await Run(window, "Filter");
-        CheckBox? selectAll = null;
-        using var watch = Control.LoadedEvent.AddClassHandler<CheckBox>((box, _) => selectAll = box.Content as string == "(Select All)" ? box : selectAll);
-        var button = window.SheetGrid.CellRect(1, 1);
-        window.MouseDown(window.SheetGrid.TranslatePoint(new Point(button.Right - 5, button.Bottom - 5), window)!.Value, MouseButton.Left);
-        window.MouseUp(window.SheetGrid.TranslatePoint(new Point(button.Right - 5, button.Bottom - 5), window)!.Value, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-        var menu = (Panel)selectAll!.Parent!;
+        var menu = OpenFilterMenu(window);
         var b = menu.GetLogicalDescendants().OfType<CheckBox>().First(box => box.Content as string == "b");
         b.IsChecked = false;
         menu.GetLogicalDescendants().OfType<Button>().First(ok => ok.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -203,9 +210,12 @@ public class SheetJobsTests
         await Run(window, "Cell Styles");
         Pick(window, "Bad");
         Assert.Equal(XLColor.FromHtml("#FFC7CE"), Sheet(viewModel).Cell("B3").Style.Fill.BackgroundColor);
+        window.SheetGrid.Select(new CellRef(1, 1));
         await Run(window, "Format as Table");
         Pick(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
         Assert.Single(Sheet(viewModel).Tables);
+        window.LastMenuFlyout!.Hide();
+        Assert.Contains(OpenFilterMenu(window).GetLogicalDescendants().OfType<CheckBox>(), box => box.Content as string == "a");
 
         window.SheetGrid.Select(new CellRef(2, 1));
         await Run(window, "Insert Cells");
