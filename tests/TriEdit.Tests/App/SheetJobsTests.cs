@@ -165,6 +165,14 @@ public class SheetJobsTests
         return (Panel)selectAll!.Parent!;
     }
 
+    /// <summary>Clicks an entry of a sheet tab's context menu.</summary>
+    private static void TabMenu(MainWindow window, string sheet, string entry)
+    {
+        var tab = window.SheetTabsPanel.Children.OfType<Control>().First(tab => tab.Tag as string == sheet);
+        tab.ContextMenu!.Items.OfType<MenuItem>().First(item => item.Header as string == entry).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
     private static void Fill(MainWindow window, params string[] rows)
     {
         for (var row = 0; row < rows.Length; row++)
@@ -257,6 +265,11 @@ public class SheetJobsTests
         Assert.Single(viewModel.Workbook.Workbook.Worksheets);
         await Run(window, "Undo");
         Assert.Equal(2, viewModel.Workbook.Workbook.Worksheets.Count);
+
+        TabMenu(window, "Sheet1", "Duplicate");
+        TabMenu(window, "Sheet1", "Move Right");
+        Assert.Equal(2, viewModel.Workbook.Workbook.Worksheet("Sheet1").Position);
+        Assert.Equal(3, viewModel.Workbook.Workbook.Worksheets.Count);
 
         await Run(window, "Protect Sheet", accept: true);
         var sheet = viewModel.Workbook.Workbook.Worksheet(window.ActiveSheetName);
