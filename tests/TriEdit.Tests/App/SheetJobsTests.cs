@@ -280,7 +280,7 @@ public class SheetJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Keys_copy_and_paste_undo_and_redo_shortcuts_and_view_options_work_on_the_grid()
+    public async Task Keys_copy_and_paste_undo_and_redo_shortcuts_format_painter_and_view_options_work_on_the_grid()
     {
         var (window, viewModel) = await OpenWorkbookAsync();
         Type(window, "x");
@@ -298,6 +298,15 @@ public class SheetJobsTests
         var size = Sheet(viewModel).Cell("B1").Style.Font.FontSize;
         window.KeyPress(Key.OemPeriod, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.Period, ">");
         Assert.True(Sheet(viewModel).Cell("B1").Style.Font.FontSize > size);
+
+        window.SheetGrid.Select(new CellRef(1, 1));
+        await Run(window, "Bold");
+        await Run(window, "Format Painter");
+        var target = window.SheetGrid.TranslatePoint(window.SheetGrid.CellRect(3, 3).Center, window)!.Value;
+        window.MouseDown(target, MouseButton.Left);
+        window.MouseUp(target, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Sheet(viewModel).Cell("C3").Style.Font.Bold);
 
         await Run(window, "Gridlines");
         await Run(window, "Zoom In");
