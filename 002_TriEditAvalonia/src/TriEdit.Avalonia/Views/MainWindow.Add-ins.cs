@@ -45,7 +45,7 @@ public partial class MainWindow
         {
             AddToolTile("Text Cleanup", "Clean Up Text", "Fix spaces, empty paragraphs, broken lines and quotes", () => { ShowTextCleanupMenu(anchor, editor, viewModel); return Task.CompletedTask; });
             AddToolTile("Table of Contents", "Contents", "A table of contents from the headings", () => { InsertTableOfContents(viewModel); return Task.CompletedTask; });
-            AddToolTile("Dictionary", "Dictionary", "Look up the word at the cursor", () => { LookUpWordAsync(); return Task.CompletedTask; });
+            AddToolTile("Dictionary", "Dictionary", "Look up the word at the cursor", LookUpWordAsync);
             AddToolTile("Word Count", "Word Count", "Words, characters and paragraphs", () => { ShowWordCount(viewModel); return Task.CompletedTask; });
             AddToolTile("Dictate", "Dictate", "Type with your voice", () => ToggleDictationAsync(viewModel));
         }
@@ -66,10 +66,10 @@ public partial class MainWindow
             panel.Children.Add(CreateMenuButton(
                 isSnippet ? "Snippet" : "Template",
                 isSnippet ? $"Insert “{name}”" : $"New from “{name}”",
-                () => RunAddIn(path, editor, viewModel)));
+                () => { flyout.Hide(); RunAddIn(path, editor, viewModel); }));
         }
         panel.Children.Add(CreateMenuSeparator());
-        panel.Children.Add(CreateMenuButton("Folder", "Open Add-ins Folder", () => OpenAddInsFolder(viewModel)));
+        panel.Children.Add(CreateMenuButton("Folder", "Open Add-ins Folder", () => { flyout.Hide(); OpenAddInsFolder(viewModel); }));
 
         ShowMenuFlyout(anchor, panel, flyout);
     }

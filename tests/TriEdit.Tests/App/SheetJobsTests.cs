@@ -1,0 +1,331 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using ClosedXML.Excel;
+using TriEdit.Avalonia.Spreadsheets;
+using TriEdit.Avalonia.ViewModels;
+using TriEdit.Avalonia.Views;
+using TriEdit.Core.Documents;
+using TriEdit.Core.Models;
+using TriEdit.Core.Services;
+
+namespace TriEdit.Tests.App;
+
+/// <summary>The spreadsheet's jobs, run on the real window by their ribbon names.</summary>
+public class SheetJobsTests
+{
+    private static readonly MethodInfo Router = typeof(MainWindow).GetMethod("RunRibbonCommandAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+    private static readonly MethodInfo Options = typeof(MainWindow).GetMethod("ShowRibbonOptions", BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+    private static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> OpenWorkbookAsync()
+    {
+        var viewModel = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        return (window, viewModel);
+    }
+
+    /// <summary>Runs a command as the ribbon does; a dialog it opens is accepted as filled in, or closed.</summary>
+    private static Task Run(MainWindow window, string name, bool accept = false)
+    {
+        var task = (Task)Router.Invoke(window, [name, window.SheetGrid, window.SheetGrid, window.DataContext])!;
+        Dispatcher.UIThread.RunJobs();
+        foreach (var dialog in window.OwnedWindows.ToList())
+        {
+            if (accept) dialog.GetLogicalDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            else dialog.Close();
+        }
+        Dispatcher.UIThread.RunJobs();
+        return task;
+    }
+
+    [AvaloniaFact]
+    public async Task Every_spreadsheet_command_and_launcher_reaches_its_handler()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        var names = CommandCatalogs.SpreadsheetCommands.Select(command => command.Name)
+            .Where(name => name is not ("Open" or "Save" or "Save As" or "Print" or "Export PDF" or "Font" or "Font Size"))
+            .Concat(CommandCatalogs.SpreadsheetDialogLaunchers.Values).Distinct();
+        foreach (var name in names)
+        {
+            viewModel.StatusText = string.Empty;
+            var task = Run(window, name);
+            Assert.False(task.IsFaulted, $"{name}: {task.Exception}");
+            Assert.DoesNotContain("is not available here", viewModel.StatusText);
+        }
+        foreach (var split in CommandCatalogs.SpreadsheetCommands.Where(command => command.Menu == RibbonMenuKind.Split))
+        {
+            viewModel.StatusText = string.Empty;
+            Options.Invoke(window, [split.Name, new Button(), window.SheetGrid, viewModel]);
+            Dispatcher.UIThread.RunJobs();
+            Assert.DoesNotContain("is not available here", viewModel.StatusText);
+        }
+        window.Close();
+    }
+
+    /// <summary>Clicks the entry of the last menu or palette a command opened, by its label or swatch colour.</summary>
+    private static void Pick(MainWindow window, string label)
+    {
+        var content = (Control)window.LastMenuFlyout!.Content!;
+        var button = content.GetLogicalDescendants().OfType<Button>().First(button => ToolTip.GetTip(button) as string == label
+            || button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == label));
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Type(MainWindow window, string text, Key key = Key.Enter)
+    {
+        window.KeyTextInput(text);
+        window.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, null);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static IXLWorksheet Sheet(MainWindowViewModel viewModel) => viewModel.Workbook.Workbook.Worksheet(1);
+
+    [AvaloniaFact]
+    public async Task Values_and_formulas_typed_in_the_grid_and_the_formula_bar_give_their_results()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Type(window, "2");
+        Type(window, "3");
+        Type(window, "=A1+A2", Key.Tab);
+        Assert.Equal(5, Sheet(viewModel).Cell("A3").Value.GetNumber());
+        Assert.Equal(new CellRef(3, 2), window.SheetGrid.Active);
+
+        window.SheetNameBox.Focus();
+        window.SheetNameBox.Text = "A4";
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.None, null);
+        window.FormulaTextBox.Focus();
+        Type(window, "=A3*2");
+        Assert.Equal(10, Sheet(viewModel).Cell("A4").Value.GetNumber());
+
+        window.SheetGrid.SelectBlock(new CellBlock(1, 1, 4, 1));
+        await Run(window, "AutoSum");
+        Assert.Equal("SUM(A1:A4)", Sheet(viewModel).Cell("A5").FormulaA1);
+
+        window.SheetGrid.Select(new CellRef(1, 3));
+        _ = Router.Invoke(window, ["Insert Function", window.SheetGrid, window.SheetGrid, viewModel]);
+        Dispatcher.UIThread.RunJobs();
+        var picker = window.OwnedWindows.Single();
+        picker.GetLogicalDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Type(window, "2,4)");
+        Assert.Equal("SUM(2,4)", Sheet(viewModel).Cell("C1").FormulaA1);
+        Assert.Equal(6, Sheet(viewModel).Cell("C1").Value.GetNumber());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Bold_fill_and_number_formats_land_on_the_selected_cells()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Type(window, "1234.5");
+        window.SheetGrid.SelectBlock(new CellBlock(1, 1, 2, 2));
+        await Run(window, "Bold");
+        await Run(window, "Fill Color");
+        Pick(window, "#FFC000");
+        await Run(window, "Comma Style");
+        Options.Invoke(window, ["Accounting Number Format", new Button(), window.SheetGrid, viewModel]);
+        Pick(window, "€ Euro (€ 123)");
+
+        var launcher = (Task)Router.Invoke(window, ["Format Cells: Alignment", window.SheetGrid, window.SheetGrid, viewModel])!;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Null(launcher.Exception);
+        var dialog = window.OwnedWindows.OfType<FormatCellsWindow>().Single();
+        dialog.WrapBox.IsChecked = true;
+        dialog.GetLogicalDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Sheet(viewModel).Cell("A1").Style.Alignment.WrapText);
+
+        var style = Sheet(viewModel).Cell("B2").Style;
+        Assert.True(style.Font.Bold);
+        Assert.Equal(XLColor.FromHtml("#FFC000"), style.Fill.BackgroundColor);
+        Assert.Contains("€", Sheet(viewModel).Cell("A1").Style.NumberFormat.Format);
+        window.Close();
+    }
+
+    /// <summary>Clicks the filter arrow of A1 and returns the header menu's panel.</summary>
+    private static Panel OpenFilterMenu(MainWindow window)
+    {
+        CheckBox? selectAll = null;
+        using var watch = Control.LoadedEvent.AddClassHandler<CheckBox>((box, _) => selectAll = box.Content as string == "(Select All)" ? box : selectAll);
+        var cell = window.SheetGrid.CellRect(1, 1);
+        var arrow = window.SheetGrid.TranslatePoint(new Point(cell.Right - 5, cell.Bottom - 5), window)!.Value;
+        window.MouseDown(arrow, MouseButton.Left);
+        window.MouseUp(arrow, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        return (Panel)selectAll!.Parent!;
+    }
+
+    /// <summary>Clicks an entry of a sheet tab's context menu.</summary>
+    private static void TabMenu(MainWindow window, string sheet, string entry)
+    {
+        var tab = window.SheetTabsPanel.Children.OfType<Control>().First(tab => tab.Tag as string == sheet);
+        tab.ContextMenu!.Items.OfType<MenuItem>().First(item => item.Header as string == entry).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Fill(MainWindow window, params string[] rows)
+    {
+        for (var row = 0; row < rows.Length; row++)
+        {
+            window.SheetGrid.Select(new CellRef(row + 1, 1));
+            foreach (var value in rows[row].Split(',')) Type(window, value, Key.Tab);
+        }
+        window.SheetGrid.Select(new CellRef(1, 1));
+    }
+
+    [AvaloniaFact]
+    public async Task Sort_orders_the_region_and_a_header_filter_hides_the_rows_it_should()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Fill(window, "Name,Score", "b,2", "c,3", "a,1");
+        await Run(window, "Sort A to Z");
+        Assert.Equal(["a", "b", "c"], Enumerable.Range(2, 3).Select(row => Sheet(viewModel).Cell(row, 1).GetText()));
+
+        await Run(window, "Filter");
+        var menu = OpenFilterMenu(window);
+        var b = menu.GetLogicalDescendants().OfType<CheckBox>().First(box => box.Content as string == "b");
+        b.IsChecked = false;
+        menu.GetLogicalDescendants().OfType<Button>().First(ok => ok.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Sheet(viewModel).Row(3).IsHidden);
+        Assert.False(Sheet(viewModel).Row(2).IsHidden);
+
+        await Run(window, "Undo");
+        Assert.False(Sheet(viewModel).Row(3).IsHidden);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Conditional_formats_tables_and_rows_and_columns_change_the_sheet()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Fill(window, "Name,Score", "a,1", "b,2");
+        window.SheetGrid.SelectBlock(new CellBlock(2, 2, 3, 2));
+        await Run(window, "Conditional Formatting");
+        Pick(window, "Data Bars  ›");
+        Pick(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
+        Assert.Equal(XLConditionalFormatType.DataBar, Sheet(viewModel).ConditionalFormats.Single().ConditionalFormatType);
+        await Run(window, "Cell Styles");
+        Pick(window, "Bad");
+        Assert.Equal(XLColor.FromHtml("#FFC7CE"), Sheet(viewModel).Cell("B3").Style.Fill.BackgroundColor);
+        window.SheetGrid.Select(new CellRef(1, 1));
+        await Run(window, "Format as Table");
+        Pick(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
+        Assert.Single(Sheet(viewModel).Tables);
+        window.LastMenuFlyout!.Hide();
+        Assert.Contains(OpenFilterMenu(window).GetLogicalDescendants().OfType<CheckBox>(), box => box.Content as string == "a");
+
+        window.SheetGrid.Select(new CellRef(2, 1));
+        await Run(window, "Insert Cells");
+        Pick(window, "Insert Sheet Rows");
+        Assert.Equal("a", Sheet(viewModel).Cell("A3").GetText());
+        await Run(window, "Format");
+        Pick(window, "Hide Columns");
+        Assert.True(Sheet(viewModel).Column(1).IsHidden);
+        await Run(window, "Undo");
+        Assert.False(Sheet(viewModel).Column(1).IsHidden);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task An_inserted_chart_is_kept_after_save_and_reopen()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Fill(window, "Month,Sales", "Jan,4", "Feb,6");
+        await Run(window, "Chart", accept: true);
+        Assert.Single(viewModel.Workbook.Charts);
+
+        var path = Path.Combine(Directory.CreateTempSubdirectory("triedit-sheet").FullName, "Sales.xlsx");
+        await viewModel.SavePathAsync(path);
+        await viewModel.OpenPathAsync(path);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(ChartKind.Column, Assert.Single(viewModel.Workbook.Charts).Chart.Kind);
+        Assert.Equal(6, Sheet(viewModel).Cell("B3").GetDouble());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_deleted_sheet_comes_back_with_undo_and_a_protected_cell_refuses_an_edit()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        await Run(window, "New Sheet");
+        Assert.Equal(2, viewModel.Workbook.Workbook.Worksheets.Count);
+        await Run(window, "Delete Cells");
+        Pick(window, "Delete Sheet");
+        Assert.Single(viewModel.Workbook.Workbook.Worksheets);
+        await Run(window, "Undo");
+        Assert.Equal(2, viewModel.Workbook.Workbook.Worksheets.Count);
+
+        TabMenu(window, "Sheet1", "Duplicate");
+        TabMenu(window, "Sheet1", "Move Right");
+        Assert.Equal(2, viewModel.Workbook.Workbook.Worksheet("Sheet1").Position);
+        Assert.Equal(3, viewModel.Workbook.Workbook.Worksheets.Count);
+
+        await Run(window, "Protect Sheet", accept: true);
+        var sheet = viewModel.Workbook.Workbook.Worksheet(window.ActiveSheetName);
+        Assert.True(sheet.IsProtected);
+        Type(window, "7");
+        Assert.True(sheet.Cell("A1").IsEmpty());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Keys_copy_and_paste_undo_and_redo_shortcuts_format_painter_and_view_options_work_on_the_grid()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Type(window, "x");
+        window.SheetGrid.Select(new CellRef(1, 1));
+        window.KeyPress(Key.C, RawInputModifiers.Control, PhysicalKey.C, "c");
+        window.SheetGrid.Select(new CellRef(1, 2));
+        window.KeyPress(Key.V, RawInputModifiers.Control, PhysicalKey.V, "v");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("x", Sheet(viewModel).Cell("B1").GetText());
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        Assert.True(Sheet(viewModel).Cell("B1").IsEmpty());
+        window.KeyPress(Key.Y, RawInputModifiers.Control, PhysicalKey.Y, "y");
+        Assert.Equal("x", Sheet(viewModel).Cell("B1").GetText());
+
+        var size = Sheet(viewModel).Cell("B1").Style.Font.FontSize;
+        window.KeyPress(Key.OemPeriod, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.Period, ">");
+        Assert.True(Sheet(viewModel).Cell("B1").Style.Font.FontSize > size);
+
+        window.SheetGrid.Select(new CellRef(1, 1));
+        await Run(window, "Bold");
+        await Run(window, "Format Painter");
+        var target = window.SheetGrid.TranslatePoint(window.SheetGrid.CellRect(3, 3).Center, window)!.Value;
+        window.MouseDown(target, MouseButton.Left);
+        window.MouseUp(target, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Sheet(viewModel).Cell("C3").Style.Font.Bold);
+
+        await Run(window, "Gridlines");
+        await Run(window, "Zoom In");
+        Assert.False(Sheet(viewModel).ShowGridLines);
+        Assert.Equal(1.1, window.SheetGrid.Zoom, 3);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Replace_all_changes_the_matching_cells()
+    {
+        var (window, viewModel) = await OpenWorkbookAsync();
+        Fill(window, "red,blue", "red");
+        await Run(window, "Replace");
+        window.FindTextBox.Text = "red";
+        window.ReplaceTextBox.Text = "green";
+        window.ReplaceAllButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["green", "blue", "green"], new[] { "A1", "B1", "A2" }.Select(address => Sheet(viewModel).Cell(address).GetText()));
+        window.Close();
+    }
+}

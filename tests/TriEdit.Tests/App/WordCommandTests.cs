@@ -1,0 +1,343 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TriEdit.Avalonia.ViewModels;
+using TriEdit.Avalonia.Views;
+using TriEdit.Core.Documents;
+using TriEdit.Core.FileFormats;
+using TriEdit.Core.Models;
+using TriEdit.Core.Services;
+
+namespace TriEdit.Tests.App;
+
+/// <summary>The word processor's ribbon commands, clicked in the real window on a typed document.</summary>
+public class WordCommandTests
+{
+    [AvaloniaFact]
+    public async Task Every_word_command_launcher_and_split_arrow_reaches_a_handler()
+    {
+        var (window, viewModel) = await NewDocumentAsync("some text");
+        var unhandled = new List<string>();
+        // File and Help belong to the app-wide commands; the font boxes are driven by their own controls.
+        foreach (var command in CommandCatalogs.WordCommands.Where(c => c.Tab is not ("File" or "Help") && c.Control is RibbonControlKind.Button or RibbonControlKind.StyleGallery))
+        {
+            foreach (var arrow in command.Menu == RibbonMenuKind.Split ? new[] { false, true } : [false])
+            {
+                viewModel.SetRibbonStatus(string.Empty);
+                Click(window, viewModel, command.Tab, command.Name, arrow);
+                if (viewModel.StatusText.Contains("not available here")) unhandled.Add(command.Name + (arrow ? " ▾" : ""));
+            }
+        }
+
+        foreach (var ((tab, _), launcher) in CommandCatalogs.WordDialogLaunchers)
+        {
+            viewModel.SetRibbonStatus(string.Empty);
+            Click(window, viewModel, tab, launcher);
+            if (viewModel.StatusText.Contains("not available here")) unhandled.Add(launcher);
+        }
+
+        Assert.Empty(unhandled);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Character_commands_format_the_selected_run_and_clear_formatting_removes_it()
+    {
+        var (window, viewModel) = await NewDocumentAsync("formatted words");
+        window.DocumentBodyEditor.SelectAll();
+        foreach (var name in new[] { "Bold", "Italic", "Underline", "Strikethrough", "Superscript", "Grow Font" })
+        {
+            Click(window, viewModel, "Home", name);
+        }
+
+        var format = Runs(window).Single().Format;
+        Assert.True(format is { Bold: true, Italic: true, Underline: true, Strikethrough: true, Baseline: BaselinePosition.Superscript });
+        Assert.NotNull(format.FontSize);
+
+        Click(window, viewModel, "Home", "Clear Formatting");
+        Assert.All(Runs(window), run => Assert.NotEqual(true, run.Format.Bold));
+
+        window.DocumentBodyEditor.Select(window.DocumentBodyEditor.Document.TextLength, 0);
+        Click(window, viewModel, "Home", "Bold");
+        window.KeyTextInput(" typed");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(true, Runs(window).Single(run => run.Text == " typed").Format.Bold);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Paragraph_commands_number_center_and_indent_the_selected_paragraphs()
+    {
+        var (window, viewModel) = await NewDocumentAsync("first\nsecond");
+        window.DocumentBodyEditor.SelectAll();
+        Click(window, viewModel, "Home", "Numbering");
+        Click(window, viewModel, "Home", "Center");
+        Click(window, viewModel, "Home", "Right-to-Left");
+
+        var paragraphs = window.ExportBody().Paragraphs;
+        Assert.Equal(2, paragraphs.Count);
+        Assert.All(paragraphs, p => Assert.True(p.Format is { List: ListKind.Numbered, Alignment: ParagraphAlignment.Center, RightToLeft: true }));
+
+        Click(window, viewModel, "Home", "Numbering");
+        Assert.All(window.ExportBody().Paragraphs, p => Assert.Equal(ListKind.None, p.Format.List));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Insert_pages_put_a_title_page_first_and_breaks_and_a_text_box_in_the_body()
+    {
+        var (window, viewModel) = await NewDocumentAsync("body text");
+        Click(window, viewModel, "Insert", "Title Page");
+        window.KeyTextInput("My Report");
+        Dispatcher.UIThread.RunJobs();
+        window.KeyPress(Key.End, RawInputModifiers.Control, PhysicalKey.End, null);
+        window.KeyRelease(Key.End, RawInputModifiers.Control, PhysicalKey.End, null);
+        Click(window, viewModel, "Insert", "Page Break");
+        Click(window, viewModel, "Insert", "Text Box");
+
+        var paragraphs = window.ExportBody().Paragraphs;
+        Assert.Equal(ParagraphStyles.Title, paragraphs[0].Format.Style);
+        Assert.Equal("My Report", paragraphs[0].PlainText);
+        Assert.True(paragraphs[1].IsPageBreak);
+        Assert.Equal("body text", paragraphs[2].PlainText);
+        Assert.Equal(2, paragraphs.Count(p => p.IsPageBreak));
+        Assert.Contains(paragraphs.SelectMany(p => p.Inlines), inline => inline is ShapeObject { Shape.Kind: ShapeKind.Text });
+        Assert.Equal(3, viewModel.DocumentPageCount);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Header_text_and_bold_body_survive_saving_as_docx_and_reopening()
+    {
+        var (window, viewModel) = await NewDocumentAsync("kept bold");
+        window.DocumentBodyEditor.SelectAll();
+        Click(window, viewModel, "Home", "Bold");
+        Click(window, viewModel, "Insert", "Header");
+        Assert.True(viewModel.IsHeaderFooterDesignerVisible);
+        window.DocumentHeaderTextBox.Text = "Quarterly header";
+        Dispatcher.UIThread.RunJobs();
+
+        var path = Path.Combine(Path.GetTempPath(), $"triedit-words-{Guid.NewGuid():N}.docx");
+        try
+        {
+            await viewModel.SavePathAsync(path);
+            var reopened = WordDocumentFiles.Open(path);
+            Assert.Equal("Quarterly header", reopened.Header.Text);
+            Assert.Equal(true, reopened.Paragraphs[0].Inlines.OfType<TextRun>().Single().Format.Bold);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Replace_all_changes_every_match()
+    {
+        var (window, viewModel) = await NewDocumentAsync("cat and cat and dog");
+        Click(window, viewModel, "Home", "Replace");
+        Assert.True(window.FindReplacePanel.IsVisible);
+        window.FindTextBox.Text = "cat";
+        window.ReplaceTextBox.Text = "bird";
+        window.ReplaceAllButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("bird and bird and dog", window.ExportBody().Paragraphs[0].PlainText);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Cut_paste_undo_redo_and_the_format_painter_carry_text_and_its_formatting()
+    {
+        var (window, viewModel) = await NewDocumentAsync("moved words");
+        window.DocumentBodyEditor.SelectAll();
+        Click(window, viewModel, "Home", "Bold");
+        Click(window, viewModel, "Home", "Cut");
+        Assert.Equal(string.Empty, window.DocumentBodyEditor.Text);
+        Click(window, viewModel, "Home", "Paste");
+        Assert.Equal("moved words", window.DocumentBodyEditor.Text);
+        Assert.All(Runs(window), run => Assert.Equal(true, run.Format.Bold));
+        Click(window, viewModel, "Home", "Undo");
+        Assert.Equal(string.Empty, window.DocumentBodyEditor.Text);
+        Click(window, viewModel, "Home", "Redo");
+        Assert.Equal("moved words", window.DocumentBodyEditor.Text);
+
+        Click(window, viewModel, "Home", "Paste", arrow: true);
+        Choose(window, "Keep Text Only");
+        Assert.Equal("moved wordsmoved words", window.DocumentBodyEditor.Text);
+
+        window.DocumentBodyEditor.Select(6, 5);
+        Click(window, viewModel, "Home", "Clear Formatting");
+        Assert.Contains(Runs(window), run => run.Format.Bold != true);
+        window.DocumentBodyEditor.Select(0, 5);
+        Click(window, viewModel, "Home", "Format Painter");
+        var textView = window.DocumentBodyEditor.TextArea.TextView;
+        var word = textView.GetVisualPosition(new AvaloniaEdit.TextViewPosition(1, 9), AvaloniaEdit.Rendering.VisualYPosition.LineMiddle) - textView.ScrollOffset;
+        var point = textView.TranslatePoint(new Point(word.X, word.Y), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.All(Runs(window), run => Assert.Equal(true, run.Format.Bold));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Styles_gallery_and_select_menu_style_the_chosen_paragraph()
+    {
+        var (window, viewModel) = await NewDocumentAsync("heading line\nbody line");
+        window.KeyPress(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
+        window.KeyRelease(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
+        Click(window, viewModel, "Home", "Select");
+        Choose(window, "Select Paragraph");
+        Assert.Equal("heading line", window.DocumentBodyEditor.SelectedText.TrimEnd());
+        Click(window, viewModel, "Home", "Styles");
+        Choose(window, "Heading 1");
+
+        var paragraphs = window.ExportBody().Paragraphs;
+        Assert.Equal(ParagraphStyles.Heading1, paragraphs[0].Format.Style);
+        Assert.Equal(ParagraphStyles.Normal, paragraphs[1].Format.Style);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Table_of_contents_footnote_and_a_table_of_the_asked_size_are_inserted()
+    {
+        var (window, viewModel) = await NewDocumentAsync("Chapter one");
+        window.DocumentBodyEditor.SelectAll();
+        Click(window, viewModel, "Home", "Styles");
+        Choose(window, "Heading 1");
+        window.KeyPress(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
+        window.KeyRelease(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
+        Click(window, viewModel, "References", "Table of Contents");
+        Click(window, viewModel, "References", "Update Table");
+        Click(window, viewModel, "References", "Footnote");
+        Answer(window, "OK", "A note");
+        Click(window, viewModel, "Insert", "Table");
+        Answer(window, "Insert", "4", "2");
+
+        var objects = window.ExportBody().Paragraphs.SelectMany(p => p.Inlines).ToList();
+        Assert.Single(objects.OfType<TableOfContentsObject>());
+        Assert.Equal("A note", Assert.Single(objects.OfType<FootnoteObject>()).NoteText);
+        var table = Assert.Single(objects.OfType<TableObject>()).Table;
+        Assert.Equal((2, 4), (table.Rows.Count, table.ColumnCount));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Layout_design_and_page_number_menus_set_the_page_and_survive_saving()
+    {
+        var (window, viewModel) = await NewDocumentAsync("page text");
+        Click(window, viewModel, "Layout", "Orientation");
+        Choose(window, "Landscape");
+        Click(window, viewModel, "Layout", "Margins");
+        Choose(window, "Narrow");
+        Click(window, viewModel, "Design", "Watermark");
+        Choose(window, "DRAFT");
+        Click(window, viewModel, "Insert", "Page Number");
+        Choose(window, "Bottom of page: 1");
+        Click(window, viewModel, "View", "Ruler");
+        Assert.True(viewModel.IsRulerVisible);
+
+        var path = Path.Combine(Path.GetTempPath(), $"triedit-words-{Guid.NewGuid():N}.docx");
+        try
+        {
+            await viewModel.SavePathAsync(path);
+            var page = WordDocumentFiles.Open(path);
+            Assert.True(page.Page.Landscape);
+            Assert.Equal(PageMargins.Narrow, page.Page.Margins);
+            Assert.Equal("DRAFT", page.Page.Watermark?.Text);
+            Assert.Contains("{PAGE}", page.Footer.Text);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Pen_strokes_land_in_the_document_ink_and_clear_ink_removes_them()
+    {
+        var (window, viewModel) = await NewDocumentAsync("ink here");
+        Click(window, viewModel, "Draw", "Pen");
+        Choose(window, "Start drawing");
+        var start = window.DocumentInkCanvas.TranslatePoint(new Point(200, 300), window)!.Value;
+        window.MouseDown(start, MouseButton.Left);
+        window.MouseMove(start + new Point(40, 20), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(start + new Point(40, 20), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains(viewModel.BuildRichDocument().Ink, stroke => stroke.Points.Count >= 2);
+        Click(window, viewModel, "Draw", "Clear Ink");
+        Assert.Empty(viewModel.Ink);
+        window.Close();
+    }
+
+    private static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> NewDocumentAsync(string text)
+    {
+        var viewModel = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        await viewModel.NewDocumentCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        window.DocumentBodyEditor.TextArea.Focus();
+        foreach (var (line, index) in text.Split('\n').Select((line, index) => (line, index)))
+        {
+            if (index > 0) window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            window.KeyTextInput(line);
+        }
+
+        Dispatcher.UIThread.RunJobs();
+        return (window, viewModel);
+    }
+
+    private static IEnumerable<TextRun> Runs(MainWindow window) =>
+        window.ExportBody().Paragraphs.SelectMany(p => p.Inlines).OfType<TextRun>();
+
+    /// <summary>Clicks a ribbon button, launcher or split arrow of the given tab, as the user does (the press focuses it).</summary>
+    private static void Click(MainWindow window, MainWindowViewModel viewModel, string tab, string name, bool arrow = false)
+    {
+        viewModel.ActiveRibbonTab = tab;
+        Dispatcher.UIThread.RunJobs();
+        var button = window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>().First(b => b.Tag switch
+        {
+            RibbonButtonViewModel command => command.Name == name && b.Classes.Any(c => c.EndsWith("-arrow")) == arrow,
+            WordCommand launcher => launcher.Name == name && !arrow,
+            _ => false
+        });
+        button.Focus();
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Clicks the item with the given label in the menu the last ribbon button opened.</summary>
+    private static void Choose(MainWindow window, string label)
+    {
+        var item = ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>()
+            .First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == label));
+        item.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Fills the open prompt's text boxes in order and presses its accept button.</summary>
+    private static void Answer(MainWindow window, string accept, params string[] values)
+    {
+        var prompt = window.OwnedWindows.Last();
+        foreach (var (box, value) in prompt.GetLogicalDescendants().OfType<TextBox>().Zip(values))
+        {
+            box.Text = value;
+        }
+
+        prompt.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, accept)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+}
