@@ -110,7 +110,7 @@ public class FilesTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task Export_pdf_writes_a_page_per_document_page_sheet_area_and_slide()
+    public async Task Export_pdf_writes_a_page_per_document_page_and_sheet_area_and_draws_every_slide()
     {
         var (window, viewModel) = Start();
         await viewModel.NewDocumentCommand.ExecuteAsync(null);
@@ -138,7 +138,11 @@ public class FilesTests : IDisposable
         AddSlide(window);
         var slides = Path.Combine(_folder, "slides.pdf");
         await viewModel.ExportPdfAsync(slides);
-        Assert.Equal(3, PdfPages(slides));
+        using (var pdf = PdfDocument.Open(slides))
+        {
+            var page = Assert.Single(pdf.GetPages());
+            Assert.Equal(3 * page.Width * viewModel.Presentation.SlideHeight / viewModel.Presentation.SlideWidth, page.Height, tolerance: 1);
+        }
         window.Close();
     }
 

@@ -1,6 +1,4 @@
-using Avalonia;
 using Avalonia.Platform.Storage;
-using SkiaSharp;
 using TriEdit.Avalonia.Appearance;
 using TriEdit.Avalonia.ViewModels;
 
@@ -79,34 +77,6 @@ public partial class MainWindow
         {
             viewModel.SetRibbonStatus($"Could not save {Path.GetFileName(path)}: {ex.Message}");
         }
-    }
-
-    Task IPresentationEditorBridge.ExportPdfAsync(string path) => ExportSlidesPdfAsync(path);
-
-    /// <summary>Writes one PDF page per slide, at the slide's size, through <see cref="SlidePrintPage"/>.</summary>
-    private async Task ExportSlidesPdfAsync(string path)
-    {
-        if (Deck is not { } deck) return;
-        ((IPresentationEditorBridge)this).CommitPendingEdit();
-        var size = new Size(Presentations.SlideRenderer.Px(deck.SlideWidth), Presentations.SlideRenderer.Px(deck.SlideHeight));
-        using var stream = new MemoryStream();
-        using (var document = SKDocument.CreatePdf(stream, new SKDocumentPdfMetadata { Title = Path.GetFileNameWithoutExtension(path), Creator = "TriEdit", Producer = "TriEdit" }))
-        {
-            foreach (var slide in deck.Slides)
-            {
-                var canvas = document.BeginPage((float)deck.SlideWidth, (float)deck.SlideHeight);
-                canvas.Scale(0.75f);
-                var page = new SlidePrintPage(deck, slide);
-                page.Measure(size);
-                page.Arrange(new Rect(size));
-                await DrawVisualOnPageAsync(canvas, page, new Rect(size));
-                document.EndPage();
-            }
-
-            document.Close();
-        }
-
-        await File.WriteAllBytesAsync(path, stream.ToArray());
     }
 
     private static string Version => typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
