@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using TriEdit.Avalonia.Appearance;
 using TriEdit.Avalonia.ViewModels;
@@ -191,5 +192,34 @@ public class FilesTests : IDisposable
         await WaitUntil(() => File.Exists(Path.Combine(_folder, "privacy.txt")));
         Assert.Equal("Declined", File.ReadAllText(Path.Combine(_folder, "privacy.txt")));
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_legacy_file_asks_to_be_saved_in_a_modern_format()
+    {
+        var path = Path.Combine(_folder, "old.doc");
+        File.WriteAllText(path, "old words");
+        var (window, viewModel) = Start();
+        await viewModel.OpenPathAsync(path);
+
+        Assert.True(viewModel.RequiresSaveAs);
+        Assert.Equal("old.docx", viewModel.SuggestedSaveFileName);
+        Assert.Contains(".docx", viewModel.SaveAsReason);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void The_appearance_chosen_on_the_dashboard_is_kept_for_the_next_start()
+    {
+        var (window, _) = Start();
+        window.AppearanceButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var menu = (Control)window.LastMenuFlyout!.Content!;
+        menu.GetLogicalDescendants().OfType<Button>()
+            .First(button => button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == "light"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.Close();
+
+        Assert.Equal(AppearanceMode.Light, new MainWindowViewModel().AppearanceMode);
     }
 }
