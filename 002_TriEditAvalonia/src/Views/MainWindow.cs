@@ -80,8 +80,26 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                     column.AddFilter(string.Empty, true);
                 }
             }
+            else
+            {
+                ShowAllInFilterColumn(filter, columnIndex);
+            }
             filter.Reapply();
         }, chosen.Count < boxes.Count ? $"Showing {chosen.Count} of {boxes.Count} values." : "Showing all rows.");
+    }
+
+    /// <summary>
+    /// Lets a filter column show every row. ClosedXML 0.105.1 keeps a column once used and cannot save
+    /// one left without criteria, so every value in the column is listed instead.
+    /// </summary>
+    private static void ShowAllInFilterColumn(IXLAutoFilter filter, int columnIndex)
+    {
+        IXLFilterColumn column = filter.Column(columnIndex);
+        column.Clear(false);
+        foreach (string text in filter.Range.Column(columnIndex).Cells(2, filter.Range.RowCount()).Select(cell => cell.GetFormattedString()).Distinct())
+        {
+            column.AddFilter(text, false);
+        }
     }
 
     private void DeleteDuplicateRows(List<int> duplicates, CellBlock data)

@@ -14,6 +14,7 @@ using TriEdit.Avalonia.Views;
 using TriEdit.Core.Documents;
 using TriEdit.Core.Models;
 using TriEdit.Core.Services;
+using TriEdit.Core.Spreadsheets;
 
 namespace TriEdit.Tests.App;
 
@@ -200,6 +201,15 @@ public class SheetJobsTests
         Assert.True(Sheet(viewModel).Row(3).IsHidden);
         Assert.False(Sheet(viewModel).Row(2).IsHidden);
 
+        await Run(window, "Clear Filter");
+        Assert.False(Sheet(viewModel).Row(3).IsHidden);
+        Assert.True(Sheet(viewModel).AutoFilter.IsEnabled);
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        WorkbookFiles.Save(viewModel.Workbook, path);
+        File.Delete(path);
+
+        await Run(window, "Undo");
+        Assert.True(Sheet(viewModel).Row(3).IsHidden);
         await Run(window, "Undo");
         Assert.False(Sheet(viewModel).Row(3).IsHidden);
         window.Close();

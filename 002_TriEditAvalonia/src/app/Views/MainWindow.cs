@@ -328,9 +328,9 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         if (_activeSheet?.AutoFilter is not { IsEnabled: true } filter) return;
         RunStructureChange("Clear Filter", () =>
         {
-            var range = filter.Range;
-            filter.Clear();
-            range?.SetAutoFilter();
+            for (int column = 1; column <= filter.Range.ColumnCount(); column++)
+                ShowAllInFilterColumn(filter, column);
+            filter.Reapply();
             foreach (var row in _activeSheet.Rows())
                 row.Unhide();
         }, "All rows shown.");
