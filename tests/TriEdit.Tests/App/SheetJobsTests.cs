@@ -153,12 +153,12 @@ public class SheetJobsTests
         window.Close();
     }
 
-    /// <summary>Clicks the filter arrow of A1 and returns the header menu's panel.</summary>
-    private static Panel OpenFilterMenu(MainWindow window)
+    /// <summary>Clicks the filter arrow of a header cell in row 1 and returns the header menu's panel.</summary>
+    private static Panel OpenFilterMenu(MainWindow window, int column = 1)
     {
         CheckBox? selectAll = null;
         using var watch = Control.LoadedEvent.AddClassHandler<CheckBox>((box, _) => selectAll = box.Content as string == "(Select All)" ? box : selectAll);
-        var cell = window.SheetGrid.CellRect(1, 1);
+        var cell = window.SheetGrid.CellRect(1, column);
         var arrow = window.SheetGrid.TranslatePoint(new Point(cell.Right - 5, cell.Bottom - 5), window)!.Value;
         window.MouseDown(arrow, MouseButton.Left);
         window.MouseUp(arrow, MouseButton.Left);
@@ -200,16 +200,22 @@ public class SheetJobsTests
         Dispatcher.UIThread.RunJobs();
         Assert.True(Sheet(viewModel).Row(3).IsHidden);
         Assert.False(Sheet(viewModel).Row(2).IsHidden);
+        menu = OpenFilterMenu(window, 2);
+        menu.GetLogicalDescendants().OfType<CheckBox>().First(box => box.Content as string == "3").IsChecked = false;
+        menu.GetLogicalDescendants().OfType<Button>().First(ok => ok.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Sheet(viewModel).Row(4).IsHidden);
 
         await Run(window, "Clear Filter");
-        Assert.False(Sheet(viewModel).Row(3).IsHidden);
+        Assert.DoesNotContain(Sheet(viewModel).Rows(), row => row.IsHidden);
         Assert.True(Sheet(viewModel).AutoFilter.IsEnabled);
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
         WorkbookFiles.Save(viewModel.Workbook, path);
         File.Delete(path);
 
         await Run(window, "Undo");
-        Assert.True(Sheet(viewModel).Row(3).IsHidden);
+        Assert.True(Sheet(viewModel).Row(4).IsHidden);
+        await Run(window, "Undo");
         await Run(window, "Undo");
         Assert.False(Sheet(viewModel).Row(3).IsHidden);
         window.Close();

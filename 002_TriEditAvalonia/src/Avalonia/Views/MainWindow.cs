@@ -107,6 +107,8 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 ReapplyFilter();
             else
             {
+                for (var other = 1; other <= filter.Range!.ColumnCount(); other++)
+                    ShowAllInFilterColumn(filter, other);
                 var column = filter.Column(columnIndex);
                 column.Clear();
                 foreach (var value in shown)
