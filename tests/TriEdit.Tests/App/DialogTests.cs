@@ -9,6 +9,7 @@ using ClosedXML.Excel;
 using TriEdit.Avalonia.Views;
 using TriEdit.Core.Documents;
 using TriEdit.Core.Services;
+using static TriEdit.Tests.App.WindowDriver;
 
 namespace TriEdit.Tests.App;
 
@@ -23,9 +24,6 @@ public partial class DialogTests
 
     private static T Find<T>(Window window, Func<T, bool> match) where T : Control =>
         window.GetLogicalDescendants().OfType<T>().First(match);
-
-    private static void Click(Window window, string label) =>
-        Find<Button>(window, button => Equals(button.Content, label)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static void Type(Window window, TextBox box, string text)
     {
@@ -68,7 +66,7 @@ public partial class DialogTests
         var form = owner.OwnedWindows.Single();
         TextBox Box(string hint) => Find<TextBox>(form, box => box.PlaceholderText == hint);
 
-        Click(form, "Create resume");
+        ClickButton(form, "Create resume");
         Assert.True(Find<TextBlock>(form, text => text.Text == "Type your name first.").IsVisible);
         Assert.True(form.IsVisible);
 
@@ -76,7 +74,7 @@ public partial class DialogTests
         Type(form, Box("Your job title"), "Data Analyst");
         Type(form, Box("Comma separated"), "SQL, Python");
         Find<Button>(form, button => button.Tag is ResumeDesign.Banner).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Click(form, "Create resume");
+        ClickButton(form, "Create resume");
 
         var details = await answer;
         Assert.NotNull(details);
@@ -117,9 +115,9 @@ public partial class DialogTests
         var levels = dialog.GetLogicalDescendants().OfType<ComboBox>().ToList();
         levels[0].SelectedIndex = 1;
         levels[1].SelectedIndex = 1;
-        Click(dialog, "Add Level");
+        ClickButton(dialog, "Add Level");
         dialog.GetLogicalDescendants().OfType<ComboBox>().ElementAt(2).SelectedIndex = 0;
-        Click(dialog, "OK");
+        ClickButton(dialog, "OK");
 
         Assert.True(await shown);
         Assert.Equal([("B", XLSortOrder.Descending), ("A", XLSortOrder.Ascending)], dialog.Keys);

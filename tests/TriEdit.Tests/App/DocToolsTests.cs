@@ -1,69 +1,22 @@
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using TriEdit.Avalonia.Appearance;
 using TriEdit.Avalonia.Dictation;
-using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Views;
 using TriEdit.Core.Documents;
 using TriEdit.Core.FileFormats;
 using TriEdit.Core.Models;
 using TriEdit.Core.Services;
+using static TriEdit.Tests.App.WindowDriver;
 
 namespace TriEdit.Tests.App;
 
 /// <summary>The word processor's tools driven from the running window: proofing, dictionary, add-ins, résumé, dictation.</summary>
 public class DocToolsTests
 {
-    private static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> NewDocumentAsync(string text)
-    {
-        var viewModel = new MainWindowViewModel();
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
-        await viewModel.NewDocumentCommand.ExecuteAsync(null);
-        Dispatcher.UIThread.RunJobs();
-        window.DocumentBodyEditor.TextArea.Focus();
-        window.KeyTextInput(text);
-        Dispatcher.UIThread.RunJobs();
-        return (window, viewModel);
-    }
-
-    /// <summary>Clicks a ribbon button the way a user does, on its own tab.</summary>
-    private static void ClickRibbon(MainWindow window, MainWindowViewModel viewModel, string tab, string name, bool arrow = false)
-    {
-        viewModel.ActiveRibbonTab = tab;
-        Dispatcher.UIThread.RunJobs();
-        window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>()
-            .First(button => button.Tag is RibbonButtonViewModel command && command.Name == name
-                && button.Classes.Any(name => name.EndsWith("-arrow")) == arrow)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    /// <summary>Clicks the button in the open menu that shows the given label.</summary>
-    private static void ClickInMenu(MainWindow window, string label)
-    {
-        var content = (Control)window.LastMenuFlyout!.Content!;
-        content.GetLogicalDescendants().OfType<Button>()
-            .First(button => button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == label))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static async Task UntilAsync(Func<bool> done)
-    {
-        for (var i = 0; i < 600 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
-        Assert.True(done());
-    }
-
     /// <summary>Runs with the settings folder (add-ins, speech models, dictation.json) in a fresh temporary folder.</summary>
     private static async Task WithSettingsFolderAsync(Func<string, Task> test)
     {
@@ -80,10 +33,6 @@ public class DocToolsTests
             Directory.Delete(folder, true);
         }
     }
-
-    private static void ClickIn(Window window, string label) =>
-        window.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, label))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
     public async Task Misspelt_words_are_underlined_and_their_menu_replaces_one_and_ignores_another()
@@ -120,7 +69,7 @@ public class DocToolsTests
     public async Task Review_dictionary_shows_the_meaning_of_the_word_at_the_caret()
     {
         var (window, viewModel) = await NewDocumentAsync("my garden");
-        ClickRibbon(window, viewModel, "Review", "Dictionary");
+        ClickRibbon(window, "Review", "Dictionary");
         await UntilAsync(() => window.OwnedWindows.Count == 1);
         var dictionary = window.OwnedWindows[0];
 
@@ -133,14 +82,14 @@ public class DocToolsTests
     public async Task Review_spelling_lists_only_the_misspelt_word_and_changes_it()
     {
         var (window, viewModel) = await NewDocumentAsync("the gardn is open");
-        ClickRibbon(window, viewModel, "Review", "Spelling");
+        ClickRibbon(window, "Review", "Spelling");
         await UntilAsync(() => window.OwnedWindows.Count == 1);
         var proofing = window.OwnedWindows[0];
         Assert.Equal("Spelling", proofing.Title);
         var change = proofing.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, "Change"));
         await UntilAsync(() => change.IsEnabled); // the lower-case start is a grammar issue, left out here
 
-        ClickIn(proofing, "Change");
+        ClickButton(proofing, "Change");
         await UntilAsync(() => window.DocumentBodyEditor.Document.Text == "the garden is open");
         proofing.Close();
         window.Close();
@@ -150,40 +99,40 @@ public class DocToolsTests
     public async Task Add_in_tiles_insert_lorem_ipsum_the_date_a_qr_code_a_word_cloud_and_a_symbol_and_clean_up_double_spaces()
     {
         var (window, viewModel) = await NewDocumentAsync("one  two");
-        ClickRibbon(window, viewModel, "Home", "Add-ins");
-        ClickInMenu(window, "Clean Up Text");
-        ClickInMenu(window, "All of the above except quotes");
+        ClickRibbon(window, "Home", "Add-ins");
+        Choose(window, "Clean Up Text");
+        Choose(window, "All of the above except quotes");
         Assert.Equal("one two", window.DocumentBodyEditor.Document.Text);
 
         window.DocumentBodyEditor.CaretOffset = window.DocumentBodyEditor.Document.TextLength;
-        ClickRibbon(window, viewModel, "Home", "Add-ins");
-        ClickInMenu(window, "Lorem Ipsum");
-        ClickInMenu(window, "1 paragraph");
+        ClickRibbon(window, "Home", "Add-ins");
+        Choose(window, "Lorem Ipsum");
+        Choose(window, "1 paragraph");
         Assert.StartsWith("one twoLorem ipsum", window.DocumentBodyEditor.Document.Text);
 
-        ClickRibbon(window, viewModel, "Home", "Add-ins");
-        ClickInMenu(window, "Date & Time");
-        ClickInMenu(window, MainWindow.DateTimeChoices(DateTime.Now)[4]);
+        ClickRibbon(window, "Home", "Add-ins");
+        Choose(window, "Date & Time");
+        Choose(window, MainWindow.DateTimeChoices(DateTime.Now)[4]);
         Assert.EndsWith("laborum." + DateTime.Now.ToString("yyyy-MM-dd"), window.DocumentBodyEditor.Document.Text);
 
-        ClickRibbon(window, viewModel, "Home", "Add-ins");
-        ClickInMenu(window, "QR Code");
+        ClickRibbon(window, "Home", "Add-ins");
+        Choose(window, "QR Code");
         await UntilAsync(() => window.OwnedWindows.Count == 1);
         var barcode = window.OwnedWindows[0];
         barcode.GetLogicalDescendants().OfType<TextBox>().First().Text = "https://example.org";
-        ClickIn(barcode, "Insert");
+        ClickButton(barcode, "Insert");
         await UntilAsync(() => viewModel.StatusText == "QR code inserted.");
         Assert.Contains('\uFFFC', window.DocumentBodyEditor.Document.Text);
 
-        ClickRibbon(window, viewModel, "Home", "Add-ins");
-        ClickInMenu(window, "Word Cloud");
+        ClickRibbon(window, "Home", "Add-ins");
+        Choose(window, "Word Cloud");
         await UntilAsync(() => window.OwnedWindows.Count == 1);
-        ClickIn(window.OwnedWindows[0], "Insert");
+        ClickButton(window.OwnedWindows[0], "Insert");
         await UntilAsync(() => viewModel.StatusText == "Word cloud inserted.");
 
-        ClickRibbon(window, viewModel, "Home", "Add-ins");
-        ClickInMenu(window, "Symbols");
-        ClickInMenu(window, "©");
+        ClickRibbon(window, "Home", "Add-ins");
+        Choose(window, "Symbols");
+        Choose(window, "©");
         Assert.EndsWith("©", window.DocumentBodyEditor.Document.Text);
         window.Close();
     }
@@ -192,11 +141,11 @@ public class DocToolsTests
     public async Task Create_resume_turns_the_form_into_a_new_document()
     {
         var (window, viewModel) = await NewDocumentAsync("");
-        ClickRibbon(window, viewModel, "Home", "Create Resume");
+        ClickRibbon(window, "Home", "Create Resume");
         await UntilAsync(() => window.OwnedWindows.Count == 1);
         var form = window.OwnedWindows[0];
         form.GetLogicalDescendants().OfType<TextBox>().First(box => box.PlaceholderText == "Full name").Text = "Jordan Lee";
-        ClickIn(form, "Create resume");
+        ClickButton(form, "Create resume");
 
         await UntilAsync(() => window.DocumentBodyEditor.Document.Text.StartsWith("Jordan Lee"));
         window.Close();
@@ -206,24 +155,24 @@ public class DocToolsTests
     public Task Dictate_keeps_its_language_and_without_a_speech_model_says_which_model_it_needs() => WithSettingsFolderAsync(async folder =>
     {
         var (window, viewModel) = await NewDocumentAsync("");
-        ClickRibbon(window, viewModel, "Home", "Dictate", arrow: true);
-        ClickInMenu(window, "French");
+        ClickRibbon(window, "Home", "Dictate", arrow: true);
+        Choose(window, "French");
         Assert.Equal(("fr", "Fast"), DictationSettings.Load());
         Assert.True(File.Exists(Path.Combine(folder, "dictation.json")));
 
-        ClickRibbon(window, viewModel, "Home", "Dictate");
+        ClickRibbon(window, "Home", "Dictate");
         await UntilAsync(() => window.OwnedWindows.Count == 1);
         var prompt = window.OwnedWindows[0];
         Assert.Contains(prompt.GetLogicalDescendants().OfType<TextBlock>(), text => text.Text?.Contains("download of the fast speech model") == true);
 
-        ClickIn(prompt, "Cancel");
+        ClickButton(prompt, "Cancel");
         Dispatcher.UIThread.RunJobs();
         Assert.DoesNotContain("Listening", viewModel.StatusText);
 
         File.WriteAllText(Path.Combine(folder, "Speech models"), ""); // the download cannot make its folder
-        ClickRibbon(window, viewModel, "Home", "Dictate");
+        ClickRibbon(window, "Home", "Dictate");
         await UntilAsync(() => window.OwnedWindows.Count == 1);
-        ClickIn(window.OwnedWindows[0], "Download");
+        ClickButton(window.OwnedWindows[0], "Download");
         await UntilAsync(() => viewModel.StatusText.StartsWith("The speech model could not be downloaded"));
         window.Close();
     });
@@ -234,8 +183,8 @@ public class DocToolsTests
         Directory.CreateDirectory(Path.Combine(folder, "Add-ins"));
         File.WriteAllText(Path.Combine(folder, "Add-ins", "Signature.txt"), "Kind regards, Jo");
         var (window, viewModel) = await NewDocumentAsync("Thanks. ");
-        ClickRibbon(window, viewModel, "Home", "Add-ins");
-        ClickInMenu(window, "Insert “Signature”");
+        ClickRibbon(window, "Home", "Add-ins");
+        Choose(window, "Insert “Signature”");
 
         await UntilAsync(() => window.DocumentBodyEditor.Document.Text == "Thanks. Kind regards, Jo");
         Assert.False(window.LastMenuFlyout!.IsOpen);
@@ -248,8 +197,8 @@ public class DocToolsTests
         Directory.CreateDirectory(Path.Combine(folder, "Add-ins"));
         WordDocumentFiles.Save(RichDocument.FromPlainText("Dear customer,"), Path.Combine(folder, "Add-ins", "Letter.docx"));
         var (window, viewModel) = await NewDocumentAsync("");
-        ClickRibbon(window, viewModel, "Home", "Add-ins");
-        ClickInMenu(window, "New from “Letter”");
+        ClickRibbon(window, "Home", "Add-ins");
+        Choose(window, "New from “Letter”");
 
         await UntilAsync(() => window.DocumentBodyEditor.Document.Text == "Dear customer,");
         window.Close();
@@ -258,14 +207,10 @@ public class DocToolsTests
     [AvaloniaFact]
     public async Task In_the_spreadsheet_an_add_in_fills_the_selected_cell()
     {
-        var viewModel = new MainWindowViewModel();
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
-        await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
-        Dispatcher.UIThread.RunJobs();
-        ClickRibbon(window, viewModel, "Home", "Add-ins");
-        ClickInMenu(window, "Lorem Ipsum");
-        ClickInMenu(window, "1 paragraph");
+        var (window, _) = await OpenWorkbookAsync();
+        ClickRibbon(window, "Home", "Add-ins");
+        Choose(window, "Lorem Ipsum");
+        Choose(window, "1 paragraph");
 
         Assert.StartsWith("Lorem ipsum", window.SheetGrid.Sheet!.Cell("A1").GetString());
         window.Close();

@@ -4,13 +4,13 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using TriEdit.Avalonia.Appearance;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Views;
 using TriEdit.Core.Models;
 using UglyToad.PdfPig;
+using static TriEdit.Tests.App.WindowDriver;
 
 namespace TriEdit.Tests.App;
 
@@ -23,31 +23,6 @@ public class FilesTests : IDisposable
     public FilesTests() => AppearanceSettings.Folder = _folder;
 
     public void Dispose() => Directory.Delete(_folder, true);
-
-    private static (MainWindow Window, MainWindowViewModel ViewModel) Start()
-    {
-        var viewModel = new MainWindowViewModel();
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
-        return (window, viewModel);
-    }
-
-    private static void Click(MainWindow window, MainWindowViewModel viewModel, string tab, string name)
-    {
-        viewModel.ActiveRibbonTab = tab;
-        Dispatcher.UIThread.RunJobs();
-        window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>()
-            .First(button => button.Tag is RibbonButtonViewModel command && command.Name == name)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    /// <summary>Lets a save the window started without awaiting (a shortcut, a prompt) finish.</summary>
-    private static async Task WaitUntil(Func<bool> done)
-    {
-        for (var tries = 0; tries < 200 && !done(); tries++) await Task.Delay(25);
-        Dispatcher.UIThread.RunJobs();
-    }
 
     private static void AddSlide(MainWindow window)
     {
@@ -75,7 +50,7 @@ public class FilesTests : IDisposable
         await viewModel.SavePathAsync(path);
         window.KeyTextInput(" and more");
         window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
-        await WaitUntil(() => !viewModel.IsDirty);
+        await UntilAsync(() => !viewModel.IsDirty);
         Assert.False(viewModel.IsDirty);
         window.Close();
 
@@ -180,16 +155,16 @@ public class FilesTests : IDisposable
         await viewModel.NewDocumentCommand.ExecuteAsync(null);
         Dispatcher.UIThread.RunJobs();
 
-        Click(window, viewModel, "Help", "About");
+        ClickRibbon(window, "Help", "About");
         var about = Assert.Single(window.OwnedWindows);
         Assert.Contains(about.GetVisualDescendants().OfType<TextBlock>(), text => text.Text?.StartsWith("TriEdit 1.") == true);
         about.Close();
         Dispatcher.UIThread.RunJobs();
 
-        Click(window, viewModel, "Help", "Privacy");
+        ClickRibbon(window, "Help", "Privacy");
         Assert.Single(window.OwnedWindows).GetVisualDescendants().OfType<Button>().Single(button => (string?)button.Content == "Decline")
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await WaitUntil(() => File.Exists(Path.Combine(_folder, "privacy.txt")));
+        await UntilAsync(() => File.Exists(Path.Combine(_folder, "privacy.txt")));
         Assert.Equal("Declined", File.ReadAllText(Path.Combine(_folder, "privacy.txt")));
         window.Close();
     }
@@ -214,10 +189,7 @@ public class FilesTests : IDisposable
         var (window, _) = Start();
         window.AppearanceButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
-        var menu = (Control)window.LastMenuFlyout!.Content!;
-        menu.GetLogicalDescendants().OfType<Button>()
-            .First(button => button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == "light"))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Choose(window, "light");
         window.Close();
 
         Assert.Equal(AppearanceMode.Light, new MainWindowViewModel().AppearanceMode);

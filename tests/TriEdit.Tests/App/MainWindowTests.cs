@@ -5,8 +5,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using TriEdit.Avalonia.ViewModels;
-using TriEdit.Avalonia.Views;
 using TriEdit.Core.Services;
+using static TriEdit.Tests.App.WindowDriver;
 
 namespace TriEdit.Tests.App;
 
@@ -15,9 +15,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public async Task Starts_on_the_dashboard_and_each_new_command_shows_its_editor_under_its_ribbon()
     {
-        var viewModel = new MainWindowViewModel();
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
+        var (window, viewModel) = Start();
         Assert.True(window.DashboardTileGrid.IsEffectivelyVisible);
 
         await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
@@ -49,9 +47,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public async Task A_ribbon_button_runs_its_command_on_the_selection()
     {
-        var viewModel = new MainWindowViewModel();
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
+        var (window, viewModel) = Start();
         await viewModel.NewDocumentCommand.ExecuteAsync(null);
         Dispatcher.UIThread.RunJobs();
         window.DocumentBodyEditor.TextArea.Focus();

@@ -15,30 +15,19 @@ using TriEdit.Core.Documents;
 using TriEdit.Core.Models;
 using TriEdit.Core.Services;
 using TriEdit.Core.Spreadsheets;
+using static TriEdit.Tests.App.WindowDriver;
 
 namespace TriEdit.Tests.App;
 
 /// <summary>The spreadsheet's jobs, run on the real window by their ribbon names.</summary>
 public class SheetJobsTests
 {
-    private static readonly MethodInfo Router = typeof(MainWindow).GetMethod("RunRibbonCommandAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
     private static readonly MethodInfo Options = typeof(MainWindow).GetMethod("ShowRibbonOptions", BindingFlags.Instance | BindingFlags.NonPublic)!;
-
-    private static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> OpenWorkbookAsync()
-    {
-        var viewModel = new MainWindowViewModel();
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
-        await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
-        Dispatcher.UIThread.RunJobs();
-        return (window, viewModel);
-    }
 
     /// <summary>Runs a command as the ribbon does; a dialog it opens is accepted as filled in, or closed.</summary>
     private static Task Run(MainWindow window, string name, bool accept = false)
     {
-        var task = (Task)Router.Invoke(window, [name, window.SheetGrid, window.SheetGrid, window.DataContext])!;
-        Dispatcher.UIThread.RunJobs();
+        var task = RunCommand(window, name, window.SheetGrid);
         foreach (var dialog in window.OwnedWindows.ToList())
         {
             if (accept) dialog.GetLogicalDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -72,16 +61,6 @@ public class SheetJobsTests
         window.Close();
     }
 
-    /// <summary>Clicks the entry of the last menu or palette a command opened, by its label or swatch colour.</summary>
-    private static void Pick(MainWindow window, string label)
-    {
-        var content = (Control)window.LastMenuFlyout!.Content!;
-        var button = content.GetLogicalDescendants().OfType<Button>().First(button => ToolTip.GetTip(button) as string == label
-            || button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == label));
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static void Type(MainWindow window, string text, Key key = Key.Enter)
     {
         window.KeyTextInput(text);
@@ -113,8 +92,7 @@ public class SheetJobsTests
         Assert.Equal("SUM(A1:A4)", Sheet(viewModel).Cell("A5").FormulaA1);
 
         window.SheetGrid.Select(new CellRef(1, 3));
-        _ = Router.Invoke(window, ["Insert Function", window.SheetGrid, window.SheetGrid, viewModel]);
-        Dispatcher.UIThread.RunJobs();
+        _ = RunCommand(window, "Insert Function", window.SheetGrid);
         var picker = window.OwnedWindows.Single();
         picker.GetLogicalDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
@@ -132,13 +110,12 @@ public class SheetJobsTests
         window.SheetGrid.SelectBlock(new CellBlock(1, 1, 2, 2));
         await Run(window, "Bold");
         await Run(window, "Fill Color");
-        Pick(window, "#FFC000");
+        Choose(window, "#FFC000");
         await Run(window, "Comma Style");
         Options.Invoke(window, ["Accounting Number Format", new Button(), window.SheetGrid, viewModel]);
-        Pick(window, "€ Euro (€ 123)");
+        Choose(window, "€ Euro (€ 123)");
 
-        var launcher = (Task)Router.Invoke(window, ["Format Cells: Alignment", window.SheetGrid, window.SheetGrid, viewModel])!;
-        Dispatcher.UIThread.RunJobs();
+        var launcher = RunCommand(window, "Format Cells: Alignment", window.SheetGrid);
         Assert.Null(launcher.Exception);
         var dialog = window.OwnedWindows.OfType<FormatCellsWindow>().Single();
         dialog.WrapBox.IsChecked = true;
@@ -228,25 +205,25 @@ public class SheetJobsTests
         Fill(window, "Name,Score", "a,1", "b,2");
         window.SheetGrid.SelectBlock(new CellBlock(2, 2, 3, 2));
         await Run(window, "Conditional Formatting");
-        Pick(window, "Data Bars  ›");
-        Pick(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
+        Choose(window, "Data Bars  ›");
+        Choose(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
         Assert.Equal(XLConditionalFormatType.DataBar, Sheet(viewModel).ConditionalFormats.Single().ConditionalFormatType);
         await Run(window, "Cell Styles");
-        Pick(window, "Bad");
+        Choose(window, "Bad");
         Assert.Equal(XLColor.FromHtml("#FFC7CE"), Sheet(viewModel).Cell("B3").Style.Fill.BackgroundColor);
         window.SheetGrid.Select(new CellRef(1, 1));
         await Run(window, "Format as Table");
-        Pick(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
+        Choose(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
         Assert.Single(Sheet(viewModel).Tables);
         window.LastMenuFlyout!.Hide();
         Assert.Contains(OpenFilterMenu(window).GetLogicalDescendants().OfType<CheckBox>(), box => box.Content as string == "a");
 
         window.SheetGrid.Select(new CellRef(2, 1));
         await Run(window, "Insert Cells");
-        Pick(window, "Insert Sheet Rows");
+        Choose(window, "Insert Sheet Rows");
         Assert.Equal("a", Sheet(viewModel).Cell("A3").GetText());
         await Run(window, "Format");
-        Pick(window, "Hide Columns");
+        Choose(window, "Hide Columns");
         Assert.True(Sheet(viewModel).Column(1).IsHidden);
         await Run(window, "Undo");
         Assert.False(Sheet(viewModel).Column(1).IsHidden);
@@ -277,7 +254,7 @@ public class SheetJobsTests
         await Run(window, "New Sheet");
         Assert.Equal(2, viewModel.Workbook.Workbook.Worksheets.Count);
         await Run(window, "Delete Cells");
-        Pick(window, "Delete Sheet");
+        Choose(window, "Delete Sheet");
         Assert.Single(viewModel.Workbook.Workbook.Worksheets);
         await Run(window, "Undo");
         Assert.Equal(2, viewModel.Workbook.Workbook.Worksheets.Count);

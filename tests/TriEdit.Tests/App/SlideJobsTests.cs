@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -10,45 +9,19 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TriEdit.Avalonia.Presentations;
-using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Views;
 using TriEdit.Core.Models;
 using TriEdit.Core.Presentations;
 using TriEdit.Core.Services;
+using static TriEdit.Tests.App.WindowDriver;
 
 namespace TriEdit.Tests.App;
 
 /// <summary>The presentation editor's jobs, run on the real window by their ribbon names.</summary>
 public class SlideJobsTests
 {
-    private static readonly MethodInfo Router = typeof(MainWindow).GetMethod("RunRibbonCommandAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
-
-    private static async Task<(MainWindow Window, MainWindowViewModel ViewModel, PresentationDocument Deck)> OpenDeckAsync()
-    {
-        var viewModel = new MainWindowViewModel();
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
-        await viewModel.NewPresentationCommand.ExecuteAsync(null);
-        Dispatcher.UIThread.RunJobs();
-        return (window, viewModel, viewModel.Presentation!);
-    }
-
     /// <summary>Runs a command as the ribbon does; returns its task.</summary>
-    private static Task Run(MainWindow window, string name)
-    {
-        var task = (Task)Router.Invoke(window, [name, window.SlideEditorSurface, window.SlideEditorSurface, window.DataContext])!;
-        Dispatcher.UIThread.RunJobs();
-        return task;
-    }
-
-    /// <summary>Clicks the entry of the menu the last command opened.</summary>
-    private static void Choose(MainWindow window, string label)
-    {
-        var button = ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>()
-            .First(item => item.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == label));
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
+    private static Task Run(MainWindow window, string name) => RunCommand(window, name, window.SlideEditorSurface);
 
     /// <summary>Clicks a button of the dialog the last command opened.</summary>
     private static void Confirm(MainWindow window, string label)

@@ -6,13 +6,12 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
-using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Views;
 using TriEdit.Core.Documents;
 using TriEdit.Core.FileFormats;
 using TriEdit.Core.Models;
 using TriEdit.Core.Services;
+using static TriEdit.Tests.App.WindowDriver;
 
 namespace TriEdit.Tests.App;
 
@@ -30,7 +29,7 @@ public class WordCommandTests
             foreach (var arrow in command.Menu == RibbonMenuKind.Split ? new[] { false, true } : [false])
             {
                 viewModel.SetRibbonStatus(string.Empty);
-                Click(window, viewModel, command.Tab, command.Name, arrow);
+                ClickRibbon(window, command.Tab, command.Name, arrow);
                 if (viewModel.StatusText.Contains("not available here")) unhandled.Add(command.Name + (arrow ? " ▾" : ""));
             }
         }
@@ -38,7 +37,7 @@ public class WordCommandTests
         foreach (var ((tab, _), launcher) in CommandCatalogs.WordDialogLaunchers)
         {
             viewModel.SetRibbonStatus(string.Empty);
-            Click(window, viewModel, tab, launcher);
+            ClickRibbon(window, tab, launcher);
             if (viewModel.StatusText.Contains("not available here")) unhandled.Add(launcher);
         }
 
@@ -53,18 +52,18 @@ public class WordCommandTests
         window.DocumentBodyEditor.SelectAll();
         foreach (var name in new[] { "Bold", "Italic", "Underline", "Strikethrough", "Superscript", "Grow Font" })
         {
-            Click(window, viewModel, "Home", name);
+            ClickRibbon(window, "Home", name);
         }
 
         var format = Runs(window).Single().Format;
         Assert.True(format is { Bold: true, Italic: true, Underline: true, Strikethrough: true, Baseline: BaselinePosition.Superscript });
         Assert.NotNull(format.FontSize);
 
-        Click(window, viewModel, "Home", "Clear Formatting");
+        ClickRibbon(window, "Home", "Clear Formatting");
         Assert.All(Runs(window), run => Assert.NotEqual(true, run.Format.Bold));
 
         window.DocumentBodyEditor.Select(window.DocumentBodyEditor.Document.TextLength, 0);
-        Click(window, viewModel, "Home", "Bold");
+        ClickRibbon(window, "Home", "Bold");
         window.KeyTextInput(" typed");
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(true, Runs(window).Single(run => run.Text == " typed").Format.Bold);
@@ -76,15 +75,15 @@ public class WordCommandTests
     {
         var (window, viewModel) = await NewDocumentAsync("first\nsecond");
         window.DocumentBodyEditor.SelectAll();
-        Click(window, viewModel, "Home", "Numbering");
-        Click(window, viewModel, "Home", "Center");
-        Click(window, viewModel, "Home", "Right-to-Left");
+        ClickRibbon(window, "Home", "Numbering");
+        ClickRibbon(window, "Home", "Center");
+        ClickRibbon(window, "Home", "Right-to-Left");
 
         var paragraphs = window.ExportBody().Paragraphs;
         Assert.Equal(2, paragraphs.Count);
         Assert.All(paragraphs, p => Assert.True(p.Format is { List: ListKind.Numbered, Alignment: ParagraphAlignment.Center, RightToLeft: true }));
 
-        Click(window, viewModel, "Home", "Numbering");
+        ClickRibbon(window, "Home", "Numbering");
         Assert.All(window.ExportBody().Paragraphs, p => Assert.Equal(ListKind.None, p.Format.List));
         window.Close();
     }
@@ -93,13 +92,13 @@ public class WordCommandTests
     public async Task Insert_pages_put_a_title_page_first_and_breaks_and_a_text_box_in_the_body()
     {
         var (window, viewModel) = await NewDocumentAsync("body text");
-        Click(window, viewModel, "Insert", "Title Page");
+        ClickRibbon(window, "Insert", "Title Page");
         window.KeyTextInput("My Report");
         Dispatcher.UIThread.RunJobs();
         window.KeyPress(Key.End, RawInputModifiers.Control, PhysicalKey.End, null);
         window.KeyRelease(Key.End, RawInputModifiers.Control, PhysicalKey.End, null);
-        Click(window, viewModel, "Insert", "Page Break");
-        Click(window, viewModel, "Insert", "Text Box");
+        ClickRibbon(window, "Insert", "Page Break");
+        ClickRibbon(window, "Insert", "Text Box");
 
         var paragraphs = window.ExportBody().Paragraphs;
         Assert.Equal(ParagraphStyles.Title, paragraphs[0].Format.Style);
@@ -117,8 +116,8 @@ public class WordCommandTests
     {
         var (window, viewModel) = await NewDocumentAsync("kept bold");
         window.DocumentBodyEditor.SelectAll();
-        Click(window, viewModel, "Home", "Bold");
-        Click(window, viewModel, "Insert", "Header");
+        ClickRibbon(window, "Home", "Bold");
+        ClickRibbon(window, "Insert", "Header");
         Assert.True(viewModel.IsHeaderFooterDesignerVisible);
         window.DocumentHeaderTextBox.Text = "Quarterly header";
         Dispatcher.UIThread.RunJobs();
@@ -143,7 +142,7 @@ public class WordCommandTests
     public async Task Replace_all_changes_every_match()
     {
         var (window, viewModel) = await NewDocumentAsync("cat and cat and dog");
-        Click(window, viewModel, "Home", "Replace");
+        ClickRibbon(window, "Home", "Replace");
         Assert.True(window.FindReplacePanel.IsVisible);
         window.FindTextBox.Text = "cat";
         window.ReplaceTextBox.Text = "bird";
@@ -159,26 +158,26 @@ public class WordCommandTests
     {
         var (window, viewModel) = await NewDocumentAsync("moved words");
         window.DocumentBodyEditor.SelectAll();
-        Click(window, viewModel, "Home", "Bold");
-        Click(window, viewModel, "Home", "Cut");
+        ClickRibbon(window, "Home", "Bold");
+        ClickRibbon(window, "Home", "Cut");
         Assert.Equal(string.Empty, window.DocumentBodyEditor.Text);
-        Click(window, viewModel, "Home", "Paste");
+        ClickRibbon(window, "Home", "Paste");
         Assert.Equal("moved words", window.DocumentBodyEditor.Text);
         Assert.All(Runs(window), run => Assert.Equal(true, run.Format.Bold));
-        Click(window, viewModel, "Home", "Undo");
+        ClickRibbon(window, "Home", "Undo");
         Assert.Equal(string.Empty, window.DocumentBodyEditor.Text);
-        Click(window, viewModel, "Home", "Redo");
+        ClickRibbon(window, "Home", "Redo");
         Assert.Equal("moved words", window.DocumentBodyEditor.Text);
 
-        Click(window, viewModel, "Home", "Paste", arrow: true);
+        ClickRibbon(window, "Home", "Paste", arrow: true);
         Choose(window, "Keep Text Only");
         Assert.Equal("moved wordsmoved words", window.DocumentBodyEditor.Text);
 
         window.DocumentBodyEditor.Select(6, 5);
-        Click(window, viewModel, "Home", "Clear Formatting");
+        ClickRibbon(window, "Home", "Clear Formatting");
         Assert.Contains(Runs(window), run => run.Format.Bold != true);
         window.DocumentBodyEditor.Select(0, 5);
-        Click(window, viewModel, "Home", "Format Painter");
+        ClickRibbon(window, "Home", "Format Painter");
         var textView = window.DocumentBodyEditor.TextArea.TextView;
         var word = textView.GetVisualPosition(new AvaloniaEdit.TextViewPosition(1, 9), AvaloniaEdit.Rendering.VisualYPosition.LineMiddle) - textView.ScrollOffset;
         var point = textView.TranslatePoint(new Point(word.X, word.Y), window)!.Value;
@@ -195,10 +194,10 @@ public class WordCommandTests
         var (window, viewModel) = await NewDocumentAsync("heading line\nbody line");
         window.KeyPress(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
         window.KeyRelease(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
-        Click(window, viewModel, "Home", "Select");
+        ClickRibbon(window, "Home", "Select");
         Choose(window, "Select Paragraph");
         Assert.Equal("heading line", window.DocumentBodyEditor.SelectedText.TrimEnd());
-        Click(window, viewModel, "Home", "Styles");
+        ClickRibbon(window, "Home", "Styles");
         Choose(window, "Heading 1");
 
         var paragraphs = window.ExportBody().Paragraphs;
@@ -212,15 +211,15 @@ public class WordCommandTests
     {
         var (window, viewModel) = await NewDocumentAsync("Chapter one");
         window.DocumentBodyEditor.SelectAll();
-        Click(window, viewModel, "Home", "Styles");
+        ClickRibbon(window, "Home", "Styles");
         Choose(window, "Heading 1");
         window.KeyPress(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
         window.KeyRelease(Key.Home, RawInputModifiers.Control, PhysicalKey.Home, null);
-        Click(window, viewModel, "References", "Table of Contents");
-        Click(window, viewModel, "References", "Update Table");
-        Click(window, viewModel, "References", "Footnote");
+        ClickRibbon(window, "References", "Table of Contents");
+        ClickRibbon(window, "References", "Update Table");
+        ClickRibbon(window, "References", "Footnote");
         Answer(window, "OK", "A note");
-        Click(window, viewModel, "Insert", "Table");
+        ClickRibbon(window, "Insert", "Table");
         Answer(window, "Insert", "4", "2");
 
         var objects = window.ExportBody().Paragraphs.SelectMany(p => p.Inlines).ToList();
@@ -235,15 +234,15 @@ public class WordCommandTests
     public async Task Layout_design_and_page_number_menus_set_the_page_and_survive_saving()
     {
         var (window, viewModel) = await NewDocumentAsync("page text");
-        Click(window, viewModel, "Layout", "Orientation");
+        ClickRibbon(window, "Layout", "Orientation");
         Choose(window, "Landscape");
-        Click(window, viewModel, "Layout", "Margins");
+        ClickRibbon(window, "Layout", "Margins");
         Choose(window, "Narrow");
-        Click(window, viewModel, "Design", "Watermark");
+        ClickRibbon(window, "Design", "Watermark");
         Choose(window, "DRAFT");
-        Click(window, viewModel, "Insert", "Page Number");
+        ClickRibbon(window, "Insert", "Page Number");
         Choose(window, "Bottom of page: 1");
-        Click(window, viewModel, "View", "Ruler");
+        ClickRibbon(window, "View", "Ruler");
         Assert.True(viewModel.IsRulerVisible);
 
         var path = Path.Combine(Path.GetTempPath(), $"triedit-words-{Guid.NewGuid():N}.docx");
@@ -268,7 +267,7 @@ public class WordCommandTests
     public async Task Pen_strokes_land_in_the_document_ink_and_clear_ink_removes_them()
     {
         var (window, viewModel) = await NewDocumentAsync("ink here");
-        Click(window, viewModel, "Draw", "Pen");
+        ClickRibbon(window, "Draw", "Pen");
         Choose(window, "Start drawing");
         var start = window.DocumentInkCanvas.TranslatePoint(new Point(200, 300), window)!.Value;
         window.MouseDown(start, MouseButton.Left);
@@ -277,56 +276,13 @@ public class WordCommandTests
         Dispatcher.UIThread.RunJobs();
 
         Assert.Contains(viewModel.BuildRichDocument().Ink, stroke => stroke.Points.Count >= 2);
-        Click(window, viewModel, "Draw", "Clear Ink");
+        ClickRibbon(window, "Draw", "Clear Ink");
         Assert.Empty(viewModel.Ink);
         window.Close();
     }
 
-    private static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> NewDocumentAsync(string text)
-    {
-        var viewModel = new MainWindowViewModel();
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
-        await viewModel.NewDocumentCommand.ExecuteAsync(null);
-        Dispatcher.UIThread.RunJobs();
-        window.DocumentBodyEditor.TextArea.Focus();
-        foreach (var (line, index) in text.Split('\n').Select((line, index) => (line, index)))
-        {
-            if (index > 0) window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
-            window.KeyTextInput(line);
-        }
-
-        Dispatcher.UIThread.RunJobs();
-        return (window, viewModel);
-    }
-
     private static IEnumerable<TextRun> Runs(MainWindow window) =>
         window.ExportBody().Paragraphs.SelectMany(p => p.Inlines).OfType<TextRun>();
-
-    /// <summary>Clicks a ribbon button, launcher or split arrow of the given tab, as the user does (the press focuses it).</summary>
-    private static void Click(MainWindow window, MainWindowViewModel viewModel, string tab, string name, bool arrow = false)
-    {
-        viewModel.ActiveRibbonTab = tab;
-        Dispatcher.UIThread.RunJobs();
-        var button = window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>().First(b => b.Tag switch
-        {
-            RibbonButtonViewModel command => command.Name == name && b.Classes.Any(c => c.EndsWith("-arrow")) == arrow,
-            WordCommand launcher => launcher.Name == name && !arrow,
-            _ => false
-        });
-        button.Focus();
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    /// <summary>Clicks the item with the given label in the menu the last ribbon button opened.</summary>
-    private static void Choose(MainWindow window, string label)
-    {
-        var item = ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>()
-            .First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == label));
-        item.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
 
     /// <summary>Fills the open prompt's text boxes in order and presses its accept button.</summary>
     private static void Answer(MainWindow window, string accept, params string[] values)

@@ -1,0 +1,117 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TriEdit.Avalonia.ViewModels;
+using TriEdit.Avalonia.Views;
+using TriEdit.Core.Models;
+using TriEdit.Core.Presentations;
+
+namespace TriEdit.Tests.App;
+
+/// <summary>Drives the real main window in tests: starts it, clicks the ribbon and menus, waits.</summary>
+internal static class WindowDriver
+{
+    private static readonly MethodInfo Router = typeof(MainWindow).GetMethod("RunRibbonCommandAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+    /// <summary>Shows a new main window on the dashboard.</summary>
+    public static (MainWindow Window, MainWindowViewModel ViewModel) Start()
+    {
+        var viewModel = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        return (window, viewModel);
+    }
+
+    /// <summary>Starts a window on a new document and types the text; each newline presses Enter.</summary>
+    public static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> NewDocumentAsync(string text)
+    {
+        var (window, viewModel) = Start();
+        await viewModel.NewDocumentCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        window.DocumentBodyEditor.TextArea.Focus();
+        foreach (var (line, index) in text.Split('\n').Select((line, index) => (line, index)))
+        {
+            if (index > 0) window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            window.KeyTextInput(line);
+        }
+
+        Dispatcher.UIThread.RunJobs();
+        return (window, viewModel);
+    }
+
+    /// <summary>Starts a window on a new workbook.</summary>
+    public static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> OpenWorkbookAsync()
+    {
+        var (window, viewModel) = Start();
+        await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        return (window, viewModel);
+    }
+
+    /// <summary>Starts a window on a new deck.</summary>
+    public static async Task<(MainWindow Window, MainWindowViewModel ViewModel, PresentationDocument Deck)> OpenDeckAsync()
+    {
+        var (window, viewModel) = Start();
+        await viewModel.NewPresentationCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        return (window, viewModel, viewModel.Presentation!);
+    }
+
+    /// <summary>Clicks a ribbon button, launcher or split arrow on its tab, as the user does (the press focuses it).</summary>
+    public static void ClickRibbon(MainWindow window, string tab, string name, bool arrow = false)
+    {
+        ((MainWindowViewModel)window.DataContext!).ActiveRibbonTab = tab;
+        Dispatcher.UIThread.RunJobs();
+        var button = window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>().First(b => b.Tag switch
+        {
+            RibbonButtonViewModel command => command.Name == name && b.Classes.Any(c => c.EndsWith("-arrow")) == arrow,
+            WordCommand launcher => launcher.Name == name && !arrow,
+            _ => false
+        });
+        button.Focus();
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Clicks the entry of the last menu or palette the window opened, by its label or tooltip.</summary>
+    public static void Choose(MainWindow window, string label)
+    {
+        var content = (Control)window.LastMenuFlyout!.Content!;
+        content.GetLogicalDescendants().OfType<Button>()
+            .First(button => ToolTip.GetTip(button) as string == label
+                || button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == label))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Clicks the button in a window whose content is the label.</summary>
+    public static void ClickButton(Window window, string label) =>
+        window.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, label))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Runs the UI until the condition holds, then checks that it does.</summary>
+    public static async Task UntilAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 600 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(done());
+    }
+
+    /// <summary>Runs a ribbon command through the window's router on the given control and returns its task.</summary>
+    public static Task RunCommand(MainWindow window, string name, Control target)
+    {
+        var task = (Task)Router.Invoke(window, [name, target, target, window.DataContext])!;
+        Dispatcher.UIThread.RunJobs();
+        return task;
+    }
+}
