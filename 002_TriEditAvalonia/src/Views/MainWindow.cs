@@ -80,10 +80,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                     column.AddFilter(string.Empty, true);
                 }
             }
-            else
-            {
-                ShowAllInFilterColumn(filter, columnIndex);
-            }
             filter.Reapply();
         }, chosen.Count < boxes.Count ? $"Showing {chosen.Count} of {boxes.Count} values." : "Showing all rows.");
     }
