@@ -170,6 +170,33 @@ public class FilesTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Print_hands_the_printable_pdf_to_the_system_viewer_or_says_there_is_none()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        var viewer = Path.Combine(_folder, "xdg-open");
+        File.WriteAllText(viewer, $"#!/bin/sh\n/bin/cp \"$1\" '{_folder}/copy' && /bin/mv '{_folder}/copy' '{_folder}/printed.pdf'\n");
+        File.SetUnixFileMode(viewer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var (window, viewModel) = await NewDocumentAsync("to print");
+        try
+        {
+            Environment.SetEnvironmentVariable("PATH", _folder);
+            window.KeyPressQwerty(PhysicalKey.P, RawInputModifiers.Control);
+            await UntilAsync(() => File.Exists(Path.Combine(_folder, "printed.pdf")));
+            Assert.Equal(1, PdfPages(Path.Combine(_folder, "printed.pdf")));
+            Assert.StartsWith("The document opened", viewModel.StatusText);
+
+            File.Delete(viewer);
+            ClickRibbon(window, "File", "Print");
+            await UntilAsync(() => viewModel.StatusText == "Print is not available from the system right now.");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task A_legacy_file_asks_to_be_saved_in_a_modern_format()
     {
         var path = Path.Combine(_folder, "old.doc");
