@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -46,6 +47,10 @@ public class FilesTests : IDisposable
         Assert.True(viewModel.IsDocumentVisible);
         window.DocumentBodyEditor.TextArea.Focus();
         window.KeyTextInput("saved words");
+        var odt = Path.Combine(_folder, "letter.odt");
+        await (Task)typeof(MainWindow).GetMethod("SaveToAsync", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [viewModel, odt])!;
+        Assert.StartsWith("Could not save letter.odt", viewModel.StatusText);
+        Assert.True(viewModel.IsDirty);
         var path = Path.Combine(_folder, "letter.docx");
         await viewModel.SavePathAsync(path);
         window.KeyTextInput(" and more");
@@ -80,6 +85,11 @@ public class FilesTests : IDisposable
         await viewModel.OpenPathAsync(book);
         Assert.Equal(42, viewModel.Workbook.Workbook.Worksheets.First().Cell("B2").GetDouble());
         Assert.True(window.SheetGrid.IsEffectivelyVisible);
+        window.SheetGrid.Focus();
+        window.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
+        await UntilAsync(() => viewModel.CurrentSavePath is null);
+        Assert.Equal(DocumentKind.Spreadsheet, viewModel.ActiveDocumentKind);
+        Assert.True(viewModel.Workbook.Workbook.Worksheets.First().Cell("B2").IsEmpty());
         await viewModel.OpenPathAsync(deck);
         Assert.Equal(2, viewModel.Presentation.Slides.Count);
         window.Close();
@@ -143,6 +153,16 @@ public class FilesTests : IDisposable
 
         Assert.Equal(DocumentKind.Document, viewModel.ActiveDocumentKind);
         Assert.True(viewModel.IsDirty);
+        Assert.Contains("unsaved", window.DocumentBodyEditor.Text);
+
+        // Home keeps the edits: the next new file asks about them first.
+        viewModel.ShowDashboardCommand.Execute(null);
+        closing = viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        ClickButton(Assert.Single(window.OwnedWindows), "Cancel");
+        Dispatcher.UIThread.RunJobs();
+        await closing;
+        Assert.True(window.DocumentBodyEditor.IsEffectivelyVisible);
         Assert.Contains("unsaved", window.DocumentBodyEditor.Text);
         viewModel.IsDirty = false;
         window.Close();

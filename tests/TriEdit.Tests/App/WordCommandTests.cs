@@ -61,6 +61,9 @@ public class WordCommandTests
 
         ClickRibbon(window, "Home", "Clear Formatting");
         Assert.All(Runs(window), run => Assert.NotEqual(true, run.Format.Bold));
+        window.DocumentBodyEditor.TextArea.Focus();
+        window.KeyPressQwerty(PhysicalKey.I, RawInputModifiers.Control);
+        Assert.Equal(true, Runs(window).Single().Format.Italic);
 
         window.DocumentBodyEditor.Select(window.DocumentBodyEditor.Document.TextLength, 0);
         ClickRibbon(window, "Home", "Bold");

@@ -314,7 +314,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>True when nothing unsaved would be lost, or the user agreed to lose it.</summary>
     public async Task<bool> CanDiscardChangesAsync()
     {
-        if (!IsDirty || IsDashboardVisible || ConfirmDiscardChanges is null) return true;
+        if (!IsDirty || ConfirmDiscardChanges is null) return true;
         return await ConfirmDiscardChanges();
     }
 

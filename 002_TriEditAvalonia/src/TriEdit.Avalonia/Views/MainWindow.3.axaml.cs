@@ -495,7 +495,8 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     // proceed (saved or explicitly discarded).
     private async Task<bool> ConfirmDiscardChangesAsync()
     {
-        if (DataContext is not MainWindowViewModel viewModel || viewModel.IsDashboardVisible)
+        // From the dashboard, go back to the open document so the prompt applies to it.
+        if (DataContext is not MainWindowViewModel viewModel || viewModel.IsDashboardVisible && !viewModel.ReturnToOpenDocument())
         {
             return true;
         }

@@ -77,6 +77,9 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         _richText.StructureChanged += (_, _) => RefreshDynamicObjects();
         DocumentBodyEditor.TextArea.AddHandler(InputElement.KeyDownEvent,
             DocumentEditor_RichKeyDown, RoutingStrategies.Tunnel);
+        // Ctrl+I is Italic (MainWindow_KeyDown), so the editor component's own Ctrl+I (indent) gives way.
+        var editing = DocumentBodyEditor.TextArea.DefaultInputHandler.Editing.CommandBindings;
+        editing.Remove(editing.First(binding => binding.Command == AvaloniaEditCommands.IndentSelection));
         DocumentBodyEditor.TextArea.Caret.PositionChanged += (_, _) =>
         {
             // Moving the caret away from the pending position abandons the pending style.

@@ -73,7 +73,7 @@ public partial class MainWindow
         {
             await viewModel.SavePathAsync(path);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
         {
             viewModel.SetRibbonStatus($"Could not save {Path.GetFileName(path)}: {ex.Message}");
         }
