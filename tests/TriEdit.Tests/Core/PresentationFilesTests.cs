@@ -17,7 +17,7 @@ public class PresentationFilesTests
         title.Paragraphs.Clear();
         title.Paragraphs.Add(RichParagraph.FromText("Launch plan", new CharacterFormat { Bold = true, Color = "#C00000", FontSize = 48 },
             new ParagraphFormat { Alignment = ParagraphAlignment.Center }));
-        ((SlideTextElement)deck.Slides[0].Elements[1]).SetText("Spring", alignment: ParagraphAlignment.Center);
+        ((SlideTextElement)deck.Slides[0].Elements[1]).SetText("Spring", alignment: ParagraphAlignment.Left);
 
         var numbers = Slide.Create(SlideLayouts.TitleAndContent, deck);
         ((SlideTextElement)numbers.Elements[0]).SetText("Numbers");

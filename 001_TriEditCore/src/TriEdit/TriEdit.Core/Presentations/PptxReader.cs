@@ -430,6 +430,7 @@ public static class PptxReader
             var list = !hasBullet ? ListKind.None : properties?.Element(OpenXmlNames.A + "buAutoNum") != null ? ListKind.Numbered : ListKind.Bulleted;
             var alignment = properties?.Attr("algn") switch
             {
+                "l" => ParagraphAlignment.Left,
                 "ctr" => ParagraphAlignment.Center,
                 "r" => ParagraphAlignment.Right,
                 "just" or "dist" => ParagraphAlignment.Justify,
