@@ -291,13 +291,19 @@ public class SlideJobsTests
     {
         var (window, _, deck) = await OpenDeckAsync();
         await Run(window, "New Slide Now");
-        foreach (var slide in deck.Slides) slide.Elements.OfType<SlideTextElement>().First().SetText("Draft plan");
-        await Run(window, "Replace");
-        window.FindTextBox.Text = "Draft";
+        await Run(window, "New Slide Now");
+        foreach (var slide in deck.Slides.SkipLast(1)) slide.Elements.OfType<SlideTextElement>().First().SetText("Budget plan");
+        window.SlideNotesTextBox.Text = "Speak about revenue first";
+        window.KeyPress(Key.H, RawInputModifiers.Control, PhysicalKey.H, "h");
+        window.KeyTextInput("B");
+        Assert.Equal((true, "b"), (window.SlideNotesPanel.IsVisible, window.SlideNotesTextBox.SelectedText));
+        foreach (var letter in "udget") window.KeyTextInput(letter.ToString());
         window.ReplaceTextBox.Text = "Final";
         window.ReplaceAllButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
-        Assert.All(deck.Slides, slide => Assert.Equal("Final plan", slide.Title));
+        Assert.Equal("Budget", window.FindTextBox.Text);
+        Assert.Equal("Speak about revenue first", deck.Slides[2].Notes);
+        Assert.All(deck.Slides.SkipLast(1), slide => Assert.Equal("Final plan", slide.Title));
         window.Close();
     }
 }

@@ -95,7 +95,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             if (entry.Element is null)
             {
                 _window.SlideNotesPanel.IsVisible = true;
-                _window.SlideNotesTextBox.Focus();
                 _window.SlideNotesTextBox.SelectionStart = match.Start;
                 _window.SlideNotesTextBox.SelectionEnd = match.End;
             }
