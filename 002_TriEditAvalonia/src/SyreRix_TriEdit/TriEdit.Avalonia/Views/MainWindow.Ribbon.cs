@@ -127,7 +127,8 @@ public partial class MainWindow
     private Button CreateCheckMenuButton(string icon, string label, bool isChecked, Action action) => CreateMenuButton(icon, label, isChecked, action);
     private Button CreateMenuButton(string icon, string label, bool? isChecked, Action action)
     {
-        global::Avalonia.Controls.Control iconControl = RibbonIcons.Has(icon)
+        // A key longer than a glyph ("#", "↕", "fx", "123") names drawn art, and stays blank where there is none.
+        global::Avalonia.Controls.Control iconControl = RibbonIcons.Has(icon) || icon.Length > 3
             ? Themed(new RibbonIcon { Key = icon, Width = 18, Height = 18, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, RibbonIcon.ForegroundProperty, "TriEditMenuIcon")
             : Themed(new TextBlock { Text = icon, FontSize = 15, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "TriEditMenuIcon");
         var labelBlock = Themed(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "TriEditMenuText");
