@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -43,6 +44,8 @@ public partial class MainWindow : ControlWindow, IPresentationEditorBridge, IDoc
 
         _pageChromeDirty = true;
         RebuildDocumentPageChrome(Math.Max(1, _documentPageLayout.Pages.Count));
+        // The sheets' on-screen shadow would be exported as a picture over each page.
+        foreach (var sheet in DocumentPageSheetCanvas.Children.OfType<Border>()) sheet.BoxShadow = default;
         DocumentPageBorder.UpdateLayout();
         var geometry = _appliedPageGeometry;
         var pageCount = Math.Max(1, _documentPageLayout.Pages.Count);
@@ -108,6 +111,7 @@ public partial class MainWindow : ControlWindow, IPresentationEditorBridge, IDoc
         }
         finally
         {
+            RebuildDocumentPageChrome(Math.Max(1, _documentPageLayout.Pages.Count));
             DocumentPageBreakMarkerElement.PrintMode = false;
             _proofingRenderer.Issues = savedProofingIssues;
             _findHighlightRenderer.Matches = savedFindMatches;
