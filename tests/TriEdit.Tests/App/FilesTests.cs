@@ -4,9 +4,11 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TriEdit.Avalonia.Appearance;
+using TriEdit.Avalonia.Controls;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Views;
 using TriEdit.Core.Models;
@@ -109,6 +111,10 @@ public class FilesTests : IDisposable
         var document = Path.Combine(_folder, "document.pdf");
         await viewModel.ExportPdfAsync(document);
         Assert.Equal(2, PdfPages(document));
+        viewModel.IsDirty = false;
+        await viewModel.OpenPathAsync(document);
+        await UntilAsync(() => viewModel.DocumentPageCount == 2);
+        Assert.DoesNotContain('\uFFFC', window.DocumentBodyEditor.Text);
 
         viewModel.IsDirty = false;
         await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
@@ -231,14 +237,41 @@ public class FilesTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void The_appearance_chosen_on_the_dashboard_is_kept_for_the_next_start()
+    public async Task The_appearance_menu_refreshes_in_place_and_its_choice_is_kept_for_the_next_start()
     {
-        var (window, _) = Start();
+        var (window, viewModel) = Start();
         window.AppearanceButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
+        var menu = window.LastMenuFlyout!;
+        var texts = () => ((Control)menu.Content!).GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text).ToList();
         Choose(window, "light");
+        Choose(window, "Urban");
+        Choose(window, "Purple");
+        Assert.True(menu.IsOpen);
+        Assert.Contains("✓ light", ((Control)menu.Content!).GetLogicalDescendants().OfType<Button>().Select(chip => chip.Content as string));
+        Assert.Contains("Colour: Purple", texts());
+        Assert.Contains("Pattern: Urban Grid", texts());
+        await viewModel.NewDocumentCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(InterfacePattern.UrbanGrid, window.GetVisualDescendants().OfType<PatternBackdrop>().Single(backdrop => backdrop.IsEffectivelyVisible).Pattern);
         window.Close();
 
         Assert.Equal(AppearanceMode.Light, new MainWindowViewModel().AppearanceMode);
+        (window, viewModel) = Start();
+        window.AppearanceButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        menu = window.LastMenuFlyout!;
+        ((Control)menu.Content!).GetLogicalDescendants().OfType<Slider>().Single().Value = 200;
+        await UntilAsync(() => viewModel.InterfaceColorName == "Custom");
+        Assert.Contains($"Colour: custom ({InterfaceColors.ToHex(InterfaceColors.FromHue(200))})", texts());
+        Choose(window, "Custom colour…");
+        Assert.Single(window.OwnedWindows).GetLogicalDescendants().OfType<TextBox>().Single().Text = "blue";
+        ClickButton(window.OwnedWindows.Single(), "OK");
+        await UntilAsync(() => viewModel.StatusText == "That is not a colour like #2F5496.");
+        window.AppearanceButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Choose(window, "Reset appearance");
+        Assert.Equal((AppearanceMode.Dark, "Teal", InterfacePattern.None), (viewModel.AppearanceMode, viewModel.InterfaceColorName, viewModel.InterfacePattern));
+        window.Close();
     }
 }
