@@ -143,6 +143,15 @@ public class SheetJobsTests
         return (Panel)selectAll!.Parent!;
     }
 
+    /// <summary>Unticks one value in a header cell's filter menu and presses OK.</summary>
+    private static void FilterOut(MainWindow window, int column, string value)
+    {
+        var menu = OpenFilterMenu(window, column);
+        menu.GetLogicalDescendants().OfType<CheckBox>().First(box => box.Content as string == value).IsChecked = false;
+        menu.GetLogicalDescendants().OfType<Button>().First(ok => ok.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
     /// <summary>Clicks an entry of a sheet tab's context menu.</summary>
     private static void TabMenu(MainWindow window, string sheet, string entry)
     {
@@ -165,28 +174,25 @@ public class SheetJobsTests
     public async Task Sort_orders_the_region_and_a_header_filter_hides_the_rows_it_should()
     {
         var (window, viewModel) = await OpenWorkbookAsync();
-        Fill(window, "Name,Score", "b,2", "c,3", "a,1");
+        Fill(window, "Name,Score", "b,2", "c,3", "a,2");
         await Run(window, "Sort A to Z");
         Assert.Equal(["a", "b", "c"], Enumerable.Range(2, 3).Select(row => Sheet(viewModel).Cell(row, 1).GetText()));
 
         await Run(window, "Filter");
-        var menu = OpenFilterMenu(window);
-        var b = menu.GetLogicalDescendants().OfType<CheckBox>().First(box => box.Content as string == "b");
-        b.IsChecked = false;
-        menu.GetLogicalDescendants().OfType<Button>().First(ok => ok.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
+        FilterOut(window, 1, "b");
         Assert.True(Sheet(viewModel).Row(3).IsHidden);
         Assert.False(Sheet(viewModel).Row(2).IsHidden);
-        menu = OpenFilterMenu(window, 2);
-        menu.GetLogicalDescendants().OfType<CheckBox>().First(box => box.Content as string == "3").IsChecked = false;
-        menu.GetLogicalDescendants().OfType<Button>().First(ok => ok.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
+        FilterOut(window, 2, "3");
         Assert.True(Sheet(viewModel).Row(4).IsHidden);
+        Assert.True(Sheet(viewModel).Row(3).IsHidden);
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        WorkbookFiles.Save(viewModel.Workbook, path);
+        using (var saved = new XLWorkbook(path))
+            Assert.Equal([3, 4], saved.Worksheet(1).AutoFilter.Reapply().HiddenRows.Select(row => row.RowNumber()));
 
         await Run(window, "Clear Filter");
         Assert.DoesNotContain(Sheet(viewModel).Rows(), row => row.IsHidden);
         Assert.True(Sheet(viewModel).AutoFilter.IsEnabled);
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
         WorkbookFiles.Save(viewModel.Workbook, path);
         File.Delete(path);
 
@@ -216,7 +222,15 @@ public class SheetJobsTests
         Choose(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
         Assert.Single(Sheet(viewModel).Tables);
         window.LastMenuFlyout!.Hide();
-        Assert.Contains(OpenFilterMenu(window).GetLogicalDescendants().OfType<CheckBox>(), box => box.Content as string == "a");
+        FilterOut(window, 1, "a");
+        Assert.True(Sheet(viewModel).Row(2).IsHidden);
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        WorkbookFiles.Save(viewModel.Workbook, path);
+        using (var saved = new XLWorkbook(path))
+            Assert.Equal([2], saved.Worksheet(1).Tables.Single().AutoFilter.Reapply().HiddenRows.Select(row => row.RowNumber()));
+        File.Delete(path);
+        await Run(window, "Undo");
+        Assert.False(Sheet(viewModel).Row(2).IsHidden);
 
         window.SheetGrid.Select(new CellRef(2, 1));
         await Run(window, "Insert Cells");

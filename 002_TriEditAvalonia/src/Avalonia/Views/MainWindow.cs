@@ -102,20 +102,19 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             BeginStructureChange("Filter");
             var shown = boxes.Where(item => item.Box.IsChecked == true).Select(item => item.Value).ToArray();
             var showBlanks = blanks?.IsChecked == true;
-            filter.Clear();
             if (shown.Length == 0 && !showBlanks)
+            {
+                filter.Clear();
                 ReapplyFilter();
+            }
             else
             {
-                for (var other = 1; other <= filter.Range!.ColumnCount(); other++)
-                    ShowAllInFilterColumn(filter, other);
                 var column = filter.Column(columnIndex);
                 column.Clear();
                 foreach (var value in shown)
                     column.AddFilter(value);
                 if (showBlanks)
                     column.AddFilter(Blank.Value);
-                filter.Range!.AsRange().SetAutoFilter(true);
             }
 
             EndStructureChange("Filtered.");
