@@ -276,6 +276,7 @@ public class SheetJobsTests
         TabMenu(window, "Sheet1", "Duplicate");
         TabMenu(window, "Sheet1", "Move Right");
         Assert.Equal(2, viewModel.Workbook.Workbook.Worksheet("Sheet1").Position);
+        Assert.Equal(["Sheet1 (2)", "Sheet1", "Sheet2"], window.SheetTabsPanel.Children.Select(tab => tab.Tag as string));
         Assert.Equal(3, viewModel.Workbook.Workbook.Worksheets.Count);
 
         await Run(window, "Protect Sheet", accept: true);

@@ -51,7 +51,7 @@ public partial class MainWindow
         SheetTabsPanel.Children.Clear();
         if (Book is not { } book)
             return;
-        foreach (var sheet in book.Workbook.Worksheets)
+        foreach (var sheet in book.Workbook.Worksheets.OrderBy(sheet => sheet.Position))
         {
             if (sheet.Visibility != ClosedXML.Excel.XLWorksheetVisibility.Visible)
                 continue;
