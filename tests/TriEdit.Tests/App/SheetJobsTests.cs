@@ -127,6 +127,10 @@ public class SheetJobsTests
         Assert.True(style.Font.Bold);
         Assert.Equal(XLColor.FromHtml("#FFC000"), style.Fill.BackgroundColor);
         Assert.Contains("€", Sheet(viewModel).Cell("A1").Style.NumberFormat.Format);
+        window.SheetGrid.Select(new CellRef(3, 1));
+        await Run(window, "Number Format");
+        Choose(window, "Long Date");
+        Assert.Equal("Long Date", MainWindow.NumberFormatName(Sheet(viewModel).Cell("A3").Style.NumberFormat));
         window.Close();
     }
 

@@ -328,7 +328,7 @@ public partial class MainWindow
             ("$", "Currency", () => Style("Currency", style => style.NumberFormat.Format = CurrencyFormat())),
             ("$", "Accounting", () => Style("Accounting", style => style.NumberFormat.Format = "$#,##0.00")),
             ("▦", "Short Date", () => Style("Short Date", style => style.NumberFormat.Format = shortDate)),
-            ("▦", "Long Date", () => Style("Long Date", style => style.NumberFormat.Format = "yyyy-mm-dd")),
+            ("▦", "Long Date", () => Style("Long Date", style => style.NumberFormat.Format = "dddd, mmmm d, yyyy")),
             ("◷", "Time", () => Style("Time", style => style.NumberFormat.Format = "hh:mm AM/PM")),
             ("%", "Percentage", () => Style("Percentage", style => style.NumberFormat.Format = "0%")),
             ("½", "Fraction", () => Style("Fraction", style => style.NumberFormat.Format = "# ?/?")),
