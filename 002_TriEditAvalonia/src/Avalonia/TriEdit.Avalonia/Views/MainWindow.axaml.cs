@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -47,7 +48,7 @@ public partial class MainWindow
             SelectedIndex = 0,
             Width = 200
         };
-        var list = new ListBox { Height = 220 };
+        var list = new ListBox { Height = 220, DisplayMemberBinding = new Binding(nameof(SpreadsheetFunction.Name)) };
         var syntax = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
         var description = new TextBlock { TextWrapping = TextWrapping.Wrap };
         var example = new TextBlock
