@@ -120,13 +120,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             EndStructureChange("Filtered.");
             flyout.Hide();
         };
-        flyout.Content = new Border
-        {
-            Background = new SolidColorBrush(Color.Parse("#F7F7F7")),
-            BorderBrush = new SolidColorBrush(Color.Parse("#C8C8C8")),
-            BorderThickness = new Thickness(1),
-            Child = panel
-        };
+        flyout.Content = CreateMenuContainer(panel);
         flyout.Placement = PlacementMode.Pointer;
         flyout.ShowAt(SheetGrid, true);
     }
