@@ -102,32 +102,25 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             BeginStructureChange("Filter");
             var shown = boxes.Where(item => item.Box.IsChecked == true).Select(item => item.Value).ToArray();
             var showBlanks = blanks?.IsChecked == true;
-            filter.Clear();
             if (shown.Length == 0 && !showBlanks)
+            {
+                filter.Clear();
                 ReapplyFilter();
+            }
             else
             {
-                for (var other = 1; other <= filter.Range!.ColumnCount(); other++)
-                    ShowAllInFilterColumn(filter, other);
                 var column = filter.Column(columnIndex);
                 column.Clear();
                 foreach (var value in shown)
                     column.AddFilter(value);
                 if (showBlanks)
                     column.AddFilter(Blank.Value);
-                filter.Range!.AsRange().SetAutoFilter(true);
             }
 
             EndStructureChange("Filtered.");
             flyout.Hide();
         };
-        flyout.Content = new Border
-        {
-            Background = new SolidColorBrush(Color.Parse("#F7F7F7")),
-            BorderBrush = new SolidColorBrush(Color.Parse("#C8C8C8")),
-            BorderThickness = new Thickness(1),
-            Child = panel
-        };
+        flyout.Content = CreateMenuContainer(panel);
         flyout.Placement = PlacementMode.Pointer;
         flyout.ShowAt(SheetGrid, true);
     }
