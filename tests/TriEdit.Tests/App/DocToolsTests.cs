@@ -66,9 +66,10 @@ public class DocToolsTests
     }
 
     [AvaloniaFact]
-    public async Task Review_dictionary_shows_the_meaning_of_the_word_at_the_caret()
+    public async Task Review_dictionary_shows_the_meaning_of_the_clicked_word()
     {
-        var (window, viewModel) = await NewDocumentAsync("my garden");
+        var (window, viewModel) = await NewDocumentAsync("my garden\nis green");
+        ClickText(window, 1, 6);
         ClickRibbon(window, "Review", "Dictionary");
         await UntilAsync(() => window.OwnedWindows.Count == 1);
         var dictionary = window.OwnedWindows[0];

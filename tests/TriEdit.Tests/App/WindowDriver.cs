@@ -1,4 +1,5 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
@@ -93,6 +94,17 @@ internal static class WindowDriver
     public static void ClickButton(Window window, string label) =>
         window.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, label))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Clicks the document's text at a line and column (both from 1), as the mouse does.</summary>
+    public static void ClickText(MainWindow window, int line, int column)
+    {
+        var textView = window.DocumentBodyEditor.TextArea.TextView;
+        var place = textView.GetVisualPosition(new AvaloniaEdit.TextViewPosition(line, column), AvaloniaEdit.Rendering.VisualYPosition.LineMiddle) - textView.ScrollOffset;
+        var point = textView.TranslatePoint(new Point(place.X, place.Y), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
 
     /// <summary>Runs the UI until the condition holds, then checks that it does.</summary>
     public static async Task UntilAsync(Func<bool> done)

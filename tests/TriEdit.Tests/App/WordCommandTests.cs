@@ -178,12 +178,7 @@ public class WordCommandTests
         Assert.Contains(Runs(window), run => run.Format.Bold != true);
         window.DocumentBodyEditor.Select(0, 5);
         ClickRibbon(window, "Home", "Format Painter");
-        var textView = window.DocumentBodyEditor.TextArea.TextView;
-        var word = textView.GetVisualPosition(new AvaloniaEdit.TextViewPosition(1, 9), AvaloniaEdit.Rendering.VisualYPosition.LineMiddle) - textView.ScrollOffset;
-        var point = textView.TranslatePoint(new Point(word.X, word.Y), window)!.Value;
-        window.MouseDown(point, MouseButton.Left);
-        window.MouseUp(point, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
+        ClickText(window, 1, 9);
         Assert.All(Runs(window), run => Assert.Equal(true, run.Format.Bold));
         window.Close();
     }

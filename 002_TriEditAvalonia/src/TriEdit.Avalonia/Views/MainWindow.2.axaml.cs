@@ -96,11 +96,12 @@ namespace TriEdit.Avalonia.Views
                 RememberEditor(editor);
                 UpdateCurrentPageWordCount(editor);
             };
-            editor.PointerReleased += (_, _) =>
+            // The editor marks its pointer events handled; a click that only moves the caret still counts.
+            editor.AddHandler(PointerReleasedEvent, (_, _) =>
             {
                 RememberEditor(editor);
                 UpdateCurrentPageWordCount(editor);
-            };
+            }, RoutingStrategies.Bubble, true);
             editor.KeyUp += (_, _) =>
             {
                 RememberEditor(editor);
