@@ -180,6 +180,17 @@ public class WordCommandTests
         ClickRibbon(window, "Home", "Format Painter");
         ClickText(window, 1, 9);
         Assert.All(Runs(window), run => Assert.Equal(true, run.Format.Bold));
+
+        // A double-clicked painter stays on until Esc.
+        window.DocumentBodyEditor.Select(0, 5);
+        ClickRibbon(window, "Home", "Clear Formatting");
+        ClickRibbon(window, "Home", "Format Painter");
+        ClickRibbon(window, "Home", "Format Painter");
+        ClickText(window, 1, 9);
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        ClickText(window, 1, 19);
+        Assert.Contains(Runs(window), run => run is { Text: "wordsmoved", Format.Bold: not true });
+        Assert.Equal(true, Runs(window).Last().Format.Bold);
         window.Close();
     }
 

@@ -564,6 +564,11 @@ namespace TriEdit.Avalonia.Views
                 StopInk(viewModel);
                 e.Handled = true;
             }
+            else if (e.Key == Key.Escape && _formatPainter is not null)
+            {
+                StopFormatPainter(viewModel, "Format Painter stopped.");
+                e.Handled = true;
+            }
             else if (control && e.Key == Key.S && !viewModel.IsDashboardVisible)
             {
                 if (!shift)
