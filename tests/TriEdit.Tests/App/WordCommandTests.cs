@@ -281,7 +281,7 @@ public class WordCommandTests
         window.MouseUp(start + new Point(40, 20), MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
 
-        Assert.Contains(viewModel.BuildRichDocument().Ink, stroke => stroke.Points.Count >= 2);
+        Assert.Contains(viewModel.BuildRichDocument().Ink, stroke => stroke.Points.Count >= 2 && stroke.Thickness > 0);
         ClickRibbon(window, "Draw", "Clear Ink");
         Assert.Empty(viewModel.Ink);
         window.Close();

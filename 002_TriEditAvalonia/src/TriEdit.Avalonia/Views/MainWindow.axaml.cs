@@ -65,7 +65,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
     private InkMode _inkMode;
     private string? _penColor;
-    private double _penThickness;
+    private double _penThickness = 1.5;
     private string? _highlighterColor;
     private List<InkPoint>? _currentStroke;
     private int _currentStrokePage;
