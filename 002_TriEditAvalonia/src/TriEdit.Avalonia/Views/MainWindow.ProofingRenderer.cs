@@ -29,7 +29,10 @@ public partial class MainWindow
                     var geometry = new StreamGeometry();
                     using (var context = geometry.Open())
                     {
-                        var y = rectangle.Bottom - 1;
+                        // Under the text, not the line's rectangle, which on a paragraph's last line holds the space after it.
+                        var middle = rectangle.Center.Y + textView.ScrollOffset.Y;
+                        var line = textView.GetVisualLineFromVisualTop(middle);
+                        var y = line.GetTextLineVisualYPosition(line.GetTextLineByVisualYPosition(middle), VisualYPosition.TextBottom) - textView.ScrollOffset.Y - 1;
                         context.BeginFigure(new Point(rectangle.Left, y), false);
                         for (var x = rectangle.Left; x < rectangle.Right; x += 2)
                             context.LineTo(new Point(Math.Min(x + 2, rectangle.Right), y + ((int)((x - rectangle.Left) / 2) % 2 == 0 ? -2 : 0)));
