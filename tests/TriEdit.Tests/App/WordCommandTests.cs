@@ -11,6 +11,8 @@ using TriEdit.Core.Documents;
 using TriEdit.Core.FileFormats;
 using TriEdit.Core.Models;
 using TriEdit.Core.Services;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Graphics.Operations;
 using static TriEdit.Tests.App.WindowDriver;
 
 namespace TriEdit.Tests.App;
@@ -260,10 +262,20 @@ public class WordCommandTests
             Assert.Equal(PageMargins.Narrow, page.Page.Margins);
             Assert.Equal("DRAFT", page.Page.Watermark?.Text);
             Assert.Contains("{PAGE}", page.Footer.Text);
+            Assert.Null(page.Page.Border); // the default grey border only marks the page edge on screen
+            await viewModel.ExportPdfAsync(Path.ChangeExtension(path, ".pdf"));
+            using (var pdf = PdfDocument.Open(Path.ChangeExtension(path, ".pdf")))
+            {
+                Assert.DoesNotContain(pdf.GetPage(1).Operations, operation => operation is SetStrokeColorDeviceRgb { R: > 0.83 and < 0.84 });
+            }
+
+            viewModel.SetPageBorderStyle("Dashed");
+            Assert.Equal("Dashed", viewModel.BuildRichDocument().Page.Border?.Style);
         }
         finally
         {
             File.Delete(path);
+            File.Delete(Path.ChangeExtension(path, ".pdf"));
         }
 
         window.Close();

@@ -288,6 +288,9 @@ public partial class MainWindowViewModel : ViewModelBase
     public IBrush EditorSubtleTextBrush => new SolidColorBrush(Color.Parse("#333333"));
     public Thickness EditorPageBorderThickness =>
         IsPageBorderVisible ? new Thickness(PageBorderWeight) : new Thickness(0);
+    /// <summary>Whether the page border is saved and printed; the default thin grey one only marks the page edge on screen.</summary>
+    public bool IsPageBorderPrinted => IsPageBorderVisible && PageBorderWeight > 0
+        && (PageBorderWeight, PageBorderStyle, PageBorderColor) != (1, "Solid", Color.Parse("#D5D5D5"));
     public Thickness SpreadsheetGridlineThickness =>
         ShowSpreadsheetGridlines ? new Thickness(1) : new Thickness(0);
     public bool IsFooterDesignerActive => !IsHeaderDesignerActive;
@@ -1096,7 +1099,7 @@ public partial class MainWindowViewModel : ViewModelBase
             PageColor = PageColor,
             Watermark = Watermark,
             LineSpacing = DocumentLineSpacing,
-            Border = IsPageBorderVisible && PageBorderWeight > 0
+            Border = IsPageBorderPrinted
                 ? new PageBorder(PageBorderWeight, PageBorderStyle, ColorToHex(PageBorderColor))
                 : null
         };

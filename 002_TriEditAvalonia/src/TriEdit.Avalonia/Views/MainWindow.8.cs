@@ -43,6 +43,11 @@ public partial class MainWindow : ControlWindow, IPresentationEditorBridge, IDoc
 
         _pageChromeDirty = true;
         RebuildDocumentPageChrome(Math.Max(1, _documentPageLayout.Pages.Count));
+        foreach (var edge in DocumentPageOutlineCanvas.Children.OfType<global::Avalonia.Controls.Shapes.Rectangle>())
+        {
+            edge.IsVisible = viewModel.IsPageBorderPrinted;
+        }
+
         DocumentPageBorder.UpdateLayout();
         var geometry = _appliedPageGeometry;
         var pageCount = Math.Max(1, _documentPageLayout.Pages.Count);
@@ -109,6 +114,7 @@ public partial class MainWindow : ControlWindow, IPresentationEditorBridge, IDoc
         finally
         {
             DocumentPageBreakMarkerElement.PrintMode = false;
+            RebuildDocumentPageChrome(Math.Max(1, _documentPageLayout.Pages.Count));
             _proofingRenderer.Issues = savedProofingIssues;
             _findHighlightRenderer.Matches = savedFindMatches;
             var textLength = DocumentBodyEditor.Document.TextLength;
