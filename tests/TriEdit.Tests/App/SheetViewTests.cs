@@ -4,10 +4,9 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using ClosedXML.Excel;
 using TriEdit.Avalonia.Spreadsheets;
+using static TriEdit.Tests.App.WindowDriver;
 
 namespace TriEdit.Tests.App;
 
@@ -196,14 +195,5 @@ public class SheetViewTests
         var window = new Window { Width = 640, Height = 400, Content = view };
         window.Show();
         return (window, view, sheet);
-    }
-
-    private static Color Pixel(WriteableBitmap frame, double x, double y)
-    {
-        using var buffer = frame.Lock();
-        var bytes = new byte[4];
-        System.Runtime.InteropServices.Marshal.Copy(buffer.Address + (int)y * buffer.RowBytes + (int)x * 4, bytes, 0, 4);
-        return buffer.Format == PixelFormat.Bgra8888
-            ? Color.FromRgb(bytes[2], bytes[1], bytes[0]) : Color.FromRgb(bytes[0], bytes[1], bytes[2]);
     }
 }

@@ -5,6 +5,9 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TriEdit.Avalonia.ViewModels;
@@ -104,6 +107,35 @@ internal static class WindowDriver
         window.MouseDown(point, MouseButton.Left);
         window.MouseUp(point, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Types letters as the desktop platforms do: each key goes down, and its text follows only when no handler claimed the key.</summary>
+    public static void TypeKeys(MainWindow window, string letters)
+    {
+        foreach (var letter in letters)
+        {
+            var claimed = false;
+            EventHandler<KeyEventArgs> watch = (_, e) => claimed = e.Handled;
+            var key = Enum.Parse<PhysicalKey>(char.ToUpperInvariant(letter).ToString());
+            var shift = char.IsUpper(letter) ? RawInputModifiers.Shift : RawInputModifiers.None;
+            window.AddHandler(InputElement.KeyDownEvent, watch, RoutingStrategies.Bubble, handledEventsToo: true);
+            window.KeyPressQwerty(key, shift);
+            window.RemoveHandler(InputElement.KeyDownEvent, watch);
+            if (!claimed) window.KeyTextInput(letter.ToString());
+            window.KeyReleaseQwerty(key, shift);
+        }
+
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The colour of one pixel of a captured frame.</summary>
+    public static Color Pixel(WriteableBitmap frame, double x, double y)
+    {
+        using var buffer = frame.Lock();
+        var bytes = new byte[4];
+        System.Runtime.InteropServices.Marshal.Copy(buffer.Address + (int)y * buffer.RowBytes + (int)x * 4, bytes, 0, 4);
+        return buffer.Format == PixelFormat.Bgra8888
+            ? Color.FromRgb(bytes[2], bytes[1], bytes[0]) : Color.FromRgb(bytes[0], bytes[1], bytes[2]);
     }
 
     /// <summary>Runs the UI until the condition holds, then checks that it does.</summary>

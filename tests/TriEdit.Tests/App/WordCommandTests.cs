@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TriEdit.Avalonia.Views;
 using TriEdit.Core.Documents;
 using TriEdit.Core.FileFormats;
@@ -230,11 +231,22 @@ public class WordCommandTests
         ClickRibbon(window, "Insert", "Table");
         Answer(window, "Insert", "4", "2");
 
+        var cell = window.DocumentBodyEditor.TextArea.TextView.GetVisualDescendants().OfType<TextBox>().First(box => box.Classes.Contains("table-cell"));
+        var point = cell.TranslatePoint(new Point(3, 3), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        TypeKeys(window, "Name");
+        Assert.True(Pixel(window.CaptureRenderedFrame()!, point.X, point.Y).R > 128); // the focused cell stays light
+        window.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null);
+        TypeKeys(window, "Qty");
+        ClickText(window, 1, 3);
+
         var objects = window.ExportBody().Paragraphs.SelectMany(p => p.Inlines).ToList();
         Assert.Single(objects.OfType<TableOfContentsObject>());
         Assert.Equal("A note", Assert.Single(objects.OfType<FootnoteObject>()).NoteText);
         var table = Assert.Single(objects.OfType<TableObject>()).Table;
         Assert.Equal((2, 4), (table.Rows.Count, table.ColumnCount));
+        Assert.Equal(["Name", "Qty", "", ""], table.Rows[0].Cells);
         window.Close();
     }
 

@@ -278,6 +278,8 @@ internal sealed class DocumentObjectViews
                 FontSize = Pixels(11),
                 FontWeight = isHeader ? FontWeight.Bold : FontWeight.Normal,
                 VerticalContentAlignment = VerticalAlignment.Top,
+                // The theme's hover and focus fills (dark in the dark theme) would hide the text on the page.
+                Resources = { ["TextControlBackgroundPointerOver"] = Brushes.Transparent, ["TextControlBackgroundFocused"] = Brushes.Transparent },
             };
             box.Classes.Add("table-cell");
             box.TextChanged += (_, _) =>
@@ -328,7 +330,9 @@ internal sealed class DocumentObjectViews
         // event is claimed before the document's keyboard handling sees it.
         container.AddHandler(TextBox.KeyDownEvent, (_, args) =>
         {
-            if (args.Handled)
+            // A typed character is left unclaimed: the platform drops the text of a claimed key.
+            if (args.Handled || args.KeySymbol is { Length: > 0 } typed && !char.IsControl(typed[0])
+                && (args.KeyModifiers & ~KeyModifiers.Shift) == KeyModifiers.None)
             {
                 return;
             }
