@@ -115,7 +115,7 @@ public class WordCommandTests
     }
 
     [AvaloniaFact]
-    public async Task Header_text_and_bold_body_survive_saving_as_docx_and_reopening()
+    public async Task Header_and_page_number_show_alike_on_every_page_and_survive_saving_as_docx_with_the_bold_body()
     {
         var (window, viewModel) = await NewDocumentAsync("kept bold");
         window.DocumentBodyEditor.SelectAll();
@@ -124,6 +124,28 @@ public class WordCommandTests
         Assert.True(viewModel.IsHeaderFooterDesignerVisible);
         window.DocumentHeaderTextBox.Text = "Quarterly header";
         Dispatcher.UIThread.RunJobs();
+
+        // Bold header and a page number on two pages: each page shows them as the first does, in the page's text colour.
+        window.GetVisualDescendants().OfType<CheckBox>().First(box => box.IsEffectivelyVisible && Equals(box.Content, "Bold")).IsChecked = true;
+        ClickRibbon(window, "Insert", "Page Number");
+        Choose(window, "Bottom of page: Page 1 of 5");
+        window.DocumentBodyEditor.CaretOffset = window.DocumentBodyEditor.Document.TextLength;
+        ClickRibbon(window, "Insert", "Page Break");
+        await UntilAsync(() => viewModel.DocumentPageCount == 2);
+        window.Height = 2600;
+        var frame = window.CaptureRenderedFrame()!;
+        var stride = window.DocumentPageBorder.Bounds.Height - viewModel.DocumentPageHeight;
+        List<Point> Ink(Control zone, int page) // the dark pixels of the zone on that page, the gap below left out
+        {
+            var origin = zone.TranslatePoint(new Point(0, page * stride), window)!.Value;
+            return [.. from x in Enumerable.Range(0, (int)zone.Bounds.Width) from y in Enumerable.Range(0, (int)zone.Bounds.Height - 2)
+                where Pixel(frame, origin.X + x, origin.Y + y) is { R: < 100, G: < 100, B: < 100 } select new Point(x, y)];
+        }
+
+        Assert.NotEmpty(Ink(window.DocumentHeaderHost, 0));
+        Assert.Equal(Ink(window.DocumentHeaderHost, 0), Ink(window.DocumentHeaderHost, 1));
+        Assert.NotEmpty(Ink(window.DocumentFooterHost, 0)); // "Page 1 of 2", then "Page 2 of 2" from the same place
+        Assert.Equal(Ink(window.DocumentFooterHost, 0).Min(point => point.X), Ink(window.DocumentFooterHost, 1).Min(point => point.X));
 
         var path = Path.Combine(Path.GetTempPath(), $"triedit-words-{Guid.NewGuid():N}.docx");
         try
