@@ -146,6 +146,9 @@ public class WordCommandTests
         Assert.Equal(Ink(window.DocumentHeaderHost, 0), Ink(window.DocumentHeaderHost, 1));
         Assert.NotEmpty(Ink(window.DocumentFooterHost, 0)); // "Page 1 of 2", then "Page 2 of 2" from the same place
         Assert.Equal(Ink(window.DocumentFooterHost, 0).Min(point => point.X), Ink(window.DocumentFooterHost, 1).Min(point => point.X));
+        window.DocumentHeaderTextBox.Focus(); // and the header stays readable while it is edited
+        var inside = window.DocumentHeaderTextBox.TranslatePoint(new Point(window.DocumentHeaderTextBox.Bounds.Width - 20, 10), window)!.Value;
+        Assert.True(Pixel(window.CaptureRenderedFrame()!, inside.X, inside.Y).R > 128);
 
         var path = Path.Combine(Path.GetTempPath(), $"triedit-words-{Guid.NewGuid():N}.docx");
         try

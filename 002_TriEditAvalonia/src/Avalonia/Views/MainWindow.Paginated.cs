@@ -183,6 +183,8 @@ public partial class MainWindow {
         foreach (var editor in new[] { DocumentHeaderTextBox, DocumentFooterTextBox }) {
             editor.GotFocus += (_, _) => UpdateHeaderFooterFieldDisplay();
             editor.LostFocus += (_, _) => UpdateHeaderFooterFieldDisplay();
+            // The theme's hover and focus fills (dark in the dark theme) would hide the text on the page.
+            editor.Resources["TextControlBackgroundPointerOver"] = editor.Resources["TextControlBackgroundFocused"] = Brushes.Transparent;
         }
     }
 
