@@ -1,9 +1,13 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TriEdit.Avalonia.ViewModels;
@@ -93,6 +97,46 @@ internal static class WindowDriver
     public static void ClickButton(Window window, string label) =>
         window.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, label))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Clicks the document's text at a line and column (both from 1), as the mouse does.</summary>
+    public static void ClickText(MainWindow window, int line, int column)
+    {
+        var textView = window.DocumentBodyEditor.TextArea.TextView;
+        var place = textView.GetVisualPosition(new AvaloniaEdit.TextViewPosition(line, column), AvaloniaEdit.Rendering.VisualYPosition.LineMiddle) - textView.ScrollOffset;
+        var point = textView.TranslatePoint(new Point(place.X, place.Y), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Types letters as the desktop platforms do: each key goes down, and its text follows only when no handler claimed the key.</summary>
+    public static void TypeKeys(MainWindow window, string letters)
+    {
+        foreach (var letter in letters)
+        {
+            var claimed = false;
+            EventHandler<KeyEventArgs> watch = (_, e) => claimed = e.Handled;
+            var key = Enum.Parse<PhysicalKey>(char.ToUpperInvariant(letter).ToString());
+            var shift = char.IsUpper(letter) ? RawInputModifiers.Shift : RawInputModifiers.None;
+            window.AddHandler(InputElement.KeyDownEvent, watch, RoutingStrategies.Bubble, handledEventsToo: true);
+            window.KeyPressQwerty(key, shift);
+            window.RemoveHandler(InputElement.KeyDownEvent, watch);
+            if (!claimed) window.KeyTextInput(letter.ToString());
+            window.KeyReleaseQwerty(key, shift);
+        }
+
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The colour of one pixel of a captured frame.</summary>
+    public static Color Pixel(WriteableBitmap frame, double x, double y)
+    {
+        using var buffer = frame.Lock();
+        var bytes = new byte[4];
+        System.Runtime.InteropServices.Marshal.Copy(buffer.Address + (int)y * buffer.RowBytes + (int)x * 4, bytes, 0, 4);
+        return buffer.Format == PixelFormat.Bgra8888
+            ? Color.FromRgb(bytes[2], bytes[1], bytes[0]) : Color.FromRgb(bytes[0], bytes[1], bytes[2]);
+    }
 
     /// <summary>Runs the UI until the condition holds, then checks that it does.</summary>
     public static async Task UntilAsync(Func<bool> done)

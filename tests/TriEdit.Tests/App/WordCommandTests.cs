@@ -6,11 +6,14 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TriEdit.Avalonia.Views;
 using TriEdit.Core.Documents;
 using TriEdit.Core.FileFormats;
 using TriEdit.Core.Models;
 using TriEdit.Core.Services;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Graphics.Operations;
 using static TriEdit.Tests.App.WindowDriver;
 
 namespace TriEdit.Tests.App;
@@ -115,7 +118,7 @@ public class WordCommandTests
     }
 
     [AvaloniaFact]
-    public async Task Header_text_and_bold_body_survive_saving_as_docx_and_reopening()
+    public async Task Header_and_page_number_show_alike_on_every_page_and_survive_saving_as_docx_with_the_bold_body()
     {
         var (window, viewModel) = await NewDocumentAsync("kept bold");
         window.DocumentBodyEditor.SelectAll();
@@ -124,6 +127,31 @@ public class WordCommandTests
         Assert.True(viewModel.IsHeaderFooterDesignerVisible);
         window.DocumentHeaderTextBox.Text = "Quarterly header";
         Dispatcher.UIThread.RunJobs();
+
+        // Bold header and a page number on two pages: each page shows them as the first does, in the page's text colour.
+        window.GetVisualDescendants().OfType<CheckBox>().First(box => box.IsEffectivelyVisible && Equals(box.Content, "Bold")).IsChecked = true;
+        ClickRibbon(window, "Insert", "Page Number");
+        Choose(window, "Bottom of page: Page 1 of 5");
+        window.DocumentBodyEditor.CaretOffset = window.DocumentBodyEditor.Document.TextLength;
+        ClickRibbon(window, "Insert", "Page Break");
+        await UntilAsync(() => viewModel.DocumentPageCount == 2);
+        window.Height = 2600;
+        var frame = window.CaptureRenderedFrame()!;
+        var stride = window.DocumentPageBorder.Bounds.Height - viewModel.DocumentPageHeight;
+        List<Point> Ink(Control zone, int page) // the dark pixels of the zone on that page, the gap below left out
+        {
+            var origin = zone.TranslatePoint(new Point(0, page * stride), window)!.Value;
+            return [.. from x in Enumerable.Range(0, (int)zone.Bounds.Width) from y in Enumerable.Range(0, (int)zone.Bounds.Height - 2)
+                where Pixel(frame, origin.X + x, origin.Y + y) is { R: < 100, G: < 100, B: < 100 } select new Point(x, y)];
+        }
+
+        Assert.NotEmpty(Ink(window.DocumentHeaderHost, 0));
+        Assert.Equal(Ink(window.DocumentHeaderHost, 0), Ink(window.DocumentHeaderHost, 1));
+        Assert.NotEmpty(Ink(window.DocumentFooterHost, 0)); // "Page 1 of 2", then "Page 2 of 2" from the same place
+        Assert.Equal(Ink(window.DocumentFooterHost, 0).Min(point => point.X), Ink(window.DocumentFooterHost, 1).Min(point => point.X));
+        window.DocumentHeaderTextBox.Focus(); // and the header stays readable while it is edited
+        var inside = window.DocumentHeaderTextBox.TranslatePoint(new Point(window.DocumentHeaderTextBox.Bounds.Width - 20, 10), window)!.Value;
+        Assert.True(Pixel(window.CaptureRenderedFrame()!, inside.X, inside.Y).R > 128);
 
         var path = Path.Combine(Path.GetTempPath(), $"triedit-words-{Guid.NewGuid():N}.docx");
         try
@@ -181,13 +209,19 @@ public class WordCommandTests
         Assert.Contains(Runs(window), run => run.Format.Bold != true);
         window.DocumentBodyEditor.Select(0, 5);
         ClickRibbon(window, "Home", "Format Painter");
-        var textView = window.DocumentBodyEditor.TextArea.TextView;
-        var word = textView.GetVisualPosition(new AvaloniaEdit.TextViewPosition(1, 9), AvaloniaEdit.Rendering.VisualYPosition.LineMiddle) - textView.ScrollOffset;
-        var point = textView.TranslatePoint(new Point(word.X, word.Y), window)!.Value;
-        window.MouseDown(point, MouseButton.Left);
-        window.MouseUp(point, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
+        ClickText(window, 1, 9);
         Assert.All(Runs(window), run => Assert.Equal(true, run.Format.Bold));
+
+        // A double-clicked painter stays on until Esc.
+        window.DocumentBodyEditor.Select(0, 5);
+        ClickRibbon(window, "Home", "Clear Formatting");
+        ClickRibbon(window, "Home", "Format Painter");
+        ClickRibbon(window, "Home", "Format Painter");
+        ClickText(window, 1, 9);
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        ClickText(window, 1, 19);
+        Assert.Contains(Runs(window), run => run is { Text: "wordsmoved", Format.Bold: not true });
+        Assert.Equal(true, Runs(window).Last().Format.Bold);
         window.Close();
     }
 
@@ -225,11 +259,22 @@ public class WordCommandTests
         ClickRibbon(window, "Insert", "Table");
         Answer(window, "Insert", "4", "2");
 
+        var cell = window.DocumentBodyEditor.TextArea.TextView.GetVisualDescendants().OfType<TextBox>().First(box => box.Classes.Contains("table-cell"));
+        var point = cell.TranslatePoint(new Point(3, 3), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        TypeKeys(window, "Name");
+        Assert.True(Pixel(window.CaptureRenderedFrame()!, point.X, point.Y).R > 128); // the focused cell stays light
+        window.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null);
+        TypeKeys(window, "Qty");
+        ClickText(window, 1, 3);
+
         var objects = window.ExportBody().Paragraphs.SelectMany(p => p.Inlines).ToList();
         Assert.Single(objects.OfType<TableOfContentsObject>());
         Assert.Equal("A note", Assert.Single(objects.OfType<FootnoteObject>()).NoteText);
         var table = Assert.Single(objects.OfType<TableObject>()).Table;
         Assert.Equal((2, 4), (table.Rows.Count, table.ColumnCount));
+        Assert.Equal(["Name", "Qty", "", ""], table.Rows[0].Cells);
         window.Close();
     }
 
@@ -257,10 +302,20 @@ public class WordCommandTests
             Assert.Equal(PageMargins.Narrow, page.Page.Margins);
             Assert.Equal("DRAFT", page.Page.Watermark?.Text);
             Assert.Contains("{PAGE}", page.Footer.Text);
+            Assert.Null(page.Page.Border); // the default grey border only marks the page edge on screen
+            await viewModel.ExportPdfAsync(Path.ChangeExtension(path, ".pdf"));
+            using (var pdf = PdfDocument.Open(Path.ChangeExtension(path, ".pdf")))
+            {
+                Assert.DoesNotContain(pdf.GetPage(1).Operations, operation => operation is SetStrokeColorDeviceRgb { R: > 0.83 and < 0.84 });
+            }
+
+            viewModel.SetPageBorderStyle("Dashed");
+            Assert.Equal("Dashed", viewModel.BuildRichDocument().Page.Border?.Style);
         }
         finally
         {
             File.Delete(path);
+            File.Delete(Path.ChangeExtension(path, ".pdf"));
         }
 
         window.Close();
@@ -278,7 +333,7 @@ public class WordCommandTests
         window.MouseUp(start + new Point(40, 20), MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
 
-        Assert.Contains(viewModel.BuildRichDocument().Ink, stroke => stroke.Points.Count >= 2);
+        Assert.Contains(viewModel.BuildRichDocument().Ink, stroke => stroke.Points.Count >= 2 && stroke.Thickness > 0);
         ClickRibbon(window, "Draw", "Clear Ink");
         Assert.Empty(viewModel.Ink);
         window.Close();

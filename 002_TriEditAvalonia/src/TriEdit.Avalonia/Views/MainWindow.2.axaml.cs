@@ -96,11 +96,12 @@ namespace TriEdit.Avalonia.Views
                 RememberEditor(editor);
                 UpdateCurrentPageWordCount(editor);
             };
-            editor.PointerReleased += (_, _) =>
+            // The editor marks its pointer events handled; a click that only moves the caret still counts.
+            editor.AddHandler(PointerReleasedEvent, (_, _) =>
             {
                 RememberEditor(editor);
                 UpdateCurrentPageWordCount(editor);
-            };
+            }, RoutingStrategies.Bubble, true);
             editor.KeyUp += (_, _) =>
             {
                 RememberEditor(editor);
@@ -561,6 +562,11 @@ namespace TriEdit.Avalonia.Views
             else if (e.Key == Key.Escape && IsInking)
             {
                 StopInk(viewModel);
+                e.Handled = true;
+            }
+            else if (e.Key == Key.Escape && _formatPainter is not null)
+            {
+                StopFormatPainter(viewModel, "Format Painter stopped.");
                 e.Handled = true;
             }
             else if (control && e.Key == Key.S && !viewModel.IsDashboardVisible)

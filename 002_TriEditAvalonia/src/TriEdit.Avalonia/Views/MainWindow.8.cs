@@ -46,6 +46,11 @@ public partial class MainWindow : ControlWindow, IPresentationEditorBridge, IDoc
         RebuildDocumentPageChrome(Math.Max(1, _documentPageLayout.Pages.Count));
         // The sheets' on-screen shadow would be exported as a picture over each page.
         foreach (var sheet in DocumentPageSheetCanvas.Children.OfType<Border>()) sheet.BoxShadow = default;
+        foreach (var edge in DocumentPageOutlineCanvas.Children.OfType<global::Avalonia.Controls.Shapes.Rectangle>())
+        {
+            edge.IsVisible = viewModel.IsPageBorderPrinted;
+        }
+
         DocumentPageBorder.UpdateLayout();
         var geometry = _appliedPageGeometry;
         var pageCount = Math.Max(1, _documentPageLayout.Pages.Count);
@@ -111,8 +116,8 @@ public partial class MainWindow : ControlWindow, IPresentationEditorBridge, IDoc
         }
         finally
         {
-            RebuildDocumentPageChrome(Math.Max(1, _documentPageLayout.Pages.Count));
             DocumentPageBreakMarkerElement.PrintMode = false;
+            RebuildDocumentPageChrome(Math.Max(1, _documentPageLayout.Pages.Count));
             _proofingRenderer.Issues = savedProofingIssues;
             _findHighlightRenderer.Matches = savedFindMatches;
             var textLength = DocumentBodyEditor.Document.TextLength;
