@@ -175,6 +175,37 @@ public class FilesTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Ctrl_N_asks_about_a_slide_title_or_a_cell_still_being_typed()
+    {
+        var (window, viewModel, deck) = await OpenDeckAsync();
+        window.SlideEditorSurface.Select(deck.Slides[0].Elements[0]);
+        window.SlideEditorSurface.Focus();
+        window.KeyPress(Key.F2, RawInputModifiers.None, PhysicalKey.F2, null);
+        window.KeyTextInput("Deck title");
+        void PressCtrlN(string choice)
+        {
+            window.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
+            Dispatcher.UIThread.RunJobs();
+            ClickButton(Assert.Single(window.OwnedWindows), choice);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        PressCtrlN("Cancel");
+        Assert.Equal("Deck title", viewModel.Presentation.Slides[0].Title);
+        PressCtrlN("Don't Save");
+        Assert.NotSame(deck, viewModel.Presentation);
+        Assert.False(viewModel.IsDirty);
+
+        await viewModel.NewSpreadsheetCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        window.KeyTextInput("77");
+        PressCtrlN("Cancel");
+        Assert.Equal(77, viewModel.Workbook.Workbook.Worksheet(1).Cell("A1").Value.GetNumber());
+        viewModel.IsDirty = false;
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Help_tab_shows_about_and_keeps_the_privacy_answer()
     {
         var (window, viewModel) = Start();

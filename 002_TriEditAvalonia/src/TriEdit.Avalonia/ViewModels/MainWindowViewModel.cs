@@ -317,6 +317,9 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>True when nothing unsaved would be lost, or the user agreed to lose it.</summary>
     public async Task<bool> CanDiscardChangesAsync()
     {
+        // A slide or cell edit still being typed makes the work dirty only once committed.
+        WorkbookEditor?.CommitPendingEdit();
+        PresentationEditor?.CommitPendingEdit();
         if (!IsDirty || ConfirmDiscardChanges is null) return true;
         return await ConfirmDiscardChanges();
     }
