@@ -294,9 +294,15 @@ public class SlideJobsTests
         await Run(window, "New Slide Now");
         foreach (var slide in deck.Slides.SkipLast(1)) slide.Elements.OfType<SlideTextElement>().First().SetText("Budget plan");
         window.SlideNotesTextBox.Text = "Speak about revenue first";
+        window.SlideEditorSurface.Select(deck.Slides[2].Elements[0]);
         window.KeyPress(Key.H, RawInputModifiers.Control, PhysicalKey.H, "h");
         window.KeyTextInput("B");
         Assert.Equal((true, "b"), (window.SlideNotesPanel.IsVisible, window.SlideNotesTextBox.SelectedText));
+        // Next leaves the notes match for the first slide's title; Previous comes back to it.
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        Assert.Equal((deck.Slides[0].Elements[0], "1 of 3"), (window.SlideEditorSurface.Selected, window.FindResultText.Text));
+        window.KeyPress(Key.Enter, RawInputModifiers.Shift, PhysicalKey.Enter, "\r");
+        Assert.Equal(("b", "3 of 3"), (window.SlideNotesTextBox.SelectedText, window.FindResultText.Text));
         foreach (var letter in "udget") window.KeyTextInput(letter.ToString());
         window.ReplaceTextBox.Text = "Final";
         window.ReplaceAllButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

@@ -80,6 +80,9 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             {
                 var selected = _window._slideEditing ?? _window.SlideEditorSurface.Selected as SlideTextElement;
                 var item = selected is null ? -1 : _items.FindIndex(entry => ReferenceEquals(entry.Element, selected));
+                // With no slide element selected, a last match in this slide's notes is where the search stands.
+                var notes = _items.IndexOf((_window._slideIndex, null));
+                if (item < 0 && _window._lastSlideFindMatch?.Item == notes) item = notes;
                 if (item < 0) item = Math.Max(0, _items.FindIndex(entry => entry.Slide == _window._slideIndex));
                 return _window._lastSlideFindMatch is { } last && last.Item == item
                     ? (item, last.Start, last.End)
@@ -94,6 +97,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             if (entry.Slide != _window._slideIndex) _window.GoToSlide(entry.Slide);
             if (entry.Element is null)
             {
+                _window.SlideEditorSurface.Select(null);
                 _window.SlideNotesPanel.IsVisible = true;
                 _window.SlideNotesTextBox.SelectionStart = match.Start;
                 _window.SlideNotesTextBox.SelectionEnd = match.End;
