@@ -325,15 +325,29 @@ public class WordCommandTests
     public async Task Pen_strokes_land_in_the_document_ink_and_clear_ink_removes_them()
     {
         var (window, viewModel) = await NewDocumentAsync("ink here");
-        ClickRibbon(window, "Draw", "Pen");
-        Choose(window, "Start drawing");
-        var start = window.DocumentInkCanvas.TranslatePoint(new Point(200, 300), window)!.Value;
-        window.MouseDown(start, MouseButton.Left);
-        window.MouseMove(start + new Point(40, 20), RawInputModifiers.LeftMouseButton);
-        window.MouseUp(start + new Point(40, 20), MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
+        foreach (var (tool, y) in new[] { ("Pen", 300), ("Highlighter", 360) }) // before any colour is picked
+        {
+            ClickRibbon(window, "Draw", tool);
+            Choose(window, "Start drawing");
+            var start = window.DocumentInkCanvas.TranslatePoint(new Point(200, y), window)!.Value;
+            window.MouseDown(start, MouseButton.Left);
+            window.MouseMove(start + new Point(40, 20), RawInputModifiers.LeftMouseButton);
+            window.MouseUp(start + new Point(40, 20), MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
 
-        Assert.Contains(viewModel.BuildRichDocument().Ink, stroke => stroke.Points.Count >= 2 && stroke.Thickness > 0);
+        Assert.All(viewModel.BuildRichDocument().Ink, stroke => Assert.True(stroke.Points.Count >= 2 && stroke.Thickness > 0));
+        var path = Path.Combine(Path.GetTempPath(), $"triedit-ink-{Guid.NewGuid():N}.docx");
+        try
+        {
+            await viewModel.SavePathAsync(path); // in the menus' first colours
+            Assert.Equal(["#1F1F1F", "#FFE600"], WordDocumentFiles.Open(path).Ink.Select(stroke => stroke.Color));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+
         ClickRibbon(window, "Draw", "Clear Ink");
         Assert.Empty(viewModel.Ink);
         window.Close();

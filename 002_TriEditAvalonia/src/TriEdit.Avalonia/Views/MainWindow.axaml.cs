@@ -64,9 +64,9 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private bool _findReplacing;
 
     private InkMode _inkMode;
-    private string? _penColor;
+    private string? _penColor = "#1F1F1F";
     private double _penThickness = 1.5;
-    private string? _highlighterColor;
+    private string? _highlighterColor = "#FFE600";
     private List<InkPoint>? _currentStroke;
     private int _currentStrokePage;
     private Polyline? _currentStrokeLine;
