@@ -5,6 +5,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TriEdit.Avalonia.Views;
@@ -126,9 +128,19 @@ public class WordCommandTests
         ClickRibbon(window, "Insert", "Header");
         Assert.True(viewModel.IsHeaderFooterDesignerVisible);
         window.DocumentHeaderTextBox.Text = "Quarterly header";
+        var image = Path.Combine(Path.GetTempPath(), $"triedit-mark-{Guid.NewGuid():N}.png"); // a black mark beside header and footer
+        using (var mark = new RenderTargetBitmap(new PixelSize(12, 12)))
+        {
+            using (var context = mark.CreateDrawingContext()) context.FillRectangle(Brushes.Black, new Rect(0, 0, 12, 12));
+            mark.Save(image);
+        }
+
+        viewModel.SetHeaderImage(image);
+        viewModel.SetFooterImage(image);
+        File.Delete(image);
         Dispatcher.UIThread.RunJobs();
 
-        // Bold header and a page number on two pages: each page shows them as the first does, in the page's text colour.
+        // Bold header and a page number on two pages: each page shows them and the images as the first does, in the page's text colour.
         window.GetVisualDescendants().OfType<CheckBox>().First(box => box.IsEffectivelyVisible && Equals(box.Content, "Bold")).IsChecked = true;
         ClickRibbon(window, "Insert", "Page Number");
         Choose(window, "Bottom of page: Page 1 of 5");
