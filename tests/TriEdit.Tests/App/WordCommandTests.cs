@@ -5,6 +5,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TriEdit.Avalonia.Views;
@@ -126,9 +128,19 @@ public class WordCommandTests
         ClickRibbon(window, "Insert", "Header");
         Assert.True(viewModel.IsHeaderFooterDesignerVisible);
         window.DocumentHeaderTextBox.Text = "Quarterly header";
+        var image = Path.Combine(Path.GetTempPath(), $"triedit-mark-{Guid.NewGuid():N}.png"); // a black mark beside header and footer
+        using (var mark = new RenderTargetBitmap(new PixelSize(12, 12)))
+        {
+            using (var context = mark.CreateDrawingContext()) context.FillRectangle(Brushes.Black, new Rect(0, 0, 12, 12));
+            mark.Save(image);
+        }
+
+        viewModel.SetHeaderImage(image);
+        viewModel.SetFooterImage(image);
+        File.Delete(image);
         Dispatcher.UIThread.RunJobs();
 
-        // Bold header and a page number on two pages: each page shows them as the first does, in the page's text colour.
+        // Bold header and a page number on two pages: each page shows them and the images as the first does, in the page's text colour.
         window.GetVisualDescendants().OfType<CheckBox>().First(box => box.IsEffectivelyVisible && Equals(box.Content, "Bold")).IsChecked = true;
         ClickRibbon(window, "Insert", "Page Number");
         Choose(window, "Bottom of page: Page 1 of 5");
@@ -325,15 +337,29 @@ public class WordCommandTests
     public async Task Pen_strokes_land_in_the_document_ink_and_clear_ink_removes_them()
     {
         var (window, viewModel) = await NewDocumentAsync("ink here");
-        ClickRibbon(window, "Draw", "Pen");
-        Choose(window, "Start drawing");
-        var start = window.DocumentInkCanvas.TranslatePoint(new Point(200, 300), window)!.Value;
-        window.MouseDown(start, MouseButton.Left);
-        window.MouseMove(start + new Point(40, 20), RawInputModifiers.LeftMouseButton);
-        window.MouseUp(start + new Point(40, 20), MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
+        foreach (var (tool, y) in new[] { ("Pen", 300), ("Highlighter", 360) }) // before any colour is picked
+        {
+            ClickRibbon(window, "Draw", tool);
+            Choose(window, "Start drawing");
+            var start = window.DocumentInkCanvas.TranslatePoint(new Point(200, y), window)!.Value;
+            window.MouseDown(start, MouseButton.Left);
+            window.MouseMove(start + new Point(40, 20), RawInputModifiers.LeftMouseButton);
+            window.MouseUp(start + new Point(40, 20), MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
 
-        Assert.Contains(viewModel.BuildRichDocument().Ink, stroke => stroke.Points.Count >= 2 && stroke.Thickness > 0);
+        Assert.All(viewModel.BuildRichDocument().Ink, stroke => Assert.True(stroke.Points.Count >= 2 && stroke.Thickness > 0));
+        var path = Path.Combine(Path.GetTempPath(), $"triedit-ink-{Guid.NewGuid():N}.docx");
+        try
+        {
+            await viewModel.SavePathAsync(path); // in the menus' first colours
+            Assert.Equal(["#1F1F1F", "#FFE600"], WordDocumentFiles.Open(path).Ink.Select(stroke => stroke.Color));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+
         ClickRibbon(window, "Draw", "Clear Ink");
         Assert.Empty(viewModel.Ink);
         window.Close();
