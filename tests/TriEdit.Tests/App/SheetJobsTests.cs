@@ -205,6 +205,20 @@ public class SheetJobsTests
         await Run(window, "Undo");
         await Run(window, "Undo");
         Assert.False(Sheet(viewModel).Row(3).IsHidden);
+
+        // Filter off and on again, then once more on the filtered workbook read back (by Undo) as from a file.
+        FilterOut(window, 1, "b");
+        await Run(window, "Filter");
+        await Run(window, "Filter");
+        await Run(window, "Undo");
+        await Run(window, "Undo");
+        await Run(window, "Filter");
+        await Run(window, "Filter");
+        Assert.DoesNotContain(Sheet(viewModel).Rows(), row => row.IsHidden);
+        WorkbookFiles.Save(viewModel.Workbook, path);
+        using (var saved = new XLWorkbook(path))
+            Assert.Empty(saved.Worksheet(1).AutoFilter.Reapply().HiddenRows);
+        File.Delete(path);
         window.Close();
     }
 

@@ -319,8 +319,13 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         }
         var region = CurrentRegion();
         if (region.RowCount < 2) { Status("Click inside a block of data with a header row to filter it."); return; }
-        RunStructureChange("Filter", () => SheetRange(_activeSheet, region).SetAutoFilter(),
-            "Filter added. Click the arrows in the header row to choose what to show.");
+        // ClosedXML 0.105.1 keeps the columns a filter once used, with no criteria once cleared, and cannot
+        // save them: the workbook is read back, which leaves them out, before the filter goes on again.
+        RunStructureChange("Filter", () =>
+        {
+            RestoreWorkbookSnapshot(WorkbookSnapshot());
+            SheetRange(_activeSheet, region).SetAutoFilter();
+        }, "Filter added. Click the arrows in the header row to choose what to show.");
     }
 
     private void ClearFilter()
