@@ -147,11 +147,11 @@ public class SheetJobsTests
         return (Panel)selectAll!.Parent!;
     }
 
-    /// <summary>Unticks one value in a header cell's filter menu and presses OK.</summary>
-    private static void FilterOut(MainWindow window, int column, string value)
+    /// <summary>Unticks (or ticks) one value in a header cell's filter menu and presses OK.</summary>
+    private static void FilterOut(MainWindow window, int column, string value, bool show = false)
     {
         var menu = OpenFilterMenu(window, column);
-        menu.GetLogicalDescendants().OfType<CheckBox>().First(box => box.Content as string == value).IsChecked = false;
+        menu.GetLogicalDescendants().OfType<CheckBox>().First(box => box.Content as string == value).IsChecked = show;
         menu.GetLogicalDescendants().OfType<Button>().First(ok => ok.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
     }
@@ -206,8 +206,12 @@ public class SheetJobsTests
         await Run(window, "Undo");
         Assert.False(Sheet(viewModel).Row(3).IsHidden);
 
-        // Filter off and on again, then once more on the filtered workbook read back (by Undo) as from a file.
+        // c's row, hidden by Score alone, stays ticked under Name and shows again once Score shows all.
+        FilterOut(window, 2, "3");
         FilterOut(window, 1, "b");
+        FilterOut(window, 2, "(Select All)", true);
+        Assert.False(Sheet(viewModel).Row(4).IsHidden);
+        // Filter off and on again, then once more on the filtered workbook read back (by Undo) as from a file.
         await Run(window, "Filter");
         await Run(window, "Filter");
         await Run(window, "Undo");

@@ -59,7 +59,15 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 values.TryAdd(WorkbookDocument.SafeText(cell), WorkbookDocument.SafeValue(cell));
         }
 
-        var hidden = HiddenValues(sheet, range, request.Column);
+        // Only this column's own criteria untick a value: on a copy of the workbook the other columns show every row.
+        using var copy = WorkbookDocument.Restore(Book!.Snapshot());
+        var copySheet = copy.Worksheet(sheet.Name);
+        var own = sheet.Tables.FirstOrDefault(t => t.AutoFilter == filter) is { } owner ? copySheet.Table(owner.Name).AutoFilter : copySheet.AutoFilter;
+        for (var other = 1; other <= range.ColumnCount(); other++)
+            if (other != columnIndex)
+                ShowAllInFilterColumn(own, other);
+        own.Reapply();
+        var hidden = HiddenValues(copySheet, range, request.Column);
         var flyout = new Flyout();
         var panel = new StackPanel { Width = 240, Spacing = 4, Margin = new Thickness(8) };
         var sortUp = new Button { Content = "Sort A to Z", HorizontalAlignment = HorizontalAlignment.Stretch };
