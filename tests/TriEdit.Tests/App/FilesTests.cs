@@ -201,6 +201,20 @@ public class FilesTests : IDisposable
         window.KeyTextInput("77");
         PressCtrlN("Cancel");
         Assert.Equal(77, viewModel.Workbook.Workbook.Worksheet(1).Cell("A1").Value.GetNumber());
+
+        // Text typed only in the header asks too; Save writes it, and the saved file opens unchanged.
+        viewModel.IsDirty = false;
+        await viewModel.NewDocumentCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        window.DocumentHeaderTextBox.Focus();
+        window.KeyTextInput("Header words");
+        PressCtrlN("Cancel");
+        Assert.Equal("Header words", viewModel.DocumentHeader);
+        var path = Path.Combine(_folder, "header.docx");
+        await viewModel.SavePathAsync(path);
+        await viewModel.OpenPathAsync(path);
+        Assert.Equal("Header words", viewModel.DocumentHeader);
+        Assert.False(viewModel.IsDirty);
         viewModel.IsDirty = false;
         window.Close();
     }

@@ -116,6 +116,9 @@ public class WordCommandTests
         Assert.Equal(2, paragraphs.Count(p => p.IsPageBreak));
         Assert.Contains(paragraphs.SelectMany(p => p.Inlines), inline => inline is ShapeObject { Shape.Kind: ShapeKind.Text });
         Assert.Equal(3, viewModel.DocumentPageCount);
+        ClickRibbon(window, "Review", "Word Count"); // the break markers are neither words nor characters
+        var count = Assert.Single(window.OwnedWindows).GetVisualDescendants().OfType<TextBlock>().First().Text;
+        Assert.Contains("Words: 4\nCharacters (no spaces): 16\nCharacters (with spaces): 18", count);
         window.Close();
     }
 

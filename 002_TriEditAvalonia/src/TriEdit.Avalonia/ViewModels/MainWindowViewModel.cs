@@ -1437,6 +1437,10 @@ public partial class MainWindowViewModel : ViewModelBase
         OnPropertyChanged(nameof(HeaderFooterDesignerTitle));
     }
 
+    partial void OnDocumentHeaderChanged(string value) => MarkDirty();
+
+    partial void OnDocumentFooterChanged(string value) => MarkDirty();
+
     partial void OnHeaderFontSizeChanged(double value) => MarkDirty("Header font size updated.");
 
     partial void OnFooterFontSizeChanged(double value) => MarkDirty("Footer font size updated.");

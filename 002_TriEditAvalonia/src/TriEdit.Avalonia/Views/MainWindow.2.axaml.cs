@@ -510,7 +510,7 @@ namespace TriEdit.Avalonia.Views
 
         private void ShowWordCount(MainWindowViewModel viewModel)
         {
-            var completeText = DocumentBodyEditor.Text ?? string.Empty;
+            var completeText = DocumentPageBreaks.MarkerLines.Replace(DocumentBodyEditor.Text ?? string.Empty, string.Empty);
             var words = Regex.Matches(completeText, @"[\p{L}\p{N}]+(?:['’-][\p{L}\p{N}]+)?").Count;
             var characters = completeText.Count(character => !char.IsControl(character) && character != '\uFFFC');
             var charactersWithoutSpaces = completeText.Count(character => !char.IsWhiteSpace(character) && !char.IsControl(character) && character != '\uFFFC');
