@@ -26,8 +26,7 @@ public class SlideJobsTests
     /// <summary>Clicks a button of the dialog the last command opened.</summary>
     private static void Confirm(MainWindow window, string label)
     {
-        var dialog = Assert.Single(window.OwnedWindows);
-        dialog.GetLogicalDescendants().OfType<Button>().First(button => Equals(button.Content, label)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ClickButton(Assert.Single(window.OwnedWindows), label);
         Dispatcher.UIThread.RunJobs();
     }
 
