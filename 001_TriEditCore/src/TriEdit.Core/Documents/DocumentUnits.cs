@@ -37,7 +37,7 @@ public static class DocumentUnits
         var value = color.Trim().TrimStart('#');
         if (value.Length == 8)
         {
-            value = value[2..]; // drop alpha
+            value = value[..6]; // drop alpha
         }
 
         if (value.Length == 3)
