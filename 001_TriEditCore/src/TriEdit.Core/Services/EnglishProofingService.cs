@@ -272,7 +272,8 @@ public sealed class EnglishProofingService
                 if (char.IsUpper(m.Groups[2].Value[0])) return null;
                 bool vowelSound = "aeiou".Contains(word[0]);
                 if (new[] { "hour", "honest", "honor", "honour", "heir" }.Any(word.StartsWith)) vowelSound = true;
-                if (new[] { "uni", "use", "user", "usual", "util", "euro", "one", "once" }.Any(word.StartsWith)) vowelSound = false;
+                if (new[] { "uni", "use", "user", "usual", "util", "euro", "one", "once" }.Any(word.StartsWith) &&
+                    !word.StartsWith("unin", StringComparison.Ordinal)) vowelSound = false;
                 return MatchCase(m.Groups[1].Value, vowelSound ? "an" : "a") + m.Value[m.Groups[1].Length..];
             }, RegexOptions.IgnoreCase);
             Rule(@"\b(he|she|it)[ \t]+(are|were|have|do)\b|\b(we|they|you)[ \t]+(is|was|has|does)\b|\b(I)[ \t]+(is|are|has|does)\b",
