@@ -205,7 +205,18 @@ internal sealed class RtfReader
                             out byte hex))
                     {
                         _position += 2;
-                        AddText(_encoding.GetString([hex]));
+                        if (_position + 4 <= _text.Length && _text[_position] == '\\' && _text[_position + 1] == '\'' &&
+                            byte.TryParse(_text.AsSpan(_position + 2, 2), NumberStyles.HexNumber,
+                                CultureInfo.InvariantCulture, out byte trail) &&
+                            _encoding.GetCharCount([hex, trail]) == 1)
+                        {
+                            _position += 4;
+                            AddText(_encoding.GetString([hex, trail]));
+                        }
+                        else
+                        {
+                            AddText(_encoding.GetString([hex]));
+                        }
                     }
                     return;
                 case '~':
