@@ -399,7 +399,15 @@ sealed class DictationEngine : IAsyncDisposable
                 reader.ReadInt32 ();
                 reader.ReadInt16 ();
                 bitsPerSample = reader.ReadInt16 ();
-                reader.BaseStream.Seek (size - 16, SeekOrigin.Current);
+                if (format == unchecked ((short) 0xFFFE) && size >= 26)
+                {
+                    // the extensible format keeps the real format tag at the start of its sub-format
+                    reader.BaseStream.Seek (8, SeekOrigin.Current);
+                    format = reader.ReadInt16 ();
+                    reader.BaseStream.Seek (size - 26, SeekOrigin.Current);
+                }
+                else
+                    reader.BaseStream.Seek (size - 16, SeekOrigin.Current);
             }
             else if (id == "data")
                 data = reader.ReadBytes (size);
