@@ -287,6 +287,8 @@ internal sealed class ResumeWindow : Window
         MinWidth = 600;
         MinHeight = 420;
         Content = form;
+        UpdateChoices();
+        RefreshPreview();
 
         Opened += (_, _) => _name.Focus();
         Closed += (_, _) => _refresh.Stop();
