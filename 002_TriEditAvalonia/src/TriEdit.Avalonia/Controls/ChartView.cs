@@ -60,6 +60,11 @@ internal sealed class ChartView : Control
         for (var i = 0; i < values.Count; i++)
         {
             var sweep = values[i] / total * 2 * Math.PI;
+            if (values[i] >= total)
+            {
+                context.DrawEllipse(SeriesBrushes[i % SeriesBrushes.Length], new Pen(Brushes.White, 1), centre, radius, radius);
+                break;
+            }
             var geometry = new StreamGeometry();
             using (var figure = geometry.Open())
             {
