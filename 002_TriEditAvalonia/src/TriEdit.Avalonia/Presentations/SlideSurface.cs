@@ -146,12 +146,14 @@ public sealed class SlideSurface : Control
         var selected = Selected;
         if (selected is not null)
         {
-            var handles = Handles(SlideRenderer.Bounds(selected)).ToList();
+            var selectedBounds = SlideRenderer.Bounds(selected);
+            var handles = Handles(selectedBounds).ToList();
+            var local = Unrotate(point, selectedBounds.Center, selected.Rotation);
             for (var i = 0; i < handles.Count; i++)
             {
                 var handle = handles[i];
                 var hit = handle.Inflate(3);
-                if (!hit.Contains(point) || !properties.IsLeftButtonPressed) continue;
+                if (!hit.Contains(local) || !properties.IsLeftButtonPressed) continue;
                 BeginDrag(Drag.Resize, point, selected);
                 _handle = i;
                 e.Pointer.Capture(this);
@@ -204,6 +206,15 @@ public sealed class SlideSurface : Control
         return !bounds.Deflate(6).Contains(point);
     }
 
+    // Maps a surface point into the element's unrotated frame, matching how handles are drawn.
+    private static Point Unrotate(Point point, Point center, double degrees)
+    {
+        var matrix = Matrix.CreateTranslation(-center.X, -center.Y)
+                     * Matrix.CreateRotation(-degrees * Math.PI / 180)
+                     * Matrix.CreateTranslation(center.X, center.Y);
+        return point.Transform(matrix);
+    }
+
     private void BeginDrag(Drag kind, Point point, SlideElement element)
     {
         _drag = kind;
@@ -218,7 +229,7 @@ public sealed class SlideSurface : Control
         var point = e.GetPosition(this);
         if (_drag == Drag.None || Selected is null)
         {
-            Cursor = Selected is not null && Handles(SlideRenderer.Bounds(Selected)).Any(handle => handle.Inflate(3).Contains(point))
+            Cursor = Selected is not null && Handles(SlideRenderer.Bounds(Selected)).Any(handle => handle.Inflate(3).Contains(Unrotate(point, SlideRenderer.Bounds(Selected).Center, Selected.Rotation)))
                 ? new Cursor(StandardCursorType.SizeAll)
                 : ElementAt(point) is SlideTextElement text && ReferenceEquals(text, Selected) && !NearEdge(text, point)
                     ? new Cursor(StandardCursorType.Ibeam)
