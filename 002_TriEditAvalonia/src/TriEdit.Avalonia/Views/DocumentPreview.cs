@@ -159,7 +159,7 @@ internal static class DocumentPreview
 		}
 		var marker = new TextBlock
 		{
-			Text = format.List == ListKind.Bulleted ? "•" : "1.",
+			Text = format.List == ListKind.Bulleted ? "•" : $"{ListNumber(document, paragraph)}.",
 			Width = Px(18),
 			FontSize = Px(baseFormat.FontSize ?? 11),
 			Foreground = Brush(baseFormat.Color ?? "#000000"),
@@ -186,6 +186,25 @@ internal static class DocumentPreview
 		&& first.Shading == second.Shading
 		&& Math.Abs(first.IndentLeft - second.IndentLeft) < 0.1
 		&& Math.Abs(first.IndentRight - second.IndentRight) < 0.1;
+
+	private static int ListNumber(RichDocument document, RichParagraph paragraph)
+	{
+		var paragraphs = document.Paragraphs;
+		var level = paragraph.Format.ListLevel;
+		var index = 0;
+		while (index < paragraphs.Count && !ReferenceEquals(paragraphs[index], paragraph))
+			index++;
+		var number = 1;
+		for (var i = index - 1; i >= 0; i--)
+		{
+			var previous = paragraphs[i].Format;
+			if (previous.List == ListKind.None || previous.ListLevel < level)
+				break;
+			if (previous.ListLevel == level && previous.List == ListKind.Numbered)
+				number++;
+		}
+		return number;
+	}
 
 	private static double Px(double points) => DocumentUnits.PointsToPixels(points);
 
