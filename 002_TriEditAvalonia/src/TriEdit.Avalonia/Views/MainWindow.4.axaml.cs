@@ -138,7 +138,7 @@ public partial class MainWindow
         for (var index = 0; index < chart.Categories.Count; index++)
         {
             lines.Add(string.Join(", ", new[] { chart.Categories[index] }.Concat(chart.Series.Select(series =>
-                index < series.Values.Count ? series.Values[index].ToString(System.Globalization.CultureInfo.CurrentCulture) : "0"))));
+                index < series.Values.Count ? series.Values[index].ToString(System.Globalization.CultureInfo.InvariantCulture) : "0"))));
         }
 
         return string.Join("\n", lines);
