@@ -56,7 +56,7 @@ public partial class MainWindow : ControlWindow, IPresentationEditorBridge, IDoc
         var pageCount = Math.Max(1, _documentPageLayout.Pages.Count);
         var pageWidth = (float)DocumentUnits.PixelsToPoints(geometry.Width);
         var pageHeight = (float)DocumentUnits.PixelsToPoints(geometry.Height);
-        const float devicePixelsToPdfPoints = 0.87540525f;
+        var devicePixelsToPdfPoints = (float)DocumentUnits.PixelsToPoints(1);
         // Hide the caret, selection, proofing and find decorations so they
         // do not appear on the exported pages.
         var printSelectionStart = DocumentBodyEditor.SelectionStart;
