@@ -361,6 +361,15 @@ namespace TriEdit.Avalonia.Views
 
             var text = await clipboard.TryGetTextAsync();
             var pastedRich = false;
+            var selection = DocumentSelection();
+            // The removed selection and the pasted text undo as one step.
+            using var update = DocumentBodyEditor.Document.RunUpdate();
+
+            if (selection.Length > 0 &&
+                (!string.IsNullOrWhiteSpace(rtf) || text != null))
+            {
+                DocumentBodyEditor.Document.Remove(selection.Start, selection.Length);
+            }
 
             if (!string.IsNullOrWhiteSpace(rtf))
             {
@@ -542,8 +551,8 @@ namespace TriEdit.Avalonia.Views
                 var deck = Deck;
                 var slide = deck?.Slides.ElementAtOrDefault(index ?? -1);
                 var presentView = DataContext is MainWindowViewModel vm && vm.PresentationView == "Present";
-                menu.Items.Add(Item("New Slide", async (_, _) => InsertNewSlide((index ?? _slideIndex) + 1, NextLayout(slide))));
-                menu.Items.Add(CreateLayoutMenu("New Slide With Layout", NextLayout(slide), async layout => InsertNewSlide((index ?? _slideIndex) + 1, layout)));
+                menu.Items.Add(Item("New Slide", async (_, _) => InsertNewSlide(index ?? _slideIndex, NextLayout(slide))));
+                menu.Items.Add(CreateLayoutMenu("New Slide With Layout", NextLayout(slide), async layout => InsertNewSlide(index ?? _slideIndex, layout)));
                 menu.Items.Add(new Separator());
                 menu.Items.Add(Item("Cut Slide", async (_, _) => CopySlide(index ?? _slideIndex, true), index != null));
                 menu.Items.Add(Item("Copy Slide", async (_, _) => CopySlide(index ?? _slideIndex, false), index != null));
