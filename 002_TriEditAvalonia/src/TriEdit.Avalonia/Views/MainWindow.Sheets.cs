@@ -278,6 +278,7 @@ public partial class MainWindow
         change(sheet);
         // Clamping again: a formula change or a paste may have grown the used area.
         CellBlock grown = ClampToUsed(block);
+        grown = grown with { LastRow = Math.Max(grown.LastRow, touched.LastRow), LastColumn = Math.Max(grown.LastColumn, touched.LastColumn) };
         before.AddRange(CellsIn(sheet, grown)
             .Where(cell => !touched.Contains(cell.Address.RowNumber, cell.Address.ColumnNumber))
             .Select(cell => new CellState(cell.Address.RowNumber, cell.Address.ColumnNumber, null, Blank.Value, null)));
@@ -532,6 +533,11 @@ public partial class MainWindow
                 // Label the step by what the copy did.
                 var destination = new CellBlock(start.Row, start.Column,
                     start.Row + source.Block.RowCount - 1, start.Column + source.Block.ColumnCount - 1);
+                if (BlockIsProtected(destination))
+                {
+                    Status("Some of these cells are on a protected sheet. Use Review > Protect Sheet to unprotect it.", false);
+                    return;
+                }
                 var sourceRange = sourceSheet.Range(source.Block.FirstRow, source.Block.FirstColumn,
                     source.Block.LastRow, source.Block.LastColumn);
                 ChangeCells(source.Cut ? "Cut and Paste" : "Paste",
