@@ -206,6 +206,7 @@ public partial class MainWindow
             }
             slide.Elements.Insert(index++, placeholder);
         }
+        if (title is { IsEmpty: false } && !placeholders.Any(placeholder => placeholder.IsTitle)) content.Insert(0, title);
         foreach (var text in content)
         {
             text.Placeholder = PlaceholderKind.None;
