@@ -154,7 +154,7 @@ internal sealed class ProofingWindow : Window
         if (_issues.SelectedItem is not ProofingIssue issue) { _context.Text = ""; UpdateButtons(); return; }
         _select(issue);
         var text = _getText();
-        var start = Math.Max(0, issue.Start - 75);
+        var start = Math.Min(text.Length, Math.Max(0, issue.Start - 75));
         _context.Text = $"{issue.Message}\n{text.Substring(start, Math.Min(text.Length - start, issue.Length + 150)).Replace('\r', ' ').Replace('\n', ' ')}";
         _replacement.Text = issue.Replacement ?? issue.Text;
         UpdateButtons();
