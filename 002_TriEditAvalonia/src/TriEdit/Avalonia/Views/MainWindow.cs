@@ -288,7 +288,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
     private void InsertDictatedText(string text)
     {
-        if (_dictation is null || DataContext is not MainWindowViewModel viewModel)
+        if (_dictationTarget is null || DataContext is not MainWindowViewModel viewModel)
         {
             return;
         }
