@@ -288,7 +288,7 @@ public partial class MainWindow
             _slideRich.ApplyParagraphFormat(line.LineNumber, line.LineNumber, format => format with
             {
                 ListLevel = Math.Clamp(format.ListLevel + (shift ? -1 : 1), 0, 8),
-                List = format.List == ListKind.None ? ListKind.Bulleted : format.List
+                List = format.List == ListKind.None && !shift ? ListKind.Bulleted : format.List
             });
             e.Handled = true;
             return;
