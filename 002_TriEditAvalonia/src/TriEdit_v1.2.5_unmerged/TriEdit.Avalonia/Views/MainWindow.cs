@@ -198,7 +198,7 @@ public partial class MainWindow
         for (var s = 0; s < sections.Length; s++)
         {
             var section = sections[s];
-            var match = Regex.Matches(section, "\"[^\"]*\"|([0#,]*[0#])(\\.[0#]*)?")
+            var match = Regex.Matches(section, "\"[^\"]*\"|(?<![Ee][+-][0#,]*)([0#,]*[0#])(\\.[0#]*)?")
                 .LastOrDefault(m => m.Groups[1].Success);
             if (match is not null)
             {
