@@ -259,7 +259,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             return false;
         }
         var grew = true;
-        for (var pass = 0; grew && pass < 10_000; pass++)
+        for (var pass = 0; grew && pass < XLHelper.MaxRowNumber + XLHelper.MaxColumnNumber; pass++)
         {
             grew = false;
             if (HasData(block.FirstRow - 1, Math.Max(1, block.FirstColumn - 1), block.LastColumn + 1)) { block = block with { FirstRow = block.FirstRow - 1 }; grew = true; }
