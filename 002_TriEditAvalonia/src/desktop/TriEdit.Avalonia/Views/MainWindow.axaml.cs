@@ -66,7 +66,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             }
             else
             {
-                scale.Midpoint(XLCFContentType.Minimum, 50, XLColor.FromHtml(colors[1])).HighestValue(XLColor.FromHtml(colors[2]));
+                scale.Midpoint(XLCFContentType.Percentile, 50, XLColor.FromHtml(colors[1])).HighestValue(XLColor.FromHtml(colors[2]));
             }
         }, $"Color scale added to {target.Address}.");
     }
