@@ -131,6 +131,11 @@ public class SheetJobsTests
         await Run(window, "Number Format");
         Choose(window, "Long Date");
         Assert.Equal("Long Date", MainWindow.NumberFormatName(Sheet(viewModel).Cell("A3").Style.NumberFormat));
+        // The exponent's digits are not decimals.
+        await Run(window, "Number Format");
+        Choose(window, "Scientific");
+        await Run(window, "Increase Decimal");
+        Assert.Equal("0.000E+00", Sheet(viewModel).Cell("A3").Style.NumberFormat.Format);
         window.Close();
     }
 
@@ -236,6 +241,10 @@ public class SheetJobsTests
         Choose(window, "Data Bars  ›");
         Choose(window, ((Control)window.LastMenuFlyout!.Content!).GetLogicalDescendants().OfType<Button>().Select(ToolTip.GetTip).OfType<string>().First());
         Assert.Equal(XLConditionalFormatType.DataBar, Sheet(viewModel).ConditionalFormats.Single().ConditionalFormatType);
+        await Run(window, "Conditional Formatting");
+        Choose(window, "Color Scales  ›");
+        Choose(window, "Green - Yellow - Red Color Scale");
+        Assert.Equal(XLCFContentType.Percentile, Sheet(viewModel).ConditionalFormats.Last().ContentTypes[2]);
         await Run(window, "Cell Styles");
         Choose(window, "Bad");
         Assert.Equal(XLColor.FromHtml("#FFC7CE"), Sheet(viewModel).Cell("B3").Style.Fill.BackgroundColor);
@@ -301,11 +310,21 @@ public class SheetJobsTests
         Assert.Equal(["Sheet1 (2)", "Sheet1", "Sheet2"], window.SheetTabsPanel.Children.Select(tab => tab.Tag as string));
         Assert.Equal(3, viewModel.Workbook.Workbook.Worksheets.Count);
 
+        window.SheetGrid.Select(new CellRef(2, 2));
+        Type(window, "5");
+        window.SheetGrid.Select(new CellRef(2, 2));
+        await Run(window, "Cut");
+        window.SheetGrid.Select(new CellRef(1, 1));
         await Run(window, "Protect Sheet", accept: true);
         var sheet = viewModel.Workbook.Workbook.Worksheet(window.ActiveSheetName);
         Assert.True(sheet.IsProtected);
         Type(window, "7");
         Assert.True(sheet.Cell("A1").IsEmpty());
+        // A cut is no way round the protection either.
+        window.SheetGrid.Select(new CellRef(1, 1));
+        await Run(window, "Paste");
+        Assert.True(sheet.Cell("A1").IsEmpty());
+        Assert.Equal(5, sheet.Cell("B2").GetDouble());
         window.Close();
     }
 
@@ -324,6 +343,14 @@ public class SheetJobsTests
         Assert.True(Sheet(viewModel).Cell("B1").IsEmpty());
         window.KeyPress(Key.Y, RawInputModifiers.Control, PhysicalKey.Y, "y");
         Assert.Equal("x", Sheet(viewModel).Cell("B1").GetText());
+        // Redo clears again the cells a clear took off the edge of the used area.
+        window.SheetGrid.SelectBlock(new CellBlock(1, 1, 2, 2));
+        window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        Assert.Equal("x", Sheet(viewModel).Cell("B1").GetText());
+        window.KeyPress(Key.Y, RawInputModifiers.Control, PhysicalKey.Y, "y");
+        Assert.True(Sheet(viewModel).Cell("B1").IsEmpty());
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
 
         var size = Sheet(viewModel).Cell("B1").Style.Font.FontSize;
         window.KeyPress(Key.OemPeriod, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.Period, ">");

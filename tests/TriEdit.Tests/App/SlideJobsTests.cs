@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -62,6 +63,11 @@ public class SlideJobsTests
         Choose(window, SlideLayouts.TitleOnly);
         Assert.Equal(SlideLayouts.TitleOnly, deck.Slides[1].Layout);
         Assert.Single(deck.Slides[1].Elements);
+        // A layout with no title keeps the title's text as a text box.
+        deck.Slides[1].Elements.OfType<SlideTextElement>().Single().SetText("Plan");
+        await Run(window, "Layout");
+        Choose(window, SlideLayouts.Blank);
+        Assert.Equal("Plan", Assert.Single(deck.Slides[1].Elements.OfType<SlideTextElement>()).PlainText);
 
         await Run(window, "Hide Slide");
         Assert.True(deck.Slides[1].Hidden);
@@ -90,6 +96,10 @@ public class SlideJobsTests
         foreach (var key in new[] { Key.X, Key.V, Key.V })
             window.SlideThumbnailsScroller.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = KeyModifiers.Control });
         Assert.Equal(5, deck.Slides.Count);
+        var before = deck.Slides.ToList();
+        window.SlideThumbnailsPanel.Children[1].ContextMenu!.Items.OfType<MenuItem>().First(item => Equals(item.Header, "New Slide")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(2, deck.Slides.IndexOf(deck.Slides.Except(before).Single()));
         window.Close();
     }
 
@@ -163,7 +173,22 @@ public class SlideJobsTests
         var chart = Run(window, "Chart");
         Confirm(window, "Insert");
         await chart;
-        Assert.Equal(4, Assert.IsType<SlideChartElement>(slide.Elements[^1]).Chart.Categories.Count);
+        var chartElement = Assert.IsType<SlideChartElement>(slide.Elements[^1]);
+        Assert.Equal(4, chartElement.Chart.Categories.Count);
+        // Edited where a comma is the decimal mark, the data keeps its values.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            window.SlideEditorSurface.ContextMenu!.Items.OfType<MenuItem>().First(item => Equals(item.Header, "Edit…")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            Confirm(window, "OK");
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.Equal(4.3, chartElement.Chart.Series[0].Values[0]);
         await Run(window, "Copy");
         await Run(window, "Paste");
         Assert.IsType<SlideChartElement>(slide.Elements[^1]);

@@ -237,6 +237,13 @@ public class WordCommandTests
         ClickText(window, 1, 19);
         Assert.Contains(Runs(window), run => run is { Text: "wordsmoved", Format.Bold: not true });
         Assert.Equal(true, Runs(window).Last().Format.Bold);
+
+        // Ctrl+V over a selection puts the copy in its place, and one Undo brings the selection back.
+        window.DocumentBodyEditor.Select(0, 5);
+        window.KeyPress(Key.V, RawInputModifiers.Control, PhysicalKey.V, "v");
+        await UntilAsync(() => window.DocumentBodyEditor.Text == "moved words wordsmoved words");
+        ClickRibbon(window, "Home", "Undo");
+        Assert.Equal("moved wordsmoved words", window.DocumentBodyEditor.Text);
         window.Close();
     }
 

@@ -90,6 +90,8 @@ public class CoreReadingTests
         Assert.Equal("gardn", issue.Text);
         Assert.Equal(4, issue.Start);
         Assert.Contains("garden", service.Suggest("gardn"));
+        Assert.Equal("a useful", Assert.Single(service.Check("It is an useful tool.", ProofingKind.Grammar)).Replacement);
+        Assert.Empty(service.Check("It is an unintended change.", ProofingKind.Grammar));
     }
 
     [Fact]

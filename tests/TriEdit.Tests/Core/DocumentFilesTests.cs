@@ -154,6 +154,9 @@ public class DocumentFilesTests : IDisposable
 
         Assert.Equal(["Plain bold", "Next"], document.Paragraphs.Select(paragraph => paragraph.PlainText));
         Assert.Equal(new TextRun("bold", new CharacterFormat { Bold = true }), document.Paragraphs[0].Inlines[1]);
+        // A double-byte code page writes one character as two escaped bytes.
+        var japanese = RtfFormat.Read(Encoding.ASCII.GetBytes(@"{\rtf1\ansi\ansicpg932 \'93\'fa\'96\'7b\par}"));
+        Assert.Equal("日本", japanese.Paragraphs[0].PlainText);
     }
 
     [Fact]
