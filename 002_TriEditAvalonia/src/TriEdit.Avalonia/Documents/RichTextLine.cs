@@ -1,267 +1,375 @@
-using Avalonia.Controls;
-using Avalonia;
-using Avalonia.Media;
-using Avalonia.Media.TextFormatting;
-using Avalonia.Threading;
-using AvaloniaEdit;
-using AvaloniaEdit.Document;
-using AvaloniaEdit.Editing;
-using AvaloniaEdit.Rendering;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using TriEdit.Avalonia.Controls;
-using TriEdit.Core;
+using Avalonia;
+using Avalonia.Media;
+using Avalonia.Media.TextFormatting;
 using TriEdit.Core.Documents;
-using Brushes = Avalonia.Media.Brushes;
-using Point = Avalonia.Point;
-using Pen = Avalonia.Media.Pen;
-using ITextSource = Avalonia.Media.TextFormatting.ITextSource;
+using TextRun = Avalonia.Media.TextFormatting.TextRun;
+
 namespace TriEdit.Avalonia.Documents;
 
-/// <summary>The shading and border box drawn behind one formatted line.</summary>
-internal sealed record RichLineBox(double Left,
-    double Right,
-    global::Avalonia.Media.IBrush? Shading,
-    ParagraphBorders? Borders,
-    bool JoinsPrevious,
-    bool JoinsNext,
-    bool IsFirst,
-    bool IsLast);
-
 /// <summary>
-/// Pass-through paragraph formatting that wraps each line in a RichTextLine
-/// carrying the paragraph's space before and after.
+/// A TextLine that is offset by a given number of pixels from its containing
+/// visual line's paint origin. It adds paragraph spacing, a list marker, borders
+/// and shading, and optional shadow and outline copies of its text.
 /// </summary>
-internal sealed class RichParagraphFormatter : TextFormatter
+internal sealed class RichTextLine : TextLine
 {
-    private RichTextState state = null!;
-    private TextFormatter inner = null!;
-    public RichParagraphFormatter(RichTextState state, TextFormatter inner)
-    { this.state = state; this.inner = inner; }
+    /// <summary>
+    /// TextBounds.Rectangle has no public setter; this reaches its private one so
+    /// that bounds reported by the inner line can be shifted by the offset.
+    /// </summary>
+    private static readonly Action<TextBounds, Rect>? SetRectangle = CreateRectangleSetter();
 
-    /// <summary>Returns the wrapped TextFormatter.</summary>
-    public TextFormatter Inner => inner;
+    private TextLine inner;
+    private double offsetX;
+    private readonly double spaceBefore;
+    private readonly double spaceAfter;
+    private readonly double lineSpacing;
+    private readonly FormattedText? marker;
+    private readonly double markerLeft;
+    private readonly RichLineBox? box;
+    private readonly TextLine? shadowLine;
+    private readonly TextLine? outlineLine;
+    private readonly double? spacingBase;
+    private RunPlace[]? _places;
 
-    /// <summary>Installs the formatter on a TextView. Idempotent.</summary>
-    public static bool Install(TextView textView, RichTextState state)
+    /// <summary>
+    /// Position of one of this line's runs, with the text it covers and where it
+    /// sits along the line.
+    /// </summary>
+    private readonly record struct RunPlace(int Start, int Length, double Left, double Width, TextRun Run)
     {
-        if (!textView.BackgroundRenderers.OfType<RichShadingRenderer>().Any())
-            textView.BackgroundRenderers.Add(new RichShadingRenderer());
-        if (FormatterField == null) return false;
-        var formatter = FormatterField.GetValue(textView) as TextFormatter;
-        if (formatter is RichParagraphFormatter) return true;
-        FormatterField.SetValue(textView, new RichParagraphFormatter(
-            state, formatter ?? TextFormatter.Current));
-        textView.Redraw();
-        return true;
+        public bool RightToLeft => Run is ShapedTextRun shaped && shaped.BidiLevel % 2 == 1;
     }
 
-    /// <summary>Chains the wrapped formatter, then carries the paragraph's space before and after and the line's shading box.</summary>
-    public override TextLine FormatLine(ITextSource textSource, int firstTextSourceIndex,
-        double paragraphWidth, TextParagraphProperties paragraphProperties,
-        TextLineBreak? previousLineBreak = null)
+    public RichTextLine(TextLine inner, double offsetX, double spaceBefore, double spaceAfter,
+        double lineSpacing, FormattedText? marker, double markerLeft, RichLineBox? box = null,
+        TextLine? shadowLine = null, TextLine? outlineLine = null, double? spacingBase = null)
     {
-        var context = textSource as ITextRunConstructionContext;
-        var visualLine = context?.VisualLine;
-        if (visualLine == null || state.Document == null
-            || context!.Document != state.Document)
-            return inner.FormatLine(textSource, firstTextSourceIndex, paragraphWidth,
-                paragraphProperties, previousLineBreak);
+        this.inner = inner;
+        this.offsetX = offsetX;
+        this.spaceBefore = spaceBefore;
+        this.spaceAfter = spaceAfter;
+        this.lineSpacing = lineSpacing;
+        this.marker = marker;
+        this.markerLeft = markerLeft;
+        this.box = box;
+        this.shadowLine = shadowLine;
+        this.outlineLine = outlineLine;
+        this.spacingBase = spacingBase;
+    }
 
-        var documentLine = visualLine.FirstDocumentLine;
-        if (state.IsPageBreakLine(documentLine))
-            return inner.FormatLine(textSource, firstTextSourceIndex, paragraphWidth,
-                paragraphProperties, previousLineBreak);
-        var format = state.GetParagraphFormat(documentLine);
-        var firstLine = firstTextSourceIndex == 0;
-        var rightToLeft = format.RightToLeft;
-        var indent = DocumentUnits.PointsToPixels(format.TextIndent);
-        var rightInset = DocumentUnits.PointsToPixels(format.IndentRight);
-        var firstLineIndent = firstLine ? DocumentUnits.PointsToPixels(format.FirstLineIndent) : 0;
-        var inset = rightToLeft ? rightInset : indent + firstLineIndent;
-        var otherInset = rightToLeft ? indent + firstLineIndent : rightInset;
-        inset = Math.Clamp(inset, 0, paragraphWidth * .75);
-        otherInset = Math.Clamp(otherInset, 0, Math.Max(0, paragraphWidth - inset - 24));
-        var available = Math.Max(24, paragraphWidth - inset - otherInset);
-        var paragraphMark = ParagraphMarkOffset(documentLine);
-        var defaultProperties = RichTextResources.RunProperties(state.BaseFormat(format.Style).Merge(
-            state.FormatAt(paragraphMark) with { Baseline = null }));
-        var properties = new RichParagraphProperties(
-            paragraphProperties,
-            format.Alignment switch
+    /// <summary>
+    /// The height of the text with line spacing applied, without the paragraph's
+    /// space before and after.
+    /// </summary>
+    private double SpacedHeight =>
+        Math.Max(1, this.inner.Height + (this.lineSpacing - 1) * (this.spacingBase ?? this.inner.Height));
+
+    public TextLine Inner => this.inner;
+
+    public override IReadOnlyList<TextRun> TextRuns => this.inner.TextRuns;
+
+    public override int FirstTextSourceIndex => this.inner.FirstTextSourceIndex;
+
+    public override int Length => this.inner.Length;
+
+    public override TextLineBreak? TextLineBreak => this.inner.TextLineBreak;
+
+    public override double Baseline => this.inner.Baseline + this.spaceBefore;
+
+    public override double Extent => this.inner.Extent;
+
+    public override bool HasCollapsed => this.inner.HasCollapsed;
+
+    public override bool HasOverflowed => this.inner.HasOverflowed;
+
+    public override double Height => SpacedHeight + this.spaceBefore + this.spaceAfter;
+
+    public override int NewLineLength => this.inner.NewLineLength;
+
+    public override double OverhangAfter => this.inner.OverhangAfter;
+
+    public override double OverhangLeading => this.inner.OverhangLeading;
+
+    public override double OverhangTrailing => this.inner.OverhangTrailing;
+
+    public override double Start => this.inner.Start + this.offsetX;
+
+    public override int TrailingWhitespaceLength => this.inner.TrailingWhitespaceLength;
+
+    public override double Width => this.inner.Width + this.offsetX;
+
+    public override double WidthIncludingTrailingWhitespace =>
+        this.inner.WidthIncludingTrailingWhitespace + this.offsetX;
+
+    /// <summary>
+    /// Draws the paragraph's borders, then the shadow and outline copies of the
+    /// text, the text itself and the list marker.
+    /// </summary>
+    public override void Draw(DrawingContext drawingContext, Point lineOrigin)
+    {
+        if (this.box is not null)
+            DrawBox(drawingContext, lineOrigin, this.box);
+
+        var origin = new Point(lineOrigin.X + this.offsetX, lineOrigin.Y + this.spaceBefore);
+        this.shadowLine?.Draw(drawingContext, origin + new Point(1.4, 1.4));
+
+        if (this.outlineLine is not null)
+            foreach (var (dx, dy) in new (double, double)[]
+                     { (-0.85, 0), (0.85, 0), (0, -0.85), (0, 0.85),
+                       (-0.85, -0.85), (0.85, 0.85), (-0.85, 0.85), (0.85, -0.85) })
+                this.outlineLine.Draw(drawingContext, origin + new Point(dx, dy));
+
+        this.inner.Draw(drawingContext, origin);
+
+        if (this.marker is not null)
+        {
+            var markerY = lineOrigin.Y + this.spaceBefore + this.inner.Baseline - this.marker.Baseline;
+            drawingContext.DrawText(this.marker, new Point(lineOrigin.X + this.markerLeft, markerY));
+        }
+    }
+
+    /// <summary>
+    /// Fills the paragraph's shading behind this line's text.
+    /// </summary>
+    public void DrawShading(DrawingContext context, Point origin)
+    {
+        var shading = this.box?.Shading;
+        if (shading is null)
+            return;
+
+        var area = BoxArea(origin, this.box!);
+        if (area.Width > 0 && area.Height > 0)
+            context.FillRectangle(shading, area, 0);
+    }
+
+    /// <summary>
+    /// The box the paragraph draws behind itself: from just above its text to just
+    /// below it, or to the edge of the line where it joins the paragraph before or
+    /// after, and out to its indents.
+    /// </summary>
+    private Rect BoxArea(Point origin, RichLineBox decoration)
+    {
+        var top = origin.Y + this.spaceBefore;
+        var bottom = top + this.SpacedHeight;
+        var spaceAbove = decoration.JoinsPrevious ? origin.Y : top - 1;
+        var spaceBelow = decoration.JoinsNext ? origin.Y + this.Height + 1 : bottom + 1;
+        var left = origin.X + decoration.Left;
+        var right = origin.X + decoration.Right;
+        return new Rect(left, spaceAbove, Math.Max(0, right - left), Math.Max(0, spaceBelow - spaceAbove));
+    }
+
+    private void DrawBox(DrawingContext context, Point origin, RichLineBox decoration)
+    {
+        var area = BoxArea(origin, decoration);
+        if (area.Width <= 0 || area.Height <= 0)
+            return;
+
+        var left = area.Left;
+        var spaceAbove = area.Top;
+        var right = area.Right;
+        var spaceBelow = area.Bottom;
+
+        var borders = decoration.Borders;
+        if (borders is null || !borders.Any)
+            return;
+
+        var pen = Pen(borders.Color, Math.Max(1, DocumentUnits.PointsToPixels(borders.Width)));
+        if (borders.Left)
+            context.DrawLine(pen, new Point(left, spaceAbove), new Point(left, spaceBelow));
+        if (borders.Right)
+            context.DrawLine(pen, new Point(right, spaceAbove), new Point(right, spaceBelow));
+        if (borders.Top && decoration.IsFirst && !decoration.JoinsPrevious)
+            context.DrawLine(pen, new Point(left, spaceAbove), new Point(right, spaceAbove));
+        if (borders.Bottom && decoration.IsLast && !decoration.JoinsNext)
+            context.DrawLine(pen, new Point(left, spaceBelow), new Point(right, spaceBelow));
+    }
+
+    private static IPen Pen(string color, double width)
+    {
+        if (!Pens.TryGetValue((color, width), out var pen))
+        {
+            pen = new Pen(RichTextResources.Brush(color), width);
+            Pens[(color, width)] = pen;
+        }
+
+        return pen;
+    }
+
+    public override TextLine Collapse(params TextCollapsingProperties[] collapsingPropertiesList)
+        => new RichTextLine(inner.Collapse(collapsingPropertiesList), offsetX, spaceBefore,
+            spaceAfter, lineSpacing, marker, markerLeft, box, spacingBase: spacingBase);
+
+public override void Justify(JustificationProperties justificationProperties)
+    {
+        this.inner.Justify(justificationProperties);
+        this.shadowLine?.Justify(justificationProperties);
+        this.outlineLine?.Justify(justificationProperties);
+        this._places = null;
+    }
+
+    public override CharacterHit GetCharacterHitFromDistance(double distance)
+        => this.inner.GetCharacterHitFromDistance(distance - this.offsetX);
+
+    public override double GetDistanceFromCharacterHit(CharacterHit characterHit)
+        => (BidiDistance(characterHit) ?? this.inner.GetDistanceFromCharacterHit(characterHit)) + this.offsetX;
+
+    /// <summary>
+    /// The distance of a caret stop from the left edge of the inner line, or null
+    /// when the line has no right-to-left runs to place it by.
+    /// </summary>
+    private double? BidiDistance(CharacterHit hit)
+    {
+        this._places ??= LocateRuns();
+        var places = this._places;
+        if (places.Length == 0)
+            return null;
+
+        var index = hit.FirstCharacterIndex;
+        foreach (var place in places)
+        {
+            if (index < place.Start || index >= place.Start + place.Length)
+                continue;
+
+            return place.Run is ShapedTextRun shaped
+                ? place.Left + shaped.GlyphRun.GetDistanceFromCharacterHit(
+                    new CharacterHit(index - place.Start, hit.TrailingLength))
+                : place.Left + (index > place.Start || hit.TrailingLength > 0 ? place.Width : 0);
+        }
+
+        // A stop before the line falls at the start of its first run, and a stop
+        // past it at the end of its last run.
+        var first = places.MinBy(place => place.Start);
+        var last = places.MaxBy(place => place.Start);
+        return index < first.Start
+            ? first.RightToLeft ? first.Left + first.Width : first.Left
+            : last.RightToLeft ? last.Left : last.Left + last.Width;
+    }
+
+    /// <summary>
+    /// Where each run of inner sits along the line, in the order of its text. Empty
+    /// when the line has no right-to-left runs or its runs cannot be matched to the
+    /// text they cover.
+    /// </summary>
+    private RunPlace[] LocateRuns()
+    {
+        var runs = this.inner.TextRuns;
+        if (!runs.Any(run => run is ShapedTextRun shaped && shaped.BidiLevel % 2 == 1))
+            return Array.Empty<RunPlace>();
+
+        var slots = new List<(int Index, double Left, double Width, TextRun Run)>();
+        var position = this.inner.Start;
+        foreach (var run in runs)
+        {
+            var width = run is DrawableTextRun drawable ? drawable.Size.Width : 0;
+            if (width > 0 && run.Length > 0)
+                slots.Add((this.inner.GetCharacterHitFromDistance(position + width / 2).FirstCharacterIndex,
+                    position, width, run));
+            position += width;
+        }
+
+        slots.Sort((a, b) => a.Index.CompareTo(b.Index));
+        var places = new RunPlace[slots.Count];
+        var start = this.inner.FirstTextSourceIndex;
+        for (var index = 0; index < slots.Count; index++)
+        {
+            var (at, left, width, run) = slots[index];
+            if (at < start || at >= start + run.Length)
+                return Array.Empty<RunPlace>();
+            places[index] = new RunPlace(start, run.Length, left, width, run);
+            start += run.Length;
+        }
+
+        return places;
+    }
+
+    public override CharacterHit GetNextCaretCharacterHit(CharacterHit characterHit)
+        => this.inner.GetNextCaretCharacterHit(characterHit);
+
+    public override CharacterHit GetPreviousCaretCharacterHit(CharacterHit characterHit)
+        => this.inner.GetPreviousCaretCharacterHit(characterHit);
+
+    public override CharacterHit GetBackspaceCaretCharacterHit(CharacterHit characterHit)
+        => this.inner.GetBackspaceCaretCharacterHit(characterHit);
+
+    public override IReadOnlyList<TextBounds> GetTextBounds(int firstTextSourceCharacterIndex, int textLength)
+    {
+        // Lines with right-to-left runs get their bounds from the runs' own places.
+        var runs = this._places ??= LocateRuns();
+        if (runs.Length != 0 && BoundsConstructor is not null)
+            return BidiBounds(runs, firstTextSourceCharacterIndex,
+                firstTextSourceCharacterIndex + textLength);
+
+        var bounds = inner.GetTextBounds(firstTextSourceCharacterIndex, textLength);
+        if (offsetX != 0 && SetRectangle is not null)
+            foreach (var bound in bounds)
+                SetRectangle(bound, bound.Rectangle.Translate(new Vector(offsetX, 0)));
+        return bounds;
+    }
+
+    public override void Dispose()
+    {
+        this.inner.Dispose();
+        this.shadowLine?.Dispose();
+        this.outlineLine?.Dispose();
+    }
+
+    /// <summary>
+    /// The bounds of each run's share of the given range, from left to right, with
+    /// ranges that touch merged into one.
+    /// </summary>
+    private List<TextBounds> BidiBounds(RunPlace[] places, int start, int end)
+    {
+        var items = new List<(double Left, double Right, FlowDirection Flow)>();
+        foreach (var place in places.OrderBy(place => place.Left))
+        {
+            var first = Math.Max(start, place.Start);
+            var last  = Math.Min(end, place.Start + place.Length);
+            if (first >= last)
+                continue;
+            var a = BidiDistance(new CharacterHit(first, 0)) ?? 0;
+            var b = BidiDistance(new CharacterHit(last - 1, 1)) ?? 0;
+            var left  = Math.Min(a, b) + offsetX;
+            var right = Math.Max(a, b) + offsetX;
+            var direction = place.RightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+
+            if (items.Count > 0 && Math.Abs(items[^1].Right - left) < 0.5)
+                items[^1] = (items[^1].Left, right, items[^1].Flow);
+            else
+                items.Add((left, right, direction));
+        }
+
+        return items
+            .Select(item => (TextBounds)BoundsConstructor!.Invoke(new object[]
             {
-                ParagraphAlignment.Center => TextAlignment.Center,
-                ParagraphAlignment.Right  => TextAlignment.Right,
-                _                         => TextAlignment.Left
-            },
-            defaultProperties,
-            rightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight);
-        var textLine = inner.FormatLine(new RichTextSource(textSource, state, visualLine,
-            RichTextPass.Text), firstTextSourceIndex, available, properties, previousLineBreak);
-        if (textLine == null) return null;
-        if (textLine.TextRuns.Any(run => run is DocumentPageSpaceElement.DocumentPageSpaceRun))
-            return textLine;
-        var lineEnd = firstTextSourceIndex + textLine.Length;
-        var lastLine = lineEnd >= visualLine.VisualLengthWithEndOfLineMarker ||
-                       visualLine.Elements.Any(element => element is DocumentPageSpaceElement space
-                           && space.SpaceColumn == lineEnd && space.VisualColumn + space.VisualLength
-                           >= visualLine.VisualLength);
-        var canJustify = format.Alignment == ParagraphAlignment.Justify && !lastLine
-            && textLine.TextLineBreak != null && InterWordJustification != null;
-        if (canJustify) Justify(textLine, available);
-
-        TextLine? shadow = null, outline = null;
-        var start = visualLine.StartOffset + visualLine.GetRelativeOffset(firstTextSourceIndex);
-        var end = visualLine.StartOffset + visualLine.GetRelativeOffset(lineEnd);
-        var (shadowed, outlined) = Effects(start, end);
-        if (shadowed) shadow = PassLine(RichTextPass.Shadow);
-        if (outlined) outline = PassLine(RichTextPass.Outline);
-        bool embeddedObject = textLine.TextRuns.Any(run => run is InlineObjectRun);
-        var lineSpace = firstLine && !embeddedObject
-            ? DocumentUnits.PointsToPixels(state.SpaceBefore(format)) : 0;
-        var spaceAfter = lastLine ? DocumentUnits.PointsToPixels(SpaceAfter(documentLine, format)) : 0;
-        double spacing = Math.Clamp(format.LineSpacing ?? state.DefaultLineSpacing, .5, 5);
-        double? naturalHeight = null;
-        if (embeddedObject && Math.Abs(spacing - 1) > .001)
-        {
-            double natural = TextHeight(defaultProperties);
-            foreach (var run in textLine.TextRuns)
-                if (run is not InlineObjectRun && run.Properties is { } runProperties)
-                    natural = Math.Max(natural, TextHeight(runProperties));
-            naturalHeight = Math.Min(textLine.Height, natural);
-        }
-
-        global::Avalonia.Media.FormattedText? marker = null;
-        if (firstLine && format.List != ListKind.None)
-        {
-            int number = format.List == ListKind.Numbered ? state.ListNumber(documentLine) : 0;
-            marker = new global::Avalonia.Media.FormattedText(
-                RichTextState.ListMarker(format.List, format.ListLevel, number),
-                System.Globalization.CultureInfo.CurrentCulture,
-                global::Avalonia.Media.FlowDirection.LeftToRight, defaultProperties.Typeface,
-                defaultProperties.FontRenderingEmSize, defaultProperties.ForegroundBrush
-                                                       ?? RichTextResources.DefaultForeground);
-        }
-        var markerRight = rightToLeft ? inset + available + 4 : Math.Max(0, inset - firstLineIndent
-                                                                           - DocumentUnits.PointsToPixels(18));
-        RichLineBox? richLine = null;
-        if (format.Shading != null || format.Borders is { Any: true })
-        {
-            var previous = documentLine.PreviousLine is { } before ? state.GetParagraphFormat(before) : null;
-            var following = documentLine.NextLine is { } after ? state.GetParagraphFormat(after) : null;
-            var indentLeft = DocumentUnits.PointsToPixels(format.IndentLeft);
-            richLine = new RichLineBox(Math.Max(0, (rightToLeft ? rightInset : indentLeft) - 4),
-                paragraphWidth - (rightToLeft ? indentLeft : rightInset) + 4,
-                format.Shading == null ? null
-                    : RichTextResources.Brush(format.Shading), format.Borders,
-                firstLine && previous != null && SameBox(previous, format), lastLine
-                    && following != null && SameBox(following, format), firstLine, lastLine);
-        }
-        return new RichTextLine(textLine, inset, lineSpace, spaceAfter, spacing, marker,
-            markerRight, richLine, shadow, outline, naturalHeight);
-
-        TextLine? PassLine(RichTextPass pass)
-        {
-            var passLine = inner.FormatLine(new RichTextSource(textSource, state, visualLine, pass),
-                firstTextSourceIndex, available, properties, previousLineBreak);
-            if (passLine == null) return null;
-            if (passLine.Length != textLine.Length)
-            {
-                passLine.Dispose();
-                return null;
-            }
-            if (canJustify) Justify(passLine, available);
-            return passLine;
-        }
+                new Rect(item.Left, 0, item.Right - item.Left, inner.Height),
+                item.Flow,
+                new List<TextRunBounds>()
+            }))
+            .ToList();
     }
 
-    private static readonly Type? InterWordJustification =
-        typeof(global::Avalonia.Media.TextFormatting.TextLine).Assembly.GetType(
-            "Avalonia.Media.TextFormatting.InterWordJustification");
-    private static readonly FieldInfo? FormatterField =
-        typeof(TextView).GetField("_formatter", BindingFlags.Instance | BindingFlags.NonPublic);
-
-    /// <summary>Reads whether any span in the range has shadow or outline.</summary>
-    private (bool Shadow, bool Outline) Effects(int start, int end)
+    private static Action<TextBounds, Rect>? CreateRectangleSetter()
     {
-        bool shadow = false, outline = false;
-        foreach (var span in state.SpansIn(start, end))
-        {
-            shadow |= span.Format.Shadow ?? false;
-            outline |= span.Format.Outline ?? false;
-        }
-        return (shadow, outline);
+        var setter = typeof(TextBounds).GetProperty("Rectangle")?.GetSetMethod(true);
+        if (setter is not null)
+            return (Action<TextBounds, Rect>)Delegate.CreateDelegate(typeof(Action<TextBounds, Rect>), setter);
+        return null;
     }
 
-    /// <summary>Match consecutive paragraphs that should join one border box (same borders,
-    /// shading and indents); differing ones stay separate boxes.</summary>
-    private static bool SameBox(ParagraphFormat first, ParagraphFormat second)
-        => first.Borders == second.Borders && first.Shading == second.Shading
-           && Math.Abs(first.IndentLeft - second.IndentLeft) < .1
-           && Math.Abs(first.IndentRight - second.IndentRight) < .1;
+    private static readonly Dictionary<(string Color, double Width), IPen> Pens = new();
 
-    /// <summary>List paragraphs automatically lose their gap between each other, while explicit spacing remains.</summary>
-    private double SpaceAfter(DocumentLine line, ParagraphFormat format)
-    {
-        if (!format.SpaceAfter.HasValue && format.List != ListKind.None
-            && line.NextLine is { } next && state.GetParagraphFormat(next).List != ListKind.None)
-            return 0;
-        return state.SpaceAfter(format);
-    }
-
-    /// <summary>Returns the paragraph mark's document offset for any line ending, including Enter at EOF.</summary>
-    private static int ParagraphMarkOffset(DocumentLine line) => line.DelimiterLength > 0
-        ? line.EndOffset : line.Length > 0 ? line.EndOffset - 1 : Math.Max(0, line.Offset - 1);
-    private static readonly Dictionary<(Typeface Typeface, double Size), double> TextHeights = [];
-    /// <summary>Justifies the line through the internal inter-word justification; failures leave it unjustified.</summary>
-    private static void Justify(TextLine line, double width)
-    {
-        try
-        { line.Justify((JustificationProperties)Activator.CreateInstance(InterWordJustification!, width)!); }
-        catch (Exception ex) when (ex is System.Reflection.TargetInvocationException
-            or MissingMethodException or InvalidCastException) { }
-    }
-
-    /// <summary>Measures and caches the text height for a typeface and size.</summary>
-    private static double TextHeight(TextRunProperties properties)
-    {
-        var key = (properties.Typeface, Math.Round(
-            properties.FontRenderingEmSize, 2));
-        if (!TextHeights.TryGetValue(key, out var height))
-        {
-            height = new global::Avalonia.Media.FormattedText("Xg", System.Globalization.CultureInfo.InvariantCulture,
-                global::Avalonia.Media.FlowDirection.LeftToRight, properties.Typeface,
-                properties.FontRenderingEmSize, null).Height;
-            TextHeights[key] = height;
-        }
-        return height;
-    }
-
-
-    private sealed class RichParagraphProperties : TextParagraphProperties
-    {
-        private TextParagraphProperties inner;
-        private TextAlignment alignment;
-        private TextRunProperties defaultRun;
-        private FlowDirection flowDirection;
-        public RichParagraphProperties(TextParagraphProperties inner,
-            TextAlignment alignment, TextRunProperties defaultRun,
-            FlowDirection flowDirection)
-        { this.inner = inner; this.alignment = alignment;
-          this.defaultRun = defaultRun; this.flowDirection = flowDirection; }
-        public override FlowDirection FlowDirection => flowDirection;
-        public override TextAlignment TextAlignment => alignment;
-        public override double LineHeight => inner.LineHeight;
-        public override bool FirstLineInParagraph => inner.FirstLineInParagraph;
-        public override bool AlwaysCollapsible => inner.AlwaysCollapsible;
-        public override TextRunProperties DefaultTextRunProperties => defaultRun;
-        public override TextDecorationCollection TextDecorations => inner.TextDecorations;
-        public override TextWrapping TextWrapping => inner.TextWrapping;
-        public override double Indent => inner.Indent;
-        public override double ParagraphIndent => inner.ParagraphIndent;
-        public override double DefaultIncrementalTab => inner.DefaultIncrementalTab;
-        public override double LetterSpacing => inner.LetterSpacing;
-    }
+    /// <summary>
+    /// TextBounds has no public constructor, so custom bounds are built through
+    /// this one.
+    /// </summary>
+    private static readonly ConstructorInfo? BoundsConstructor = typeof(TextBounds)
+        .GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+        .FirstOrDefault(constructor =>
+            constructor.GetParameters().Select(parameter => parameter.ParameterType)
+                .SequenceEqual(new[] { typeof(Rect), typeof(FlowDirection), typeof(IList<TextRunBounds>) }));
 }
