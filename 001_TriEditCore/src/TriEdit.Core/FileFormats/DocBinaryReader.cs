@@ -233,9 +233,9 @@ internal sealed class DocBinaryContext
                     var offsetWords = _word[page + (kind + 1) * 4 + run]; // 0 = no character properties
                     if (offsetWords == 0) { runs.Add(new PropertyRun(start, end, [], 0)); continue; }
                     int at = page + offsetWords * 2;                      // CHPX offset, in 2-byte units
-                    var creadableLength = _word[at];
+                    var chpxLength = _word[at];
                     at++;
-                    var size = Math.Min(creadableLength, _word.Length - at);
+                    var size = Math.Min(chpxLength, _word.Length - at);
                     runs.Add(new PropertyRun(start, end, _word.AsSpan(at, size).ToArray(), 0));
                 }
             }
@@ -674,11 +674,11 @@ internal sealed class DocBinaryContext
         {
             switch (opcode)
             {
-                case 0x0835: format = format with { Bold = T(run.Sprms[operand]) ? true : null }; break;   // sprmCFBold
-                case 0x0836: format = format with { Italic = T(run.Sprms[operand]) ? true : null }; break; // sprmCFItalic
+                case 0x0835: format = format with { Bold = IsToggleOn(run.Sprms[operand]) ? true : null }; break;   // sprmCFBold
+                case 0x0836: format = format with { Italic = IsToggleOn(run.Sprms[operand]) ? true : null }; break; // sprmCFItalic
                 case 0x0837:                                  // sprmCFStrike
                 case 0x2A53:                                  // sprmCFDStrike
-                    format = format with { Strikethrough = T(run.Sprms[operand]) ? true : null }; break;
+                    format = format with { Strikethrough = IsToggleOn(run.Sprms[operand]) ? true : null }; break;
                 case 0x2A3E:                                  // sprmCKul
                     format = format with { Underline = run.Sprms[operand] != 0 ? true : null }; break;
                 case 0x2A48:                                  // sprmCIss
@@ -787,7 +787,7 @@ internal sealed class DocBinaryContext
         return (result, inTable, rowEnd);
     }
 
-    private static bool T(byte flag) => flag is 1 or 129;
+    private static bool IsToggleOn(byte flag) => flag is 1 or 129;
 
     /// <summary>Maps ico values — the classic Word colour palette — to hex.</summary>
     private static string? IcoColor(byte ico) => ico switch
