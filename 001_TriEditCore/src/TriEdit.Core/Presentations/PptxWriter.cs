@@ -272,7 +272,7 @@ public static class PptxWriter
                 new XElement(OpenXmlNames.P + "nvPr", isPlaceholder ? new XElement(OpenXmlNames.P + "ph", placeholder == null ? null : new XAttribute("type", placeholder), index.HasValue ? new XAttribute("idx", index) : null) : null)),
             new XElement(OpenXmlNames.P + "spPr", Transform(text), PresetGeometry("rect"),
                 text.Fill is null ? isPlaceholder ? null : new XElement(OpenXmlNames.A + "noFill") : SolidFill(text.Fill),
-                text.Outline is null ? null : new XElement(OpenXmlNames.A + "ln", new XAttribute("w", (long)Emu), SolidFill(text.Outline))),
+                text.Outline is null ? null : new XElement(OpenXmlNames.A + "ln", new XAttribute("w", Emu), SolidFill(text.Outline))),
             TextBody(text.Paragraphs, text.Anchor, wrap: true, defaultSize: null));
     }
 
@@ -393,7 +393,7 @@ public static class PptxWriter
         var drawingTable = new XElement(OpenXmlNames.A + "tbl",
             new XElement(OpenXmlNames.A + "tblPr", new XAttribute("firstRow", table.HeaderRow ? 1 : 0), new XAttribute("bandRow", 1)),
             new XElement(OpenXmlNames.A + "tblGrid", Enumerable.Range(0, columnCount).Select(_ => new XElement(OpenXmlNames.A + "gridCol", new XAttribute("w", columnWidth)))));
-        XElement Border(string side) => new(OpenXmlNames.A + side, new XAttribute("w", (long)Emu), new XElement(OpenXmlNames.A + "solidFill", new XElement(OpenXmlNames.A + "srgbClr", new XAttribute("val", "FFFFFF"))));
+        XElement Border(string side) => new(OpenXmlNames.A + side, new XAttribute("w", Emu), new XElement(OpenXmlNames.A + "solidFill", new XElement(OpenXmlNames.A + "srgbClr", new XAttribute("val", "FFFFFF"))));
         for (int r = 0; r < table.Rows.Count; r++)
         {
             bool header = table.HeaderRow && r == 0;
