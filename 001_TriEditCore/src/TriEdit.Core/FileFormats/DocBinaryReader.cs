@@ -757,11 +757,11 @@ internal sealed class DocBinaryContext
                     level = Math.Clamp((int)run.Sprms[operand], 0, 8); break;
                 case 0x840F: // sprmPDxaLeft80
                 case 0x845E: // sprmPDxaLeft
-                    indent = Math.Max(0, (short)U16(run.Sprms, operand) / 20.0); break;
+                    indent = Math.Max(0, (short)U16(run.Sprms, operand) / (double)DocumentUnits.TwipsPerPoint); break;
                 case 0xA413: // sprmPDyaBefore
-                    before = U16(run.Sprms, operand) / 20.0; break;
+                    before = U16(run.Sprms, operand) / (double)DocumentUnits.TwipsPerPoint; break;
                 case 0xA414: // sprmPDyaAfter
-                    after = U16(run.Sprms, operand) / 20.0; break;
+                    after = U16(run.Sprms, operand) / (double)DocumentUnits.TwipsPerPoint; break;
             }
         });
 
@@ -848,8 +848,8 @@ internal sealed class DocBinaryContext
                 if (ReadBlip(shape, type) is { } blip)
                 {
                     // The size from the header, scaled; without one, the image's own pixel size.
-                    var width = imageWidth / 20.0 * (scaleX > 0 ? scaleX / 1000.0 : 1);
-                    var height = imageHeight / 20.0 * (scaleY > 0 ? scaleY / 1000.0 : 1);
+                    var width = imageWidth / (double)DocumentUnits.TwipsPerPoint * (scaleX > 0 ? scaleX / 1000.0 : 1);
+                    var height = imageHeight / (double)DocumentUnits.TwipsPerPoint * (scaleY > 0 ? scaleY / 1000.0 : 1);
                     if (width <= 0 || height <= 0)
                     {
                         var (pixelWidth, pixelHeight) = OpenXmlNames.ImagePixelSize(blip.Data) ?? (200, 150);

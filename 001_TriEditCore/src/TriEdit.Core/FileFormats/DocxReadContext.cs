@@ -432,8 +432,8 @@ internal sealed class DocxReadContext
         var container = drawing.Element(OpenXmlNames.Wp + "inline") ?? drawing.Element(OpenXmlNames.Wp + "anchor");
         if (container is null) return;
         var extent = container.Element(OpenXmlNames.Wp + "extent");
-        var width = (OpenXmlNames.LongAttr(extent, "cx") ?? 0) / 12700d;
-        var height = (OpenXmlNames.LongAttr(extent, "cy") ?? 0) / 12700d;
+        var width = (OpenXmlNames.LongAttr(extent, "cx") ?? 0) / (double)DocumentUnits.EmusPerPoint;
+        var height = (OpenXmlNames.LongAttr(extent, "cy") ?? 0) / (double)DocumentUnits.EmusPerPoint;
         var description = OpenXmlNames.Attr(container.Element(OpenXmlNames.Wp + "docPr"), "descr") ?? string.Empty;
         var graphicData = container.Descendants(OpenXmlNames.A + "graphicData").FirstOrDefault();
         if (graphicData is null) return;
@@ -538,7 +538,7 @@ internal sealed class DocxReadContext
         {
             Fill = DocumentUnits.NormalizeColor(fill) ?? "#4472C4",
             Stroke = DocumentUnits.NormalizeColor(stroke) ?? "#2F528F",
-            StrokeThickness = strokeWidth > 0 ? strokeWidth.Value / 12700d : 1.5,
+            StrokeThickness = strokeWidth > 0 ? strokeWidth.Value / (double)DocumentUnits.EmusPerPoint : 1.5,
             Text = text,
             TextColor = DocumentUnits.NormalizeColor(textColor) ?? "#FFFFFF",
             FontFamily = string.IsNullOrWhiteSpace(run?.Font) ? null : run.Font,
@@ -661,18 +661,18 @@ internal sealed class DocxReadContext
         }
 
         var indent = FindParagraphProperty(properties, styleId, "ind");
-        var indentLeft = (OpenXmlNames.IntAttr(indent, OpenXmlNames.W + "left") ?? OpenXmlNames.IntAttr(indent, OpenXmlNames.W + "start") ?? 0) / 20d;
+        var indentLeft = (OpenXmlNames.IntAttr(indent, OpenXmlNames.W + "left") ?? OpenXmlNames.IntAttr(indent, OpenXmlNames.W + "start") ?? 0) / (double)DocumentUnits.TwipsPerPoint;
         if (list != ListKind.None)
             indentLeft -= 18d * (level + 1);
         indentLeft = Math.Max(0, Math.Round(indentLeft, 1));
-        var indentRight = Math.Max(0, Math.Round((OpenXmlNames.IntAttr(indent, OpenXmlNames.W + "right") ?? OpenXmlNames.IntAttr(indent, OpenXmlNames.W + "end") ?? 0) / 20d, 1));
+        var indentRight = Math.Max(0, Math.Round((OpenXmlNames.IntAttr(indent, OpenXmlNames.W + "right") ?? OpenXmlNames.IntAttr(indent, OpenXmlNames.W + "end") ?? 0) / (double)DocumentUnits.TwipsPerPoint, 1));
         var firstLine = 0d;
         if (list == ListKind.None)
         {
             if (OpenXmlNames.IntAttr(indent, OpenXmlNames.W + "hanging") is int hanging && hanging > 0)
-                firstLine = -hanging / 20d;
+                firstLine = -hanging / (double)DocumentUnits.TwipsPerPoint;
             else if (OpenXmlNames.IntAttr(indent, OpenXmlNames.W + "firstLine") is int firstLineTwips && firstLineTwips > 0)
-                firstLine = firstLineTwips / 20d;
+                firstLine = firstLineTwips / (double)DocumentUnits.TwipsPerPoint;
             firstLine = Math.Max(-indentLeft, Math.Round(firstLine, 1));
         }
 
@@ -711,8 +711,8 @@ internal sealed class DocxReadContext
         }
 
         var spacing = FindParagraphProperty(properties, styleId, "spacing");
-        double? spaceBefore = OpenXmlNames.IntAttr(spacing, OpenXmlNames.W + "before") is int beforeTwips ? beforeTwips / 20d : null;
-        double? spaceAfter = OpenXmlNames.IntAttr(spacing, OpenXmlNames.W + "after") is int afterTwips ? afterTwips / 20d : null;
+        double? spaceBefore = OpenXmlNames.IntAttr(spacing, OpenXmlNames.W + "before") is int beforeTwips ? beforeTwips / (double)DocumentUnits.TwipsPerPoint : null;
+        double? spaceAfter = OpenXmlNames.IntAttr(spacing, OpenXmlNames.W + "after") is int afterTwips ? afterTwips / (double)DocumentUnits.TwipsPerPoint : null;
         if (OpenXmlNames.Attr(spacing, OpenXmlNames.W + "beforeAutospacing") is "1" or "true")
             spaceBefore = 14;
         if (OpenXmlNames.Attr(spacing, OpenXmlNames.W + "afterAutospacing") is "1" or "true")
@@ -788,7 +788,7 @@ internal sealed class DocxReadContext
             .Over(ParseRun(runProperties));
         var baseFormat = ParagraphStyles.BaseFormat(_paragraph?.Format.Style ?? "Normal", _theme, _styleOverrides);
         var baseFont = baseFormat.FontFamily ?? _theme.BodyFont;
-        var baseSize = baseFormat.FontSize ?? 11;
+        var baseSize = baseFormat.FontSize ?? DocumentUnits.DefaultFontSize;
         var baseBold = baseFormat.Bold ?? false;
         var baseItalic = baseFormat.Italic ?? false;
         var color = run.Color is null or "auto" ? null : DocumentUnits.NormalizeColor(run.Color);
@@ -1062,10 +1062,10 @@ internal sealed class DocxReadContext
             Margins = margins is null
                 ? PageMargins.Normal
                 : new PageMargins(
-                    (OpenXmlNames.IntAttr(margins, OpenXmlNames.W + "left") ?? 1440) / 20d,
-                    Math.Abs(OpenXmlNames.IntAttr(margins, OpenXmlNames.W + "top") ?? 1440) / 20d,
-                    (OpenXmlNames.IntAttr(margins, OpenXmlNames.W + "right") ?? 1440) / 20d,
-                    Math.Abs(OpenXmlNames.IntAttr(margins, OpenXmlNames.W + "bottom") ?? 1440) / 20d)
+                    (OpenXmlNames.IntAttr(margins, OpenXmlNames.W + "left") ?? 1440) / (double)DocumentUnits.TwipsPerPoint,
+                    Math.Abs(OpenXmlNames.IntAttr(margins, OpenXmlNames.W + "top") ?? 1440) / (double)DocumentUnits.TwipsPerPoint,
+                    (OpenXmlNames.IntAttr(margins, OpenXmlNames.W + "right") ?? 1440) / (double)DocumentUnits.TwipsPerPoint,
+                    Math.Abs(OpenXmlNames.IntAttr(margins, OpenXmlNames.W + "bottom") ?? 1440) / (double)DocumentUnits.TwipsPerPoint)
         };
 
         var border = section.Element(OpenXmlNames.W + "pgBorders")?.Elements().FirstOrDefault();
@@ -1155,7 +1155,7 @@ internal sealed class DocxReadContext
         return new HeaderFooterContent
         {
             Text = text,
-            FontSize = firstRun?.Format.FontSize ?? 11,
+            FontSize = firstRun?.Format.FontSize ?? DocumentUnits.DefaultFontSize,
             Bold = firstRun?.Format.Bold ?? false,
             Italic = firstRun?.Format.Italic ?? false,
             HasBorder = hasBorder,

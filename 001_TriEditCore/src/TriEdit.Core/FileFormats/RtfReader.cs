@@ -340,13 +340,13 @@ internal sealed class RtfReader
             case "qc": _alignment = ParagraphAlignment.Center; break;
             case "qr": _alignment = ParagraphAlignment.Right; break;
             case "qj": _alignment = ParagraphAlignment.Justify; break;
-            case "li": _indent = (parameter ?? 0) / 20.0; break;
-            case "ri": _indentRight = Math.Max(0, (parameter ?? 0) / 20.0); break;
-            case "fi": _firstLine = (parameter ?? 0) / 20.0; break;
+            case "li": _indent = (parameter ?? 0) / (double)DocumentUnits.TwipsPerPoint; break;
+            case "ri": _indentRight = Math.Max(0, (parameter ?? 0) / (double)DocumentUnits.TwipsPerPoint); break;
+            case "fi": _firstLine = (parameter ?? 0) / (double)DocumentUnits.TwipsPerPoint; break;
             case "rtlpar": _rightToLeft = true; break;
             case "ltrpar": _rightToLeft = false; break;
-            case "sb": _spaceBefore = (parameter ?? 0) / 20.0; break;
-            case "sa": _spaceAfter = (parameter ?? 0) / 20.0; break;
+            case "sb": _spaceBefore = (parameter ?? 0) / (double)DocumentUnits.TwipsPerPoint; break;
+            case "sa": _spaceAfter = (parameter ?? 0) / (double)DocumentUnits.TwipsPerPoint; break;
             case "sl":
                 _lineSpacing = parameter is > 0 ? Math.Round(parameter.Value / 240.0, 2) : null;
                 break;
@@ -499,8 +499,8 @@ internal sealed class RtfReader
                 break;
             case "pngblip": _pictureType = "image/png"; break;
             case "jpegblip": _pictureType = "image/jpeg"; break;
-            case "picwgoal": _pictureWidth = (parameter ?? 0) / 20.0; break;
-            case "pichgoal": _pictureHeight = (parameter ?? 0) / 20.0; break;
+            case "picwgoal": _pictureWidth = (parameter ?? 0) / (double)DocumentUnits.TwipsPerPoint; break;
+            case "pichgoal": _pictureHeight = (parameter ?? 0) / (double)DocumentUnits.TwipsPerPoint; break;
             case "fonttbl": _state.Destination = Destination.FontTable; break;
             case "colortbl": _state.Destination = Destination.ColorTable; break;
             case "stylesheet": _state.Destination = Destination.StyleSheet; break;
@@ -597,7 +597,7 @@ internal sealed class RtfReader
     private void ApplyPageSetting(string word, int? parameter)
     {
         PageSettings page = _document.Page;
-        double value = (parameter ?? 0) / 20.0;
+        double value = (parameter ?? 0) / (double)DocumentUnits.TwipsPerPoint;
         switch (word)
         {
             case "landscape":
@@ -727,7 +727,7 @@ internal sealed class RtfReader
         return new CharacterFormat
         {
             FontFamily = fontName,
-            FontSize = _state.FontSize > 0 && Math.Abs(_state.FontSize - 11) > 0.01 ? _state.FontSize : null,
+            FontSize = _state.FontSize > 0 && Math.Abs(_state.FontSize - DocumentUnits.DefaultFontSize) > 0.01 ? _state.FontSize : null,
             Bold = _state.Bold ? true : null,
             Italic = _state.Italic ? true : null,
             Underline = _state.Underline ? true : null,

@@ -9,7 +9,7 @@ namespace TriEdit.Core.Presentations;
 /// shapes, pictures, tables and charts.</summary>
 public static class PptxReader
 {
-    private const double Emu = 12700d;
+    private const double Emu = DocumentUnits.EmusPerPoint;
 
     public static PresentationDocument Read(byte[] bytes)
     {

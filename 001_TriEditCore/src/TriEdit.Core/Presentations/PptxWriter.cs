@@ -9,7 +9,7 @@ namespace TriEdit.Core.Presentations;
 
 public static class PptxWriter
 {
-    private const long Emu = 12_700L;
+    private const long Emu = DocumentUnits.EmusPerPoint;
 
     public static void Save(PresentationDocument presentation, string path) => File.WriteAllBytes(path, Write(presentation));
 
