@@ -3,11 +3,8 @@ using TriEdit.Core.Models;
 namespace TriEdit.Core.Services;
 
 /// <summary>
-
 /// Ribbon tabs, dialog launchers and command buttons for the word processor, spreadsheet and
-
 /// presentation editors.
-
 /// </summary>
 
 public static class CommandCatalogs
