@@ -1,8 +1,8 @@
 namespace TriEdit.Avalonia.Appearance;
 
 /// <summary>
-/// The UI theme TriEdit runs in. Folded off the tool-level customisation work (functionsplan.md
-/// §4.12) into the per-install settings every application in this suite carries.
+/// The UI theme TriEdit runs in. Folded off the tool-level customisation work
+/// into the per-install settings every application in this suite carries.
 /// </summary>
 public enum AppearanceMode
 {

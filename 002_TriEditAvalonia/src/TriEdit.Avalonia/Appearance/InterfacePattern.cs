@@ -1,7 +1,7 @@
 namespace TriEdit.Avalonia.Appearance;
 
 /// <summary>
-/// A seeded texture drawn across the window (functionsplan.md §4.12). Eight families of drawing,
+/// A seeded texture drawn across the window. Eight families of drawing,
 /// each seeded once and reproducible, drawn in a single colour and depth so no pattern may come to
 /// draw attention to itself.
 /// </summary>

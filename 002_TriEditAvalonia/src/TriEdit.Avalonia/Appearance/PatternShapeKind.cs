@@ -1,7 +1,7 @@
 namespace TriEdit.Avalonia.Appearance;
 
 /// <summary>
-/// How a generation drew, rather than what it drew (functionsplan.md §4.12.2.1). A pattern holds a
+/// How a generation drew, rather than what it drew. A pattern holds a
 /// generation as an opaque byte stream ready to write, and the readers - the on-screen canvas, the
 /// vector renderers - need to know how to draw one and how much space it takes; so the kind travels
 /// with the bytes. <see cref="Stroke"/> and <see cref="Fill"/> bytes are twelve bytes per point;

@@ -6,8 +6,8 @@ namespace TriEdit.Avalonia.Documents;
 /// <summary>
 /// What a rendered document object needs from the document being edited, kept to an interface
 /// so the paint methods and the visuals reach the host the same way rather than each one being
-/// handed its own subset. Graphing stage 3 (proposalplan.md: On-Page and Citing the Numerical
-/// Material) added the bibliography and the footnote numbering for a reference and a footnote's marker.
+/// handed its own subset. It also holds the bibliography and the footnote numbering for a reference
+/// and a footnote's marker.
 /// </summary>
 internal interface IDocumentObjectHost
 {
@@ -18,8 +18,7 @@ internal interface IDocumentObjectHost
 	IReadOnlyList<CitationSource> Sources { get; }
 
 	/// <summary>
-	/// The document's top-level headings in document order, for a contents page to list
-	/// (proposalplan.md Slice 37).
+	/// The document's top-level headings in document order, for a contents page to list.
 	/// </summary>
 	IReadOnlyList<ContentsEntry> Contents { get; }
 
@@ -37,7 +36,7 @@ internal interface IDocumentObjectHost
 
 	/// <summary>
 	/// The edit gesture on a placed object, which goes to its interim dialog or window
-	/// (functionsplan.md §4.11.1) rather than straight into the element inside it.
+	/// rather than straight into the element inside it.
 	/// </summary>
 	void EditObject(DocumentObject documentObject);
 

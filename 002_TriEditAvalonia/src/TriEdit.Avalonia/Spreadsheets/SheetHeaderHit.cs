@@ -7,7 +7,7 @@ namespace TriEdit.Avalonia.Spreadsheets;
 /// <remarks>
 /// Shared so the table's hit test and its selection rectangle agree on what a header is down to the
 /// pixel rather than each guessing at a boundary between them: a line being dragged to resize has to
-/// count as a border, not as the header beside it (Slice 35.2).
+/// count as a border, not as the header beside it.
 /// </remarks>
 public enum SheetHeaderHit
 {
@@ -32,6 +32,6 @@ public enum SheetHeaderHit
 	/// <summary>The line between row headers, over a row's bottom edge.</summary>
 	RowBorder,
 
-	/// <summary>The combo-box button a filtered column carries in its header (Slice 38.7).</summary>
+	/// <summary>The combo-box button a filtered column carries in its header.</summary>
 	FilterButton,
 }

@@ -5,8 +5,7 @@ namespace TriEdit.Avalonia.ViewModels;
 
 /// <summary>
 /// What the whole-document answers need of the open document editor: read the body's document
-/// model out, replace the body with a document read back in, and write the page out to a PDF file
-/// (functionsplan.md §4.10.3).
+/// model out, replace the body with a document read back in, and write the page out to a PDF file.
 /// </summary>
 /// <remarks>
 /// Owning the rich body is a view's whole job, so the document these want lives in the view rather
@@ -36,8 +35,8 @@ public interface IDocumentEditorBridge
 	/// </summary>
 	/// <remarks>
 	/// Returns the render rather than waiting on it being written: the file only needs writing once
-	/// the render has finished, so the blocking write belongs on a background thread (functionsplan.md
-	/// §4.1.3), whereas rendering the page model to a stream has to happen here on the thread that
+	/// the render has finished, so the blocking write belongs on a background thread,
+	/// whereas rendering the page model to a stream has to happen here on the thread that
 	/// owns the visuals.
 	/// </remarks>
 	Task ExportPdfAsync(string path);

@@ -4,11 +4,10 @@ namespace TriEdit.Avalonia.ViewModels;
 
 /// <summary>
 /// What the Edit menu and the workspace's find and replace ask of the open spreadsheet editor,
-/// the presentation editor's mirror for workbooks (functionsplan.md §4.18.2.2): settling a pending
+/// the presentation editor's mirror for workbooks: settling a pending
 /// in-place cell entry, so a corpus-wide replace never runs against text that has not been committed
 /// yet, and naming the active worksheet, so "Page Setup" has a sheet to edit the print setup of
-/// without the editor's own abstraction needing to be reached into from outside it
-/// (functionsplan.md §11.5).
+/// without the editor's own abstraction needing to be reached into from outside it.
 /// </summary>
 /// <remarks>
 /// Kept as a separate summons rather than grown into <see cref="ISpreadsheetBridge"/>, which reads a
@@ -27,13 +26,13 @@ public interface IWorkbookEditorBridge
 
 	/// <summary>
 	/// Lays the workbook's worksheets out one after another down the page and writes that to a
-	/// PDF at <paramref name="path"/> (functionsplan.md §4.19.2.3).
+	/// PDF at <paramref name="path"/>.
 	/// </summary>
 	/// <remarks>
 	/// Returns the render rather than waiting on it being written, exactly as
 	/// <see cref="IPresentationEditorBridge.ExportPdfAsync"/> does: the file only needs writing
-	/// once the render has finished, so the blocking write belongs on a background thread
-	/// (functionsplan.md §4.1.3), whereas rendering the page model to a stream has to happen
+	/// once the render has finished, so the blocking write belongs on a background thread,
+	/// whereas rendering the page model to a stream has to happen
 	/// here on the thread that owns the visuals.
 	/// </remarks>
 	Task ExportPdfAsync(string path);
