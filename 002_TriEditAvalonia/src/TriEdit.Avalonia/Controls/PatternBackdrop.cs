@@ -41,7 +41,7 @@ public sealed class PatternBackdrop : Control
     /// <summary>This backdrop's own zoom of its tile, for one that stands a
     /// small way off the sheet - the ruler's white band does, and at full size
     /// it showed the repeat at a ninety-degree turn from the canvas behind it.
-    /// Independent of <see cref="Editor.ZoomProperty"/>: growing the pattern
+    /// Independent of the editor's zoom: growing the pattern
     /// with the page says *this document is large*, which is not what a margin
     /// band is saying.</summary>
     public double Zoom { get => GetValue(ZoomProperty); set => SetValue(ZoomProperty, value); }

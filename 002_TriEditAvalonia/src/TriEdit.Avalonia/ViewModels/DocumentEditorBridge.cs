@@ -10,21 +10,21 @@ namespace TriEdit.Avalonia.ViewModels;
 /// <remarks>
 /// Owning the rich body is a view's whole job, so the document these want lives in the view rather
 /// than here, reached through this when one is open. That keeps the editor ignorant of solutions and
-/// the suite ignorant of which TriEdit is open, and the same inversion <see cref="ISpreadsheetBridge"/>
+/// the suite ignorant of which TriEdit is open, and the same inversion ISpreadsheetBridge
 /// uses, kept as a separate summons rather than grown into a second member of that one so a view
 /// only ever has to know about one of the two document kinds.
 /// </remarks>
 public interface IDocumentEditorBridge
 {
 	/// <summary>
-	/// The body's own document model settled (<see cref="RichBodyLayout.ExportDocument"/>), for a
+	/// The body's own document model settled (RichBodyLayout.ExportDocument), for a
 	/// whole-body canonical export.
 	/// </summary>
 	RichDocument ExportBody();
 
 	/// <summary>
-	/// Replaces the body wholesale with a document read back through <see cref="RichTextMarkupCodec"/>
-	/// - the import side of the same round trip <see cref="RichDocument.Scripted"/> makes at the other
+	/// Replaces the body wholesale with a document read back through RichTextMarkupCodec
+	/// - the import side of the same round trip RichDocument.Scripted makes at the other
 	/// end of it.
 	/// </summary>
 	void ImportBody(RichDocument document);

@@ -10,7 +10,7 @@ namespace TriEdit.Avalonia.ViewModels;
 /// without the editor's own abstraction needing to be reached into from outside it.
 /// </summary>
 /// <remarks>
-/// Kept as a separate summons rather than grown into <see cref="ISpreadsheetBridge"/>, which reads a
+/// Kept as a separate summons rather than grown into ISpreadsheetBridge, which reads a
 /// cell's display value back out for whoever asked for it rather than writing anything into the open
 /// editor.
 /// </remarks>
