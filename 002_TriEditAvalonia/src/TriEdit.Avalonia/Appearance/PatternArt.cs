@@ -361,11 +361,11 @@ internal static class PatternArt
         for (var i = 0; i < 32; i++)
         {
             var direction = Direction(spokes[i]);
-            var long_ = i % 4 == 0;
-            var endRadius = long_ ? 420 : radii[^1] + s.Next(-40, 30);
+            var isLong = i % 4 == 0;
+            var endRadius = isLong ? 420 : radii[^1] + s.Next(-40, 30);
             s.Line(
-                new[] { Add(centre, direction, long_ ? radii[0] : radii[1]), Add(centre, direction, endRadius) },
-                long_ ? 2.2 : 1,
+                new[] { Add(centre, direction, isLong ? radii[0] : radii[1]), Add(centre, direction, endRadius) },
+                isLong ? 2.2 : 1,
                 false);
         }
         s.Ring(centre, 13, 1.4);
@@ -828,12 +828,12 @@ internal static class PatternArt
             }
             var leftEnd = line[^1];
             var rightEnd = Add(right, Direction(inward), 25);
-            var beztControl1 = new Point(leftEnd.X + 34, leftEnd.Y);
-            var bezier2Control2 = new Point(rightEnd.X - 34, rightEnd.Y);
+            var firstControl = new Point(leftEnd.X + 34, leftEnd.Y);
+            var secondControl = new Point(rightEnd.X - 34, rightEnd.Y);
 
             for (var t = 0.05; t <= 0.951; t += 0.05)
             {
-                line.Add(Bezier(leftEnd, beztControl1, bezier2Control2, rightEnd, t));
+                line.Add(Bezier(leftEnd, firstControl, secondControl, rightEnd, t));
             }
             for (var t = 1.0; t >= -0.0001; t -= 0.01)
             {

@@ -413,7 +413,7 @@ internal sealed class DocumentObjectViews
         }
         // Leaving a table (Escape, or clicking elsewhere in the text) stores what was
         // typed as one undo step instead of one per character.
-        void MaybeCommit(object? _, FocusChangedEventArgs __)
+        void MaybeCommit(object? _, FocusChangedEventArgs e)
         {
             // Moving between cells raises lost-focus first, so the table asks once more
             // after the move has happened.

@@ -643,8 +643,8 @@ internal sealed class RichTextState : ILineTracker
             || !_document.UndoStack.AcceptChanges)
             return;
         if (inserted > 2) return;
-        var inserted_text = _document.GetText(offset, inserted);
-        var created = inserted_text is "\n" or "\r\n" or "\r";
+        var insertedText = _document.GetText(offset, inserted);
+        var created = insertedText is "\n" or "\r\n" or "\r";
         if (!created) return;
         var previous = _document.GetLineByOffset(offset);
         var next = previous.NextLine;

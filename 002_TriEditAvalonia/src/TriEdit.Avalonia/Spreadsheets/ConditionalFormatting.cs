@@ -30,14 +30,14 @@ namespace TriEdit.Avalonia.Spreadsheets
                     List<CellBlock> blocks = new();
                     foreach (IXLRange range in format.Ranges)
                     {
-                        var range_address = range.RangeAddress;
+                        var address = range.RangeAddress;
                         var block = new CellBlock(
-                            range_address.FirstAddress.RowNumber,
-                            range_address.FirstAddress.ColumnNumber,
-                            Math.Min(range_address.LastAddress.RowNumber,
-                                Math.Max(range_address.FirstAddress.RowNumber, lastRow)),
-                            Math.Min(range_address.LastAddress.ColumnNumber,
-                                Math.Max(range_address.FirstAddress.ColumnNumber, lastColumn)));
+                            address.FirstAddress.RowNumber,
+                            address.FirstAddress.ColumnNumber,
+                            Math.Min(address.LastAddress.RowNumber,
+                                Math.Max(address.FirstAddress.RowNumber, lastRow)),
+                            Math.Min(address.LastAddress.ColumnNumber,
+                                Math.Max(address.FirstAddress.ColumnNumber, lastColumn)));
                         blocks.Add(block);
                     }
                     if (blocks.Count > 0) _rules.Add(new Rule(format, blocks));

@@ -36,22 +36,22 @@ public static class TableStyles
             return For("TableStyleMedium2");
 
         // Seven hues per row: black, blue, orange, grey, yellow, blue, green.
-        var family7 = (number - 1) % 7;
+        var hueIndex = (number - 1) % 7;
         var row = (number - 1) / 7;
-        var accent = Accents[family7];
-        string Tint(double amount) => family7 == 0 ? Grey(amount) : Mix(accent, amount);
+        var accent = Accents[hueIndex];
+        string Tint(double amount) => hueIndex == 0 ? Grey(amount) : Mix(accent, amount);
 
         return (family, row) switch
         {
-            ("Light", 0) => new(null, family7 == 0 ? "#000000" : Shade(accent, 0.25), Tint(0.8), null, accent, true, family7 == 0 ? "#000000" : Shade(accent, 0.25)),
+            ("Light", 0) => new(null, hueIndex == 0 ? "#000000" : Shade(accent, 0.25), Tint(0.8), null, accent, true, hueIndex == 0 ? "#000000" : Shade(accent, 0.25)),
             ("Light", 1) => new(accent, "#FFFFFF", null, null, accent, true, "#000000"),
             ("Light", _) => new(null, "#000000", Tint(0.8), null, accent, true, "#000000"),
-            ("Medium", 0) => new(accent, "#FFFFFF", Tint(0.8), null, family7 == 0 ? "#000000" : Mix(accent, 0.4), true, "#000000"),
-            ("Medium", 1) => new(family7 == 0 ? "#000000" : Shade(accent, 0.25), "#FFFFFF", Tint(0.6), Tint(0.8), "#FFFFFF", true, "#000000"),
+            ("Medium", 0) => new(accent, "#FFFFFF", Tint(0.8), null, hueIndex == 0 ? "#000000" : Mix(accent, 0.4), true, "#000000"),
+            ("Medium", 1) => new(hueIndex == 0 ? "#000000" : Shade(accent, 0.25), "#FFFFFF", Tint(0.6), Tint(0.8), "#FFFFFF", true, "#000000"),
             ("Medium", 2) => new("#000000", "#FFFFFF", "#D9D9D9", null, "#000000", true, "#000000"),
             ("Medium", _) => new(Tint(0.6), "#000000", Tint(0.8), Tint(0.9), accent, true, "#000000"),
-            (_, 0) => new("#000000", "#FFFFFF", family7 == 0 ? "#404040" : Shade(accent, 0.25), family7 == 0 ? "#737373" : accent, null, true, "#FFFFFF"),
-            _ => new(family7 == 0 ? "#000000" : accent, "#FFFFFF", family7 == 0 ? "#D9D9D9" : Mix(accent, 0.6), family7 == 0 ? "#F2F2F2" : Mix(accent, 0.8), null, true, "#000000"),
+            (_, 0) => new("#000000", "#FFFFFF", hueIndex == 0 ? "#404040" : Shade(accent, 0.25), hueIndex == 0 ? "#737373" : accent, null, true, "#FFFFFF"),
+            _ => new(hueIndex == 0 ? "#000000" : accent, "#FFFFFF", hueIndex == 0 ? "#D9D9D9" : Mix(accent, 0.6), hueIndex == 0 ? "#F2F2F2" : Mix(accent, 0.8), null, true, "#000000"),
         };
     }
 

@@ -63,10 +63,10 @@ internal static class BarcodePictures
 
         var plain = new WriteableBitmap(new PixelSize(pixels.Width, pixels.Height), new Vector(96, 96),
             PixelFormat.Bgra8888, AlphaFormat.Premul);
-        using (var lock_ = plain.Lock())
+        using (var framebuffer = plain.Lock())
             for (var row = 0; row < pixels.Height; row++)
             {
-                Marshal.Copy(pixels.Pixels, row * pixels.Width * 4, lock_.Address + row * lock_.RowBytes,
+                Marshal.Copy(pixels.Pixels, row * pixels.Width * 4, framebuffer.Address + row * framebuffer.RowBytes,
                     pixels.Width * 4);
             }
 

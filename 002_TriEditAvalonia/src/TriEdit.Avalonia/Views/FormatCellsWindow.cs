@@ -794,9 +794,9 @@ internal sealed partial class FormatCellsWindow : Window
         }
     }
 
-    private void Ok(object? _, global::Avalonia.Interactivity.RoutedEventArgs __) => Accept();
+    private void Ok(object? _, global::Avalonia.Interactivity.RoutedEventArgs e) => Accept();
 
-    private void Cancel(object? _, global::Avalonia.Interactivity.RoutedEventArgs __) => Close();
+    private void Cancel(object? _, global::Avalonia.Interactivity.RoutedEventArgs e) => Close();
 
     private void KeyDown(object? sender, global::Avalonia.Input.KeyEventArgs e)
     {
@@ -806,7 +806,7 @@ internal sealed partial class FormatCellsWindow : Window
         }
     }
 
-    private void StackedChanged(object? _, global::Avalonia.Interactivity.RoutedEventArgs __) =>
+    private void StackedChanged(object? _, global::Avalonia.Interactivity.RoutedEventArgs e) =>
         DegreesBox.IsEnabled = StackedBox.IsChecked != true;
 
     internal static StackPanel Labelled(string label, Control control)

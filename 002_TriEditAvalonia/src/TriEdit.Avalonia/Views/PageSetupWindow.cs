@@ -85,7 +85,7 @@ internal sealed partial class PageSetupWindow : Window
         fields.Children.Add(box);
     }
 
-    private void Apply(object? _, RoutedEventArgs _2)
+    private void Apply(object? _, RoutedEventArgs e)
     {
         TriEdit.Core.Documents.PageMargins? margins = Current();
         if (margins is not null)
@@ -95,22 +95,22 @@ internal sealed partial class PageSetupWindow : Window
         }
     }
 
-    private void Cancel(object? _, RoutedEventArgs _2) => Close();
+    private void Cancel(object? _, RoutedEventArgs e) => Close();
 
-    private void OnMarginChanged(object? _, NumericUpDownValueChangedEventArgs _2) => Refresh();
+    private void OnMarginChanged(object? _, NumericUpDownValueChangedEventArgs e) => Refresh();
 
-    private void OnPortraitChanged(object? _, RoutedEventArgs _2) => Refresh();
+    private void OnPortraitChanged(object? _, RoutedEventArgs e) => Refresh();
 
-    private void OnLandscapeChanged(object? _, RoutedEventArgs _2) => Refresh();
+    private void OnLandscapeChanged(object? _, RoutedEventArgs e) => Refresh();
 
-    private void OnUnitsChanged(object? _, SelectionChangedEventArgs _2)
+    private void OnUnitsChanged(object? _, SelectionChangedEventArgs e)
     {
         TriEdit.Core.Documents.PageMargins margins = Current(validate: false) ?? _preview.Margins;
         _pointsPerUnit = _units.SelectedIndex == 1 ? 28.346456692913385 : MinimumBody;
         Show(margins);
     }
 
-    private void FocusFirstMargin(object? _, EventArgs _2)
+    private void FocusFirstMargin(object? _, EventArgs e)
     {
         _top.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
         Refresh();

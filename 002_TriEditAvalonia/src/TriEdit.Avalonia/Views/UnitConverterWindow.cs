@@ -49,11 +49,11 @@ internal sealed class UnitConverterWindow : AddInWindow
         };
 
         Grid pair = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto,*"), ColumnSpacing = 8 };
-        StackPanel from1 = new() { Spacing = 4, Children = { Label("From"), _from } };
+        StackPanel fromPanel = new() { Spacing = 4, Children = { Label("From"), _from } };
         StackPanel to = new() { Spacing = 4, Children = { Label("To"), _to } };
         Grid.SetColumn(swap, 1);
         Grid.SetColumn(to, 2);
-        pair.Children.Add(from1);
+        pair.Children.Add(fromPanel);
         pair.Children.Add(swap);
         pair.Children.Add(to);
 
