@@ -14,9 +14,6 @@ using System.Reflection;
 using TriEdit.Avalonia.Controls;
 using TriEdit.Core;
 using TriEdit.Core.Documents;
-using Brushes = Avalonia.Media.Brushes;
-using Point = Avalonia.Point;
-using Pen = Avalonia.Media.Pen;
 using ITextSource = Avalonia.Media.TextFormatting.ITextSource;
 namespace TriEdit.Avalonia.Documents;
 

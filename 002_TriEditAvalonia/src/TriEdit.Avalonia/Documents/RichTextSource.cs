@@ -5,7 +5,6 @@ using Avalonia.Media.TextFormatting;
 using AvaloniaEdit.Rendering;
 using TriEdit.Core.Documents;
 using TextRun = Avalonia.Media.TextFormatting.TextRun;
-using DocumentLine = AvaloniaEdit.Document.DocumentLine;
 
 namespace TriEdit.Avalonia.Documents;
 

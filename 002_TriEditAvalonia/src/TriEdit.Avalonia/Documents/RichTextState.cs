@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using AvaloniaEdit.Document;
 using TriEdit.Core.Documents;
-using DocumentInline = TriEdit.Core.Documents.RichInline;
 using RichDocument = TriEdit.Core.Documents.RichDocument;
 using TriEdit.Core.Models;
 
