@@ -237,7 +237,7 @@ sealed class DictationEngine : IAsyncDisposable
         _callback = OnAudio;
         try
         {
-            _stream = new Stream (parameters, null, SpeechSegmenter.SampleRate, (uint) (SpeechSegmenter.SampleRate / 10), StreamFlags.ClipOff, _callback, null);
+            _stream = new Stream (parameters, null, SpeechSegmenter.SampleRate, SpeechSegmenter.SampleRate / 10, StreamFlags.ClipOff, _callback, null);
             _inputRate = SpeechSegmenter.SampleRate;
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)

@@ -1008,7 +1008,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public IBrush DocumentPageColorBrush =>
         PageColor is not null && Color.TryParse(PageColor, out var color)
             ? new SolidColorBrush(color)
-            : (IBrush)Brushes.White;
+            : Brushes.White;
 
     /// <summary>
     /// The page margins are kept in points on the model so they survive a save,
