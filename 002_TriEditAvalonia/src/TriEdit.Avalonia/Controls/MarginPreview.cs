@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
+using TriEdit.Avalonia.Views;
 using TriEdit.Core.Documents;
 
 namespace TriEdit.Avalonia.Controls;
@@ -15,7 +16,7 @@ internal sealed class MarginPreview : Control
         AvaloniaProperty.Register<MarginPreview, PageMargins>(nameof(Margins), PageMargins.Normal);
 
     public static readonly StyledProperty<Size> PageSizeProperty =
-        AvaloniaProperty.Register<MarginPreview, Size>(nameof(PageSize), new Size(595.3, 841.9));
+        AvaloniaProperty.Register<MarginPreview, Size>(nameof(PageSize), new Size(DocumentPreview.PageWidthPoints, DocumentPreview.PageHeightPoints));
 
     private static readonly IBrush Sheet = Brushes.White;
     private static readonly IPen SheetEdge = new Pen(new SolidColorBrush(Color.Parse("#8A8F98")));

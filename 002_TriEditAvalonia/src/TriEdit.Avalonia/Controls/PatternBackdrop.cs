@@ -59,8 +59,8 @@ public sealed class PatternBackdrop : Control
         var tile = PatternTiles.Get(Pattern, Tint, IsDark, scaling * zoom);
         if (tile is null) return;
 
-        double tileW = 960 * zoom;
-        double tileH = 320 * zoom;
+        double tileW = PatternArt.TileWidth * zoom;
+        double tileH = PatternArt.TileHeight * zoom;
 
         // The tile is anchored to the WINDOW, not to this surface. Drawn from our own
         // origin a pattern would realign wherever it starts on every resize and at every

@@ -748,7 +748,7 @@ internal sealed class DocumentObjectViews
         var citationMark = new TextBlock
         {
             Text = source?.InTextCitation ?? "(" + citation.SourceTag + ")",
-            FontSize = Pixels(citation.Format.FontSize ?? 11),
+            FontSize = Pixels(citation.Format.FontSize ?? DocumentUnits.DefaultFontSize),
             Foreground = RichTextResources.DefaultForeground,
             Background = FieldFill,
             Cursor = new Cursor(StandardCursorType.Hand),
@@ -898,7 +898,7 @@ internal sealed class DocumentObjectViews
         var label = new TextBlock
         {
             Text = "«" + field.FieldName + "»",
-            FontSize = Pixels((field.Format.FontSize ?? 11)),
+            FontSize = Pixels((field.Format.FontSize ?? DocumentUnits.DefaultFontSize)),
             Foreground = RichTextResources.DefaultForeground,
             Background = FieldFill,
         };

@@ -151,7 +151,7 @@ internal static class RichTextResources
     /// </summary>
     public static double PixelSize(CharacterFormat format)
     {
-        var size = DocumentUnits.PointsToPixels(format.FontSize ?? 11);
+        var size = DocumentUnits.PointsToPixels(format.FontSize ?? DocumentUnits.DefaultFontSize);
         if (format.Baseline == BaselinePosition.Superscript || format.Baseline == BaselinePosition.Subscript)
         {
             size *= ScriptScale;
@@ -166,7 +166,7 @@ internal static class RichTextResources
     {
         return NoLigatureRunProperties.For(new GenericTextRunProperties(
             Typeface(format.FontFamily, format.Bold == true, format.Italic == true),
-            DocumentUnits.PointsToPixels(format.FontSize ?? 11),
+            DocumentUnits.PointsToPixels(format.FontSize ?? DocumentUnits.DefaultFontSize),
             foregroundBrush: Brush(format.Color)));
     }
 

@@ -193,7 +193,7 @@ internal sealed class RichTextState : ILineTracker
         return merged with
         {
             FontFamily = merged.FontFamily ?? Theme.BodyFont,
-            FontSize = merged.FontSize ?? 11,
+            FontSize = merged.FontSize ?? DocumentUnits.DefaultFontSize,
             Bold = merged.Bold ?? false,
             Italic = merged.Italic ?? false,
         };

@@ -108,11 +108,11 @@ internal static class DocumentPreview
 			},
 			FlowDirection = format.RightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight
 		};
-		var lineHeight = baseFormat.FontSize ?? 11.0;
+		var lineHeight = baseFormat.FontSize ?? DocumentUnits.DefaultFontSize;
 		foreach (var run in paragraph.Inlines.OfType<TextRun>())
 		{
 			var rich = baseFormat.Merge(run.Format);
-			var size = rich.FontSize ?? 11;
+			var size = rich.FontSize ?? DocumentUnits.DefaultFontSize;
 			lineHeight = Math.Max(lineHeight, size);
 			var text = run.Text;
 			if (rich.AllCaps == true || rich.SmallCaps == true)
@@ -161,7 +161,7 @@ internal static class DocumentPreview
 		{
 			Text = format.List == ListKind.Bulleted ? "•" : $"{ListNumber(document, paragraph)}.",
 			Width = Px(18),
-			FontSize = Px(baseFormat.FontSize ?? 11),
+			FontSize = Px(baseFormat.FontSize ?? DocumentUnits.DefaultFontSize),
 			Foreground = Brush(baseFormat.Color ?? "#000000"),
 			LineHeight = content.LineHeight
 		};

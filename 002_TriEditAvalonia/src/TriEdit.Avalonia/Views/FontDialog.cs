@@ -54,7 +54,7 @@ internal sealed class FontDialog : FormatDialog
         _initial = initial;
         _family = new ComboBox { ItemsSource = families, SelectedItem = families.FirstOrDefault(name => string.Equals(name, initial.FontFamily, StringComparison.OrdinalIgnoreCase)) ?? initial.FontFamily, HorizontalAlignment = HorizontalAlignment.Stretch, MaxDropDownHeight = 320 };
         _style = new ComboBox { ItemsSource = StyleNames, SelectedIndex = (initial.Bold == true ? 2 : 0) + (initial.Italic == true ? 1 : 0), HorizontalAlignment = HorizontalAlignment.Stretch };
-        _size = Number(initial.FontSize ?? 11, 1, 1638, 0.5, "0.#");
+        _size = Number(initial.FontSize ?? DocumentUnits.DefaultFontSize, 1, 1638, 0.5, "0.#");
         var colorIndex = Array.FindIndex(Colors, color => string.Equals(color.Hex, initial.Color, StringComparison.OrdinalIgnoreCase));
         if (colorIndex < 0 && initial.Color != null) _customColor = initial.Color;
         _color = new ComboBox { ItemsSource = Colors.Select(color => color.Label).Concat(_customColor != null ? new[] { $"Custom ({_customColor})" } : Array.Empty<string>()).ToArray(), SelectedIndex = colorIndex >= 0 ? colorIndex : (_customColor != null ? Colors.Length : 0), HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -148,8 +148,8 @@ internal sealed class FontDialog : FormatDialog
     {
         var family = _family.SelectedItem as string;
         var familyChanged = family != null && !string.Equals(family, _initial.FontFamily, StringComparison.OrdinalIgnoreCase);
-        var size = Value(_size, _initial.FontSize ?? 11);
-        var sizeChanged = Math.Abs(size - (_initial.FontSize ?? 11)) > 0.01;
+        var size = Value(_size, _initial.FontSize ?? DocumentUnits.DefaultFontSize);
+        var sizeChanged = Math.Abs(size - (_initial.FontSize ?? DocumentUnits.DefaultFontSize)) > 0.01;
         var initialStyle = (_initial.Bold == true ? 2 : 0) + (_initial.Italic == true ? 1 : 0);
         var styleChanged = _style.SelectedIndex != initialStyle;
         var bold = _style.SelectedIndex >= 2;
@@ -191,7 +191,7 @@ internal sealed class FontDialog : FormatDialog
     private CharacterFormat ChosenFont() => new()
     {
         FontFamily = (_family.SelectedItem as string) ?? _initial.FontFamily,
-        FontSize = Value(_size, _initial.FontSize ?? 11),
+        FontSize = Value(_size, _initial.FontSize ?? DocumentUnits.DefaultFontSize),
         Bold = _style.SelectedIndex >= 2,
         Italic = _style.SelectedIndex % 2 == 1,
         Color = ChosenColor,

@@ -177,7 +177,7 @@ internal sealed class StylesDialog : FormatDialog
         {
             var format = _baseFormat(style, _overrides);
             _family.SelectedItem = format.FontFamily;
-            _size.Value = (decimal)(format.FontSize ?? 11);
+            _size.Value = (decimal)(format.FontSize ?? DocumentUnits.DefaultFontSize);
             _bold.IsChecked = format.Bold ?? false;
             _italic.IsChecked = format.Italic ?? false;
             _underline.IsChecked = format.Underline ?? false;
@@ -198,12 +198,12 @@ internal sealed class StylesDialog : FormatDialog
     {
         var theme = _themeFormat(_current);
         var family = _family.SelectedItem as string;
-        var size = Value(_size, theme.FontSize ?? 11);
+        var size = Value(_size, theme.FontSize ?? DocumentUnits.DefaultFontSize);
         var color = DocumentUnits.NormalizeColor(_color.Text);
         var font = new CharacterFormat
         {
             FontFamily = family is not null && !string.Equals(family, theme.FontFamily, StringComparison.OrdinalIgnoreCase) ? family : null,
-            FontSize = Math.Abs(size - (theme.FontSize ?? 11)) > 0.01 ? size : null,
+            FontSize = Math.Abs(size - (theme.FontSize ?? DocumentUnits.DefaultFontSize)) > 0.01 ? size : null,
             Bold = (_bold.IsChecked ?? false) == (theme.Bold ?? false) ? null : _bold.IsChecked ?? false,
             Italic = (_italic.IsChecked ?? false) == (theme.Italic ?? false) ? null : _italic.IsChecked ?? false,
             Underline = _underline.IsChecked == true ? true : null,
@@ -225,7 +225,7 @@ internal sealed class StylesDialog : FormatDialog
     {
         var format = _baseFormat(_current, _overrides);
         _preview.FontFamily = new FontFamily(format.FontFamily ?? "Calibri");
-        _preview.FontSize = Math.Clamp(DocumentUnits.PointsToPixels(format.FontSize ?? 11), 9, 34);
+        _preview.FontSize = Math.Clamp(DocumentUnits.PointsToPixels(format.FontSize ?? DocumentUnits.DefaultFontSize), 9, 34);
         _preview.FontWeight = format.Bold == true ? FontWeight.Bold : FontWeight.Normal;
         _preview.FontStyle = format.Italic == true ? FontStyle.Italic : FontStyle.Normal;
         _preview.Foreground = RichTextResources.Brush(format.Color);
