@@ -18,8 +18,6 @@ using ClosedXML.Excel;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Spreadsheets;
 using System.Diagnostics;
-using AvaloniaBlock = Avalonia.Controls.TextBlock;
-using AvaloniaSlider = Avalonia.Controls.Slider;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -141,7 +139,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         for (var index = 0; index < rules.Count; index++)
         {
             var rule = rules[index];
-            var label = new AvaloniaBlock { Text = DescribeRule(rule), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+            var label = new TextBlock { Text = DescribeRule(rule), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
             var deleteButton = new Button { Content = "Delete", Padding = new Thickness(8, 3), Margin = new Thickness(8, 0, 0, 0) };
             var position = index;
             deleteButton.Click += (_, _) =>

@@ -15,7 +15,6 @@ using TriEdit.Avalonia.Documents;
 using TriEdit.Core.FileFormats;
 using TriEdit.Core.Presentations;
 using TriEdit.Core.Spreadsheets;
-using PageBreaks = TriEdit.Core.Models.DocumentPageBreaks;
 using TriEdit.Core.Models;
 
 namespace TriEdit.Avalonia.Views
@@ -478,7 +477,7 @@ namespace TriEdit.Avalonia.Views
 
                 var visibleText = fragment.Text[start..i];
 
-                if (PageBreaks.IsMarkerLine(visibleText))
+                if (DocumentPageBreaks.IsMarkerLine(visibleText))
                 {
                     paragraph = RichParagraph.PageBreak();
                 }

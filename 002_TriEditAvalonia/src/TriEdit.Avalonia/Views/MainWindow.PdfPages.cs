@@ -19,11 +19,10 @@ using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core.Documents;
 using TriEdit.Core.FileFormats;
 using TriEdit.Core.Models;
-using ControlWindow = Avalonia.Controls.Window;
 
 namespace TriEdit.Avalonia.Views;
 
-public partial class MainWindow : ControlWindow, IPresentationEditorBridge, IDocumentEditorBridge, IWorkbookEditorBridge
+public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEditorBridge, IWorkbookEditorBridge
 {
     private async Task ConfigureAndRenderDocumentPagesAsync(string path)
     {

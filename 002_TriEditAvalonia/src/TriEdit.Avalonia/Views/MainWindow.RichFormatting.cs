@@ -23,7 +23,6 @@ using TriEdit.Avalonia.Dictation;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Avalonia.Documents;
 using TriEdit.Core.Documents;
-using AvaloniaTextAlignment = Avalonia.Media.TextAlignment;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -457,10 +456,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         {
             textBox.TextAlignment = alignment switch
             {
-                ParagraphAlignment.Center => AvaloniaTextAlignment.Center,
-                ParagraphAlignment.Right => AvaloniaTextAlignment.Right,
-                ParagraphAlignment.Justify => AvaloniaTextAlignment.Justify,
-                _ => AvaloniaTextAlignment.Left
+                ParagraphAlignment.Center => TextAlignment.Center,
+                ParagraphAlignment.Right => TextAlignment.Right,
+                ParagraphAlignment.Justify => TextAlignment.Justify,
+                _ => TextAlignment.Left
             };
             viewModel.SetRibbonStatus(status);
             return;

@@ -31,12 +31,6 @@ using TriEdit.Core;
 using TriEdit.Core.Presentations;
 using TriEdit.Core.Spreadsheets;
 using ClosedXML.Excel;
-using AvaloniaBrush = Avalonia.Media.IBrush;
-using AvaloniaColor = Avalonia.Media.Color;
-using AvaloniaPath = Avalonia.Controls.Shapes.Path;
-using AvaloniaPoint = Avalonia.Point;
-using AvaloniaColors = Avalonia.Media.Colors;
-using AvaloniaSize = Avalonia.Size;
 
 namespace TriEdit.Avalonia.Views;
 

@@ -14,14 +14,9 @@ using TriEdit.Avalonia.Documents;
 using TriEdit.Avalonia.ViewModels;
 using TriEdit.Core;
 using TriEdit.Core.Documents;
-using AvaloniaButton = Avalonia.Controls.Button;
-using AvaloniaCursorType = Avalonia.Input.StandardCursorType;
-using AvaloniaFileType = Avalonia.Platform.Storage.FilePickerFileType;
-using AvaloniaFlowDirection = Avalonia.Media.FlowDirection;
 using ZXing;
 using ZXing.Common;
 using ZXing.QrCode;
-using DocumentListKind = TriEdit.Core.Documents.ListKind;
 
 namespace TriEdit.Avalonia.Views;
 
@@ -119,7 +114,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         var paragraph = _richText.GetParagraphFormatAt(sampleOffset);
         _formatPainter = new FormatPainter(character with { }, paragraph, false);
         _formatPainterStartedAt = DateTime.UtcNow;
-        DocumentBodyEditor.TextArea.Cursor = new Cursor(AvaloniaCursorType.Hand);
+        DocumentBodyEditor.TextArea.Cursor = new Cursor(StandardCursorType.Hand);
         viewModel.SetRibbonChecked("Format Painter", true);
         viewModel.SetRibbonStatus("Format Painter: select the text to format. Double-click the button to keep it on.");
         DocumentBodyEditor.Focus();
@@ -158,7 +153,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                     painter.Paragraph with
                     {
                         // Keep the target's own list binding if the painter had none.
-                        List = current.List == DocumentListKind.None ? painter.Paragraph.List : current.List
+                        List = current.List == ListKind.None ? painter.Paragraph.List : current.List
                     });
             }
         }
@@ -176,7 +171,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private void StopFormatPainter(MainWindowViewModel viewModel, string status)
     {
         _formatPainter = null;
-        DocumentBodyEditor.TextArea.Cursor = new Cursor(AvaloniaCursorType.Ibeam);
+        DocumentBodyEditor.TextArea.Cursor = new Cursor(StandardCursorType.Ibeam);
         viewModel.SetRibbonChecked("Format Painter", false);
         viewModel.SetRibbonStatus(status, true);
     }
@@ -520,21 +515,21 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         ShowMenuFlyout(anchor, panel, flyout);
     }
 
-    private void ShowListMenu(Control anchor, object editor, DocumentListKind kind, MainWindowViewModel viewModel)
+    private void ShowListMenu(Control anchor, object editor, ListKind kind, MainWindowViewModel viewModel)
     {
         // The Word editor exposes the full list gallery and an explicit None entry;
         // other formats keep the simple one-click list toggle.
         if (!viewModel.IsDocumentVisible)
         {
-            RunRibbonCommandAsync(kind == DocumentListKind.Bulleted ? "Bullets" : "Numbering", anchor, editor, viewModel);
+            RunRibbonCommandAsync(kind == ListKind.Bulleted ? "Bullets" : "Numbering", anchor, editor, viewModel);
             return;
         }
 
         var flyout = new Flyout();
         var panel = CreateMenuPanel(250);
-        panel.Children.Add(CreateMenuTitle(kind == DocumentListKind.Bulleted ? "Bullet Library" : "Numbering Library"));
-        var loremName = kind == DocumentListKind.Bulleted ? "•   ◦   ▪   (by level)" : "1.   a.   i.   (by level)";
-        panel.Children.Add(CreateMenuButton(kind == DocumentListKind.Bulleted ? "Bullets" : "Numbering", loremName, () =>
+        panel.Children.Add(CreateMenuTitle(kind == ListKind.Bulleted ? "Bullet Library" : "Numbering Library"));
+        var loremName = kind == ListKind.Bulleted ? "•   ◦   ▪   (by level)" : "1.   a.   i.   (by level)";
+        panel.Children.Add(CreateMenuButton(kind == ListKind.Bulleted ? "Bullets" : "Numbering", loremName, () =>
         {
             flyout.Hide();
             ApplyList(editor, kind, viewModel);
@@ -542,7 +537,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         panel.Children.Add(CreateMenuButton("Border None", "None", () =>
         {
             flyout.Hide();
-            ApplyList(editor, DocumentListKind.None, viewModel);
+            ApplyList(editor, ListKind.None, viewModel);
         }));
         AddListLevels(panel, flyout, editor, viewModel);
         ShowMenuFlyout(anchor, panel, flyout);
