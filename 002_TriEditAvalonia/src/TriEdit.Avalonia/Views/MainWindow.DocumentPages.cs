@@ -190,7 +190,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         // The page-chrome cache key covers the inputs that change the visuals below.
         _chromeKey = BuildChromeKey(viewModel);
 
-        DocumentPageGeometry pg = _appliedPageGeometry;
+        DocumentPageGeometry geometry = _appliedPageGeometry;
         DocumentPageSheetCanvas.Children.Clear();
         DocumentPageChromeCanvas.Children.Clear();
         DocumentPageOutlineCanvas.Children.Clear();
@@ -201,11 +201,11 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         var pageShadow = BoxShadows.Parse("0 1 4 0 #2A000000");
         for (int page = 0; page < pageCount; page++)
         {
-            double top = page * pg.Stride;
+            double top = page * geometry.Stride;
             DocumentPageSheetCanvas.Children.Add(new Border
             {
-                Width = pg.Width,
-                Height = pg.Height,
+                Width = geometry.Width,
+                Height = geometry.Height,
                 Background = paperBrush,
                 BoxShadow = pageShadow
             });
@@ -214,24 +214,24 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
             if (page > 0)
             {
-                DocumentPageChromeCanvas.Children.Add(CreateHeaderFooterCopy(pg, viewModel, true, page, pageCount));
+                DocumentPageChromeCanvas.Children.Add(CreateHeaderFooterCopy(geometry, viewModel, true, page, pageCount));
                 Canvas.SetLeft(DocumentPageChromeCanvas.Children[^1], 0);
                 Canvas.SetTop(DocumentPageChromeCanvas.Children[^1], top);
-                DocumentPageChromeCanvas.Children.Add(CreateHeaderFooterCopy(pg, viewModel, false, page, pageCount));
+                DocumentPageChromeCanvas.Children.Add(CreateHeaderFooterCopy(geometry, viewModel, false, page, pageCount));
                 Canvas.SetLeft(DocumentPageChromeCanvas.Children[^1], 0);
-                Canvas.SetTop(DocumentPageChromeCanvas.Children[^1], top + pg.BodyBottom);
+                Canvas.SetTop(DocumentPageChromeCanvas.Children[^1], top + geometry.BodyBottom);
             }
 
             if (page < pageCount - 1)
             {
                 DocumentPageChromeCanvas.Children.Add(new Border
                 {
-                    Width = pg.Width,
+                    Width = geometry.Width,
                     Height = DocumentPageGap,
                     Background = editorBackground
                 });
                 Canvas.SetLeft(DocumentPageChromeCanvas.Children[^1], 0);
-                Canvas.SetTop(DocumentPageChromeCanvas.Children[^1], top + pg.Height);
+                Canvas.SetTop(DocumentPageChromeCanvas.Children[^1], top + geometry.Height);
             }
 
             if (viewModel.IsPageBorderVisible && viewModel.PageBorderWeight > 0)
@@ -239,8 +239,8 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 double weight = viewModel.PageBorderWeight;
                 var rect = new Rectangle
                 {
-                    Width = Math.Max(0, pg.Width - weight),
-                    Height = Math.Max(0, pg.Height - weight),
+                    Width = Math.Max(0, geometry.Width - weight),
+                    Height = Math.Max(0, geometry.Height - weight),
                     Stroke = viewModel.EditorPageStrokeBrush,
                     StrokeThickness = weight
                 };
@@ -254,9 +254,9 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             }
         }
 
-        AddFootnoteAreas(pg, pageCount);
-        AddWatermarks(DocumentPageOutlineCanvas, pg, viewModel.Watermark, pageCount);
-        RenderInk(pg, pageCount);
+        AddFootnoteAreas(geometry, pageCount);
+        AddWatermarks(DocumentPageOutlineCanvas, geometry, viewModel.Watermark, pageCount);
+        RenderInk(geometry, pageCount);
         // Re-stamp field copies: new header/footer elements may have been
         // inserted so pooled content is stale.
         UpdateHeaderFooterFieldDisplay();

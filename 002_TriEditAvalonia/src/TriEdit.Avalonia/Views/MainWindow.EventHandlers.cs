@@ -97,7 +97,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         ClosedXML.Excel.XLTimePeriod.NextMonth
     };
 
-    internal static Task yieldToTheUI(Action action)
+    internal static Task PostToUIThread(Action action)
     {
         Dispatcher.UIThread.Post(action, default);
         return System.Threading.Tasks.Task.CompletedTask;

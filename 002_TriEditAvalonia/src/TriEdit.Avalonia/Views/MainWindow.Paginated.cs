@@ -132,7 +132,7 @@ public partial class MainWindow {
                 Width = Math.Min(180, geometry.BodyWidth / 3), Height = .8, Fill = FootnoteRuleBrush,
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new(0, 4, 0, 7.2)
             });
-            double highlighterH = FootnoteSeparatorHeight;
+            double footnoteAreaHeight = FootnoteSeparatorHeight;
             foreach (var (_, footnote) in pageFootnotes) {
                 var label = _richText.FootnoteNumber(footnote).ToString(System.Globalization.CultureInfo.CurrentCulture);
                 var block = new TextBlock {
@@ -146,11 +146,11 @@ public partial class MainWindow {
                     FontSize = DocumentUnits.PointsToPixels(7.2) });
                 block.Inlines.Add(new Run("  " + footnote.NoteText));
                 stack.Children.Add(block);
-                highlighterH += FootnoteHeight(footnote, geometry.BodyWidth);
+                footnoteAreaHeight += FootnoteHeight(footnote, geometry.BodyWidth);
             }
             AddToCanvas(DocumentPageChromeCanvas, new Border {
                 Child = stack, IsHitTestVisible = false, Background = Brushes.Transparent
-            }, geometry.BodyLeft, pageIndex * geometry.Stride + geometry.BodyBottom - highlighterH);
+            }, geometry.BodyLeft, pageIndex * geometry.Stride + geometry.BodyBottom - footnoteAreaHeight);
         }
     }
 

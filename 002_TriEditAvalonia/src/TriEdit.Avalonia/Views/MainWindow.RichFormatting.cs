@@ -280,9 +280,9 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             return;
         }
         if (!RequireDocumentEditor(editor, viewModel)) return;
-        bool on2 = !SelectionHas(f => f.Bold == true);
-        ChangeCharacters(f => f with { Bold = on2 }, wholeWord: true,
-            on2 ? "Bold applied." : "Bold removed.", viewModel);
+        bool bold = !SelectionHas(f => f.Bold == true);
+        ChangeCharacters(f => f with { Bold = bold }, wholeWord: true,
+            bold ? "Bold applied." : "Bold removed.", viewModel);
     }
 
     private void ToggleItalic(object editor, MainWindowViewModel viewModel)
@@ -300,9 +300,9 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             return;
         }
         if (!RequireDocumentEditor(editor, viewModel)) return;
-        bool on2 = !SelectionHas(f => f.Italic == true);
-        ChangeCharacters(f => f with { Italic = on2 }, wholeWord: true,
-            on2 ? "Italic applied." : "Italic removed.", viewModel);
+        bool italic = !SelectionHas(f => f.Italic == true);
+        ChangeCharacters(f => f with { Italic = italic }, wholeWord: true,
+            italic ? "Italic applied." : "Italic removed.", viewModel);
     }
 
     private void ToggleUnderline(object editor, MainWindowViewModel viewModel)

@@ -30,10 +30,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         var sheet = _activeSheet;
         IXLAutoFilter? filter = null;
         IXLRange? range = null;
-        var afilter = sheet.AutoFilter;
-        if (afilter is { IsEnabled: true } && afilter.Range is { } defined && request.Row == defined.RangeAddress.FirstAddress.RowNumber)
+        var autoFilter = sheet.AutoFilter;
+        if (autoFilter is { IsEnabled: true } && autoFilter.Range is { } defined && request.Row == defined.RangeAddress.FirstAddress.RowNumber)
         {
-            filter = afilter;
+            filter = autoFilter;
             range = defined;
         }
         else if (sheet.Tables.FirstOrDefault(t => t.ShowAutoFilter && request.Row == t.AutoFilter.Range.RangeAddress.FirstAddress.RowNumber)
@@ -230,15 +230,15 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         if (model is null)
             return;
         // Anchored two columns to the right of the data, level with its first row.
-        var chart2 = new SpreadsheetChart(_activeSheet.Name,
+        var chart = new SpreadsheetChart(_activeSheet.Name,
             region.LastColumn + 2, region.FirstRow, region.LastColumn + 9, region.FirstRow + 15, model)
         { SourceRange = region.Address };
         var before = Book.Charts.ToList();
-        Book.Charts.Add(chart2);
+        Book.Charts.Add(chart);
         var after = Book.Charts.ToList();
         PushSheetUndo(new SheetUndoStep("Insert Chart", () => ReplaceCharts(before), () => ReplaceCharts(after)));
         RebuildSheetObjects();
-        SheetGrid.ScrollIntoView(new CellRef(chart2.FromRow, chart2.ToColumn));
+        SheetGrid.ScrollIntoView(new CellRef(chart.FromRow, chart.ToColumn));
         Status("Chart inserted. Drag it to move it; right-click for options. It updates when the data changes.", true);
     }
 

@@ -494,15 +494,15 @@ public partial class MainWindow
             }
             tsv.Add(string.Join('\t', line));
         }
-        string text2 = string.Join("\r\n", tsv);
-        _sheetClipboard = new SheetClipboard(_activeSheet.Name, block, text2, cut);
+        string tsvText = string.Join("\r\n", tsv);
+        _sheetClipboard = new SheetClipboard(_activeSheet.Name, block, tsvText, cut);
         SheetGrid.CopyMarquee = block;
         SheetGrid.InvalidateVisual();
 
         IClipboard? clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
         if (clipboard is not null)
         {
-            await clipboard.SetTextAsync(text2);
+            await clipboard.SetTextAsync(tsvText);
         }
         Status(cut ? "Cut. Select where to paste and press Ctrl+V." : "Copied " + block.Address + ".", false);
     }

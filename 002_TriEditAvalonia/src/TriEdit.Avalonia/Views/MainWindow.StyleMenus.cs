@@ -43,7 +43,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
             TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis
         };
-        bool darkMenu = this.DataContext is MainWindowViewModel themedWindow && themedWindow.IsDarkTheme;
+        bool darkMenu = this.DataContext is MainWindowViewModel viewModel && viewModel.IsDarkTheme;
         if (format.Color is { } nameColor && global::Avalonia.Media.Color.TryParse(nameColor, out var parsed))
         {
             name.Foreground = new global::Avalonia.Media.SolidColorBrush(ReadableOnMenu(parsed, darkMenu), 1);

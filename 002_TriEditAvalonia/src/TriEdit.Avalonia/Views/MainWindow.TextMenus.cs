@@ -30,7 +30,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private void AttachProofingMenu(object editor)
     {
         int generation = 0;
-        global::Avalonia.Controls.ContextMenu? menu = editor switch { TextBox box => box.ContextMenu, TextEditor editor2 => editor2.ContextMenu, _ => null };
+        global::Avalonia.Controls.ContextMenu? menu = editor switch { TextBox box => box.ContextMenu, TextEditor textEditor => textEditor.ContextMenu, _ => null };
         if (menu is null)
         {
             return;

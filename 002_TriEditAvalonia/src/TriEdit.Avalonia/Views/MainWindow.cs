@@ -528,8 +528,8 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         var flyout = new Flyout();
         var panel = CreateMenuPanel(250);
         panel.Children.Add(CreateMenuTitle(kind == ListKind.Bulleted ? "Bullet Library" : "Numbering Library"));
-        var loremName = kind == ListKind.Bulleted ? "•   ◦   ▪   (by level)" : "1.   a.   i.   (by level)";
-        panel.Children.Add(CreateMenuButton(kind == ListKind.Bulleted ? "Bullets" : "Numbering", loremName, () =>
+        var sample = kind == ListKind.Bulleted ? "•   ◦   ▪   (by level)" : "1.   a.   i.   (by level)";
+        panel.Children.Add(CreateMenuButton(kind == ListKind.Bulleted ? "Bullets" : "Numbering", sample, () =>
         {
             flyout.Hide();
             ApplyList(editor, kind, viewModel);
