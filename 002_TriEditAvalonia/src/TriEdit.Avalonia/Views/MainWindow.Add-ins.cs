@@ -212,9 +212,8 @@ public partial class MainWindow
         {
             panel.Children.Add(CreateMenuTitle(title));
             var grid = new WrapPanel();
-            foreach (var unit in characters.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            foreach (var glyph in characters.Split(' ', StringSplitOptions.RemoveEmptyEntries))
             {
-                var glyph = unit;
                 var button = new Button
                 {
                     Width = 33,
@@ -251,11 +250,10 @@ public partial class MainWindow
             : "Works on the whole document (select text to clean up only part of it)."));
         foreach (var fix in Fixes)
         {
-            var fixCopy = fix;
             var button = CreateMenuButton("Text Cleanup", fix.Name, () =>
             {
                 flyout.Hide();
-                var changed = ApplyTextFixes(new[] { fixCopy });
+                var changed = ApplyTextFixes(new[] { fix });
                 viewModel.SetRibbonStatus(changed > 0 ? $"{fix.Name}: {changed} change{(changed == 1 ? "" : "s")}." : $"{fix.Name}: nothing to change.", changed > 0);
             });
             ToolTip.SetTip(button, fix.Description);

@@ -224,8 +224,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             var row = new WrapPanel();
             foreach (var name in names)
             {
-                var styleName = name;
-                row.Children.Add(TableStyleTile(styleName, () => FormatAsTable(styleName)));
+                row.Children.Add(TableStyleTile(name, () => FormatAsTable(name)));
             }
 
             inner.Children.Add(row);

@@ -262,12 +262,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         ];
         foreach (var (mode, title, note) in modes)
         {
-            var label = title;
-            var caseMode = mode;
-            panel.Children.Add(CreateMenuButton(label, note, () =>
+            panel.Children.Add(CreateMenuButton(title, note, () =>
             {
                 flyout.Hide();
-                ChangeCase(editor, caseMode, viewModel);
+                ChangeCase(editor, mode, viewModel);
             }));
         }
         ShowMenuFlyout(anchor, panel, flyout);
@@ -450,15 +448,13 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         foreach (var (style, title, sample) in styles)
         {
-            var label = title;
-            var documentStyle = style;
-            panel.Children.Add(CreateCheckMenuButton(label, sample, style == _lastUnderline, () =>
+            panel.Children.Add(CreateCheckMenuButton(title, sample, style == _lastUnderline, () =>
             {
                 flyout.Hide();
-                _lastUnderline = documentStyle;
-                if (!SelectionHas(format => format.Underline == true && (format.UnderlineStyle ?? UnderlineStyle.Single) == documentStyle))
+                _lastUnderline = style;
+                if (!SelectionHas(format => format.Underline == true && (format.UnderlineStyle ?? UnderlineStyle.Single) == style))
                 {
-                    ToggleUnderlineStyle(editor, documentStyle, viewModel);
+                    ToggleUnderlineStyle(editor, style, viewModel);
                 }
             }));
         }
