@@ -82,10 +82,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         // Whether any of the format's ranges overlaps the selected block - used to narrow the count and the removal.
         bool IsInBlock(ClosedXML.Excel.IXLConditionalFormat format) =>
-            format.Ranges.Any(range => ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.FirstAddress.RowNumber <= block.LastRow
-                                        && ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.LastAddress.RowNumber >= block.FirstRow
-                                        && ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.FirstAddress.ColumnNumber <= block.LastColumn
-                                        && ((ClosedXML.Excel.IXLRangeBase)range).RangeAddress.LastAddress.ColumnNumber >= block.FirstColumn);
+            format.Ranges.Any(range => range.RangeAddress.FirstAddress.RowNumber <= block.LastRow
+                                        && range.RangeAddress.LastAddress.RowNumber >= block.FirstRow
+                                        && range.RangeAddress.FirstAddress.ColumnNumber <= block.LastColumn
+                                        && range.RangeAddress.LastAddress.ColumnNumber >= block.FirstColumn);
 
         var count = captured.ConditionalFormats.Count(format => !selectionOnly || IsInBlock(format));
         if (count == 0)
@@ -298,7 +298,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         var active = SheetGrid.Active;
         var existing = captured.Tables.FirstOrDefault(table =>
         {
-            var range = ((ClosedXML.Excel.IXLAddressable)table).RangeAddress;
+            var range = table.RangeAddress;
             return active.Row >= range.FirstAddress.RowNumber && active.Row <= range.LastAddress.RowNumber
                 && active.Column >= range.FirstAddress.ColumnNumber && active.Column <= range.LastAddress.ColumnNumber;
         });

@@ -24,11 +24,11 @@ public partial class MainWindow
         new("Note", "Data and Model", "#FFFFCC", null, false, false, null, XLBorderStyleValues.Thin, null, null, "#B2B2B2", null),
         new("Output", "Data and Model", "#F2F2F2", "#3F3F3F", true, false, null, XLBorderStyleValues.Thin, null, null, "#3F3F3F", null),
         new("Warning Text", "Data and Model", null, "#FF0000", false, false, null, null, null, null, null, null),
-        new("Heading 1", "Titles and Headings", null, "#44546A", true, false, (double?)15, null, null, XLBorderStyleValues.Thick, "#4472C4", null),
-        new("Heading 2", "Titles and Headings", null, "#44546A", true, false, (double?)13, null, null, XLBorderStyleValues.Thick, "#A2B8E1", null),
-        new("Heading 3", "Titles and Headings", null, "#44546A", true, false, (double?)11, null, null, XLBorderStyleValues.Medium, "#8EA9DB", null),
-        new("Heading 4", "Titles and Headings", null, "#44546A", true, false, (double?)11, null, null, null, null, null),
-        new("Title", "Titles and Headings", null, "#44546A", false, false, (double?)18, null, null, null, null, null),
+        new("Heading 1", "Titles and Headings", null, "#44546A", true, false, 15, null, null, XLBorderStyleValues.Thick, "#4472C4", null),
+        new("Heading 2", "Titles and Headings", null, "#44546A", true, false, 13, null, null, XLBorderStyleValues.Thick, "#A2B8E1", null),
+        new("Heading 3", "Titles and Headings", null, "#44546A", true, false, 11, null, null, XLBorderStyleValues.Medium, "#8EA9DB", null),
+        new("Heading 4", "Titles and Headings", null, "#44546A", true, false, 11, null, null, null, null, null),
+        new("Title", "Titles and Headings", null, "#44546A", false, false, 18, null, null, null, null, null),
         new("Total", "Titles and Headings", null, null, true, false, null, null, XLBorderStyleValues.Thin, XLBorderStyleValues.Double, "#4472C4", null),
         };
 
