@@ -82,7 +82,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     {
         if (_activeSheet is null) return;
         var block = SheetGrid.Selection;
-        var count = block.LastColumn == 16384 || block.RowCount <= 1000 ? Math.Min(block.RowCount, 1000) : 1;
+        var count = block.LastColumn == XLHelper.MaxColumnNumber || block.RowCount <= 1000 ? Math.Min(block.RowCount, 1000) : 1;
         RunStructureChange("Insert Rows", () => _activeSheet.Row(block.FirstRow).InsertRowsAbove(count),
             count == 1 ? "Row inserted." : $"{count} rows inserted.");
     }
@@ -192,7 +192,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         CommitCellEdit();
         var block = SheetGrid.Selection;
         var sheet = _activeSheet;
-        if (block.CellCount > 1 && block.LastRow < 1048576 && block.LastColumn < 16384)
+        if (block.CellCount > 1 && block.LastRow < XLHelper.MaxRowNumber && block.LastColumn < XLHelper.MaxColumnNumber)
         {
             // With a block selected, sum it at the bottom, like Excel.
             var target = block.LastRow + 1;
@@ -231,7 +231,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     {
         var sheet = _activeSheet;
         var selection = SheetGrid.Selection;
-        if (selection.CellCount > 1 && selection.LastRow < 1048576 && selection.LastColumn < 16384)
+        if (selection.CellCount > 1 && selection.LastRow < XLHelper.MaxRowNumber && selection.LastColumn < XLHelper.MaxColumnNumber)
             return selection;
         var cell = SheetGrid.Active;
         // A table is a region in its own right.
@@ -246,15 +246,15 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         var block = new CellBlock(cell.Row, cell.Column, cell.Row, cell.Column);
         bool HasData(int row, int fromColumn, int toColumn)
         {
-            if (row < 1 || row > 1048576 || fromColumn < 1) return false;
-            for (var column = Math.Max(1, fromColumn); column <= Math.Min(16384, toColumn); column++)
+            if (row < 1 || row > XLHelper.MaxRowNumber || fromColumn < 1) return false;
+            for (var column = Math.Max(1, fromColumn); column <= Math.Min(XLHelper.MaxColumnNumber, toColumn); column++)
                 if (!sheet.Cell(row, column).Value.IsBlank) return true;
             return false;
         }
         bool HasRow(int column, int fromRow, int toRow)
         {
-            if (column < 1 || column > 16384 || fromRow < 1) return false;
-            for (var row = Math.Max(1, fromRow); row <= Math.Min(1048576, toRow); row++)
+            if (column < 1 || column > XLHelper.MaxColumnNumber || fromRow < 1) return false;
+            for (var row = Math.Max(1, fromRow); row <= Math.Min(XLHelper.MaxRowNumber, toRow); row++)
                 if (!sheet.Cell(row, column).Value.IsBlank) return true;
             return false;
         }

@@ -42,7 +42,7 @@ public partial class MainWindow
             case "Copy": await CopySheetSelectionAsync(false); return true;
             case "Cut": await CopySheetSelectionAsync(true); return true;
             case "Paste": await PasteIntoSheetAsync(); return true;
-            case "Select All": SheetGrid.SelectBlock(new CellBlock(1, 1, 1048576, 16384), default(CellRef?)); return true;
+            case "Select All": SheetGrid.SelectBlock(new CellBlock(1, 1, XLHelper.MaxRowNumber, XLHelper.MaxColumnNumber), default(CellRef?)); return true;
             case "Bold": ToggleFont("Bold", f => f.Bold, (f, value) => f.Bold = value); return true;
             case "Italic": ToggleFont("Italic", f => f.Italic, (f, value) => f.Italic = value); return true;
             case "Underline": ToggleFont("Underline", f => f.Underline != XLFontUnderlineValues.None, (f, value) => f.Underline = value ? XLFontUnderlineValues.Single : XLFontUnderlineValues.None); return true;
@@ -144,8 +144,8 @@ public partial class MainWindow
         if (_activeSheet is null) return;
         CommitCellEdit();
         var block = SheetGrid.Selection;
-        var wholeColumns = block.FirstRow == 1 && block.LastRow == 1048576;
-        var wholeRows = block.FirstColumn == 1 && block.LastColumn == 16384;
+        var wholeColumns = block.FirstRow == 1 && block.LastRow == XLHelper.MaxRowNumber;
+        var wholeRows = block.FirstColumn == 1 && block.LastColumn == XLHelper.MaxColumnNumber;
         ChangeCells(label, block, sheet =>
         {
             if (wholeColumns && wholeRows) change(sheet.Style);
@@ -220,7 +220,7 @@ public partial class MainWindow
             RunStructureChange("Unmerge", () => SheetRange(_activeSheet, mergedBlock).Unmerge(), "Cells unmerged.");
             return;
         }
-        if (block.CellCount <= 1 || block.LastRow == 1048576 || block.LastColumn == 16384)
+        if (block.CellCount <= 1 || block.LastRow == XLHelper.MaxRowNumber || block.LastColumn == XLHelper.MaxColumnNumber)
         {
             Status("Select two or more cells to merge.", false);
             return;

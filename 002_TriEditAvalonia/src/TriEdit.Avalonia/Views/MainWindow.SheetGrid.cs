@@ -189,7 +189,7 @@ public partial class MainWindow
         if (_sheetEditing && !FormulaTextBox.IsKeyboardFocusWithin && !SheetCellEditor.IsKeyboardFocusWithin)
             CommitCellEdit(0, 0);
         var selection = SheetGrid.Selection;
-        SheetNameBox.Text = selection.CellCount > 1 && selection.LastRow < 1048576 && selection.LastColumn < 16384
+        SheetNameBox.Text = selection.CellCount > 1 && selection.LastRow < ClosedXML.Excel.XLHelper.MaxRowNumber && selection.LastColumn < ClosedXML.Excel.XLHelper.MaxColumnNumber
             ? $"{selection.RowCount}R × {selection.ColumnCount}C"
             : SheetGrid.Active.Address;
         if (!_sheetEditing)

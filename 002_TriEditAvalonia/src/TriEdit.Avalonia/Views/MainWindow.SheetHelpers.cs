@@ -165,7 +165,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private void ApplyFormatChange(IXLWorksheet sheet, CellBlock block, FormatCellsWindow.Change change)
     {
         ApplyToSelection(sheet, block, change.Apply);
-        if (change.Merge is bool merge && block.CellCount > 1L && block.LastRow < 1048576 && block.LastColumn < 16384)
+        if (change.Merge is bool merge && block.CellCount > 1L && block.LastRow < XLHelper.MaxRowNumber && block.LastColumn < XLHelper.MaxColumnNumber)
         {
             IXLRange range = SheetRange(sheet, block);
             if (merge)

@@ -173,8 +173,8 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         if (target.CellCount == 1)
         {
             target = new CellBlock(target.FirstRow, target.FirstColumn,
-                Math.Min(1_048_576, target.FirstRow + painter.Block.RowCount - 1),
-                Math.Min(16_384, target.FirstColumn + painter.Block.ColumnCount - 1));
+                Math.Min(ClosedXML.Excel.XLHelper.MaxRowNumber, target.FirstRow + painter.Block.RowCount - 1),
+                Math.Min(ClosedXML.Excel.XLHelper.MaxColumnNumber, target.FirstColumn + painter.Block.ColumnCount - 1));
         }
         target = ClampToUsedOrSelf(target);
         var from = painter.Block;
@@ -287,8 +287,8 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
     private static void ApplyToSelection(ClosedXML.Excel.IXLWorksheet sheet, CellBlock block, Action<ClosedXML.Excel.IXLStyle> change)
     {
-        var entireRows = block.FirstRow == 1 && block.LastRow == 1_048_576;
-        var entireColumns = block.FirstColumn == 1 && block.LastColumn == 16_384;
+        var entireRows = block.FirstRow == 1 && block.LastRow == ClosedXML.Excel.XLHelper.MaxRowNumber;
+        var entireColumns = block.FirstColumn == 1 && block.LastColumn == ClosedXML.Excel.XLHelper.MaxColumnNumber;
         if (entireRows && entireColumns)
         {
             change(sheet.Style);
@@ -316,7 +316,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
     private bool CanMerge(CellBlock block)
     {
-        if (block.CellCount > 1 && block.LastRow < 1_048_576 && block.LastColumn < 16_384)
+        if (block.CellCount > 1 && block.LastRow < ClosedXML.Excel.XLHelper.MaxRowNumber && block.LastColumn < ClosedXML.Excel.XLHelper.MaxColumnNumber)
         {
             return true;
         }
@@ -450,7 +450,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         var rows = swap ? block.ColumnCount : block.RowCount;
         var columns = swap ? block.RowCount : block.ColumnCount;
         var start = new CellRef(SheetGrid.Selection.FirstRow, SheetGrid.Selection.FirstColumn);
-        if (start.Row + rows - 1 > 1_048_576 || start.Column + columns - 1 > 16_384)
+        if (start.Row + rows - 1 > ClosedXML.Excel.XLHelper.MaxRowNumber || start.Column + columns - 1 > ClosedXML.Excel.XLHelper.MaxColumnNumber)
         {
             Status("There is not enough room on the sheet to paste here.");
             return;

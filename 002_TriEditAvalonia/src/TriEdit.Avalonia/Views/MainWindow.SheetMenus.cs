@@ -116,7 +116,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             ("✎", "Notes", (Action)(() => SelectCellsWhere("note", cell => cell.HasComment))),
             ("Conditional Formatting", "Conditional Formatting", (Action)SelectConditionalFormatting),
             ("1", "Constants", (Action)(() => SelectCellsWhere("constant", cell => !cell.HasFormula && !cell.IsEmpty()))),
-            ("Select All", "Select All", (Action)(() => SheetGrid.SelectBlock(new CellBlock(1, 1, 1048576, 16384)))),
+            ("Select All", "Select All", (Action)(() => SheetGrid.SelectBlock(new CellBlock(1, 1, XLHelper.MaxRowNumber, XLHelper.MaxColumnNumber)))),
         });
     }
 
@@ -203,10 +203,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         if (_activeSheet is null) return;
         var lines = NormalizeNewLines(text).Split('\n');
         var start = SheetGrid.Active;
-        var target = new CellBlock(start.Row, start.Column, Math.Min(1048576, start.Row + lines.Length - 1), start.Column);
+        var target = new CellBlock(start.Row, start.Column, Math.Min(XLHelper.MaxRowNumber, start.Row + lines.Length - 1), start.Column);
         ChangeCells("Insert", target, sheet =>
         {
-            for (int offset = 0; offset < lines.Length && start.Row + offset <= 1048576; offset++)
+            for (int offset = 0; offset < lines.Length && start.Row + offset <= XLHelper.MaxRowNumber; offset++)
                 WorkbookDocument.SetCellInput(sheet.Cell(start.Row + offset, start.Column), lines[offset]);
         }, status);
     }
