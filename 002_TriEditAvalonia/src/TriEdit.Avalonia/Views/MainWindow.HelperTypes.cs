@@ -140,7 +140,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     private readonly record struct DocumentPageGeometry(double Width, double Height, Thickness Margins)
     {
         public double Stride => Height + DocumentPageGap;
-        public double BodyTop => Margins.Top + DocumentHeaderHeight + 8;
+        public double BodyTop => Margins.Top + DocumentHeaderHeight + DocumentBodyTopPadding;
         public double BodyHeight => Math.Max(80, Height - BodyTop - DocumentBodyBottomPadding - DocumentFooterHeight - Margins.Bottom);
         public double BodyBottom => BodyTop + BodyHeight;
         public double BodyLeft => Margins.Left;

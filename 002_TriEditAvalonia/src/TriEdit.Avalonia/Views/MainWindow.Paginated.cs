@@ -24,7 +24,7 @@ public partial class MainWindow {
             Math.Abs(cached.Width - width) < 0.5)
             return cached.Height;
         var measured = new TextLayout(FootnoteLabel(footnote), new Typeface(_richText.Theme.BodyFont),
-            DocumentUnits.PointsToPixels(9), FootnoteTextBrush,
+            DocumentUnits.PointsToPixels(FootnoteFontSize), FootnoteTextBrush,
             TextAlignment.Left, TextWrapping.Wrap, null, null, FlowDirection.LeftToRight,
             Math.Max(40, width), fontFeatures: RichTextResources.NoLigatures);
         var height = Math.Ceiling(measured.Height) + 2;
@@ -138,7 +138,7 @@ public partial class MainWindow {
                 var block = new TextBlock {
                     TextWrapping = TextWrapping.Wrap,
                     FontFamily = new FontFamily(_richText.Theme.BodyFont),
-                    FontSize = DocumentUnits.PointsToPixels(9),
+                    FontSize = DocumentUnits.PointsToPixels(FootnoteFontSize),
                     Foreground = FootnoteTextBrush,
                     Margin = new(0, 0, 0, 2)
                 };
@@ -314,7 +314,7 @@ public partial class MainWindow {
         UpdateCurrentDocumentPage();
 
         if (HasSameSpacers(spacers, _pageSpacingGenerator.Spacers)) return;
-        if (++_paginationPasses > 8) return;
+        if (++_paginationPasses > MaxPaginationPassesPerEdit) return;
         var before = _pageSpacingGenerator.Spacers;
         _pageSpacingGenerator.SetSpacers(spacers);
         RedrawChangedSpacerLines(textView, before, _pageSpacingGenerator.Spacers);

@@ -402,7 +402,7 @@ public partial class MainWindow
     private void PushSheetUndo(SheetUndoStep step)
     {
         _sheetUndo.Add(step);
-        if (_sheetUndo.Count > 100)
+        if (_sheetUndo.Count > UndoLimit)
         {
             _sheetUndo.RemoveAt(0);
         }

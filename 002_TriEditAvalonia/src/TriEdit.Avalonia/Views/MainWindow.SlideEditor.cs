@@ -60,7 +60,7 @@ public partial class MainWindow
     {
         if (Deck is not { } deck) return;
         _slideUndo.Add((label, deck.Clone(), _slideIndex));
-        if (_slideUndo.Count > 100) _slideUndo.RemoveAt(0);
+        if (_slideUndo.Count > SlideUndoLimit) _slideUndo.RemoveAt(0);
         _slideRedo.Clear();
     }
 

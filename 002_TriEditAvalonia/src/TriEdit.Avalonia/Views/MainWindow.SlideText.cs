@@ -246,7 +246,7 @@ public partial class MainWindow
             return;
         }
         var bounds = TriEdit.Avalonia.Presentations.SlideRenderer.Bounds(element);
-        double inset = TriEdit.Avalonia.Presentations.SlideRenderer.Px(7.2);
+        double inset = TriEdit.Avalonia.Presentations.SlideRenderer.Px(TriEdit.Avalonia.Presentations.SlideRenderer.Inset);
         double width = Math.Max(DocumentPageGap, bounds.Width - 2 * inset);
         double maxHeight = Math.Max(DocumentBodyBottomPadding, bounds.Height - inset);
         _slideEditor.Width = width;
@@ -347,7 +347,7 @@ public partial class MainWindow
         if (changed && _slideEditSnapshot is { } before)
         {
             _slideUndo.Add(("Typing", before, _slideIndex));
-            if (_slideUndo.Count > 100)
+            if (_slideUndo.Count > SlideUndoLimit)
             {
                 _slideUndo.RemoveAt(0);
             }

@@ -276,7 +276,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge
                 ShowSheetMenu(anchor, "Slide Size", new[]
                 {
                     (deck.SlideWidth > deck.SlideHeight * 1.5 ? "✓" : "▭", "Widescreen (16:9)", (Action)(() => ResizeSlides(PresentationDocument.WideWidth, PresentationDocument.WideHeight))),
-                    (deck.SlideWidth <= deck.SlideHeight * 1.5 ? "✓" : "▢", "Standard (4:3)", (Action)(() => ResizeSlides(7.5 * 96, 5.625 * 96)))
+                    (deck.SlideWidth <= deck.SlideHeight * 1.5 ? "✓" : "▢", "Standard (4:3)", (Action)(() => ResizeSlides(PresentationDocument.StandardWidth, PresentationDocument.StandardHeight)))
                 });
                 return true;
             case "Format Background":
