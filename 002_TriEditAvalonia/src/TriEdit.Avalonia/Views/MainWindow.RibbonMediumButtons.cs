@@ -12,11 +12,11 @@ namespace TriEdit.Avalonia.Views
 {
     public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEditorBridge, IWorkbookEditorBridge
     {
-        private partial class XamlClosure_1
+        private partial class RibbonTemplateBuilders
         {
-            public static object Build_7(IServiceProvider _)
+            public static object BuildMediumButton(IServiceProvider services)
             {
-                var window = CreateContext(_).RootObject;
+                var window = GetRootObjectProvider(services).RootObject;
                 var stackPanel = new StackPanel
                 {
                     Orientation = Orientation.Horizontal
@@ -83,7 +83,7 @@ namespace TriEdit.Avalonia.Views
 
                 return stackPanel;
             }
-            public static object Build_8(IServiceProvider _)
+            public static object BuildRowsItem(IServiceProvider services)
             {
                 var stackPanel = new StackPanel
                 {
@@ -95,23 +95,23 @@ namespace TriEdit.Avalonia.Views
                 var firstRow = new ItemsControl();
                 stackPanel.Children.Add(firstRow);
                 firstRow.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("FirstRow"));
-                firstRow.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_9(_));
+                firstRow.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildFirstRowPanel(services));
 
                 var secondRow = new ItemsControl();
                 stackPanel.Children.Add(secondRow);
                 secondRow.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("SecondRow"));
-                secondRow.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_10(_));
+                secondRow.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildSecondRowPanel(services));
 
                 return stackPanel;
             }
-            public static object Build_9(IServiceProvider _)
+            public static object BuildFirstRowPanel(IServiceProvider _)
             {
                 var panel = new StackPanel();
                 panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
                 panel.SetValue(StackPanel.SpacingProperty, 1.0, BindingPriority.Template);
                 return panel;
             }
-            public static object Build_10(IServiceProvider _)
+            public static object BuildSecondRowPanel(IServiceProvider _)
             {
                 var panel = new StackPanel();
                 panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);

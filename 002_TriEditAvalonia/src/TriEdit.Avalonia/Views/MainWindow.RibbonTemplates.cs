@@ -15,8 +15,8 @@ public partial class MainWindow
         RibbonGroupsHost.ItemTemplate = new FuncDataTemplate<RibbonGroupViewModel>((group, _) => BuildRibbonGroup(group));
         DataTemplates.Add(new FuncDataTemplate<RibbonLargeItemViewModel>((_, _) => BuildRibbonLargeButton()));
         DataTemplates.Add(new FuncDataTemplate<RibbonStackItemViewModel>((_, _) => BuildRibbonButtonList()));
-        DataTemplates.Add(new FuncDataTemplate<RibbonRowsItemViewModel>((_, _) => (Control)XamlClosure_1.Build_8(services)));
-        DataTemplates.Add(new FuncDataTemplate<RibbonButtonViewModel>((_, _) => (Control)XamlClosure_1.Build_7(services)));
+        DataTemplates.Add(new FuncDataTemplate<RibbonRowsItemViewModel>((_, _) => (Control)RibbonTemplateBuilders.BuildRowsItem(services)));
+        DataTemplates.Add(new FuncDataTemplate<RibbonButtonViewModel>((_, _) => (Control)RibbonTemplateBuilders.BuildMediumButton(services)));
         DataTemplates.Add(new FuncDataTemplate<RibbonStyleGalleryItemViewModel>((_, _) => BuildRibbonStyleBox()));
         DataTemplates.Add(new FuncDataTemplate<RibbonFontFamilyBoxViewModel>((_, _) => BuildRibbonFontFamilyBox()));
         DataTemplates.Add(new FuncDataTemplate<RibbonFontSizeBoxViewModel>((_, _) => BuildRibbonFontSizeBox()));
@@ -31,10 +31,10 @@ public partial class MainWindow
         public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
     }
 
-    private partial class XamlClosure_1
+    private partial class RibbonTemplateBuilders
     {
         /// <summary>The context the compiled templates read their window from.</summary>
-        private static RootObjectProvider CreateContext(IServiceProvider services) =>
+        private static RootObjectProvider GetRootObjectProvider(IServiceProvider services) =>
             (RootObjectProvider)services.GetService(typeof(IRootObjectProvider))!;
     }
 }
