@@ -52,18 +52,18 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                     Margin = new Thickness(0.0, 0.0, 4.0, 4.0),
                     Padding = new Thickness(0.0),
                     FontSize = fontSize,
-                    Background = (IBrush) Brushes.Transparent,
+                    Background = Brushes.Transparent,
                     HorizontalContentAlignment = HorizontalAlignment.Center,
                     VerticalContentAlignment = VerticalAlignment.Center,
-                    Content = (object) character
+                    Content = character
                 };
-                MainWindow.Themed<Button>(item, TemplatedControl.ForegroundProperty, "TriEditMenuText");
-                MainWindow.Themed<Button>(item, TemplatedControl.BorderBrushProperty, "TriEditMenuOptionBorder");
-                ToolTip.SetTip((Control) item, (object) $"U+{(int) char.ConvertToUtf32(character, 0):X4}");
-                item.Click += (EventHandler<RoutedEventArgs>) ((param0, param1) => this.owner.InsertToolText(character, this.editor, this.viewModel, "Inserted " + character));
-                group.Children.Add((Control) item);
+                Themed(item, TemplatedControl.ForegroundProperty, "TriEditMenuText");
+                Themed(item, TemplatedControl.BorderBrushProperty, "TriEditMenuOptionBorder");
+                ToolTip.SetTip(item, $"U+{char.ConvertToUtf32(character, 0):X4}");
+                item.Click += (param0, param1) => owner.InsertToolText(character, editor, viewModel, "Inserted " + character);
+                group.Children.Add(item);
             }
-            panel.Children.Add((Control) group);
+            panel.Children.Add(group);
         }
     }
 
@@ -91,12 +91,12 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         internal void AddPageNumberOption(string label, Action action)
         {
-            panel.Children.Add(owner.CreateMenuButton("#", label, (Action) (() =>
+            panel.Children.Add(owner.CreateMenuButton("#", label, () =>
             {
                 action();
                 flyout.Hide();
                 viewModel.SetRibbonStatus("Page numbers updated.", true);
-            })));
+            }));
         }
 
         internal void SetFooterPageNumber()
@@ -176,7 +176,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             double? nullable = this.pendingHue;
             if (!nullable.HasValue)
                 return;
-            this.pendingHue = new double?();
+            pendingHue = null;
             this.viewModel.SetInterfaceColor(InterfaceColors.FromHue(nullable.Value));
             this.Refresh(true);
         }
@@ -185,7 +185,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         {
             if (this.settingSlider)
                 return;
-            this.pendingHue = new double?(e.NewValue);
+            pendingHue = e.NewValue;
             if (this.hueTimer.IsEnabled)
                 return;
             this.hueTimer.Start();
@@ -255,7 +255,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         internal void RefreshChip(bool a)
         {
-            this.chip.Content = this.modeChoice.menu.viewModel.AppearanceMode == this.modeChoice.mode ? "✓ " + this.modeChoice.label : (object)this.modeChoice.label;
+            chip.Content = modeChoice.menu.viewModel.AppearanceMode == modeChoice.mode ? "✓ " + modeChoice.label : modeChoice.label;
         }
     }
 
@@ -358,7 +358,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         internal void OnPointerPressed(object a, PointerPressedEventArgs e)
         {
-            PointerPointProperties properties = ((PointerEventArgs) e).GetCurrentPoint((Visual) this.row).Properties;
+            PointerPointProperties properties = e.GetCurrentPoint(row).Properties;
             if (!properties.IsLeftButtonPressed && !properties.IsRightButtonPressed)
                 return;
             owner.GoToSlide(this.slideIndex);
@@ -479,7 +479,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             if (request.Point != null)
             {
                 Point point = request.Point.Value;
-                Point pointer = new Point(point.X - Canvas.GetLeft((AvaloniaObject) this.editor), point.Y - Canvas.GetTop((AvaloniaObject) this.editor));
+                Point pointer = new Point(point.X - Canvas.GetLeft(editor), point.Y - Canvas.GetTop(editor));
                 TextViewPosition? positionFromPoint = this.editor.GetPositionFromPoint(pointer);
                 this.editor.CaretOffset = positionFromPoint.HasValue ? this.editor.Document.GetOffset(positionFromPoint.GetValueOrDefault().Location) : documentLength;
             }
@@ -521,9 +521,9 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 for (int index = 0; index < paragraph.Inlines.Count; ++index)
                 {
                     if (paragraph.Inlines[index] is TextRun textRun)
-                        paragraph.Inlines[index] = (RichInline) (textRun with {
+                        paragraph.Inlines[index] = textRun with {
                             Format = this.change(textRun.Format)
-                        });
+                        };
                 }
             }
         }
@@ -558,7 +558,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             double fontSize = format.FontSize ?? defaults.FontSize ?? 18.0;
             double num = this.factor > 1.0 ? MainWindow.NextSize(fontSize, true) : MainWindow.NextSize(fontSize, false);
             return format with {
-                FontSize = new double?(num)
+                FontSize = num
             };
         }
     }
@@ -580,17 +580,16 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             LayoutChoiceScope closure = new LayoutChoiceScope();
             closure.ribbon = this;
             closure.layout = layout;
-            Action action = closure.Apply;
-            return (this.slide?.Layout == closure.layout ? "✓" : MainWindow.LayoutIcon(layout), layout, action);
+            return (slide?.Layout == closure.layout ? "✓" : LayoutIcon(layout), layout, closure.Apply);
         }
 
         internal void ApplyFontColor(string color)
         {
-            this.owner.FormatSlideText("Font Color", (Func<CharacterFormat, CharacterFormat>) (format => format with {
+            owner.FormatSlideText("Font Color", format => format with {
                 Color = color
-            }), (Func<ShapeModel, ShapeModel>) (shape => shape with {
+            }, shape => shape with {
                 TextColor = color ?? "#FFFFFF"
-            }));
+            });
         }
 
         internal void ApplyHighlight(string color)
@@ -605,8 +604,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             LineSpacingScope closure = new LineSpacingScope();
             closure.ribbon = this;
             closure.value = value;
-            Action action = closure.Apply;
-            return ("↕", closure.value.ToString("0.0#", (IFormatProvider) CultureInfo.CurrentCulture), action);
+            return ("↕", closure.value.ToString("0.0#", CultureInfo.CurrentCulture), closure.Apply);
         }
 
         internal (string, string, Action) ShapeItem((string, string, ShapeKind) item)
@@ -614,8 +612,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             ShapeChoiceScope closure = new ShapeChoiceScope();
             closure.ribbon = this;
             closure.item = item;
-            Action action = closure.Insert;
-            return (closure.item.Item1, closure.item.Item2, action);
+            return (closure.item.Item1, closure.item.Item2, closure.Insert);
         }
 
         internal (string, string, Action) ThemeItem(PresentationTheme theme)
@@ -623,8 +620,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             ThemeChoiceScope closure = new ThemeChoiceScope();
             closure.ribbon = this;
             closure.theme = theme;
-            Action action = closure.Apply;
-            return (this.deck.ThemeName == closure.theme.Name ? "✓" : "◐", closure.theme.Name + "  (" + closure.theme.HeadingFont + ")", action);
+            return (deck.ThemeName == closure.theme.Name ? "✓" : "◐", closure.theme.Name + "  (" + closure.theme.HeadingFont + ")", closure.Apply);
         }
 
         internal void UseWideSlides()
@@ -640,7 +636,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         internal void ApplyBackground(string color)
         {
             if (this.slide != null)
-                owner.ChangeDeck("Background", (Action) (() => this.slide.Background = color), color == null ? "Theme background restored." : "Background colour applied.", false);
+                owner.ChangeDeck("Background", () => slide.Background = color, color == null ? "Theme background restored." : "Background colour applied.", false);
         }
 
         internal void ApplyBackgroundToAll()
@@ -693,7 +689,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         {
             if (this.effect == AnimationEffect.None)
             {
-                this.element.Animation = (SlideAnimation) null;
+                element.Animation = null;
                 MainWindow.RenumberAnimations(this.ribbon.slide);
             }
             else
@@ -706,9 +702,9 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 }
                 else
                 {
-                    IEnumerable<SlideElement> elements = ((IEnumerable<SlideElement>) this.ribbon.slide.Elements).Where((Func<SlideElement, bool>) (item => item.Animation != null));
-                    Func<SlideElement, int> selector = (Func<SlideElement, int>) (item => item.Animation.Order);
-                    num = elements.Select<SlideElement, int>(selector).DefaultIfEmpty<int>().Max() + 1;
+                    IEnumerable<SlideElement> elements = ribbon.slide.Elements.Where(item => item.Animation != null);
+                    Func<SlideElement, int> selector = item => item.Animation.Order;
+                    num = elements.Select(selector).DefaultIfEmpty().Max() + 1;
                 }
                 int order = num;
                 this.element.Animation = new SlideAnimation(this.effect, order, 0.5);
@@ -786,7 +782,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         internal ParagraphFormat WithSpacing(ParagraphFormat format)
         {
             return format with {
-                LineSpacing = new double?(this.value)
+                LineSpacing = value
             };
         }
     }
@@ -807,16 +803,13 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                     Stroke = this.ribbon.deck.Theme.Accent
                 }
             };
-            ((SlideElement) slideShapeElement).Width = width;
-            ((SlideElement) slideShapeElement).Height = height;
-            ((SlideElement) slideShapeElement).Name = this.item.Item2;
-            SlideShapeElement slideShapeElement1 = slideShapeElement;
-            SlideShapeElement slideShapeElement2 = slideShapeElement1;
-            SlideShapeElement slideShapeElement3 = slideShapeElement1;
+            slideShapeElement.Width = width;
+            slideShapeElement.Height = height;
+            slideShapeElement.Name = item.Item2;
             (double num1, double num2) = this.ribbon.owner.CenteredPosition(width, height);
-            ((SlideElement) slideShapeElement2).X = num1;
-            ((SlideElement) slideShapeElement3).Y = num2;
-            this.ribbon.owner.InsertSlideElement((SlideElement) slideShapeElement1, this.item.Item2 + " added. Double-click it to add text.", false);
+            slideShapeElement.X = num1;
+            slideShapeElement.Y = num2;
+            ribbon.owner.InsertSlideElement(slideShapeElement, item.Item2 + " added. Double-click it to add text.", false);
         }
     }
 
@@ -860,7 +853,6 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         internal void Apply()
         {
             Slide slide = this.ribbon.slide;
-            TransitionEffect effect = this.effect;
             double num = this.ribbon.slide.Transition.DurationSeconds;
             double durationSeconds = num > 0.0 ? num : 0.7;
             SlideTransition slideTransition = new SlideTransition(effect, durationSeconds);
