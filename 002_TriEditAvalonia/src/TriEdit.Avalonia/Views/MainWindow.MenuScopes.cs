@@ -41,10 +41,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         {
             panel.Children.Add(owner.CreateMenuTitle(title));
             WrapPanel group = new WrapPanel();
-            string[] strArray = characters.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            for (int index = 0; index < strArray.Length; ++index)
+            string[] symbols = characters.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            for (int index = 0; index < symbols.Length; ++index)
             {
-                string character = strArray[index];
+                string character = symbols[index];
                 Button item = new Button()
                 {
                     Width = 36.0,
@@ -60,7 +60,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 Themed(item, TemplatedControl.ForegroundProperty, "TriEditMenuText");
                 Themed(item, TemplatedControl.BorderBrushProperty, "TriEditMenuOptionBorder");
                 ToolTip.SetTip(item, $"U+{char.ConvertToUtf32(character, 0):X4}");
-                item.Click += (param0, param1) => owner.InsertToolText(character, editor, viewModel, "Inserted " + character);
+                item.Click += (_, _) => owner.InsertToolText(character, editor, viewModel, "Inserted " + character);
                 group.Children.Add(item);
             }
             panel.Children.Add(group);
@@ -73,7 +73,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         public SymbolMenuScope menu;
 
-        internal void OnSymbolClick(object a, RoutedEventArgs b)
+        internal void OnSymbolClick(object sender, RoutedEventArgs e)
         {
             menu.owner.InsertToolText(this.character, menu.editor, menu.viewModel, "Inserted " + this.character);
         }
@@ -165,23 +165,23 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
                 refresher(fromSlider);
         }
 
-        internal void RefreshColorTitle(bool a)
+        internal void RefreshColorTitle(bool fromSlider)
         {
             this.colorTitle.Text = this.viewModel.InterfaceColorName == "Custom" ? $"Colour: custom ({InterfaceColors.ToHex(this.viewModel.InterfaceAccent)})" : $"Colour: {this.viewModel.InterfaceColorName}";
         }
 
-        internal void OnHueTimerTick(object a, EventArgs b)
+        internal void OnHueTimerTick(object sender, EventArgs e)
         {
             this.hueTimer.Stop();
-            double? nullable = this.pendingHue;
-            if (!nullable.HasValue)
+            double? newHue = pendingHue;
+            if (!newHue.HasValue)
                 return;
             pendingHue = null;
-            this.viewModel.SetInterfaceColor(InterfaceColors.FromHue(nullable.Value));
+            viewModel.SetInterfaceColor(InterfaceColors.FromHue(newHue.Value));
             this.Refresh(true);
         }
 
-        internal void OnHueChanged(object a, RangeBaseValueChangedEventArgs e)
+        internal void OnHueChanged(object sender, RangeBaseValueChangedEventArgs e)
         {
             if (this.settingSlider)
                 return;
@@ -191,7 +191,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             this.hueTimer.Start();
         }
 
-        internal void StopHueTimer(object a, EventArgs b)
+        internal void StopHueTimer(object sender, EventArgs e)
         {
             hueTimer.Stop();
         }
@@ -208,17 +208,17 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         internal async void PromptCustomColor()
         {
             this.flyout.Hide();
-            string str = await PromptWindow.AskAsync(this.owner, "Interface Colour", "Colour as #RRGGBB", InterfaceColors.ToHex(this.viewModel.InterfaceAccent), false);
-            if (str == null)
+            string answer = await PromptWindow.AskAsync(owner, "Interface Colour", "Colour as #RRGGBB", InterfaceColors.ToHex(viewModel.InterfaceAccent), false);
+            if (answer == null)
                 return;
             Color result;
-            if (Color.TryParse(str.Trim(), out result) && str.Trim().StartsWith('#'))
+            if (Color.TryParse(answer.Trim(), out result) && answer.Trim().StartsWith('#'))
                 this.viewModel.SetInterfaceColor(result);
             else
                 this.viewModel.SetRibbonStatus("That is not a colour like #2F5496.", false);
         }
 
-        internal void RefreshPatternTitle(bool a)
+        internal void RefreshPatternTitle(bool fromSlider)
         {
             patternTitle.Text = "Pattern: " + InterfacePatterns.NameOf(viewModel.InterfacePattern);
         }
@@ -253,7 +253,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         public AppearanceModeScope modeChoice;
 
-        internal void RefreshChip(bool a)
+        internal void RefreshChip(bool fromSlider)
         {
             chip.Content = modeChoice.menu.viewModel.AppearanceMode == modeChoice.mode ? "✓ " + modeChoice.label : modeChoice.label;
         }
@@ -278,7 +278,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         public ColorPresetScope presetChoice;
 
-        internal void RefreshCheck(bool a)
+        internal void RefreshCheck(bool fromSlider)
         {
             this.check.IsVisible = this.presetChoice.menu.viewModel.InterfaceColorName == this.presetChoice.preset.Name;
         }
@@ -301,7 +301,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
     {
         public Action action;
 
-        internal void OnClick(object a, RoutedEventArgs b)
+        internal void OnClick(object sender, RoutedEventArgs e)
         {
             this.action();
         }
@@ -342,7 +342,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             return PageSetupWindow.FormatMargin(points, this.centimetres);
         }
 
-        internal void OnClick(object a, RoutedEventArgs b)
+        internal void OnClick(object sender, RoutedEventArgs e)
         {
             this.action();
         }
@@ -356,7 +356,7 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         public MainWindow owner;
 
-        internal void OnPointerPressed(object a, PointerPressedEventArgs e)
+        internal void OnPointerPressed(object sender, PointerPressedEventArgs e)
         {
             PointerPointProperties properties = e.GetCurrentPoint(row).Properties;
             if (!properties.IsLeftButtonPressed && !properties.IsRightButtonPressed)
@@ -384,18 +384,18 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         public MainWindow owner;
 
-        internal void OnRichTextChanged(object a, RichTextChangedEventArgs b)
+        internal void OnRichTextChanged(object sender, RichTextChangedEventArgs e)
         {
             editor.TextArea.TextView.Redraw();
             Dispatcher.UIThread.Post(owner.PositionSlideEditor, DispatcherPriority.Background);
         }
 
-        internal void QueueReposition(object a, EventArgs b)
+        internal void QueueReposition(object sender, EventArgs e)
         {
             Dispatcher.UIThread.Post(owner.PositionSlideEditor, DispatcherPriority.Background);
         }
 
-        internal void Reposition(object a, EventArgs b)
+        internal void Reposition(object sender, EventArgs e)
         {
             owner.PositionSlideEditor();
         }
@@ -556,9 +556,9 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         internal CharacterFormat Step(CharacterFormat format)
         {
             double fontSize = format.FontSize ?? defaults.FontSize ?? 18.0;
-            double num = this.factor > 1.0 ? MainWindow.NextSize(fontSize, true) : MainWindow.NextSize(fontSize, false);
+            double size = factor > 1.0 ? NextSize(fontSize, true) : NextSize(fontSize, false);
             return format with {
-                FontSize = num
+                FontSize = size
             };
         }
     }
@@ -577,10 +577,10 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         internal (string, string, Action) LayoutItem(string layout)
         {
-            LayoutChoiceScope closure = new LayoutChoiceScope();
-            closure.ribbon = this;
-            closure.layout = layout;
-            return (slide?.Layout == closure.layout ? "✓" : LayoutIcon(layout), layout, closure.Apply);
+            LayoutChoiceScope choice = new LayoutChoiceScope();
+            choice.ribbon = this;
+            choice.layout = layout;
+            return (slide?.Layout == choice.layout ? "✓" : LayoutIcon(layout), layout, choice.Apply);
         }
 
         internal void ApplyFontColor(string color)
@@ -601,26 +601,26 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
 
         internal (string, string, Action) LineSpacingItem(double value)
         {
-            LineSpacingScope closure = new LineSpacingScope();
-            closure.ribbon = this;
-            closure.value = value;
-            return ("↕", closure.value.ToString("0.0#", CultureInfo.CurrentCulture), closure.Apply);
+            LineSpacingScope choice = new LineSpacingScope();
+            choice.ribbon = this;
+            choice.value = value;
+            return ("↕", choice.value.ToString("0.0#", CultureInfo.CurrentCulture), choice.Apply);
         }
 
         internal (string, string, Action) ShapeItem((string, string, ShapeKind) item)
         {
-            ShapeChoiceScope closure = new ShapeChoiceScope();
-            closure.ribbon = this;
-            closure.item = item;
-            return (closure.item.Item1, closure.item.Item2, closure.Insert);
+            ShapeChoiceScope choice = new ShapeChoiceScope();
+            choice.ribbon = this;
+            choice.item = item;
+            return (choice.item.Item1, choice.item.Item2, choice.Insert);
         }
 
         internal (string, string, Action) ThemeItem(PresentationTheme theme)
         {
-            ThemeChoiceScope closure = new ThemeChoiceScope();
-            closure.ribbon = this;
-            closure.theme = theme;
-            return (deck.ThemeName == closure.theme.Name ? "✓" : "◐", closure.theme.Name + "  (" + closure.theme.HeadingFont + ")", closure.Apply);
+            ThemeChoiceScope choice = new ThemeChoiceScope();
+            choice.ribbon = this;
+            choice.theme = theme;
+            return (deck.ThemeName == choice.theme.Name ? "✓" : "◐", choice.theme.Name + "  (" + choice.theme.HeadingFont + ")", choice.Apply);
         }
 
         internal void UseWideSlides()
@@ -694,19 +694,18 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
             }
             else
             {
-                SlideAnimation animation1 = this.element.Animation;
-                int num;
-                if (animation1 != null)
+                SlideAnimation animation = element.Animation;
+                int order;
+                if (animation != null)
                 {
-                    num = animation1.Order;
+                    order = animation.Order;
                 }
                 else
                 {
                     IEnumerable<SlideElement> elements = ribbon.slide.Elements.Where(item => item.Animation != null);
                     Func<SlideElement, int> selector = item => item.Animation.Order;
-                    num = elements.Select(selector).DefaultIfEmpty().Max() + 1;
+                    order = elements.Select(selector).DefaultIfEmpty().Max() + 1;
                 }
-                int order = num;
                 this.element.Animation = new SlideAnimation(this.effect, order, 0.5);
             }
         }
@@ -797,19 +796,19 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         {
             double width = this.item.Item3 == ShapeKind.Line ? 240.0 : 200.0;
             double height = this.item.Item3 == ShapeKind.Line ? 2.0 : (this.item.Item3 == ShapeKind.Ellipse || this.item.Item3 == ShapeKind.Triangle ? 160.0 : 120.0);
-            SlideShapeElement slideShapeElement = new SlideShapeElement() {
+            SlideShapeElement shape = new SlideShapeElement() {
                 Shape = new ShapeModel(this.item.Item3, width, height) {
                     Fill = this.ribbon.deck.Theme.Accent,
                     Stroke = this.ribbon.deck.Theme.Accent
                 }
             };
-            slideShapeElement.Width = width;
-            slideShapeElement.Height = height;
-            slideShapeElement.Name = item.Item2;
-            (double num1, double num2) = this.ribbon.owner.CenteredPosition(width, height);
-            slideShapeElement.X = num1;
-            slideShapeElement.Y = num2;
-            ribbon.owner.InsertSlideElement(slideShapeElement, item.Item2 + " added. Double-click it to add text.", false);
+            shape.Width = width;
+            shape.Height = height;
+            shape.Name = item.Item2;
+            (double x, double y) = ribbon.owner.CenteredPosition(width, height);
+            shape.X = x;
+            shape.Y = y;
+            ribbon.owner.InsertSlideElement(shape, item.Item2 + " added. Double-click it to add text.", false);
         }
     }
 
@@ -853,8 +852,8 @@ public partial class MainWindow : Window, IPresentationEditorBridge, IDocumentEd
         internal void Apply()
         {
             Slide slide = this.ribbon.slide;
-            double num = this.ribbon.slide.Transition.DurationSeconds;
-            double durationSeconds = num > 0.0 ? num : 0.7;
+            double duration = ribbon.slide.Transition.DurationSeconds;
+            double durationSeconds = duration > 0.0 ? duration : 0.7;
             SlideTransition slideTransition = new SlideTransition(effect, durationSeconds);
             slide.Transition = slideTransition;
         }
