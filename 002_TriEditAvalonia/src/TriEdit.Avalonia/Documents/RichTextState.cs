@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using AvaloniaEdit.Document;
 using TriEdit.Core.Documents;
-using DocumentInline = TriEdit.Core.Documents.RichInline;
 using RichDocument = TriEdit.Core.Documents.RichDocument;
 using TriEdit.Core.Models;
 
@@ -194,7 +193,7 @@ internal sealed class RichTextState : ILineTracker
         return merged with
         {
             FontFamily = merged.FontFamily ?? Theme.BodyFont,
-            FontSize = merged.FontSize ?? 11,
+            FontSize = merged.FontSize ?? DocumentUnits.DefaultFontSize,
             Bold = merged.Bold ?? false,
             Italic = merged.Italic ?? false,
         };
@@ -643,8 +642,8 @@ internal sealed class RichTextState : ILineTracker
             || !_document.UndoStack.AcceptChanges)
             return;
         if (inserted > 2) return;
-        var inserted_text = _document.GetText(offset, inserted);
-        var created = inserted_text is "\n" or "\r\n" or "\r";
+        var insertedText = _document.GetText(offset, inserted);
+        var created = insertedText is "\n" or "\r\n" or "\r";
         if (!created) return;
         var previous = _document.GetLineByOffset(offset);
         var next = previous.NextLine;

@@ -278,6 +278,7 @@ public partial class MainWindow
         change(sheet);
         // Clamping again: a formula change or a paste may have grown the used area.
         CellBlock grown = ClampToUsed(block);
+        grown = grown with { LastRow = Math.Max(grown.LastRow, touched.LastRow), LastColumn = Math.Max(grown.LastColumn, touched.LastColumn) };
         before.AddRange(CellsIn(sheet, grown)
             .Where(cell => !touched.Contains(cell.Address.RowNumber, cell.Address.ColumnNumber))
             .Select(cell => new CellState(cell.Address.RowNumber, cell.Address.ColumnNumber, null, Blank.Value, null)));
@@ -401,7 +402,7 @@ public partial class MainWindow
     private void PushSheetUndo(SheetUndoStep step)
     {
         _sheetUndo.Add(step);
-        if (_sheetUndo.Count > 100)
+        if (_sheetUndo.Count > UndoLimit)
         {
             _sheetUndo.RemoveAt(0);
         }
@@ -493,15 +494,15 @@ public partial class MainWindow
             }
             tsv.Add(string.Join('\t', line));
         }
-        string text2 = string.Join("\r\n", tsv);
-        _sheetClipboard = new SheetClipboard(_activeSheet.Name, block, text2, cut);
+        string tsvText = string.Join("\r\n", tsv);
+        _sheetClipboard = new SheetClipboard(_activeSheet.Name, block, tsvText, cut);
         SheetGrid.CopyMarquee = block;
         SheetGrid.InvalidateVisual();
 
         IClipboard? clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
         if (clipboard is not null)
         {
-            await clipboard.SetTextAsync(text2);
+            await clipboard.SetTextAsync(tsvText);
         }
         Status(cut ? "Cut. Select where to paste and press Ctrl+V." : "Copied " + block.Address + ".", false);
     }
@@ -532,6 +533,11 @@ public partial class MainWindow
                 // Label the step by what the copy did.
                 var destination = new CellBlock(start.Row, start.Column,
                     start.Row + source.Block.RowCount - 1, start.Column + source.Block.ColumnCount - 1);
+                if (BlockIsProtected(destination))
+                {
+                    Status("Some of these cells are on a protected sheet. Use Review > Protect Sheet to unprotect it.", false);
+                    return;
+                }
                 var sourceRange = sourceSheet.Range(source.Block.FirstRow, source.Block.FirstColumn,
                     source.Block.LastRow, source.Block.LastColumn);
                 ChangeCells(source.Cut ? "Cut and Paste" : "Paste",

@@ -60,7 +60,7 @@ public partial class MainWindow
     {
         if (Deck is not { } deck) return;
         _slideUndo.Add((label, deck.Clone(), _slideIndex));
-        if (_slideUndo.Count > 100) _slideUndo.RemoveAt(0);
+        if (_slideUndo.Count > SlideUndoLimit) _slideUndo.RemoveAt(0);
         _slideRedo.Clear();
     }
 
@@ -206,6 +206,7 @@ public partial class MainWindow
             }
             slide.Elements.Insert(index++, placeholder);
         }
+        if (title is { IsEmpty: false } && !placeholders.Any(placeholder => placeholder.IsTitle)) content.Insert(0, title);
         foreach (var text in content)
         {
             text.Placeholder = PlaceholderKind.None;
