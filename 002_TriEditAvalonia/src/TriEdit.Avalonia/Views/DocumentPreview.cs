@@ -191,11 +191,8 @@ internal static class DocumentPreview
 	{
 		var paragraphs = document.Paragraphs;
 		var level = paragraph.Format.ListLevel;
-		var index = 0;
-		while (index < paragraphs.Count && !ReferenceEquals(paragraphs[index], paragraph))
-			index++;
 		var number = 1;
-		for (var i = index - 1; i >= 0; i--)
+		for (var i = paragraphs.IndexOf(paragraph) - 1; i >= 0; i--)
 		{
 			var previous = paragraphs[i].Format;
 			if (previous.List == ListKind.None || previous.ListLevel < level)
