@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using TriEdit.Avalonia.ViewModels;
+using TriEdit.Core.Models;
 using TriEdit.Core.Services;
 using static TriEdit.Tests.App.WindowDriver;
 
@@ -36,6 +37,10 @@ public class MainWindowTests
         window.GetVisualDescendants().OfType<ListBox>().First(tabs => ReferenceEquals(tabs.ItemsSource, viewModel.RibbonTabs)).SelectedItem = "Insert";
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(window.RibbonGroupsHost.GetVisualDescendants().OfType<Button>(), button => button.Tag is RibbonButtonViewModel { Name: "Table" });
+        // A default-size button in a group of seven lands in the small rows and shows its caption there.
+        var manyButtons = RibbonLayout.Build(Enumerable.Range(1, 7).Select(number => new WordCommand("Home", "Many", $"Command {number}", "·") { Label = $"Caption {number}" }),
+            new Dictionary<(string Tab, string Group), string>(), new Dictionary<string, List<RibbonButtonViewModel>>());
+        Assert.All(((RibbonRowsItemViewModel)manyButtons[0].Items[0]).FirstRow.Cast<RibbonButtonViewModel>(), button => Assert.True(button.ShowRowLabel));
 
         window.DocumentBodyEditor.TextArea.Focus();
         window.KeyTextInput("three little words");

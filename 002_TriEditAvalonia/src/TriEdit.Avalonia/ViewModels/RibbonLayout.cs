@@ -107,7 +107,7 @@ public static class RibbonLayout
                         break;
                     default:
                         FlushStack();
-                        rows.Add((command, Track(command)));
+                        rows.Add((command, Track(command with { Size = size })));
                         break;
                 }
             }
